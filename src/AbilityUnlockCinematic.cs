@@ -538,7 +538,7 @@ public class AbilityUnlockCinematic : MonoBehaviour
         float fallTimeout = 0f;
         // Fall until grounded, giving up after 8 s so a missing floor cannot hang the sequence or
         // keep the slot busy forever.
-        while (!character.IsGrounded)
+        while (!character.isGrounded)
         {
             fallTimeout += Time.deltaTime;
             if (fallTimeout >= 8f)

@@ -91,7 +91,10 @@ public class CameraImpulseController : MonoBehaviour
         // Subscriptions mirror OnDisable exactly; swapping character at runtime would leave the
         // old handler attached.
         if (character != null)
+        {
             character.OnDashStarted += HandleDashStarted;
+            character.OnLanded      += TriggerLandShake;
+        }
 
         if (diggingAbility != null)
         {
@@ -103,7 +106,10 @@ public class CameraImpulseController : MonoBehaviour
     private void OnDisable()
     {
         if (character != null)
+        {
             character.OnDashStarted -= HandleDashStarted;
+            character.OnLanded      -= TriggerLandShake;
+        }
 
         if (diggingAbility != null)
         {
@@ -113,11 +119,11 @@ public class CameraImpulseController : MonoBehaviour
     }
 
     // ---------------------------------------------------------------
-    // Public API — call from Movement via a UnityEvent or direct reference
+    // Public API — driven by Movement.OnLanded (subscribed in OnEnable)
     // ---------------------------------------------------------------
 
     /// <summary>
-    /// Call this from Movement's landing logic to drive the landing shake.
+    /// Called from Movement's landing logic (its OnLanded event) to drive the landing shake.
     /// The impactSpeed parameter is the vertical velocity magnitude captured
     /// just before the ground contact was registered.
     /// </summary>
