@@ -23,6 +23,7 @@ public static class Program
             var players = GameObject.FindGameObjectsWithTag("Player")
                 .Select(p => $"{p.name} ({p.transform.position.x.ToString("0.00", CultureInfo.InvariantCulture)}, {p.transform.position.y.ToString("0.00", CultureInfo.InvariantCulture)})");
             Console.WriteLine($"[{Time.unscaledTime.ToString("0.0", CultureInfo.InvariantCulture)}s] scene: {SceneManager.GetActiveScene().name}" +
+                              (Time.timeScale == 0f ? " (time stopped)" : "") +
                               (players.Any() ? "; " + string.Join("; ", players) : ""));
         }
         void RunFor(float seconds) { for (int i = 0, n = Mathf.Max(1, Mathf.RoundToInt(seconds * 60f)); i < n && !EngineLoop.QuitRequested; i++) Frame(); }
@@ -37,7 +38,15 @@ public static class Program
                 case "wait": RunFor(Seconds(1)); break;
                 case "hold": InputHost.Press(words[1]); RunFor(Seconds(2)); InputHost.Release(words[1]); Frame(); break;
                 case "press": InputHost.Press(words[1]); Frame(); InputHost.Release(words[1]); Frame(); break;
-                default: Console.Error.WriteLine($"Unknown command '{raw.Trim()}': use press KEY, hold KEY SECONDS or wait SECONDS."); return 2;
+                case "click":
+                    // A user's click on the named UI element: the mouse goes over its centre and the left button clicks.
+                    var target = GameObject.Find(string.Join(" ", words.Skip(1)));
+                    if (target == null || !(target.transform is RectTransform rt)) { Console.Error.WriteLine($"No UI element '{string.Join(" ", words.Skip(1))}' on screen."); break; }
+                    var r = UnityEngine.EventSystems.EventSystem.ScreenRect(rt);
+                    InputHost.SetMousePosition(new Vector2(r.x + r.width * 0.5f, r.y + r.height * 0.5f));
+                    Frame(); InputHost.Press("<Mouse>/leftButton"); Frame(); InputHost.Release("<Mouse>/leftButton"); Frame();
+                    break;
+                default: Console.Error.WriteLine($"Unknown command '{raw.Trim()}': use press KEY, hold KEY SECONDS, click NAME or wait SECONDS."); return 2;
             }
         }
         RunFor(1f);

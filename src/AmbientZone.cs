@@ -57,8 +57,8 @@ public class AmbientZone : MonoBehaviour
     private Coroutine               _fadeCoroutine;
     private Coroutine               _oneShotCoroutine;
     /// <summary>
-    /// Written only by the fade coroutines; it is 0 after a force stop, so the next fade-in starts
-    /// from silence.
+    /// Written only by the fade coroutines; it is 0 after a force stop or once a fade-out starts,
+    /// so the next fade-in starts from silence.
     /// </summary>
     private float                   _loopAlpha;          // current interpolation value
     private GameAudioManager.SoundEntry _activeEntry;   // entry currently looping
@@ -223,8 +223,10 @@ public class AmbientZone : MonoBehaviour
 
         if (_fadeCoroutine != null) StopCoroutine(_fadeCoroutine);
         // FadeOutAndDestroy clears _loopSource at once, so a later RefreshLoop sees no loop and
-        // will start a fresh one.
-        _fadeCoroutine = StartCoroutine(FadeOutAndDestroy());
+        // will start a fresh one. The fade-out is not kept in _fadeCoroutine, so a fresh loop's
+        // StartLoop cannot cut it short: it always ends by destroying the old source.
+        _fadeCoroutine = null;
+        StartCoroutine(FadeOutAndDestroy());
 
         if (_oneShotCoroutine != null)
         {
@@ -278,6 +280,8 @@ public class AmbientZone : MonoBehaviour
         _activeEntry = null;
 
         float startAlpha = _loopAlpha;
+        // The alpha now belongs to the next loop, a new silent source that fades in from 0.
+        _loopAlpha = 0f;
         float elapsed    = 0f;
         GameAudioManager mgr = GameAudioManager.Instance;
 
@@ -291,11 +295,8 @@ public class AmbientZone : MonoBehaviour
             yield return null;
         }
 
-        // _loopAlpha is reset only here, after the fade completes.
-        _loopAlpha = 0f;
         src.Stop();
         Destroy(src.gameObject);
-        _fadeCoroutine = null;
     }
 
     // ── One-shot scatter ──────────────────────────────────────────────────────

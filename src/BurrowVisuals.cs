@@ -97,8 +97,8 @@ public class BurrowVisuals : MonoBehaviour
     private bool _active;
 
     /// <summary>
-    /// Stays at float.MinValue until the first OnBurrowEnd, so the exit fade is measured from that
-    /// call's time.
+    /// Stays at float.MinValue until the first OnBurrowEnd or BurrowDeathFade, so the exit fade is
+    /// measured from that call's time.
     /// </summary>
     private float _exitTime = float.MinValue;
 
@@ -204,12 +204,13 @@ public class BurrowVisuals : MonoBehaviour
     }
 
     /// <summary>
-    /// Stops emission and clears _active but does not set _exitTime. The coroutine only waits for
-    /// the given duration.
+    /// Stops emission and starts the hole's exit fade, as OnBurrowEnd does, then waits for the
+    /// given duration.
     /// </summary>
     public IEnumerator BurrowDeathFade(float duration)
     {
         _active = false;
+        _exitTime = Time.time;
         StopParticles();
         yield return new WaitForSeconds(duration);
     }

@@ -115,14 +115,14 @@ public class CameraConfinementSmoother : CinemachineExtension
 
         if (snapMag > snapDetectionThreshold)
         {
-            // Every detected snap is added to the residual; the gate result
-            // only decides whether the cooldown is (re)started.
+            // Only a snap that passes the gate is smoothed. Any other snap (e.g. a respawn
+            // teleport or a cutscene cut) is a cut: what is left of earlier residuals is dropped too.
             bool permitted = PassesGate(snapDelta, snapMag);
+            if (!permitted) { _residual = Vector3.zero; _residualVelocity = Vector3.zero; }
 
             // Adding, rather than replacing, lets a second snap before the decay finishes keep the
             // offsets from both.
-            _residual.x += snapDelta.x;
-            _residual.y += snapDelta.y;
+            else { _residual.x += snapDelta.x; _residual.y += snapDelta.y; }
 
             // A running cooldown is not extended by further permitted snaps.
             if (permitted && _cooldownTimer <= 0f)

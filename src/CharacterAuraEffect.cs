@@ -76,6 +76,7 @@ public class CharacterAuraEffect : MonoBehaviour
 
     private void Update()
     {
+        ApplyLiveChanges();
     }
 
     private void OnDestroy()

@@ -344,7 +344,8 @@ public class CharacterDeathEffect : MonoBehaviour
         // Runs alongside the lift rather than being awaited.
         StartCoroutine(EmissiveFlash()); // red flash
 
-        if (deathParticles != null) deathParticles.Play(true);
+        // The particle object may not be a child, so it is moved to the death point each time.
+        if (deathParticles != null) { deathParticles.transform.position = DeathWorldPosition; deathParticles.Play(true); }
         if (deathVFX != null)       deathVFX.Play();
 
         float elapsed = 0f;

@@ -158,6 +158,11 @@ public class CharacterSwitchHub : MonoBehaviour {
     private readonly Coroutine[] _topPulsate = new Coroutine[3];
     /// <summary>One pulsate coroutine per slot for the bottom abilities.</summary>
     private readonly Coroutine[] _botPulsate = new Coroutine[3];
+
+    /// <summary>The ability-event handlers, kept so they can be removed again.</summary>
+    private System.Action                  _onTopDoubleJump, _onTopDash, _onTopCling, _onBotRedirect;
+    private System.Action<Vector2, bool>   _onBotBurrow;
+    private System.Action<Vector2>         _onBotLaunch;
     
     /// <summary>Last known unlock state for each top ability slot. Used by the
     /// polling loop to detect changes and avoid redundant SetActive calls.</summary>
@@ -175,6 +180,8 @@ public class CharacterSwitchHub : MonoBehaviour {
         if (Application.isPlaying)
         {
             RehydrateReferences();
+            // OnDisable removed the ability handlers, so a re-enable after Start attaches them again.
+            SubscribeAbilityEvents();
             if (switchManager != null)
             {
                 switchManager.OnCharacterSwitched += HandleSwitched;
@@ -208,38 +215,60 @@ public class CharacterSwitchHub : MonoBehaviour {
     
     /// <summary>
     /// Subscribes to ability trigger events on all four ability components.
-    /// Called once in Start after all external references are resolved.
+    /// Called in Start after all external references are resolved, and again on a later enable.
     /// </summary>
     private void SubscribeAbilityEvents()
     {
-        // Top character abilities
+        // Any earlier handlers are removed first, so a re-enable never subscribes twice.
+        UnsubscribeAbilityEvents();
+
+        // Top character abilities. The handlers are kept so UnsubscribeAbilityEvents can remove them.
         if (topMovement != null)
         {
-            // These lambdas are anonymous, so they cannot be removed with -=.
-            topMovement.OnDoubleJumpStarted += () =>
-                TriggerPulsate(_topAbilitySlots, _topPulsate, 0);
-            topMovement.OnDashStarted       += () =>
-                TriggerPulsate(_topAbilitySlots, _topPulsate, 1);
+            _onTopDoubleJump = () => TriggerPulsate(_topAbilitySlots, _topPulsate, 0);
+            _onTopDash       = () => TriggerPulsate(_topAbilitySlots, _topPulsate, 1);
+            topMovement.OnDoubleJumpStarted += _onTopDoubleJump;
+            topMovement.OnDashStarted       += _onTopDash;
         }
         if (topGravityShift != null)
-            topGravityShift.OnClingStarted  += () =>
-                TriggerPulsate(_topAbilitySlots, _topPulsate, 2);
+        {
+            _onTopCling = () => TriggerPulsate(_topAbilitySlots, _topPulsate, 2);
+            topGravityShift.OnClingStarted += _onTopCling;
+        }
 
         // Bottom character abilities
         if (bottomDigging != null)
         {
-            bottomDigging.OnBurrowStarted   += (_, __) =>
-                TriggerPulsate(_botAbilitySlots, _botPulsate, 0);
-            bottomDigging.OnBurrowLaunch    += _ =>
-                TriggerPulsate(_botAbilitySlots, _botPulsate, 1);
+            _onBotBurrow = (_, __) => TriggerPulsate(_botAbilitySlots, _botPulsate, 0);
+            _onBotLaunch = _ => TriggerPulsate(_botAbilitySlots, _botPulsate, 1);
+            bottomDigging.OnBurrowStarted += _onBotBurrow;
+            bottomDigging.OnBurrowLaunch  += _onBotLaunch;
         }
         if (bottomRedirect != null)
-            bottomRedirect.OnRedirectConfirmed += () =>
-                TriggerPulsate(_botAbilitySlots, _botPulsate, 2);
+        {
+            _onBotRedirect = () => TriggerPulsate(_botAbilitySlots, _botPulsate, 2);
+            bottomRedirect.OnRedirectConfirmed += _onBotRedirect;
+        }
     }
 
+    /// <summary>Removes the handlers SubscribeAbilityEvents attached, so a disabled or destroyed hub no longer pulses.</summary>
     private void UnsubscribeAbilityEvents()
     {
+        if (topMovement != null)
+        {
+            topMovement.OnDoubleJumpStarted -= _onTopDoubleJump;
+            topMovement.OnDashStarted       -= _onTopDash;
+        }
+        if (topGravityShift != null) topGravityShift.OnClingStarted -= _onTopCling;
+        if (bottomDigging != null)
+        {
+            bottomDigging.OnBurrowStarted -= _onBotBurrow;
+            bottomDigging.OnBurrowLaunch  -= _onBotLaunch;
+        }
+        if (bottomRedirect != null) bottomRedirect.OnRedirectConfirmed -= _onBotRedirect;
+        _onTopDoubleJump = _onTopDash = _onTopCling = _onBotRedirect = null;
+        _onBotBurrow = null;
+        _onBotLaunch = null;
     }
     
     

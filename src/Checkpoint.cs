@@ -122,6 +122,10 @@ public class Checkpoint : MonoBehaviour
             respawn.SetCheckpoint(isTop, transform.position + worldOffset);
         }
 
+        // The "Checkpoint Saved" notice, and the popup above the activating character's head.
+        CheckpointManager.Instance?.OnCheckpointActivated(this);
+        (isTop ? topCheckpointUI : bottomCheckpointUI)?.Show(checkpointMessage);
+
         // Light the flame on the first activation only.
         if (IsActivatedForTop != IsActivatedForBottom)
             LightTorch();

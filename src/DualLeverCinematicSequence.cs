@@ -238,15 +238,15 @@ public class DualLeverCinematicSequence : MonoBehaviour
         // ── 5. Fade top half to black, then cut back to gameplay camera. ────
         if (ScreenFader.Instance != null)
             yield return StartCoroutine(ScreenFader.Instance.FadeHalf(
-                isTopHalf: true, fromAlpha: 0f, toAlpha: 1f, duration: fadeToBlackDuration));
+                true, 0f, 1f, fadeToBlackDuration));
 
         yield return StartCoroutine(CutToGameplayCam(_topBrain, topCinematicCamera));
 
         // ── 6. Iris open. Top character resumes control. ────────────────────
         if (ScreenFader.Instance != null)
             yield return StartCoroutine(ScreenFader.Instance.CircularRevealHalf(
-                isTopHalf: true, duration: fadeFromBlackDuration,
-                normalizedCenter: new Vector2(0.5f, 0.5f)));
+                true, fadeFromBlackDuration,
+                new Vector2(0.5f, 0.5f)));
 
         _activeSequences--;
     }
@@ -324,15 +324,15 @@ public class DualLeverCinematicSequence : MonoBehaviour
         // ── 7. Fade bottom half to black, then cut back to gameplay camera.
         if (ScreenFader.Instance != null)
             yield return StartCoroutine(ScreenFader.Instance.FadeHalf(
-                isTopHalf: false, fromAlpha: 0f, toAlpha: 1f, duration: fadeToBlackDuration));
+                false, 0f, 1f, fadeToBlackDuration));
 
         yield return StartCoroutine(CutToGameplayCam(_bottomBrain, bottomCinematicCamera));
 
         // ── 8. Iris open. Bottom character resumes control. ─────────────────
         if (ScreenFader.Instance != null)
             yield return StartCoroutine(ScreenFader.Instance.CircularRevealHalf(
-                isTopHalf: false, duration: fadeFromBlackDuration,
-                normalizedCenter: new Vector2(0.5f, 0.5f)));
+                false, fadeFromBlackDuration,
+                new Vector2(0.5f, 0.5f)));
 
         _activeSequences--;
     }

@@ -176,6 +176,7 @@ public class InteractionIndicator : MonoBehaviour
 
     private static int _sandFrame           = -1;
     private static float _nearestSandDist  = float.MaxValue;
+    private static InteractionIndicator _nearestSand       = null;
     private static InteractionIndicator _nearestSandWinner = null;
 
     // 8 compass directions for mesh-face probing.
@@ -290,7 +291,7 @@ public class InteractionIndicator : MonoBehaviour
     {
         if (_digging == null) { SetVisible(false); return; }
 
-        bool isTracking    = _digging.Phase != DiggingAbility.BurrowPhase.Idle;
+        bool isTracking    = _digging.Phase != DiggingAbility.PhaseType.Idle;
         bool launchAvail   = _digging.LaunchAvailable;
         // An idle ability with a non-zero LastEntryPoint is treated as just having exited; a
         // recorded point exactly at the origin is indistinguishable from none.
@@ -316,7 +317,7 @@ public class InteractionIndicator : MonoBehaviour
 
         _sandFadingOut = false;
         float dist = CharDist(GetCloserChar());
-        // Must run before the winner check below, otherwise this instance could never win.
+        // Must run before the winner check below: the first call of a frame names its winner.
         RegisterNearestSand(dist);
 
         // Another sand wall has a closer active character — fade this one out.
@@ -729,20 +730,22 @@ public class InteractionIndicator : MonoBehaviour
     // -------------------------------------------------------------------------
     private void RegisterNearestSand(float dist)
     {
-        // The statics reset on the first call of each new frame, so the winner reflects only
-        // distances reported this frame; a wall that stops calling simply drops out.
+        // The first call of each new frame makes the previous frame's nearest the winner, so every
+        // instance this frame sees the same one, decided over all walls; a wall that stops calling
+        // simply drops out.
         int f = Time.frameCount;
         if (f != _sandFrame)
         {
+            _nearestSandWinner = f == _sandFrame + 1 ? _nearestSand : null;
             _sandFrame         = f;
             _nearestSandDist   = float.MaxValue;
-            _nearestSandWinner = null;
+            _nearestSand       = null;
         }
         // Strict less-than: on a tie the instance that registered first keeps the win.
         if (dist < _nearestSandDist)
         {
             _nearestSandDist   = dist;
-            _nearestSandWinner = this;
+            _nearestSand       = this;
         }
     }
 

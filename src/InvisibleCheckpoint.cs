@@ -64,6 +64,9 @@ public class InvisibleCheckpoint : MonoBehaviour
             manager.SetCheckpoint(isTop, transform.position + spawnOffset);
         }
 
+        // The popup above the character's head, when it has an AbilityUnlockUI.
+        _ui?.Show(message);
+
         // Disabling the component stops Update for good, because nothing here turns it back on.
         enabled = false;
     }

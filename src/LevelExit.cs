@@ -116,9 +116,8 @@ public class LevelExit : MonoBehaviour
     private System.Collections.IEnumerator FadeAndLoad()
     {
         var go    = new GameObject("LevelExitFade");
-        // The fade canvas survives the scene load so the screen stays black, and nothing here ever
-        // destroys it.
-        DontDestroyOnLoad(go);
+        // The fade canvas belongs to this scene, so the scene load removes it and the next scene
+        // shows.
 
         var canvas          = go.AddComponent<Canvas>();
         canvas.renderMode   = RenderMode.ScreenSpaceOverlay;

@@ -103,6 +103,8 @@ public class LeverDoorOverviewSequence : MonoBehaviour
 
         ResolveBrain();
 
+        // The lever is put in cinematic mode, so it leaves input to RestoreCharacters at the end.
+        lever?.EnableCinematicMode();
         if (lever != null)
             lever.OnLeverPulled += OnTriggered;
 

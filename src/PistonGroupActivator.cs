@@ -73,7 +73,8 @@ public class PistonGroupActivator : MonoBehaviour
 
     private void Update()
     {
-        bool shouldBeActive = IsCharacterInRange();
+        // With startActive the pistons run regardless of proximity.
+        bool shouldBeActive = startActive || IsCharacterInRange();
         // Pistons are called only when the state changes, so Activate and RequestDeactivation run
         // once per change, not every frame.
         if (shouldBeActive != _isActive)

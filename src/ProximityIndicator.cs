@@ -131,9 +131,9 @@ public class ProximityIndicator : MonoBehaviour
     private void TickWhite()
     {
         if (_digging == null) { Fade(0f); return; }
-        // Any dig phase other than None means the player is burrowing, so the ring shows the exit
+        // Any dig phase other than Idle means the player is burrowing, so the ring shows the exit
         // instead of the entry.
-        if (_digging.Phase != DiggingAbility.DigPhase.None) { TickWhiteExit(); return; }
+        if (_digging.Phase != DiggingAbility.PhaseType.Idle) { TickWhiteExit(); return; }
 
         // The scan reaches 2.5 times the detection radius, but closeness is measured against the
         // detection radius alone, so walls beyond it clamp to zero.
@@ -367,12 +367,15 @@ public class ProximityIndicator : MonoBehaviour
     private void Fade(float target)
     {
         _alpha = Mathf.Lerp(_alpha, target, Time.unscaledDeltaTime * fadeSpeed);
-        // Only snaps to zero while fading out. Resetting _centerInit here makes the next
-        // appearance re-snap its centre.
+        // The ring is dimmed here too, so early returns that only fade still dim it in place.
+        _mat.SetColor("_Color", (mode == IndicatorMode.Black ? blackColor : whiteColor) * _alpha);
+        // Only snaps to zero while fading out, and then hides the ring. Resetting _centerInit here
+        // makes the next appearance re-snap its centre.
         if (_alpha < 0.005f && target < 0.005f)
         {
-            _alpha      = 0f;
-            _centerInit = false;
+            _alpha        = 0f;
+            _centerInit   = false;
+            _ring.enabled = false;
         }
     }
 

@@ -112,10 +112,11 @@ public class SandWallProximityIndicator : MonoBehaviour
     // Frame-batched nearest-wall arbitration (static, resets each frame)
     // -------------------------------------------------------
     // Frame number used to detect when a new Update cycle has started.
-    // Every SandWallProximityIndicator updates in script order within a single frame,
-    // so the first one to arrive each frame resets the shared nearest field.
+    // Every SandWallProximityIndicator registers within a frame; the nearest of a whole frame
+    // becomes the winner for the next frame, so all instances agree on one winner.
     private static int _frame = -1;
     private static float _nearestDist = float.MaxValue;
+    private static SandWallProximityIndicator _nearest = null;
     private static SandWallProximityIndicator _winner = null;
 
     // -------------------------------------------------------
@@ -383,18 +384,18 @@ public class SandWallProximityIndicator : MonoBehaviour
 
     /// <summary>
     /// Compares this instance's character-distance against the current frame's minimum.
-    /// The first call of each new frame resets the shared state, so every frame gets a clean slate.
+    /// The first call of each new frame makes the previous frame's nearest the winner (none when
+    /// nothing registered in that frame) and starts a clean slate.
     /// </summary>
     private void RegisterNearest(float dist)
     {
         int frame = Time.frameCount;
-        // The first indicator to run in a new frame clears the previous frame's result.
         if (frame != _frame)
         {
-            // New frame: clear the previous winner
+            _winner = frame == _frame + 1 ? _nearest : null;
             _frame = frame;
             _nearestDist = float.MaxValue;
-            _winner = null;
+            _nearest = null;
         }
 
         // The comparison is strict, so on equal distances the instance that registered first keeps
@@ -402,7 +403,7 @@ public class SandWallProximityIndicator : MonoBehaviour
         if (dist < _nearestDist)
         {
             _nearestDist = dist;
-            _winner = this;
+            _nearest = this;
         }
     }
 

@@ -33,7 +33,7 @@ public class SceneStreamingManager : MonoBehaviour
     [SerializeField] private float preloadBuffer = 150f;
     [Tooltip("Units past the zone boundary before a scene unloads. " +
              "Must be larger than preloadBuffer.")]
-    [SerializeField] private float unloadBuffer  = 80f;
+    [SerializeField] private float unloadBuffer  = 200f;
 
     #endregion
 

@@ -83,7 +83,8 @@ public class SpringLog : MonoBehaviour
             return;
         }
 
-        float sign = flipDirection ? -1f : 1f;
+        // A positive angle lowers the free end: clockwise about Z when the hinge is on the left.
+        float sign = (localHingeOffset.x < 0f ? -1f : 1f) * (flipDirection ? -1f : 1f);
 
         // Rotate around the log's own Z axis.
         Vector3    logZ  = _restRotation * Vector3.forward;

@@ -107,6 +107,7 @@ public class SwingingPlatform : MonoBehaviour
     private float        _windTime;
     private int          _prevCount;    // entries in _prevIds
     private int          _currCount;    // entries in _currIds
+    private float        _swingSign;    // direction of the creaking swing (0 = none)
 
     // ──────────────────────────────────────────────────────────────── //
     void Awake()
@@ -182,14 +183,14 @@ public class SwingingPlatform : MonoBehaviour
             _tiltVelocity *= -0.04f; // heavily damped edge bounce
         }
 
-        // Creak while the platform swings with a rider on it
-        if (Mathf.Abs(_tiltVelocity) > 0.08f && _prevCount > 0)
-        {
-            // Runs every physics step while the condition holds. _prevCount has already been
-            // updated this step, so it reflects current riders.
+        // Creak once per swing: when the platform, with a rider on it, starts swinging faster than
+        // 0.08 rad/s in a direction it was not already swinging in. _prevCount has already been
+        // updated this step, so it reflects current riders.
+        float swingSign = (Mathf.Abs(_tiltVelocity) > 0.08f && _prevCount > 0) ? Mathf.Sign(_tiltVelocity) : 0f;
+        if (swingSign != 0f && swingSign != _swingSign)
             GameAudioManager.Instance?.PlayCharacter(
                 GameAudioManager.Instance?.swingingPlatformCreak, null);
-        }
+        _swingSign = swingSign;
 
         // ── Integrate vertical ─────────────────────────────────────── //
         _vertOffset += _vertVelocity * dt;

@@ -156,11 +156,15 @@ public class TurretController : MonoBehaviour
 
     /// <summary>
     /// Hooks exposed in the LeverActivator's OnStateExited UnityEvent.
-    /// Returns to the dormant closed sprite.
+    /// Stops firing as Retract does and returns to the dormant closed sprite, so a later Activate
+    /// starts afresh.
     /// </summary>
     public void GoToDormant()
     {
-        // This only changes the sprite. _isActive stays true and any fire loop keeps running.
+        if (_fireLoopCoroutine != null) { StopCoroutine(_fireLoopCoroutine); _fireLoopCoroutine = null; }
+        if (_chargeCoroutine    != null) { StopCoroutine(_chargeCoroutine);    _chargeCoroutine    = null; }
+        _isActive = false;
+        _animator.CancelCharge();
         _animator.PlayDormant();
     }
 

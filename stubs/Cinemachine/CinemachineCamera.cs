@@ -90,5 +90,7 @@ namespace Unity.Cinemachine
     {
         public Vector3 TargetOffset;
         public float CameraDistance = 10f;
+        // Seconds the camera takes to catch up with the target on each axis (kept, not applied here).
+        public Vector3 Damping = Vector3.one;
     }
 }

@@ -1,5 +1,4 @@
 // Stand-in for Unity's physics module: bounds-based queries and the plain fixed step (move, push out, contact messages).
-using System;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -196,11 +195,22 @@ namespace UnityEngine
                 if (rb.detectCollisions)
                     for (int k = 0; k < colliders.Length; k++)
                         if (bodies[k] == rb && !colliders[k].isTrigger)
-                            foreach (var other in solids)
+                        {
+                            Bounds own = colliders[k].bounds;
+                            foreach (var other in solids.OrderByDescending(o => OverlapVolume(own, o.bounds)))
                                 if (!s_Ignored.Contains(Key(colliders[k], other))) PushOut(rb, colliders[k], other, ref v);
+                        }
                 rb.linearVelocity = v;
             }
             Contacts(colliders, bodies);
+        }
+
+        // The deepest overlaps go first, so the ground a body stands on lifts it clear of seams beside it.
+        static float OverlapVolume(Bounds a, Bounds b)
+        {
+            float v = 1f;
+            for (int i = 0; i < 3; i++) v *= Mathf.Max(0f, Mathf.Min(C(a.max, i), C(b.max, i)) - Mathf.Max(C(a.min, i), C(b.min, i)));
+            return v;
         }
 
         // Moves the body out along the axis of least penetration and stops its motion into the contact.

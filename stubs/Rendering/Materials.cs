@@ -111,6 +111,7 @@ namespace UnityEngine
         public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
         public Color GetColor(int nameID) => m_Props.Color(nameID);
         public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
+        public void SetVectorArray(int nameID, Vector4[] values) => m_Props.Set(nameID, (Vector4[])values.Clone());
 
         public void EnableKeyword(string keyword) => m_Keywords.Add(keyword);
         public void DisableKeyword(string keyword) => m_Keywords.Remove(keyword);

@@ -192,5 +192,8 @@ namespace UnityEngine
 
 namespace UnityEngine.U2D
 {
-    public class SpriteShapeRenderer : Renderer { }
+    public class SpriteShapeRenderer : Renderer
+    {
+        public Color color { get; set; } = Color.white;
+    }
 }

@@ -1,7 +1,85 @@
-// Stand-in for Unity's UnityEngine.EventSystems: the pointer handler interfaces and their event data.
+// Stand-in for Unity's UnityEngine.EventSystems: the pointer handler interfaces and their event data, and an
+// EventSystem that, each Update, raycasts the mouse against the screen-space UI and sends the pointer events.
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine.InputSystem;
+using UnityEngine.UI;
+
 namespace UnityEngine.EventSystems
 {
-    public class EventSystem : MonoBehaviour { }
+    public class EventSystem : MonoBehaviour
+    {
+        GameObject m_Hovered, m_Pressed;
+
+        void Update()
+        {
+            var mouse = Mouse.current;
+            if (mouse == null) return;
+            var data = new PointerEventData(this) { position = mouse.position.ReadValue() };
+            var hit = RaycastTop(data.position);
+            if (hit != m_Hovered)
+            {
+                Send<IPointerExitHandler>(m_Hovered, h => h.OnPointerExit(data));
+                Send<IPointerEnterHandler>(hit, h => h.OnPointerEnter(data));
+                m_Hovered = hit;
+            }
+            if (mouse.leftButton.wasPressedThisFrame)
+            {
+                m_Pressed = Handler<IPointerClickHandler>(hit) != null ? hit : null;
+                Send<IPointerDownHandler>(hit, h => h.OnPointerDown(data));
+            }
+            if (mouse.leftButton.wasReleasedThisFrame)
+            {
+                Send<IPointerUpHandler>(hit, h => h.OnPointerUp(data));
+                if (m_Pressed != null && Handler<IPointerClickHandler>(hit) == Handler<IPointerClickHandler>(m_Pressed))
+                    Send<IPointerClickHandler>(hit, h => h.OnPointerClick(data));
+                m_Pressed = null;
+            }
+        }
+
+        // The first component up the hierarchy that handles the event, as Unity's event handlers are found.
+        static Component Handler<T>(GameObject go)
+        {
+            for (var t = go?.transform; t != null; t = t.parent)
+                foreach (var c in t.GetComponents<Component>())
+                    if (c is T && (!(c is Behaviour b) || b.isActiveAndEnabled)) return c;
+            return null;
+        }
+
+        static void Send<T>(GameObject go, System.Action<T> call) where T : class
+        {
+            if (go == null || !go) return;
+            if (Handler<T>(go) is T handler) call(handler);
+        }
+
+        // The topmost raycast-target graphic under the point: highest canvas order, then last drawn.
+        static GameObject RaycastTop(Vector2 point)
+        {
+            GameObject best = null;
+            int bestOrder = int.MinValue;
+            foreach (var g in Object.FindAll<Graphic>(false))
+            {
+                if (!g.isActiveAndEnabled || !g.raycastTarget) continue;
+                var canvas = g.GetComponentInParent<Canvas>();
+                if (canvas == null || !canvas.enabled) continue;
+                if (g.GetComponentsInParent<CanvasGroup>().Any(cg => !cg.blocksRaycasts)) continue;
+                if (!ScreenRect((RectTransform)g.transform).Contains(point)) continue;
+                if (canvas.sortingOrder >= bestOrder) { best = g.gameObject; bestOrder = canvas.sortingOrder; }
+            }
+            return best;
+        }
+
+        /// <summary>A screen-space overlay RectTransform's rectangle in pixels (scale and rotation aside).</summary>
+        public static Rect ScreenRect(RectTransform rt)
+        {
+            if (!(rt.parent is RectTransform parent) || rt.GetComponent<Canvas>() != null && parent.GetComponentInParent<Canvas>() == null)
+                return new Rect(0f, 0f, Screen.width, Screen.height);
+            var p = ScreenRect(parent);
+            var min = new Vector2(p.x, p.y) + Vector2.Scale(p.size, rt.anchorMin) + rt.offsetMin;
+            var max = new Vector2(p.x, p.y) + Vector2.Scale(p.size, rt.anchorMax) + rt.offsetMax;
+            return new Rect(min, max - min);
+        }
+    }
 
     public class BaseEventData
     {
@@ -11,6 +89,7 @@ namespace UnityEngine.EventSystems
     public class PointerEventData : BaseEventData
     {
         public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
+        public Vector2 position { get; set; }
     }
 
     public interface IPointerEnterHandler { void OnPointerEnter(PointerEventData eventData); }

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using Unity.Cinemachine;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using Xunit;
@@ -52,11 +53,22 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void JumpLeavesTheGroundAndLandingIsReported()
+        public void JumpLeavesTheGroundAndLandingIsReportedAndShakesTheCamera()
         {
-            Movement m = StandingCharacter();
+            Movement m = null;
+            EngineLoop.Build(() =>
+            {
+                TestWorld.Ground();
+                m = TestWorld.Character(Vector3.zero);
+                var cam = new GameObject("Top Camera");
+                var impulses = cam.AddComponent<CameraImpulseController>();
+                TestWorld.Set(impulses, "character", m);
+                TestWorld.Set(impulses, "landImpulseSource", cam.AddComponent<CinemachineImpulseSource>());
+            });
+            EngineLoop.Run(0.2f);
             var landings = new List<float>();
             m.OnLanded += landings.Add;
+            int shakes = CinemachineImpulseSource.Recorded.Count;
 
             Tap("space");
             EngineLoop.Run(0.3f);
@@ -68,6 +80,8 @@ namespace Game.Tests
             Assert.True(m.isGrounded);
             Assert.False(m.IsJumping);
             Assert.True(Assert.Single(landings) > 4f);
+            Assert.Equal(shakes + 1, CinemachineImpulseSource.Recorded.Count);
+            Assert.True(CinemachineImpulseSource.Recorded[shakes].Velocity.y < 0f);
         }
 
         [Fact]

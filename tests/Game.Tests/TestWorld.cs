@@ -1,6 +1,8 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
+using Unity.Cinemachine;
 using UnityEngine;
 using UnityEngine.InputSystem;
 
@@ -64,6 +66,190 @@ namespace Game.Tests
             new GameObject("Model").transform.SetParent(go.transform, false);
             go.AddComponent<FacingDirectionRotator>();
             return movement;
+        }
+
+        /// <summary>A 1×1-unit sprite (Sprites/Default unless a material is given), optionally under a parent.</summary>
+        public static SpriteRenderer Sprite(string name, Transform parent = null, Vector3 localPosition = default, Material material = null)
+        {
+            var go = new GameObject(name);
+            go.transform.SetParent(parent, false);
+            go.transform.localPosition = localPosition;
+            var sr = go.AddComponent<SpriteRenderer>();
+            sr.sprite = UnityEngine.Sprite.Create(new Texture2D(100, 100), new Rect(0f, 0f, 100f, 100f), new Vector2(0.5f, 0.5f));
+            if (material != null) sr.sharedMaterial = material;
+            return sr;
+        }
+
+        /// <summary>What a renderer's property block holds: the values scripts pushed to its shader.</summary>
+        public static MaterialPropertyBlock Block(Renderer renderer)
+        {
+            var block = new MaterialPropertyBlock();
+            renderer.GetPropertyBlock(block);
+            return block;
+        }
+
+        /// <summary>
+        /// A GameAudioManager whose every sound holds one clip named after its field, of
+        /// <paramref name="clipSeconds"/> length, so tests can tell which sound played. Call inside EngineLoop.Build.
+        /// </summary>
+        public static GameAudioManager AudioManager(float clipSeconds = 1f)
+        {
+            var mgr = new GameObject("GameAudioManager").AddComponent<GameAudioManager>();
+            foreach (var f in typeof(GameAudioManager).GetFields())
+                if (f.GetValue(mgr) is GameAudioManager.SoundEntry entry)
+                    entry.clips = new[] { AudioClip.Create(f.Name, (int)(44100 * clipSeconds), 1, 44100, false) };
+            return mgr;
+        }
+
+        /// <summary>Clip names of the audio sources now playing, sorted.</summary>
+        public static string[] PlayingClips() => UnityEngine.Object.FindObjectsByType<AudioSource>(FindObjectsSortMode.None)
+            .Where(s => s.isPlaying).Select(s => s.clip.name).OrderBy(n => n).ToArray();
+
+        /// <summary>
+        /// The two characters as a level holds them: the top one on ground at y 0, the bottom one on
+        /// ground at y −10, and the CharacterSwitchManager handing control between them (reading the
+        /// game's input asset). Call inside EngineLoop.Build.
+        /// </summary>
+        public static (CharacterSwitchManager manager, Movement top, Movement bottom) TwoCharacters(float topFeetY = 0f)
+        {
+            Ground(0f);
+            Ground(-10f);
+            Movement top    = Character(new Vector3(0f, topFeetY, 0f), "Top Character");
+            Movement bottom = Character(new Vector3(0f, -10f, 0f), "Bottom Character");
+            var manager = new GameObject("CharacterSwitchManager").AddComponent<CharacterSwitchManager>();
+            Set(manager, "topCharacter", top);
+            Set(manager, "bottomCharacter", bottom);
+            Set(manager, "inputActions", LoadInput());
+            return (manager, top, bottom);
+        }
+
+        /// <summary>
+        /// The split-screen camera rig: per half a Camera with a CinemachineBrain ("Top/Bottom Split
+        /// Screen Brain") and a CinemachineCamera with a position composer, joined by a
+        /// DividedCameraManager that follows the given characters. Call inside EngineLoop.Build.
+        /// </summary>
+        public static DividedCameraManager SplitScreen(Transform top, Transform bottom)
+        {
+            var manager = new GameObject("DividedCameraManager").AddComponent<DividedCameraManager>();
+            foreach (var (half, character) in new[] { ("Top", top), ("Bottom", bottom) })
+            {
+                var physical = new GameObject($"{half} Split Screen Brain").AddComponent<Camera>();
+                physical.gameObject.AddComponent<CinemachineBrain>();
+                var vcam = new GameObject($"{half}VirtualCamera").AddComponent<CinemachineCamera>();
+                vcam.gameObject.AddComponent<CinemachinePositionComposer>();
+                Set(manager, half == "Top" ? "topPhysicalCamera" : "bottomPhysicalCamera", physical);
+                Set(manager, half == "Top" ? "topVirtualCamera" : "bottomVirtualCamera", vcam);
+                Set(manager, half == "Top" ? "topCharacter" : "bottomCharacter", character);
+            }
+            return manager;
+        }
+
+        /// <summary>
+        /// GravityShiftAbility on a character, its Move and Jump references taken from the same input
+        /// asset the character's Movement reads, as the prefab wires them. Call inside EngineLoop.Build.
+        /// </summary>
+        public static GravityShiftAbility GravityShift(Movement character)
+        {
+            var asset = (InputActionAsset)typeof(Movement)
+                .GetField("inputActions", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(character);
+            var ability = character.gameObject.AddComponent<GravityShiftAbility>();
+            Set(ability, "moveAction", InputActionReference.Create(asset.FindAction("Player/Move")));
+            Set(ability, "jumpAction", InputActionReference.Create(asset.FindAction("Player/Jump")));
+            return ability;
+        }
+
+        /// <summary>A flat clingable ceiling (ClingingSurface, normal down) whose underside lies at <paramref name="undersideY"/>.</summary>
+        public static ClingingSurface ClingCeiling(float undersideY, float width = 20f)
+        {
+            var go = new GameObject("ClingableCeiling");
+            go.transform.position = new Vector3(0f, undersideY + 0.5f, 0f);
+            go.AddComponent<BoxCollider>().size = new Vector3(width, 1f, 4f);
+            return go.AddComponent<ClingingSurface>();
+        }
+
+        /// <summary>
+        /// The bottom character (its name holds "White", as SandWallHint looks for): Character() plus
+        /// DiggingAbility reading the game's input asset, and BurrowVisuals. Call inside EngineLoop.Build.
+        /// </summary>
+        public static DiggingAbility Digger(Vector3 feet, string name = "Divided White")
+        {
+            var go  = Character(feet, name).gameObject;
+            var dig = go.AddComponent<DiggingAbility>();
+            Set(dig, "inputActions", LoadInput());
+            go.AddComponent<BurrowVisuals>();
+            return dig;
+        }
+
+        /// <summary>A sand wall: a box collider and sand renderer of the given centre and size, with DiggableWall.</summary>
+        public static DiggableWall SandWall(Vector3 center, Vector3 size)
+        {
+            var go = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            go.name = "SandWall";
+            go.transform.position   = center;
+            go.transform.localScale = size;
+            go.GetComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard"));
+            return go.AddComponent<DiggableWall>();
+        }
+
+        /// <summary>
+        /// The character's model rig: an Animator, and a "rig_deform" child at (0,1,0) holding the deform
+        /// bones the procedural scripts look for (DEF-spine › DEF-neck, DEF-thigh.L, DEF-tail › DEF-tail.001).
+        /// Call inside EngineLoop.Build.
+        /// </summary>
+        public static Transform Rig(Movement character)
+        {
+            character.gameObject.AddComponent<Animator>();
+            Transform Bone(string name, Transform parent)
+            {
+                var t = new GameObject(name).transform;
+                t.SetParent(parent, false);
+                return t;
+            }
+            Transform rig = Bone("rig_deform", character.transform);
+            rig.localPosition = new Vector3(0f, 1f, 0f);
+            Bone("DEF-neck", Bone("DEF-spine", rig));
+            Bone("DEF-thigh.L", rig);
+            Bone("DEF-tail.001", Bone("DEF-tail", rig));
+            return rig;
+        }
+
+        /// <summary>
+        /// The ability popup canvas: a root with a CanvasGroup and AbilityUnlockPopup, and per half a slot
+        /// (RectTransform, CanvasGroup, name and hint labels) and that half's character. Call inside EngineLoop.Build.
+        /// </summary>
+        public static AbilityUnlockPopup AbilityPopup(Movement top, Movement bottom)
+        {
+            var canvas = new GameObject("AbilityPopupCanvas", typeof(RectTransform));
+            canvas.AddComponent<CanvasGroup>();
+            var popup = canvas.AddComponent<AbilityUnlockPopup>();
+            foreach (var half in new[] { "top", "bottom" })
+            {
+                var slot = new GameObject(half + "Slot", typeof(RectTransform));
+                slot.transform.SetParent(canvas.transform, false);
+                Set(popup, half + "SlotRoot", slot.GetComponent<RectTransform>());
+                Set(popup, half + "SlotGroup", slot.AddComponent<CanvasGroup>());
+                foreach (var label in new[] { "NameLabel", "HintLabel" })
+                {
+                    var text = new GameObject(half + label, typeof(RectTransform));
+                    text.transform.SetParent(slot.transform, false);
+                    Set(popup, half + label, text.AddComponent<TMPro.TextMeshProUGUI>());
+                }
+            }
+            Set(popup, "topCharacterMovement", top);
+            Set(popup, "bottomCharacterMovement", bottom);
+            return popup;
+        }
+
+        /// <summary>A "Body" child with a SkinnedMeshRenderer holding a one-triangle mesh. Call inside EngineLoop.Build.</summary>
+        public static SkinnedMeshRenderer Body(Movement character)
+        {
+            var go = new GameObject("Body");
+            go.transform.SetParent(character.transform, false);
+            var mesh = new Mesh { vertices = new[] { Vector3.zero, Vector3.up, Vector3.right }, triangles = new[] { 0, 1, 2 } };
+            mesh.RecalculateNormals();
+            var smr = go.AddComponent<SkinnedMeshRenderer>();
+            smr.sharedMesh = mesh;
+            return smr;
         }
     }
 }

@@ -115,6 +115,8 @@ namespace UnityEngine
                 if (c is Transform || c.m_Destroyed) continue;
                 var nc = (Component)Activator.CreateInstance(c.GetType(), true);
                 go.Attach(nc);
+                // A clone's scripts wake as AddComponent's do (after the whole copy, as Clone defers them).
+                if (nc is MonoBehaviour mb) EngineLoop.Awaken(mb);
                 map[c] = nc;
             }
             for (int i = 0; i < st.childCount; i++)

@@ -85,9 +85,6 @@ namespace UnityEngine
         GradientColorKey[] _colorKeys = { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) };
         GradientAlphaKey[] _alphaKeys = { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(1f, 1f) };
 
-        public GradientColorKey[] colorKeys => (GradientColorKey[])_colorKeys.Clone();
-        public GradientAlphaKey[] alphaKeys => (GradientAlphaKey[])_alphaKeys.Clone();
-
         public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys)
         {
             _colorKeys = (GradientColorKey[])colorKeys.Clone();

@@ -1,4 +1,4 @@
-// Stand-in for Unity's Matrix4x4: mRC fields (row R, column C), column vectors, TRS/inverse/projections.
+// Stand-in for Unity's Matrix4x4: mRC fields (row R, column C), column vectors, TRS, products and inverse.
 using System;
 
 namespace UnityEngine
@@ -7,7 +7,6 @@ namespace UnityEngine
     {
         public float m00, m10, m20, m30, m01, m11, m21, m31, m02, m12, m22, m32, m03, m13, m23, m33;
 
-        public static Matrix4x4 zero => default;
         public static Matrix4x4 identity => new Matrix4x4 { m00 = 1f, m11 = 1f, m22 = 1f, m33 = 1f };
 
         public float this[int row, int column]
@@ -16,7 +15,7 @@ namespace UnityEngine
             set => this[row + column * 4] = value;
         }
 
-        public float this[int index]
+        float this[int index]
         {
             get => index switch
             {
@@ -45,12 +44,6 @@ namespace UnityEngine
                     r[i, j] = a[i, 0] * b[0, j] + a[i, 1] * b[1, j] + a[i, 2] * b[2, j] + a[i, 3] * b[3, j];
             return r;
         }
-
-        public static Vector4 operator *(Matrix4x4 m, Vector4 v) => new Vector4(
-            m.m00 * v.x + m.m01 * v.y + m.m02 * v.z + m.m03 * v.w,
-            m.m10 * v.x + m.m11 * v.y + m.m12 * v.z + m.m13 * v.w,
-            m.m20 * v.x + m.m21 * v.y + m.m22 * v.z + m.m23 * v.w,
-            m.m30 * v.x + m.m31 * v.y + m.m32 * v.z + m.m33 * v.w);
 
         public Vector3 MultiplyPoint(Vector3 p)
         {
@@ -81,24 +74,6 @@ namespace UnityEngine
             };
         }
 
-        public static Matrix4x4 Perspective(float fov, float aspect, float zNear, float zFar)
-        {
-            float c = 1f / MathF.Tan(fov * Mathf.Deg2Rad * 0.5f), d = zNear - zFar;
-            return new Matrix4x4
-            {
-                m00 = c / aspect, m11 = c,
-                m22 = (zFar + zNear) / d, m23 = 2f * zFar * zNear / d, m32 = -1f
-            };
-        }
-
-        public static Matrix4x4 Ortho(float left, float right, float bottom, float top, float zNear, float zFar) =>
-            new Matrix4x4
-            {
-                m00 = 2f / (right - left), m03 = -(right + left) / (right - left),
-                m11 = 2f / (top - bottom), m13 = -(top + bottom) / (top - bottom),
-                m22 = -2f / (zFar - zNear), m23 = -(zFar + zNear) / (zFar - zNear), m33 = 1f
-            };
-
         public Matrix4x4 inverse
         {
             get
@@ -109,7 +84,7 @@ namespace UnityEngine
                 float b0 = m20 * m31 - m21 * m30, b1 = m20 * m32 - m22 * m30, b2 = m20 * m33 - m23 * m30;
                 float b3 = m21 * m32 - m22 * m31, b4 = m21 * m33 - m23 * m31, b5 = m22 * m33 - m23 * m32;
                 float det = a0 * b5 - a1 * b4 + a2 * b3 + a3 * b2 - a4 * b1 + a5 * b0;
-                if (det == 0f) return zero;
+                if (det == 0f) return default;
                 float k = 1f / det;
                 return new Matrix4x4
                 {

@@ -1,0 +1,213 @@
+using TMPro;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.InputSystem;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+using Xunit;
+
+namespace Game.Tests
+{
+    /// <summary>
+    /// J1, J2: the main menu and the pause menu, on the example's scenes (GameScenes), driven by
+    /// keys, the gamepad and mouse clicks through the EventSystem.
+    /// </summary>
+    public class MenuTests
+    {
+        public MenuTests()
+        {
+            EngineLoop.Reset();
+            GameScenes.Register();
+        }
+
+        private static readonly Color Hovered = new Color(1f, 0.6f, 0.12f, 1f);
+
+        private static string Scene => SceneManager.GetActiveScene().name;
+
+        private static void Tap(string key)
+        {
+            InputHost.Press(key);
+            EngineLoop.Step();
+            InputHost.Release(key);
+            EngineLoop.Step();
+        }
+
+        /// <summary>Puts the mouse over the centre of the named UI element.</summary>
+        private static void Point(string name)
+        {
+            Rect r = EventSystem.ScreenRect((RectTransform)GameObject.Find(name).transform);
+            InputHost.SetMousePosition(new Vector2(r.x + r.width * 0.5f, r.y + r.height * 0.5f));
+            EngineLoop.Step();
+        }
+
+        private static void Click(string name)
+        {
+            Point(name);
+            Tap("<Mouse>/leftButton");
+        }
+
+        private static Color Label(string button) =>
+            GameObject.Find(button).GetComponentInChildren<TextMeshProUGUI>().color;
+
+        /// <summary>Loads the main menu, presses a key and waits out the reveal.</summary>
+        private static void OpenMainMenu()
+        {
+            SceneManager.LoadScene(GameScenes.MainMenu);
+            EngineLoop.Run(1f);
+            Tap("k");
+            EngineLoop.Run(6f);
+        }
+
+        // ── Main menu ─────────────────────────────────────────────────────────
+
+        [Fact]
+        public void AnyKeyRevealsTheMenuArrowsMoveTheSelectionAndEnterOnPlayLoadsTheFirstLevel()
+        {
+            SceneManager.LoadScene(GameScenes.MainMenu);
+            EngineLoop.Run(1f);
+            var buttons = (RectTransform)GameObject.Find("ButtonsContainer").transform;
+            Tap("enter");                                  // not a menu yet: any key only starts the reveal
+            EngineLoop.Run(0.5f);
+            Assert.Equal(GameScenes.MainMenu, Scene);
+            EngineLoop.Run(5.5f);
+            Assert.Equal(0f, buttons.anchoredPosition.y);
+            Assert.Equal(-10f, GameObject.Find("TitleLogo").transform.position.y, 2);
+            Assert.Equal(Hovered, Label("PlayButton"));
+
+            Tap("downArrow");
+            EngineLoop.Run(0.2f);
+            Assert.Equal(Hovered, Label("QuitButton"));
+            Assert.Equal(0.55f, Label("PlayButton").a, 2);
+            Tap("w");
+            Tap("enter");
+            Assert.True(GameObject.Find("PlayButton").GetComponentInChildren<ParticleSystem>().particleCount > 0);
+            EngineLoop.Run(1.5f);
+            Assert.Equal(GameScenes.Level, Scene);
+        }
+
+        [Fact]
+        public void HoveringQuitWithTheMouseSelectsItAndEnterQuitsTheApplication()
+        {
+            OpenMainMenu();
+            Point("QuitButton");
+            EngineLoop.Run(0.2f);
+            Assert.Equal(Hovered, Label("QuitButton"));
+            Assert.Equal(0.55f, Label("PlayButton").a, 2);
+            Tap("enter");
+            EngineLoop.Run(0.3f);
+            Assert.True(EngineLoop.QuitRequested);
+        }
+
+        [Fact]
+        public void EscapeGoesBackToThePressAnyKeyScreen()
+        {
+            OpenMainMenu();
+            var buttons = (RectTransform)GameObject.Find("ButtonsContainer").transform;
+            Tap("escape");
+            EngineLoop.Run(2.5f);
+            Assert.Equal(-1200f, buttons.anchoredPosition.y);
+            Assert.Equal(4f, GameObject.Find("TitleLogo").transform.position.y, 2);
+            Assert.True(GameObject.Find("PressAnyKey").GetComponent<TextMeshProUGUI>().color.a > 0.1f);
+        }
+
+        [Fact]
+        public void TheMenuVolumeSliderSetsTheMasterVolume()
+        {
+            SceneManager.LoadScene(GameScenes.MainMenu);
+            EngineLoop.Run(0.2f);
+            GameObject.Find("VolumeSlider").GetComponent<Slider>().value = 0.3f;
+            Assert.Equal(0.3f, GameAudioManager.Instance.MasterVolume);
+        }
+
+        // ── Pause menu ────────────────────────────────────────────────────────
+
+        /// <summary>Loads the example's level and waits out its fade-in.</summary>
+        private static Transform OpenLevel()
+        {
+            SceneManager.LoadScene(GameScenes.Level);
+            EngineLoop.Run(1f);
+            return GameObject.Find("Divided Black").transform;
+        }
+
+        private static GameObject PauseCanvas => PauseMenu.Instance.transform.Find("PauseMenuCanvas").gameObject;
+
+        [Fact]
+        public void GamepadStartPausesTheGameAndResumeLetsItRunAgain()
+        {
+            Transform black = OpenLevel();
+            Tap("<Gamepad>/start");
+            Assert.Equal(0f, Time.timeScale);
+            Assert.True(PauseCanvas.activeSelf);
+            InputHost.Press("d");
+            EngineLoop.Run(0.5f);
+            Assert.Equal(1f, PauseCanvas.GetComponent<CanvasGroup>().alpha);
+            Assert.Equal(-10f, black.position.x, 2);       // the game stands still
+
+            Click("Resume");
+            Assert.Equal(1f, Time.timeScale);
+            EngineLoop.Run(0.5f);
+            Assert.False(PauseCanvas.activeSelf);
+            Assert.True(black.position.x > -9f);
+        }
+
+        [Fact]
+        public void EscapePausesAndQuitFadesBackToTheMainMenu()
+        {
+            OpenLevel();
+            Tap("escape");
+            EngineLoop.Run(0.5f);
+            Assert.True(AudioListener.pause);
+            Click("Quit");
+            Assert.Equal(1f, Time.timeScale);
+            Assert.False(AudioListener.pause);
+            var overlay = LevelManager.Instance.GetComponentInChildren<Image>();
+            EngineLoop.Run(0.4f);
+            Assert.InRange(overlay.color.a, 0.3f, 0.7f);
+            EngineLoop.Run(0.5f);
+            Assert.Equal(GameScenes.MainMenu, Scene);
+            EngineLoop.Run(1f);
+            Assert.Equal(0f, overlay.color.a);
+        }
+
+        [Fact]
+        public void UnstuckClosesTheMenuAndRespawnsBothCharacters()
+        {
+            Transform black = OpenLevel();
+            Transform white = GameObject.Find("Divided White").transform;
+            black.position = new Vector3(15f, 0f, 0f);
+            white.position = new Vector3(15f, -20f, 0f);
+            EngineLoop.Run(0.2f);
+            Tap("escape");
+            EngineLoop.Run(0.5f);
+            Click("Unstuck");
+            EngineLoop.Run(2f);
+            Assert.False(PauseMenu.Instance.IsPaused);
+            Assert.Equal((-10f, -10f), (black.position.x, white.position.x));
+        }
+
+        [Fact]
+        public void EscapeDoesNotPauseWhileAnAbilityPopupShows()
+        {
+            OpenLevel();
+            AbilityUnlockPopup popup = null;
+            EngineLoop.Build(() =>
+            {
+                popup = new GameObject("AbilityUnlockPopup", typeof(RectTransform)).AddComponent<AbilityUnlockPopup>();
+                var slot = new GameObject("TopSlot", typeof(RectTransform));
+                slot.transform.SetParent(popup.transform, false);
+                TestWorld.Set(popup, "topSlotRoot", slot.transform);
+                TestWorld.Set(popup, "topSlotGroup", slot.AddComponent<CanvasGroup>());
+            });
+            popup.ShowPopup(AbilityUnlockStone.AbilityType.Dash, true);
+            Tap("escape");
+            Assert.False(PauseMenu.Instance.IsPaused);
+            Assert.Equal(1f, Time.timeScale);
+
+            EngineLoop.Run(2f);
+            Tap("space");                                  // dismisses the popup
+            EngineLoop.Run(1.5f);
+            Tap("escape");
+            Assert.True(PauseMenu.Instance.IsPaused);
+        }
+    }
+}
