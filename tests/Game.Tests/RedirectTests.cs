@@ -44,17 +44,17 @@ namespace Game.Tests
             var sprite = TestWorld.Sprite("PlantSprite", go.transform);
             TestWorld.Set(animator, "spriteRenderer", sprite);
             foreach (var name in new[] { "dormantSprite", "idleSprite", "chargeSprite" })
-                TestWorld.Set(animator, name, Sprite.Create(new Texture2D(8, 8), new Rect(0f, 0f, 8f, 8f), new Vector2(0.5f, 0f)));
+            {
+                var art = Sprite.Create(new Texture2D(8, 8), new Rect(0f, 0f, 8f, 8f), new Vector2(0.5f, 0f));
+                art.name = name;
+                TestWorld.Set(animator, name, art);
+            }
             TestWorld.Set(turret, "projectilePrefab", projectilePrefab);
             TestWorld.Set(turret, "startActive", startActive);
             return turret;
         }
 
-        private static string SpriteOf(TurretController turret) =>
-            turret.GetComponentInChildren<SpriteRenderer>().sprite == null ? null
-            : new[] { "dormantSprite", "idleSprite", "chargeSprite" }.First(n =>
-                (Sprite)typeof(TurretPlantAnimator).GetField(n, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
-                    .GetValue(turret.GetComponent<TurretPlantAnimator>()) == turret.GetComponentInChildren<SpriteRenderer>().sprite);
+        private static string SpriteOf(TurretController turret) => turret.GetComponentInChildren<SpriteRenderer>().sprite.name;
 
         // ── Redirect ──────────────────────────────────────────────────────────
 
