@@ -121,6 +121,8 @@ public class CharacterRespawnManager : MonoBehaviour
     private IEnumerator RespawnRoutine(GameObject character, Vector3 point)
     {
         UISFX.PlayDeath(character.transform.position);
+        // A character that dies in the sand leaves its burrow where it is, and the hole fades.
+        character.GetComponent<DiggingAbility>()?.ForceExitBurrow(died: true);
 
         CharacterDeathEffect effect = character.GetComponent<CharacterDeathEffect>();
         if (effect != null)

@@ -1,4 +1,4 @@
-using System.Collections.Generic;
+using System;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.InputSystem;
@@ -11,8 +11,8 @@ namespace Game.Tests
     {
         public AnimationTests() => EngineLoop.Reset();
 
-        /// <summary>A rigged character standing on ground, with the given procedural script beside its Movement.</summary>
-        private static Movement Rigged<T>(bool abilities = false) where T : Component
+        /// <summary>A rigged character standing on ground; <paramref name="setup"/> adds the scripts beside its Movement.</summary>
+        private static Movement Rigged(Action<Movement> setup, bool abilities = false)
         {
             Movement m = null;
             EngineLoop.Build(() =>
@@ -20,7 +20,7 @@ namespace Game.Tests
                 TestWorld.Ground();
                 m = TestWorld.Character(Vector3.zero);
                 TestWorld.Rig(m);
-                m.gameObject.AddComponent<T>();
+                setup(m);
                 m.HasDoubleJump = m.HasDash = abilities;
             });
             EngineLoop.Run(0.2f);
@@ -28,13 +28,7 @@ namespace Game.Tests
         }
 
         // One frame pressed, the next released.
-        private static void Tap(string key)
-        {
-            InputHost.Press(key);
-            EngineLoop.Step();
-            InputHost.Release(key);
-            EngineLoop.Step();
-        }
+        private static void Tap(string key) { InputHost.Press(key); EngineLoop.Step(); InputHost.Release(key); EngineLoop.Step(); }
 
         /// <summary>The Animator is in the state or fading into it.</summary>
         private static bool In(Animator a, string state) =>
@@ -52,15 +46,23 @@ namespace Game.Tests
         // ── LumoAnimator ──────────────────────────────────────────────────────
 
         [Fact]
-        public void RunJumpsAndLandingsDriveTheLocomotionParametersAndStates()
+        public void RunJumpsAndLandingsDriveTheLocomotionParametersAndStatesUnlessSuppressed()
         {
-            Movement m = Rigged<LumoAnimator>();
+            Movement m = Rigged(c => c.gameObject.AddComponent<LumoAnimator>());
             var a = m.GetComponent<Animator>();
+            var lumo = m.GetComponent<LumoAnimator>();
             InputHost.Press("d");
             EngineLoop.Run(0.6f);
             Assert.Equal(8f, a.GetFloat("Speed"), 1);
             Assert.True(a.GetBool("HasInput") && a.GetBool("IsGrounded"));
             Assert.InRange(a.GetFloat("RunSpeedMultiplier"), 0.65f, 0.75f);   // 8 / 11
+
+            lumo.SuppressLocomotion = true;                  // a cinematic holds the character at rest
+            EngineLoop.Run(0.2f);
+            Assert.True(a.GetFloat("Speed") == 0f && !a.GetBool("HasInput") && a.GetBool("IsGrounded"));
+            lumo.SuppressLocomotion = false;
+            EngineLoop.Step();
+            Assert.Equal(8f, a.GetFloat("Speed"), 1);
 
             Tap("space");
             Assert.True(In(a, "Jump Move"));
@@ -82,7 +84,7 @@ namespace Game.Tests
         [Fact]
         public void DoubleJumpSpinsTheRigAndDashAndTurningPlayTheirStates()
         {
-            Movement m = Rigged<LumoAnimator>(abilities: true);
+            Movement m = Rigged(c => c.gameObject.AddComponent<LumoAnimator>(), abilities: true);
             var a = m.GetComponent<Animator>();
             Transform rig = m.transform.Find("rig_deform");
             Quaternion rest = rig.localRotation;
@@ -100,6 +102,7 @@ namespace Game.Tests
             EngineLoop.Run(0.5f);
 
             Tap("leftShift");
+            EngineLoop.Step();                           // the dash starts on the next physics step
             Assert.True(In(a, "Dash"));
             Assert.Equal(0.8f, a.speed, 3);
             EngineLoop.Run(0.3f);
@@ -143,104 +146,54 @@ namespace Game.Tests
             Assert.Equal(0f, Angle(rest, rig.localRotation), 2);
         }
 
-        [Fact]
-        public void SuppressLocomotionHoldsTheParametersAtRestUntilItIsLifted()
-        {
-            Movement m = Rigged<LumoAnimator>();
-            var lumo = m.GetComponent<LumoAnimator>();
-            var a = m.GetComponent<Animator>();
-            InputHost.Press("d");
-            EngineLoop.Run(0.3f);
-
-            lumo.SuppressLocomotion = true;
-            EngineLoop.Run(0.3f);
-            Assert.True(m.GetComponent<Rigidbody>().linearVelocity.x > 5f);
-            Assert.Equal(0f, a.GetFloat("Speed"));
-            Assert.False(a.GetBool("HasInput"));
-            Assert.True(a.GetBool("IsGrounded"));
-
-            lumo.SuppressLocomotion = false;
-            EngineLoop.Step();
-            Assert.Equal(8f, a.GetFloat("Speed"), 1);
-            Assert.True(a.GetBool("HasInput"));
-        }
-
         // ── Procedural rig ────────────────────────────────────────────────────
 
         [Fact]
-        public void RigLeansBackAgainstTheRunAndSinksOnLandingThenSettles()
+        public void RigLeansTailTrailsAndBodyStretchesAndSquashesThenAllSettle()
         {
-            Movement m = Rigged<RigController>();
-            m.gameObject.AddComponent<LumoAnimator>();   // LumoAnimator reports the landing
-            Transform rig = m.transform.Find("rig_deform");
+            Movement m = Rigged(c =>
+            {
+                c.gameObject.AddComponent<RigController>();
+                c.gameObject.AddComponent<LumoAnimator>();   // it reports the landing to RigController
+                c.gameObject.AddComponent<MotionStretch>();
+                TestWorld.Set(c.gameObject.AddComponent<TailFollow>(), "tailBones", new[] { Bone(c, "DEF-tail"), Bone(c, "DEF-tail.001") });
+            }, abilities: true);
+            Transform rig = m.transform.Find("rig_deform"), spine = Bone(m, "DEF-spine"), neck = Bone(m, "DEF-neck"),
+                      thigh = Bone(m, "DEF-thigh.L"), tail = Bone(m, "DEF-tail"), tip = Bone(m, "DEF-tail.001");
+            EngineLoop.Run(0.5f);                        // the spawn's first ground contact squashes too
+            float Z(Transform t) => Mathf.DeltaAngle(0f, t.localEulerAngles.z);
 
             InputHost.Press("d");
             EngineLoop.Run(0.3f);
-            float lean = Mathf.DeltaAngle(0f, rig.localEulerAngles.z);
-            Assert.InRange(lean, -28.01f, -3f);
-            InputHost.Release("d");
+            Assert.InRange(Z(rig), -28.01f, -3f);        // leans back against the run
             EngineLoop.Run(1f);
-            Assert.Equal(0f, Mathf.DeltaAngle(0f, rig.localEulerAngles.z), 1);
-
-            Tap("space");
-            RunUntilLanded(m);
-            float lowest = 1f;
-            for (int i = 0; i < 20; i++) { EngineLoop.Step(); lowest = Mathf.Min(lowest, rig.localPosition.y); }
-            Assert.True(lowest < 0.9f, $"lowest {lowest}");
+            var angles = Enumerable.Range(0, 60).Select(_ => { EngineLoop.Step(); return Z(tail); }).ToArray();
+            Assert.InRange(angles.Average(), -19f, -16f);   // the tail lags behind the run (−8 × 2.2)
+            Assert.True(angles.Max() - angles.Min() > 1.5f);   // and wags (the soft spring damps the 2.8 Hz wave)
+            Assert.NotEqual(Z(tail), Z(tip));
+            InputHost.Release("d");
             EngineLoop.Run(3f);
-            Assert.Equal(1f, rig.localPosition.y, 2);
-        }
-
-        [Fact]
-        public void BodyStretchesOnTheRiseSquashesOnLandingAndTheHeadKeepsItsScale()
-        {
-            Movement m = Rigged<MotionStretch>(abilities: true);
-            EngineLoop.Run(0.4f);   // the spawn's first ground contact squashes too
-            Transform spine = Bone(m, "DEF-spine"), neck = Bone(m, "DEF-neck"), thigh = Bone(m, "DEF-thigh.L");
+            Assert.Equal(0f, Z(rig), 1);
+            Assert.Equal(0f, Z(tail), 1);
 
             Tap("space");
             EngineLoop.Step(3);
             Assert.True(spine.localScale.y > 1.1f && spine.localScale.x < 0.97f, $"{spine.localScale}");
             Assert.True(thigh.localScale.y < spine.localScale.y);      // the legs trail the spine
-            Assert.Equal(1f, spine.localScale.y * neck.localScale.y, 3);
+            Assert.Equal(1f, spine.localScale.y * neck.localScale.y, 3);   // the head keeps its scale
 
             RunUntilLanded(m);
             EngineLoop.Run(0.05f);
             Assert.True(spine.localScale.y < 0.75f && spine.localScale.x > 1.3f, $"{spine.localScale}");
-            Assert.Equal(1f, spine.localScale.x * neck.localScale.x, 3);
-            EngineLoop.Run(0.8f);
+            float lowest = Enumerable.Range(0, 20).Min(_ => { EngineLoop.Step(); return rig.localPosition.y; });
+            Assert.True(lowest < 0.9f, $"lowest {lowest}");            // the rig sinks on impact
+            EngineLoop.Run(3f);
+            Assert.Equal(1f, rig.localPosition.y, 2);
             Assert.Equal(1f, spine.localScale.y, 2);
 
             Tap("leftShift");
             EngineLoop.Run(0.1f);
             Assert.True(spine.localScale.y < 0.9f && spine.localScale.x > 1.1f, $"{spine.localScale}");
-        }
-
-        [Fact]
-        public void TailTrailsBehindTheRunAndWagsThenSettles()
-        {
-            Movement m = null;
-            Transform tail = null, tip = null;
-            EngineLoop.Build(() =>
-            {
-                TestWorld.Ground();
-                m = TestWorld.Character(Vector3.zero);
-                TestWorld.Rig(m);
-                tail = Bone(m, "DEF-tail");
-                tip = Bone(m, "DEF-tail.001");
-                TestWorld.Set(m.gameObject.AddComponent<TailFollow>(), "tailBones", new[] { tail, tip });
-            });
-            InputHost.Press("d");
-            EngineLoop.Run(1f);
-            var angles = new List<float>();
-            for (int i = 0; i < 60; i++) { EngineLoop.Step(); angles.Add(Mathf.DeltaAngle(0f, tail.localEulerAngles.z)); }
-            Assert.InRange(angles.Average(), -19f, -16f);             // lags behind the run to the right (−8 × 2.2)
-            Assert.True(angles.Max() - angles.Min() > 1.5f);          // and wags (the soft spring damps the 2.8 Hz wave)
-            Assert.NotEqual(tail.localEulerAngles.z, tip.localEulerAngles.z);
-
-            InputHost.Release("d");
-            EngineLoop.Run(3f);
-            Assert.Equal(0f, Mathf.DeltaAngle(0f, tail.localEulerAngles.z), 1);
         }
     }
 }

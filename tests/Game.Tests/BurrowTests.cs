@@ -281,10 +281,9 @@ namespace Game.Tests
             Assert.Equal(0.42f, Sand(wall).GetFloat("_HoleRadius"), 3);
             Assert.True(Sand(wall).GetFloat("_HoleCount") >= 2f);
 
-            Vector3 where = dig.transform.position;
-            dig.ForceExitBurrow(died: true);
+            EngineLoop.Build(() => new GameObject("Respawn").AddComponent<CharacterRespawnManager>());
+            CharacterRespawnManager.Instance.Respawn(dig.gameObject);   // a death in the sand
             Assert.False(dig.IsBurrowing);
-            Assert.Equal(where, dig.transform.position);   // left for the death effect, not moved out
             EngineLoop.Step();
             EngineLoop.Step();
             Assert.False(dust.isEmitting);

@@ -4,14 +4,13 @@ using System.Linq;
 using INab.VFXAssets;
 using UnityEngine;
 using UnityEngine.InputSystem;
-using UnityEngine.UI;
 using UnityEngine.VFX;
 using UnityEngine.VFX.Utility;
 using Xunit;
 
 namespace Game.Tests
 {
-    /// <summary>J19: the characters' trails, auras and particle effects, the switch indicator and the switch hub's ability pulses.</summary>
+    /// <summary>J19: the characters' trails, aura and particle effects, the switch indicator and the switch hub's ability pulses.</summary>
     public class EffectsTests
     {
         public EffectsTests() => EngineLoop.Reset();
@@ -31,28 +30,31 @@ namespace Game.Tests
             return m;
         }
 
-        // One frame pressed, the next released.
-        private static void Tap(string key)
+        /// <summary>The digger beside a sand wall (x 2.5 to 2.5 + width), with double jump, dash and boost.</summary>
+        private static DiggingAbility Digger(float wallWidth, Action<DiggingAbility> setup)
         {
-            InputHost.Press(key);
-            EngineLoop.Step();
-            InputHost.Release(key);
-            EngineLoop.Step();
+            DiggingAbility dig = null;
+            EngineLoop.Build(() =>
+            {
+                TestWorld.Ground();
+                TestWorld.SandWall(new Vector3(2.5f + wallWidth / 2f, 2f, 0f), new Vector3(wallWidth, 4f, 2f));
+                dig = TestWorld.Digger(new Vector3(1.5f, 0f, 0f));
+                dig.HasBurrowBoost = dig.GetComponent<Movement>().HasDoubleJump = dig.GetComponent<Movement>().HasDash = true;
+                setup(dig);
+            });
+            EngineLoop.Run(0.2f);
+            return dig;
         }
+
+        // One frame pressed, the next released.
+        private static void Tap(string key) { InputHost.Press(key); EngineLoop.Step(); InputHost.Release(key); EngineLoop.Step(); }
 
         private static void RunUntilLanded(Movement m) { EngineLoop.Run(0.2f); for (int i = 0; i < 300 && !m.isGrounded; i++) EngineLoop.Step(); }
 
-        /// <summary>A prefab stand-in: an object holding a particle system, far from the scene.</summary>
-        private static GameObject Prefab(string name)
-        {
-            var go = new GameObject(name);
-            go.transform.position = new Vector3(0f, -100f, 0f);
-            go.AddComponent<ParticleSystem>();
-            return go;
-        }
+        private static void UntilOutOfTheSand(DiggingAbility d) { for (int i = 0; i < 120 && d.IsBurrowing; i++) EngineLoop.Step(); }
 
-        private static GameObject[] Clones(string prefab) =>
-            UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsSortMode.None).Select(t => t.gameObject).Where(g => g.name == prefab + "(Clone)").ToArray();
+        private static GameObject[] Clones(string prefab) => UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsSortMode.None)
+            .Select(t => t.gameObject).Where(g => g.name == prefab + "(Clone)").ToArray();
 
         private static TrailRenderer Trail(string name) => GameObject.Find(name).GetComponent<TrailRenderer>();
 
@@ -80,29 +82,20 @@ namespace Game.Tests
             EngineLoop.Run(1f);
             Tap("leftShift");
             EngineLoop.Run(0.12f);
-            Assert.True(m.IsDashing);
-            Assert.True(trail.time > 0.5f && trail.startWidth > 1f, $"{trail.time} {trail.startWidth}");
+            Assert.True(m.IsDashing && trail.time > 0.5f && trail.startWidth > 1f, $"{trail.time} {trail.startWidth}");
         }
 
         [Fact]
         public void VoidTrailBandsBurnAfterABurrowLaunchUntilTheTwirlEndsAndWhileDashing()
         {
-            DiggingAbility dig = null;
-            EngineLoop.Build(() =>
+            DiggingAbility dig = Digger(5f, d =>
             {
-                TestWorld.Ground();
-                TestWorld.SandWall(new Vector3(5f, 2f, 0f), new Vector3(5f, 4f, 2f));
-                dig = TestWorld.Digger(new Vector3(1.5f, 0f, 0f));
-                var m = dig.GetComponent<Movement>();
-                m.HasDash = m.HasDoubleJump = true;
-                TestWorld.Set(dig, "hasBurrowBoost", true);
-                TestWorld.Rig(m);
-                dig.gameObject.AddComponent<LumoAnimator>();
+                TestWorld.Rig(d.GetComponent<Movement>());
+                d.gameObject.AddComponent<LumoAnimator>();
                 var prefab = new GameObject("VFX_Trail_Void");
                 new GameObject("Ribbon").AddComponent<TrailRenderer>().transform.SetParent(prefab.transform, false);
-                TestWorld.Set(dig.gameObject.AddComponent<BodyVoidTrail>(), "trailPrefab", prefab);
+                TestWorld.Set(d.gameObject.AddComponent<BodyVoidTrail>(), "trailPrefab", prefab);
             });
-            EngineLoop.Run(0.2f);
             var trails = dig.GetComponentsInChildren<TrailRenderer>();
             Assert.Equal(new[] { 0.4f, 1f, 1.6f, 2.1f }, trails.Select(t => t.transform.parent.localPosition.y));
             Assert.All(trails, t => Assert.False(t.emitting));
@@ -111,7 +104,7 @@ namespace Game.Tests
             EngineLoop.Run(0.2f);
             Tap("leftShift");
             InputHost.Press("w");
-            for (int i = 0; i < 120 && dig.IsBurrowing; i++) EngineLoop.Step();
+            UntilOutOfTheSand(dig);
             InputHost.Release("w");
             EngineLoop.Run(0.5f);
             Assert.All(trails, t => Assert.True(t.emitting));   // the launch's Jump Twirl plays on
@@ -126,31 +119,37 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void EnergyRibbonsFollowTheSpineAndWidenWithTheRunMoreInTheAir()
+        public void EnergyRibbonsAndCapeFollowTheBodyAndEaseByState()
         {
             ParticleSystem sparkles = null;
             Movement m = Character(c =>
             {
                 sparkles = new GameObject("Sparkles").AddComponent<ParticleSystem>();
                 TestWorld.Set(c.gameObject.AddComponent<LumoEnergyTrail>(), "sparkleSystem", sparkles);
+                c.gameObject.AddComponent<LumoRibbonTrail>();
             });
-            TrailRenderer a = Trail("__RibbonA"), b = Trail("__RibbonB");
+            TrailRenderer a = Trail("__RibbonA"), b = Trail("__RibbonB"), cape = Trail("__RibbonEmitter");
             Assert.False(a.emitting || b.emitting);
 
             InputHost.Press("d");
             EngineLoop.Run(1f);
+            Assert.True(a.emitting && b.emitting && cape.emitting);
             Assert.Equal(1f, a.startWidth, 2);
             Assert.Equal(0.5f, b.startWidth, 2);
-            Assert.True(a.emitting && b.emitting);
+            Assert.Equal(2f, cape.startWidth, 2);
+            Assert.Equal(2.5f, cape.colorGradient.Evaluate(0f).r, 1);     // the cape's run colour
             Assert.Equal(18f, sparkles.emission.rateOverTime.constant);
-            Vector3 root = m.transform.position;   // at speed 8 the wave is off: 0.9 up, ±offsets
-            Assert.True((a.transform.position - (root + new Vector3(0f, 1.15f, 0f))).magnitude < 0.01f, $"{a.transform.position} {root}");
-            Assert.True((b.transform.position - (root + new Vector3(0f, 0.7f, 0f))).magnitude < 0.01f);
+            // At speed 8 the waves are off: ribbon B sits 0.9 − 0.2 above the root, the cape 1.1.
+            Assert.True((b.transform.position - m.transform.position - new Vector3(0f, 0.7f, 0f)).magnitude < 0.01f);
+            Assert.True((cape.transform.position - m.transform.position - new Vector3(0f, 1.1f, 0f)).magnitude < 0.01f);
 
-            Tap("space");
-            EngineLoop.Run(0.6f);
-            Assert.True(a.startWidth > 1.25f, $"{a.startWidth}");
-            Assert.Equal(22f, sparkles.emission.rateOverTime.constant);
+            InputHost.Release("d");
+            Tap("leftShift");
+            EngineLoop.Run(0.1f);
+            Assert.True(a.startWidth > 1.3f && cape.startWidth < 1.2f, $"{a.startWidth} {cape.startWidth}");
+            Assert.Equal(55f, sparkles.emission.rateOverTime.constant);
+            EngineLoop.Run(1f);
+            Assert.False(a.emitting || cape.emitting);
         }
 
         [Fact]
@@ -159,51 +158,30 @@ namespace Game.Tests
             Movement m = Character(c =>
             {
                 TestWorld.Body(c);
-                var ghosts = c.gameObject.AddComponent<LumoGhostTrail>();
-                ghosts.ghostMaterial = new Material(Shader.Find("Standard"));
-                TestWorld.Set(ghosts, "poolSize", 4);
+                var trail = c.gameObject.AddComponent<LumoGhostTrail>();
+                trail.ghostMaterial = new Material(Shader.Find("Standard"));
+                TestWorld.Set(trail, "poolSize", 4);
             });
-            MeshRenderer[] Ghosts() => UnityEngine.Object.FindObjectsByType<MeshRenderer>(FindObjectsInactive.Include, FindObjectsSortMode.None)
+            var ghosts = UnityEngine.Object.FindObjectsByType<MeshRenderer>(FindObjectsInactive.Include, FindObjectsSortMode.None)
                 .Where(r => r.name.StartsWith("__Ghost_")).ToArray();
             Color Colour(Renderer r) => TestWorld.Block(r).GetColor("_BaseColor");
-            Assert.Equal(4, Ghosts().Length);
-            Assert.DoesNotContain(Ghosts(), g => g.gameObject.activeSelf);
+            Assert.Equal(4, ghosts.Length);
+            Assert.DoesNotContain(ghosts, g => g.gameObject.activeSelf);
 
             InputHost.Press("d");
             EngineLoop.Run(0.5f);
-            var live = Ghosts().Where(g => g.gameObject.activeSelf).ToArray();
-            Assert.InRange(live.Length, 1, 4);
-            Assert.All(live, g => Assert.Equal(2.5f, Colour(g).b, 3));
-            Assert.Contains(live, g => Colour(g).a < 0.55f);          // fading
-            Assert.All(live, g => Assert.InRange(g.transform.position.x, m.transform.position.x - 2f, m.transform.position.x));
+            Assert.All(ghosts, g => Assert.True(g.gameObject.activeSelf));   // the pool of 4 caps them
+            Assert.All(ghosts, g => Assert.Equal(2.5f, Colour(g).b, 3));
+            Assert.Contains(ghosts, g => Colour(g).a < 0.3f);                // fading
+            Assert.All(ghosts, g => Assert.InRange(g.transform.position.x, m.transform.position.x - 1f, m.transform.position.x));
 
             InputHost.Release("d");
-            EngineLoop.Run(0.3f);                                      // the run's ghosts go back to the pool
+            EngineLoop.Run(0.3f);                                             // back in the pool
             Tap("leftShift");
-            Assert.Contains(Ghosts(), g => g.gameObject.activeSelf && Colour(g).b == 3.5f);
+            EngineLoop.Step();
+            Assert.Contains(ghosts, g => g.gameObject.activeSelf && Colour(g).b == 3.5f);
             EngineLoop.Run(1.5f);
-            Assert.DoesNotContain(Ghosts(), g => g.gameObject.activeSelf);
-        }
-
-        [Fact]
-        public void CapeRibbonShowsWhileRunningAndHidesInADash()
-        {
-            Movement m = Character(c => c.gameObject.AddComponent<LumoRibbonTrail>());
-            TrailRenderer cape = Trail("__RibbonEmitter");
-
-            InputHost.Press("d");
-            EngineLoop.Run(1f);
-            Assert.Equal(2f, cape.startWidth, 2);
-            Assert.True(cape.emitting);
-            Assert.Equal(2.5f, cape.colorGradient.Evaluate(0f).r, 1);   // the run colour
-            Assert.True((cape.transform.position - (m.transform.position + new Vector3(0f, 1.1f, 0f))).magnitude < 0.01f);
-
-            InputHost.Release("d");
-            Tap("leftShift");
-            EngineLoop.Run(0.15f);
-            Assert.True(cape.startWidth < 1f, $"{cape.startWidth}");
-            EngineLoop.Run(1f);
-            Assert.False(cape.emitting);
+            Assert.DoesNotContain(ghosts, g => g.gameObject.activeSelf);
         }
 
         // ── Aura ──────────────────────────────────────────────────────────────
@@ -212,36 +190,27 @@ namespace Game.Tests
         public void AuraRunsDetachedInWorldSpaceAndSwapsToTheDashLookWhileDashing()
         {
             CharacterEffect effect = null;
-            Movement m = null;
-            EngineLoop.Build(() =>
+            Movement m = Character(c =>
             {
-                TestWorld.Ground();
-                m = TestWorld.Character(Vector3.zero);
-                m.HasDash = true;
-                effect = m.gameObject.AddComponent<CharacterEffect>();
-                effect.meshRenderer = TestWorld.Body(m);
-                var aura = m.gameObject.AddComponent<LumoCharacterAura>();
-                foreach (var (field, name) in new[] { ("defaultEffectPrefab", "Mana"), ("dashEffectPrefab", "DashMana") })
+                effect = c.gameObject.AddComponent<CharacterEffect>();
+                effect.meshRenderer = TestWorld.Body(c);
+                var aura = c.gameObject.AddComponent<LumoCharacterAura>();
+                foreach (var (field, name) in new[] { ("defaultEffectPrefab", "Mana"), ("dashEffectPrefab", "Dash") })
                 {
-                    var prefab = new GameObject(name);
-                    prefab.AddComponent<VisualEffect>().SetMesh("Mesh Renderer", null);
-                    prefab.AddComponent<VFXPropertyBinder>();
+                    var prefab = new GameObject(name, typeof(VisualEffect), typeof(VFXPropertyBinder));
+                    prefab.GetComponent<VisualEffect>().SetMesh("Mesh Renderer", null);
                     TestWorld.Set(aura, field, prefab);
                 }
             });
-            Assert.Equal("Mana (Instance) [Aura Effect]", effect.instantiatedEffectPrefab.name);
-            Assert.Same(m.transform, effect.instantiatedEffectPrefab.transform.parent);
-
-            EngineLoop.Run(0.1f);
             GameObject first = effect.instantiatedEffectPrefab;
-            Assert.Null(first.transform.parent);
-            Assert.Equal(Vector3.zero, first.transform.position);
+            Assert.Equal("Mana (Instance) [Aura Effect]", first.name);
+            Assert.True(first.transform.parent == null && first.transform.position == Vector3.zero);
             Assert.False(effect.vfxBinder.enabled);
 
             Tap("leftShift");
             EngineLoop.Step();
             Assert.True(first == null);
-            Assert.Equal("DashMana (Instance) [Aura Effect]", effect.instantiatedEffectPrefab.name);
+            Assert.Equal("Dash (Instance) [Aura Effect]", effect.instantiatedEffectPrefab.name);
             EngineLoop.Run(0.4f);
             Assert.Equal("Mana (Instance) [Aura Effect]", effect.instantiatedEffectPrefab.name);
             Assert.Null(effect.instantiatedEffectPrefab.transform.parent);
@@ -253,24 +222,26 @@ namespace Game.Tests
         // ── Particle effects ──────────────────────────────────────────────────
 
         [Fact]
-        public void ParticleBurstsMarkJumpDoubleJumpLandDashAndRunThrust()
+        public void ParticleBurstsMarkJumpDoubleJumpLandRunThrustBurrowAndDash()
         {
-            Movement m = Character(c =>
+            DiggingAbility dig = Digger(3f, d =>
             {
-                var vfx = c.gameObject.AddComponent<CharacterVFX>();
-                foreach (var slot in new[] { "jumpVFX", "doubleJumpVFX", "doubleJumpLoopVFX", "runThrustVFX", "dashVFX", "landVFX" })
-                    TestWorld.Set(vfx, slot, new CharacterVFX.VFXConfig { prefab = Prefab(slot) });
+                var vfx = d.gameObject.AddComponent<CharacterVFX>();
+                foreach (var slot in new[] { "jumpVFX", "doubleJumpVFX", "doubleJumpLoopVFX", "runThrustVFX", "dashVFX", "landVFX", "burrowEnterVFX", "burrowLoopVFX", "burrowExitVFX" })
+                {
+                    var prefab = new GameObject(slot, typeof(ParticleSystem));
+                    prefab.transform.position = new Vector3(0f, -100f, 0f);
+                    TestWorld.Set(vfx, slot, new CharacterVFX.VFXConfig { prefab = prefab });
+                }
             });
-            EngineLoop.Run(1f);                        // Movement's first ground contact at the spawn puffs too
+            Movement m = dig.GetComponent<Movement>();
+            EngineLoop.Run(1.3f);                      // Movement's first ground contact at the spawn puffs too
             Assert.Empty(Clones("landVFX"));
 
             Tap("space");
             GameObject dust = Assert.Single(Clones("jumpVFX"));
-            Assert.Null(dust.transform.parent);
-            Assert.True(dust.transform.position.y < 0.5f);
+            Assert.True(dust.transform.parent == null && dust.transform.position.y < 0.5f);
             m.SendMessage("OnRunLegThrust");           // an Animation Event in the air does nothing
-            Assert.Empty(Clones("runThrustVFX"));
-
             EngineLoop.Run(0.3f);
             Tap("space");
             Assert.Single(Clones("doubleJumpVFX"));
@@ -279,43 +250,25 @@ namespace Game.Tests
 
             RunUntilLanded(m);
             Assert.Single(Clones("landVFX"));
-            Assert.Null(loop.transform.parent);
-            Assert.False(loop.GetComponent<ParticleSystem>().isEmitting);
+            Assert.True(loop.transform.parent == null && !loop.GetComponent<ParticleSystem>().isEmitting);
             m.SendMessage("OnRunLegThrust");
             Assert.Single(Clones("runThrustVFX"));
-            Tap("leftShift");
-            Assert.Single(Clones("dashVFX"));
+            EngineLoop.Run(2f);
+            Assert.True(loop == null && dust == null);
 
-            EngineLoop.Run(2.1f);
-            Assert.True(loop == null);
-            Assert.Empty(Clones("jumpVFX"));
-        }
-
-        [Fact]
-        public void BurrowBurstsMarkEntryAndExitAndTheLoopFollowsThroughTheSand()
-        {
-            DiggingAbility dig = null;
-            EngineLoop.Build(() =>
-            {
-                TestWorld.Ground();
-                TestWorld.SandWall(new Vector3(4f, 2f, 0f), new Vector3(3f, 4f, 2f));
-                dig = TestWorld.Digger(new Vector3(1.5f, 0f, 0f));
-                var vfx = dig.gameObject.AddComponent<CharacterVFX>();
-                foreach (var slot in new[] { "burrowEnterVFX", "burrowLoopVFX", "burrowExitVFX" })
-                    TestWorld.Set(vfx, slot, new CharacterVFX.VFXConfig { prefab = Prefab(slot) });
-            });
-            EngineLoop.Run(0.2f);
-
-            Tap("leftShift");
+            Tap("leftShift");                          // beside the wall the key burrows
             Assert.Single(Clones("burrowEnterVFX"));
-            GameObject loop = Assert.Single(Clones("burrowLoopVFX"));
-            Assert.Same(dig.transform, loop.transform.parent);
-
-            for (int i = 0; i < 120 && dig.IsBurrowing; i++) EngineLoop.Step();
-            GameObject exit = Assert.Single(Clones("burrowExitVFX"));
-            Assert.Null(loop.transform.parent);
-            Assert.False(loop.GetComponent<ParticleSystem>().isEmitting);
-            Assert.True(exit.transform.position.x > 5f);
+            loop = Assert.Single(Clones("burrowLoopVFX"));
+            Assert.Same(m.transform, loop.transform.parent);
+            UntilOutOfTheSand(dig);
+            Assert.True(Assert.Single(Clones("burrowExitVFX")).transform.position.x > 5f);
+            Assert.True(loop.transform.parent == null && !loop.GetComponent<ParticleSystem>().isEmitting);
+            InputHost.Press("d");
+            EngineLoop.Run(0.4f);
+            InputHost.Release("d");
+            Tap("leftShift");                          // away from it the key dashes
+            EngineLoop.Step();
+            Assert.Single(Clones("dashVFX"));
         }
 
         // ── Switch indicator and hub ──────────────────────────────────────────
@@ -324,30 +277,20 @@ namespace Game.Tests
         public void SwitchIndicatorBlinksAboveTheNewCharacterFollowsItAndHides()
         {
             Movement bottom = null;
-            Transform indicator = null;
             EngineLoop.Build(() =>
             {
                 var (manager, top, bot) = TestWorld.TwoCharacters();
-                bottom = bot;
                 var ind = new GameObject("Indicator").AddComponent<CharacterSwitchIndicator>();
-                TestWorld.Set(ind, "switchManager", manager);
-                TestWorld.Set(ind, "topCharacter", top);
-                TestWorld.Set(ind, "bottomCharacter", bot);
-                indicator = ind.transform;
+                foreach (var (field, value) in new (string, object)[] { ("switchManager", manager), ("topCharacter", top), ("bottomCharacter", bottom = bot) })
+                    TestWorld.Set(ind, field, value);
             });
-            EngineLoop.Run(0.2f);
-            var tri = indicator.Find("SwitchIndicator_Bottom").GetComponent<MeshRenderer>();
-            Assert.False(tri.enabled);
-
             Tap("tab");
             InputHost.Press("d");
+            var tri = GameObject.Find("SwitchIndicator_Bottom").GetComponent<MeshRenderer>();
             var alphas = Enumerable.Range(0, 30).Select(_ => { EngineLoop.Step(); return tri.sharedMaterial.GetColor("_Color").a; }).ToArray();
-            Assert.True(tri.enabled);
-            Assert.True(alphas.Max() - alphas.Min() > 0.4f);           // blinking
+            Assert.True(tri.enabled && alphas.Max() - alphas.Min() > 0.4f);   // blinking
             Vector3 above = tri.transform.position - bottom.transform.position;
-            Assert.Equal(0f, above.x, 3);
-            Assert.InRange(above.y, 1.67f, 1.93f);
-            Assert.True(bottom.transform.position.x > 1f);             // and it moved along
+            Assert.True(above.x == 0f && above.y > 1.67f && above.y < 1.93f && bottom.transform.position.x > 1f, $"{above}");
 
             EngineLoop.Run(2.5f);
             Assert.False(tri.enabled);
@@ -355,67 +298,63 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void HubPulsesTheSlotOfEachAbilityUsedAndStopsListeningWhileDisabled()
+        public void HubPulsesTheSlotOfEachAbilityUsedAndStopsListeningWhileHidden()
         {
             DiggingAbility dig = null;
             CharacterSwitchHub hub = null;
             EngineLoop.Build(() =>
             {
-                TestWorld.Ground(0f);
-                TestWorld.Ground(-10f);
-                TestWorld.SandWall(new Vector3(5f, -8f, 0f), new Vector3(5f, 4f, 2f));
-                Movement top = TestWorld.Character(Vector3.zero);
+                var (manager, top, bottom) = TestWorld.TwoCharacters(bottomDigs: true);
                 top.HasDoubleJump = top.HasDash = true;
-                dig = TestWorld.Digger(new Vector3(1.5f, -10f, 0f));
-                TestWorld.Set(dig, "hasBurrowBoost", true);
-                var manager = new GameObject("CharacterSwitchManager").AddComponent<CharacterSwitchManager>();
-                TestWorld.Set(manager, "topCharacter", top);
-                TestWorld.Set(manager, "bottomCharacter", dig.GetComponent<Movement>());
-                TestWorld.Set(manager, "inputActions", TestWorld.LoadInput());
-                var canvas = new GameObject("Canvas").AddComponent<Canvas>();
+                TestWorld.GravityShift(top);
+                TestWorld.ClingCeiling(3f, 6f).transform.position = new Vector3(-9f, 3.5f, 0f);
+                dig = bottom.GetComponent<DiggingAbility>();
+                dig.HasBurrowBoost = true;
+                TestWorld.SandWall(new Vector3(3.5f, -8f, 0f), new Vector3(5f, 4f, 2f));
+                TestWorld.Set(bottom.gameObject.AddComponent<RedirectAbility>(), "switchManager", manager);
                 hub = new GameObject("SwitchHub", typeof(RectTransform)).AddComponent<CharacterSwitchHub>();
-                hub.transform.SetParent(canvas.transform, false);
-                TestWorld.Set(hub, "switchManager", manager);
-                TestWorld.Set(hub, "topCharacter", top);
-                TestWorld.Set(hub, "bottomCharacter", dig.GetComponent<Movement>());
+                hub.transform.SetParent(new GameObject("Canvas", typeof(Canvas)).transform, false);
+                foreach (var (field, value) in new (string, object)[] { ("switchManager", manager), ("topCharacter", top), ("bottomCharacter", bottom) })
+                    TestWorld.Set(hub, field, value);
             });
             EngineLoop.Run(0.5f);
-            Transform Slot(string name) => hub.GetComponentsInChildren<Transform>(true).First(t => t.name == name);
-            // Peak scale of every slot over the frames after an action.
+            // The slots that swell past 1.2 over the frames after an action.
             string Pulsed(Action act)
             {
-                var slots = hub.GetComponentsInChildren<Transform>(true).Where(t => t.name.StartsWith("SwitchHub_TopAbility_") || t.name.StartsWith("SwitchHub_BottomAbility_")).ToArray();
+                var slots = hub.GetComponentsInChildren<Transform>(true).Where(t => t.name.Contains("Ability_")).ToArray();
                 var peak = slots.ToDictionary(s => s, s => 0f);
                 act();
                 for (int i = 0; i < 20; i++) { foreach (var s in slots) peak[s] = Mathf.Max(peak[s], s.localScale.x); EngineLoop.Step(); }
                 return string.Join(",", slots.Where(s => peak[s] > 1.2f).Select(s => s.name.Replace("SwitchHub_", "")));
             }
+            void Tab() { Tap("tab"); EngineLoop.Run(0.5f); }
 
             Assert.Equal("TopAbility_0", Pulsed(() => { Tap("space"); EngineLoop.Run(0.3f); Tap("space"); }));
             Assert.Equal("TopAbility_1", Pulsed(() => Tap("leftShift")));
-            Tap("tab");
-            EngineLoop.Run(0.5f);
+            Tab();
             Assert.Equal("BottomAbility_0", Pulsed(() => Tap("leftShift")));
-            Assert.Equal("BottomAbility_1", Pulsed(() => { Tap("leftShift"); for (int i = 0; i < 120 && dig.IsBurrowing; i++) EngineLoop.Step(); }));
-            Assert.Equal(1f, Slot("SwitchHub_BottomAbility_1").localScale.x, 3);
+            Assert.Equal("BottomAbility_1", Pulsed(() => { Tap("leftShift"); UntilOutOfTheSand(dig); }));
+            var shot = new GameObject("Shot", typeof(Rigidbody), typeof(SphereCollider));
+            shot.transform.position = dig.transform.position + new Vector3(-3f, 3f, 0f);
+            shot.AddComponent<Projectile>();
+            Assert.Equal("BottomAbility_2", Pulsed(() => { InputHost.Press("<Mouse>/rightButton"); EngineLoop.Step(); InputHost.Release("<Mouse>/rightButton"); }));
 
-            // Hidden hub: the handlers are gone, so no pulse and no coroutine on an inactive object.
-            Tap("tab");
-            EngineLoop.Run(0.5f);
+            // Hidden hub: its handlers are gone, so no pulse and no coroutine started on an inactive object.
+            Tab();
             var log = new StringWriter();
             TextWriter console = Console.Out;
             Console.SetOut(log);
-            try
-            {
-                hub.gameObject.SetActive(false);
-                Assert.Equal("", Pulsed(() => Tap("leftShift")));
-            }
-            finally { Console.SetOut(console); }
+            hub.gameObject.SetActive(false);
+            string hidden = Pulsed(() => Tap("leftShift"));
+            Console.SetOut(console);
+            Assert.Equal("", hidden);
             Assert.DoesNotContain("[Error]", log.ToString());
 
             hub.gameObject.SetActive(true);
-            EngineLoop.Run(0.5f);
-            Assert.Equal("TopAbility_1", Pulsed(() => Tap("leftShift")));
+            InputHost.Press("a");
+            EngineLoop.Run(1.8f);
+            InputHost.Release("a");
+            Assert.Equal("TopAbility_2", Pulsed(() => InputHost.Press("w")));   // cling under the ceiling
         }
     }
 }

@@ -108,14 +108,15 @@ namespace Game.Tests
         /// <summary>
         /// The two characters as a level holds them: the top one on ground at y 0, the bottom one on
         /// ground at y −10, and the CharacterSwitchManager handing control between them (reading the
-        /// game's input asset). Call inside EngineLoop.Build.
+        /// game's input asset). With <paramref name="bottomDigs"/> the bottom one is a Digger. Call inside EngineLoop.Build.
         /// </summary>
-        public static (CharacterSwitchManager manager, Movement top, Movement bottom) TwoCharacters(float topFeetY = 0f)
+        public static (CharacterSwitchManager manager, Movement top, Movement bottom) TwoCharacters(float topFeetY = 0f, bool bottomDigs = false)
         {
             Ground(0f);
             Ground(-10f);
             Movement top    = Character(new Vector3(0f, topFeetY, 0f), "Top Character");
-            Movement bottom = Character(new Vector3(0f, -10f, 0f), "Bottom Character");
+            Movement bottom = bottomDigs ? Digger(new Vector3(0f, -10f, 0f)).GetComponent<Movement>()
+                                         : Character(new Vector3(0f, -10f, 0f), "Bottom Character");
             var manager = new GameObject("CharacterSwitchManager").AddComponent<CharacterSwitchManager>();
             Set(manager, "topCharacter", top);
             Set(manager, "bottomCharacter", bottom);

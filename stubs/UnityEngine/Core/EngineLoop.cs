@@ -168,6 +168,7 @@ namespace UnityEngine
             s_DeferDepth = 0; s_FixedAccumulator = 0f; InFixed = false;
             Exceptions.Clear(); QuitRequested = false; EditMode = false; FrameTime = 1f / 60f;
             Time.ResetState();
+            Random.ResetState();
             SceneManagement.SceneManager.ResetState();
             InputSystem.InputHost.ResetState();
             Physics.ResetState();

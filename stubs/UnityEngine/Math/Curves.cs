@@ -19,15 +19,11 @@ namespace UnityEngine
     {
         readonly List<Keyframe> _keys = new List<Keyframe>();
 
-        public AnimationCurve(params Keyframe[] keys) { this.keys = keys; }
-
-        public Keyframe[] keys
+        public AnimationCurve(params Keyframe[] keys)
         {
-            get => _keys.ToArray();
-            set { _keys.Clear(); if (value != null) _keys.AddRange(value); _keys.Sort((p, q) => p.time.CompareTo(q.time)); }
+            _keys.AddRange(keys);
+            _keys.Sort((p, q) => p.time.CompareTo(q.time));
         }
-
-        public int length => _keys.Count;
 
         public static AnimationCurve EaseInOut(float timeStart, float valueStart, float timeEnd, float valueEnd) =>
             new AnimationCurve(new Keyframe(timeStart, valueStart), new Keyframe(timeEnd, valueEnd));

@@ -9,7 +9,7 @@ namespace UnityEngine
 
         public static Matrix4x4 identity => new Matrix4x4 { m00 = 1f, m11 = 1f, m22 = 1f, m33 = 1f };
 
-        public float this[int row, int column]
+        float this[int row, int column]
         {
             get => this[row + column * 4];
             set => this[row + column * 4] = value;
@@ -47,12 +47,12 @@ namespace UnityEngine
 
         public Vector3 MultiplyPoint(Vector3 p)
         {
-            Vector3 r = MultiplyPoint3x4(p);
+            Vector3 r = Affine(p);
             float w = m30 * p.x + m31 * p.y + m32 * p.z + m33;
             return w != 0f && w != 1f ? r / w : r;
         }
 
-        public Vector3 MultiplyPoint3x4(Vector3 p) => new Vector3(
+        Vector3 Affine(Vector3 p) => new Vector3(
             m00 * p.x + m01 * p.y + m02 * p.z + m03,
             m10 * p.x + m11 * p.y + m12 * p.z + m13,
             m20 * p.x + m21 * p.y + m22 * p.z + m23);
@@ -108,8 +108,5 @@ namespace UnityEngine
             }
         }
 
-        public override string ToString() =>
-            $"{m00:F5}\t{m01:F5}\t{m02:F5}\t{m03:F5}\n{m10:F5}\t{m11:F5}\t{m12:F5}\t{m13:F5}\n" +
-            $"{m20:F5}\t{m21:F5}\t{m22:F5}\t{m23:F5}\n{m30:F5}\t{m31:F5}\t{m32:F5}\t{m33:F5}\n";
     }
 }
