@@ -48,7 +48,6 @@ namespace UnityEngine
 
         public float speed { get; set; } = 1f;
         public AnimatorUpdateMode updateMode { get; set; }
-        public bool applyRootMotion { get; set; }
         public int layerCount => 1;
         public RuntimeAnimatorController runtimeAnimatorController
         {
@@ -70,22 +69,15 @@ namespace UnityEngine
             return (int)h;
         }
 
-        public void SetFloat(string name, float value) => m_Floats[StringToHash(name)] = value;
         public void SetFloat(int id, float value) => m_Floats[id] = value;
         public float GetFloat(string name) => GetFloat(StringToHash(name));
         public float GetFloat(int id) => m_Floats.TryGetValue(id, out var v) ? v : 0f;
-        public void SetBool(string name, bool value) => m_Bools[StringToHash(name)] = value;
         public void SetBool(int id, bool value) => m_Bools[id] = value;
         public bool GetBool(string name) => GetBool(StringToHash(name));
         public bool GetBool(int id) => m_Bools.TryGetValue(id, out var v) && v;
-        public void SetInteger(string name, int value) => m_Ints[StringToHash(name)] = value;
         public void SetInteger(int id, int value) => m_Ints[id] = value;
-        public int GetInteger(string name) => GetInteger(StringToHash(name));
-        public int GetInteger(int id) => m_Ints.TryGetValue(id, out var v) ? v : 0;
         // Triggers share the bool table, as in Unity; with no state machine nothing consumes them.
-        public void SetTrigger(string name) => m_Bools[StringToHash(name)] = true;
         public void SetTrigger(int id) => m_Bools[id] = true;
-        public void ResetTrigger(string name) => m_Bools[StringToHash(name)] = false;
         public void ResetTrigger(int id) => m_Bools[id] = false;
 
         AnimationClip ClipFor(int hash)
@@ -112,12 +104,6 @@ namespace UnityEngine
             var s = MakeState(stateNameHash, 0f);
             s.time = float.IsNegativeInfinity(normalizedTime) ? 0f : normalizedTime * s.length;
             m_Current = s;
-        }
-
-        public void CrossFade(string stateName, float normalizedTransitionDuration, int layer = -1, float normalizedTimeOffset = 0f)
-        {
-            float length = MakeState(StringToHash(stateName), 0f).length;
-            CrossFadeInFixedTime(stateName, normalizedTransitionDuration * length, layer, normalizedTimeOffset * length);
         }
 
         // During the fade the current state stays the source; the target is the next state until the fade ends.

@@ -1,5 +1,4 @@
 // Stand-in for Unity's audio: AudioSource/AudioClip/AudioListener/AudioMixerGroup keep state and play time; no sound.
-using System.Collections.Generic;
 
 namespace UnityEngine.Audio
 {
@@ -31,21 +30,17 @@ namespace UnityEngine
         public float volume { get; set; } = 1f;
         public float pitch { get; set; } = 1f;
         public bool loop { get; set; }
-        public bool mute { get; set; }
         public float spatialBlend { get; set; }
         public float minDistance { get; set; } = 1f;
         public float maxDistance { get; set; } = 500f;
         public AudioRolloffMode rolloffMode { get; set; }
-        public float dopplerLevel { get; set; } = 1f;
-        public int priority { get; set; } = 128;
         public bool playOnAwake { get; set; } = true;
         public bool ignoreListenerPause { get; set; }
         public Audio.AudioMixerGroup outputAudioMixerGroup { get; set; }
         // Playback position of the clip in seconds.
         public float time { get; set; }
 
-        bool m_Playing, m_Paused, m_AwakePending = true;
-        List<float> m_OneShots = new List<float>(); // seconds left of each one-shot
+        bool m_Playing, m_AwakePending = true;
 
         // Unity stops a source that is disabled or whose object is inactive.
         public bool isPlaying
@@ -53,37 +48,27 @@ namespace UnityEngine
             get
             {
                 if (!isActiveAndEnabled) Halt();
-                return !m_Paused && (m_Playing || m_OneShots.Count > 0);
+                return m_Playing;
             }
         }
 
-        void Halt() { m_Playing = m_Paused = false; m_OneShots.Clear(); time = 0f; }
+        void Halt() { m_Playing = false; time = 0f; }
 
         public void Play()
         {
             m_AwakePending = false;
             if (!isActiveAndEnabled || clip == null) return;
-            m_Playing = true; m_Paused = false; time = 0f;
-        }
-
-        public void PlayOneShot(AudioClip clip, float volumeScale = 1f)
-        {
-            if (!isActiveAndEnabled || clip == null) return;
-            m_OneShots.Add(clip.length);
+            m_Playing = true; time = 0f;
         }
 
         public void Stop() { m_AwakePending = false; Halt(); }
-        public void Pause() { m_AwakePending = false; if (m_Playing || m_OneShots.Count > 0) m_Paused = true; }
-        public void UnPause() => m_Paused = false;
 
         // Audio runs on real time (not Time.timeScale), at the pitch rate; a listener pause holds it unless ignored.
         void IEngineTick.EngineTick()
         {
             if (m_AwakePending) { m_AwakePending = false; if (playOnAwake && clip != null) Play(); }
-            if (m_Paused || (AudioListener.pause && !ignoreListenerPause)) return;
+            if (AudioListener.pause && !ignoreListenerPause) return;
             float dt = Time.unscaledDeltaTime * Mathf.Abs(pitch);
-            for (int i = m_OneShots.Count - 1; i >= 0; i--)
-                if ((m_OneShots[i] -= dt) <= 0f) m_OneShots.RemoveAt(i);
             if (!m_Playing) return;
             if (clip == null) { m_Playing = false; return; }
             time += dt;
@@ -94,8 +79,7 @@ namespace UnityEngine
 
         protected internal override void OnAfterClone()
         {
-            m_OneShots = new List<float>();
-            m_Playing = m_Paused = false;
+            m_Playing = false;
             m_AwakePending = true;
             time = 0f;
         }

@@ -40,7 +40,6 @@ namespace Unity.Cinemachine
         bool m_Blending;
 
         public ICinemachineCamera ActiveVirtualCamera => m_Live != null ? m_Live : null;
-        public bool IsBlending => m_Blending;
 
         // The active and enabled camera on this brain's channels with the highest priority; ties go to the latest enabled.
         CinemachineVirtualCameraBase PickLive()

@@ -32,10 +32,7 @@ namespace UnityEngine.InputSystem
             throw new InvalidOperationException($"Action '{name}' cannot be read as {typeof(TValue).Name}.");
         }
 
-        public bool IsPressed() => enabled && Pressed(false);
         public bool WasPressedThisFrame() => enabled && Pressed(false) && !Pressed(true);
-        public bool WasReleasedThisFrame() => enabled && !Pressed(false) && Pressed(true);
-        public bool triggered => WasPressedThisFrame();
 
         private bool Pressed(bool previous) => Evaluate(previous).actuation >= 0.5f;
 
@@ -127,7 +124,6 @@ namespace UnityEngine.InputSystem
         }
 
         public void Enable() { foreach (var a in _actions) a.Enable(); }
-        public void Disable() { foreach (var a in _actions) a.Disable(); }
 
         private static IEnumerable<JsonElement> Items(JsonElement e, string prop) =>
             e.TryGetProperty(prop, out var v) && v.ValueKind == JsonValueKind.Array ? v.EnumerateArray() : new JsonElement[0];

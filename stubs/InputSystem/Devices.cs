@@ -14,7 +14,6 @@ namespace UnityEngine.InputSystem
         public bool isPressed => _cur;
         public bool wasPressedThisFrame => _cur && !_prev;
         public bool wasReleasedThisFrame => !_cur && _prev;
-        public float ReadValue() => _cur ? 1f : 0f;
         internal float Value(bool previous) => (previous ? _prev : _cur) ? 1f : 0f;
         internal void HostSet(bool down) { if (_target != down) { _pending.Enqueue(down); _target = down; } }
         internal void Derive(bool down) { _prev = _cur; _cur = _target = down; }
@@ -42,16 +41,11 @@ namespace UnityEngine.InputSystem
         public ButtonControl enterKey => Key("enter");
         public ButtonControl escapeKey => Key("escape");
         public ButtonControl backspaceKey => Key("backspace");
-        public ButtonControl leftShiftKey => Key("leftShift");
         public ButtonControl wKey => Key("w");
-        public ButtonControl aKey => Key("a");
         public ButtonControl sKey => Key("s");
-        public ButtonControl dKey => Key("d");
         public ButtonControl eKey => Key("e");
         public ButtonControl upArrowKey => Key("upArrow");
         public ButtonControl downArrowKey => Key("downArrow");
-        public ButtonControl leftArrowKey => Key("leftArrow");
-        public ButtonControl rightArrowKey => Key("rightArrow");
 
         private Keyboard()
         {
@@ -80,12 +74,8 @@ namespace UnityEngine.InputSystem
         internal readonly Dictionary<string, IHostControl> controls = new Dictionary<string, IHostControl>(StringComparer.OrdinalIgnoreCase);
         public ButtonControl buttonSouth => (ButtonControl)controls["buttonSouth"];
         public ButtonControl buttonNorth => (ButtonControl)controls["buttonNorth"];
-        public ButtonControl buttonEast => (ButtonControl)controls["buttonEast"];
-        public ButtonControl buttonWest => (ButtonControl)controls["buttonWest"];
         public ButtonControl leftShoulder => (ButtonControl)controls["leftShoulder"];
-        public ButtonControl rightShoulder => (ButtonControl)controls["rightShoulder"];
         public ButtonControl startButton => (ButtonControl)controls["start"];
-        public Vector2Control leftStick => (Vector2Control)controls["leftStick"];
 
         private Gamepad()
         {
@@ -119,16 +109,6 @@ namespace UnityEngine.InputSystem
         public static void Press(string control) => Resolve<ButtonControl>(control).HostSet(true);
         public static void Release(string control) => Resolve<ButtonControl>(control).HostSet(false);
         public static void SetMousePosition(Vector2 position) => Mouse.current.position.HostSet(position);
-        public static void SetStick(string control, Vector2 value) => Resolve<Vector2Control>(control).HostSet(value);
-
-        public static void ReleaseAll()
-        {
-            foreach (var c in AllControls())
-            {
-                if (c is ButtonControl b) b.HostSet(false);
-                else if (c is Vector2Control v && v != Mouse.current.position) v.HostSet(default);
-            }
-        }
 
         internal static void BeginFrame()
         {
@@ -142,13 +122,6 @@ namespace UnityEngine.InputSystem
             Keyboard.current.Clear();
             foreach (var c in Gamepad.current.controls.Values) c.Clear();
             foreach (var c in Mouse.current.controls.Values) c.Clear();
-        }
-
-        private static IEnumerable<IHostControl> AllControls()
-        {
-            foreach (var c in Keyboard.current.controls.Values) yield return c;
-            foreach (var c in Gamepad.current.controls.Values) yield return c;
-            foreach (var c in Mouse.current.controls.Values) yield return c;
         }
 
         internal static IHostControl Find(string path)

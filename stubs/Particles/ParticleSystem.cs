@@ -51,7 +51,6 @@ namespace UnityEngine
             public MinMaxGradient(Color min, Color max) : this() { mode = ParticleSystemGradientMode.TwoColors; colorMin = min; colorMax = max; }
             public MinMaxGradient(Gradient gradient) : this() { mode = ParticleSystemGradientMode.Gradient; this.gradient = gradient; }
             public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
-            public static implicit operator MinMaxGradient(Gradient gradient) => new MinMaxGradient(gradient);
         }
 
         public struct Burst
@@ -85,9 +84,7 @@ namespace UnityEngine
             internal Burst[] m_Bursts = new Burst[0];
             public bool enabled { get; set; } = true;
             public MinMaxCurve rateOverTime { get; set; } = 10f;
-            public int burstCount => m_Bursts.Length;
             public void SetBursts(Burst[] bursts) => m_Bursts = bursts != null ? (Burst[])bursts.Clone() : new Burst[0];
-            public Burst GetBurst(int index) => m_Bursts[index];
         }
 
         public sealed class ShapeModule
@@ -155,7 +152,6 @@ namespace UnityEngine
         public int particleCount => m_Particles.Count;
         public bool isPlaying => m_Playing && !m_Paused;
         public bool isEmitting => m_Emitting && !m_Paused;
-        public bool isStopped => !m_Playing && !m_Paused;
 
         protected internal override void OnAddedInternal()
         {
@@ -190,8 +186,6 @@ namespace UnityEngine
         public void Play(bool withChildren = true) => ForEach(withChildren, ps => ps.PlaySelf());
         public void Stop(bool withChildren = true, ParticleSystemStopBehavior stopBehavior = ParticleSystemStopBehavior.StopEmitting)
             => ForEach(withChildren, ps => ps.StopSelf(stopBehavior));
-        public void Pause(bool withChildren = true) => ForEach(withChildren, ps => { ps.m_AwakePending = false; if (ps.m_Playing) ps.m_Paused = true; });
-        public void Clear(bool withChildren = true) => ForEach(withChildren, ps => { ps.m_Particles.Clear(); if (!ps.m_Emitting) ps.m_Playing = false; });
 
         public void Emit(int count)
         {

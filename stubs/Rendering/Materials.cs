@@ -105,8 +105,6 @@ namespace UnityEngine
         public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
         public void SetInt(int nameID, int value) => m_Props.Set(nameID, (float)value);
         public void SetInt(string name, int value) => SetInt(Shader.PropertyToID(name), value);
-        public int GetInt(int nameID) => (int)m_Props.Float(nameID);
-        public int GetInt(string name) => GetInt(Shader.PropertyToID(name));
         public void SetColor(int nameID, Color value) => m_Props.Set(nameID, value);
         public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
         public Color GetColor(int nameID) => m_Props.Color(nameID);
@@ -117,7 +115,6 @@ namespace UnityEngine
         public void DisableKeyword(string keyword) => m_Keywords.Remove(keyword);
         public bool IsKeywordEnabled(string keyword) => m_Keywords.Contains(keyword);
         public void SetOverrideTag(string tag, string val) => m_Tags[tag] = val;
-        public string GetTag(string tag, bool searchFallbacks) => m_Tags.TryGetValue(tag, out var v) ? v : "";
     }
 
     public sealed class MaterialPropertyBlock
@@ -135,12 +132,8 @@ namespace UnityEngine
         public Color GetColor(int nameID) => m_Props.Color(nameID);
         public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
         public void SetTexture(int nameID, Texture value) => m_Props.Set(nameID, value);
-        public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
         public Texture GetTexture(int nameID) => m_Props.Get<Texture>(nameID);
         public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
         public void SetMatrix(int nameID, Matrix4x4 value) => m_Props.Set(nameID, value);
-        public void SetMatrix(string name, Matrix4x4 value) => SetMatrix(Shader.PropertyToID(name), value);
-        public Matrix4x4 GetMatrix(int nameID) => m_Props.Get<Matrix4x4>(nameID);
-        public Matrix4x4 GetMatrix(string name) => GetMatrix(Shader.PropertyToID(name));
     }
 }

@@ -150,11 +150,6 @@ namespace UnityEngine
         public TerrainData() { }
 
         public Vector3 size { get; set; } = new Vector3(1000f, 600f, 1000f);
-        public int heightmapResolution
-        {
-            get => m_Heights.GetLength(0);
-            set { int n = Math.Max(1, value); m_Heights = new float[n, n]; }
-        }
 
         // heights[y, x] are normalised 0..1 heights (times size.y), as in Unity.
         public void SetHeights(int xBase, int yBase, float[,] heights)

@@ -28,11 +28,6 @@ namespace UnityEngine.Rendering
             return comp;
         }
 
-        public bool TryGet<T>(out T component) where T : VolumeComponent
-        {
-            component = (T)components.Find(c => c is T);
-            return component != null;
-        }
     }
 
     public class VolumeComponent : ScriptableObject

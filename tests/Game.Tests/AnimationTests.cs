@@ -27,14 +27,9 @@ namespace Game.Tests
             return m;
         }
 
-        // One frame pressed, the next released.
-        private static void Tap(string key) { InputHost.Press(key); EngineLoop.Step(); InputHost.Release(key); EngineLoop.Step(); }
-
         /// <summary>The Animator is in the state or fading into it.</summary>
         private static bool In(Animator a, string state) =>
             a.GetCurrentAnimatorStateInfo(0).IsName(state) || a.IsInTransition(0) && a.GetNextAnimatorStateInfo(0).IsName(state);
-
-        private static void RunUntilLanded(Movement m) { EngineLoop.Run(0.2f); for (int i = 0; i < 300 && !m.isGrounded; i++) EngineLoop.Step(); }
 
         /// <summary>Degrees between two rotations.</summary>
         private static float Angle(Quaternion a, Quaternion b) =>
@@ -64,18 +59,18 @@ namespace Game.Tests
             EngineLoop.Step();
             Assert.Equal(8f, a.GetFloat("Speed"), 1);
 
-            Tap("space");
+            TestWorld.Tap("space");
             Assert.True(In(a, "Jump Move"));
             Assert.True(a.GetFloat("VerticalVelocity") > 5f);
-            RunUntilLanded(m);
+            TestWorld.RunUntilLanded(m);
             EngineLoop.Run(0.1f);
             Assert.True(In(a, "Run"));                   // holding a direction cuts the landing short
             Assert.False(a.GetBool("Landing"));
 
-            Tap("space");
+            TestWorld.Tap("space");
             Assert.True(In(a, "Jump Twirl"));            // moving jumps alternate
             InputHost.Release("d");
-            RunUntilLanded(m);
+            TestWorld.RunUntilLanded(m);
             Assert.True(In(a, "Land Without Movement"));
             Assert.True(a.GetBool("Landing"));
             Assert.True(a.GetFloat("LandingSpeed") > 5f);
@@ -89,19 +84,19 @@ namespace Game.Tests
             Transform rig = m.transform.Find("rig_deform");
             Quaternion rest = rig.localRotation;
 
-            Tap("space");
+            TestWorld.Tap("space");
             EngineLoop.Run(0.3f);
-            Tap("space");
+            TestWorld.Tap("space");
             Assert.True(In(a, "Double Jump"));
             EngineLoop.Run(0.25f);
             Assert.True(Angle(rest, rig.localRotation) > 5f, $"{rig.localRotation}");
             EngineLoop.Run(0.9f);
             Assert.True(In(a, "Fall") || In(a, "Fall Move"));
             Assert.Equal(0f, Angle(rest, rig.localRotation), 2);
-            RunUntilLanded(m);
+            TestWorld.RunUntilLanded(m);
             EngineLoop.Run(0.5f);
 
-            Tap("leftShift");
+            TestWorld.Tap("leftShift");
             EngineLoop.Step();                           // the dash starts on the next physics step
             Assert.True(In(a, "Dash"));
             Assert.Equal(0.8f, a.speed, 3);
@@ -131,7 +126,7 @@ namespace Game.Tests
             Transform rig = dig.transform.Find("rig_deform");
             Quaternion rest = rig.localRotation;
 
-            Tap("leftShift");
+            TestWorld.Tap("leftShift");
             Assert.True(a.GetBool("Burrowing"));
             Assert.True(In(a, "BurrowPose"));
             EngineLoop.Run(0.2f);
@@ -140,7 +135,7 @@ namespace Game.Tests
             Assert.True(Angle(r1, rig.localRotation) > 1f);   // still spinning
             Assert.True(Angle(rest, rig.localRotation) > 5f);
 
-            for (int i = 0; i < 120 && dig.IsBurrowing; i++) EngineLoop.Step();
+            TestWorld.UntilOutOfTheSand(dig);
             Assert.False(a.GetBool("Burrowing"));
             Assert.True(In(a, "Idle"));
             Assert.Equal(0f, Angle(rest, rig.localRotation), 2);
@@ -176,13 +171,13 @@ namespace Game.Tests
             Assert.Equal(0f, Z(rig), 1);
             Assert.Equal(0f, Z(tail), 1);
 
-            Tap("space");
+            TestWorld.Tap("space");
             EngineLoop.Step(3);
             Assert.True(spine.localScale.y > 1.1f && spine.localScale.x < 0.97f, $"{spine.localScale}");
             Assert.True(thigh.localScale.y < spine.localScale.y);      // the legs trail the spine
             Assert.Equal(1f, spine.localScale.y * neck.localScale.y, 3);   // the head keeps its scale
 
-            RunUntilLanded(m);
+            TestWorld.RunUntilLanded(m);
             EngineLoop.Run(0.05f);
             Assert.True(spine.localScale.y < 0.75f && spine.localScale.x > 1.3f, $"{spine.localScale}");
             float lowest = Enumerable.Range(0, 20).Min(_ => { EngineLoop.Step(); return rig.localPosition.y; });
@@ -191,7 +186,7 @@ namespace Game.Tests
             Assert.Equal(1f, rig.localPosition.y, 2);
             Assert.Equal(1f, spine.localScale.y, 2);
 
-            Tap("leftShift");
+            TestWorld.Tap("leftShift");
             EngineLoop.Run(0.1f);
             Assert.True(spine.localScale.y < 0.9f && spine.localScale.x > 1.1f, $"{spine.localScale}");
         }

@@ -17,13 +17,6 @@ namespace Game.Tests
         private static AudioSource[] Sources(string clip) =>
             Object.FindObjectsByType<AudioSource>(FindObjectsSortMode.None).Where(s => s.clip.name == clip).ToArray();
 
-        private static void Tap(string key)
-        {
-            InputHost.Press(key);
-            EngineLoop.Step();
-            InputHost.Release(key);
-        }
-
         /// <summary>
         /// Both characters with the switch manager, the audio manager, and a Cave zone (a 6-unit
         /// trigger box) around the top character. Call inside EngineLoop.Build.
@@ -32,12 +25,7 @@ namespace Game.Tests
         {
             mgr = TestWorld.AudioManager();
             TestWorld.TwoCharacters();
-            var go = new GameObject("CaveZone");
-            go.transform.position = new Vector3(0f, 1f, 0f);
-            var box = go.AddComponent<BoxCollider>();
-            box.isTrigger = true;
-            box.size = new Vector3(6f, 6f, 4f);
-            return go.AddComponent<AmbientZone>();
+            return TestWorld.TriggerBox("CaveZone", new Vector3(0f, 1f, 0f), new Vector3(6f, 6f, 4f)).AddComponent<AmbientZone>();
         }
 
         // ── UISFX, MasterVolume, scenes, intro mode ───────────────────────────
@@ -207,14 +195,14 @@ namespace Game.Tests
             Assert.Equal(zone.transform.position.z, drip.position.z);
 
             // Control goes to the bottom character, outside the zone: the loop fades over 2 s and is gone.
-            Tap("tab");
+            TestWorld.Tap("tab");
             EngineLoop.Run(1f);
             Assert.InRange(loop.volume, 0.15f, 0.25f);
             EngineLoop.Run(1.1f);
             Assert.True(loop == null);
             Assert.DoesNotContain("ambientCave", TestWorld.PlayingClips());
 
-            Tap("tab");
+            TestWorld.Tap("tab");
             Assert.Equal(1, Count("ambientCave"));
         }
 
@@ -225,9 +213,9 @@ namespace Game.Tests
             EngineLoop.Run(2f);
             AudioSource first = Sources("ambientCave").Single();
 
-            Tap("tab");
+            TestWorld.Tap("tab");
             EngineLoop.Run(1f);
-            Tap("tab");
+            TestWorld.Tap("tab");
             EngineLoop.Step();
             AudioSource second = Sources("ambientCave").Single(s => s != first);
             Assert.True(second.volume < 0.05f, $"volume {second.volume}");
@@ -336,11 +324,11 @@ namespace Game.Tests
 
             // Footsteps come as animation events: heard on the ground, not well into a jump.
             sfx.OnFootstep();
-            Tap("space");
+            TestWorld.Tap("space");
             EngineLoop.Run(0.3f);
             sfx.OnFootstep();
-            Tap("space");
-            Tap("leftShift");
+            TestWorld.Tap("space");
+            TestWorld.Tap("leftShift");
             EngineLoop.Run(2f);
             Assert.True(m.isGrounded);
 
@@ -371,12 +359,12 @@ namespace Game.Tests
             });
             EngineLoop.Run(0.2f);
 
-            Tap("leftShift");
+            TestWorld.Tap("leftShift");
             AudioSource loop = Sources("burrowLoop").Single();
             Assert.True(loop.isPlaying && loop.loop);
             Assert.Same(dig.transform, loop.transform.parent);
             EngineLoop.Run(0.2f);
-            Tap("leftShift");
+            TestWorld.Tap("leftShift");
             EngineLoop.Run(0.65f);
             Assert.False(dig.IsBurrowing);
 

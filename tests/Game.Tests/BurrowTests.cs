@@ -43,15 +43,6 @@ namespace Game.Tests
             return log;
         }
 
-        // One frame pressed, the next released.
-        private static void Tap(string key)
-        {
-            InputHost.Press(key);
-            EngineLoop.Step();
-            InputHost.Release(key);
-            EngineLoop.Step();
-        }
-
         private static float X(Component c) => c.transform.position.x;
 
         private static Material Sand(DiggableWall wall) => wall.GetComponent<MeshRenderer>().material;
@@ -67,7 +58,7 @@ namespace Game.Tests
             var log      = Record(dig);
             Assert.True(dig.IsNearSandWall);
 
-            Tap("leftShift");
+            TestWorld.Tap("leftShift");
             Assert.True(dig.IsBurrowing);
             Assert.True(movement.IsBurrowing);
             Assert.True(rb.isKinematic);
@@ -97,14 +88,14 @@ namespace Game.Tests
         {
             DiggingAbility dig = Scene();
             dig.enabled = false;
-            Tap("leftShift");
+            TestWorld.Tap("leftShift");
             Assert.False(dig.IsBurrowing);
 
             dig.enabled = true;
             dig.transform.position = new Vector3(-3f, 0f, 0f);
             EngineLoop.Step();
             Assert.False(dig.IsNearSandWall);
-            Tap("leftShift");
+            TestWorld.Tap("leftShift");
             Assert.False(dig.IsBurrowing);
         }
 
@@ -114,17 +105,11 @@ namespace Game.Tests
             DiggingAbility dig = Scene();
             EngineLoop.Build(() => dig.gameObject.AddComponent<RedirectAbility>());
             var log = Record(dig);
-            Tap("leftShift");
+            TestWorld.Tap("leftShift");
             EngineLoop.Run(0.3f);
             Assert.InRange(X(dig), WallLeft + 0.5f, 4f);   // body well inside, nearest to the left face
 
-            EngineLoop.Build(() =>
-            {
-                var shot = new GameObject("Shot");
-                shot.transform.position = dig.transform.position + new Vector3(1f, 3f, 0f);
-                shot.AddComponent<Rigidbody>();
-                shot.AddComponent<Projectile>();
-            });
+            EngineLoop.Build(() => TestWorld.Projectile(dig.transform.position + new Vector3(1f, 3f, 0f)));
             InputHost.Press("<Mouse>/rightButton");
             EngineLoop.Step();
             Assert.False(dig.IsBurrowing);
@@ -144,14 +129,14 @@ namespace Game.Tests
         {
             DiggingAbility dig = Scene(wallWidth: 10f);
             var log = Record(dig);
-            Tap("leftShift");
+            TestWorld.Tap("leftShift");
             EngineLoop.Run(0.3f);
-            Tap("leftShift");
+            TestWorld.Tap("leftShift");
             Assert.Equal(DiggingAbility.PhaseType.Burrowing, dig.Phase);
             Assert.False(dig.IsBoostBurrowing);
 
             dig.HasBurrowBoost = true;
-            Tap("leftShift");
+            TestWorld.Tap("leftShift");
             Assert.True(dig.IsBoostBurrowing);
             Assert.Equal(DiggingAbility.PhaseType.Boosting, dig.Phase);
             Assert.Equal(new[] { "start 1,0 True", "boost" }, log);
@@ -167,9 +152,9 @@ namespace Game.Tests
             DiggingAbility dig = Scene(wallWidth: 5f, boost: true);
             var rb  = dig.GetComponent<Rigidbody>();
             var log = Record(dig);
-            Tap("leftShift");
+            TestWorld.Tap("leftShift");
             EngineLoop.Run(0.2f);
-            Tap("leftShift");
+            TestWorld.Tap("leftShift");
             Assert.False(dig.LaunchAvailable);
             EngineLoop.Run(0.35f);
             Assert.True(dig.LaunchAvailable);
@@ -191,7 +176,7 @@ namespace Game.Tests
         {
             DiggingAbility dig = Scene(wallWidth: 6f);
             var log = Record(dig);
-            Tap("leftShift");
+            TestWorld.Tap("leftShift");
             EngineLoop.Run(0.3f);
 
             InputHost.Press("s");
@@ -223,7 +208,7 @@ namespace Game.Tests
             EngineLoop.Run(0.2f);
             var log = Record(dig);
 
-            Tap("leftShift");
+            TestWorld.Tap("leftShift");
             EngineLoop.Run(0.5f);
             Assert.True(dig.IsBurrowing);
             Assert.Equal(new[] { "start 1,0 True", "through 1,0", "start 1,0 False" }, log);
@@ -252,13 +237,13 @@ namespace Game.Tests
             });
             EngineLoop.Run(0.2f);
             Assert.False(dig.IsNearSandWall);   // beside the wall, far below its soft patch
-            Tap("leftShift");
+            TestWorld.Tap("leftShift");
             Assert.False(dig.IsBurrowing);
 
             dig.GetComponent<Rigidbody>().isKinematic = true;
             dig.transform.position = new Vector3(1.5f, 5f, 0f);
             EngineLoop.Step();
-            Tap("leftShift");
+            TestWorld.Tap("leftShift");
             Assert.True(dig.IsBurrowing);
             Assert.InRange(dig.LastEntryPoint.y, 5.25f, 6.75f);   // at the zone, on the sand's face
             Assert.Equal(WallLeft, dig.LastEntryPoint.x, 3);
@@ -274,7 +259,7 @@ namespace Game.Tests
             var dust = dig.transform.Find("BurrowDust").GetComponent<ParticleSystem>();
             Assert.False(dust.isEmitting);
 
-            Tap("leftShift");
+            TestWorld.Tap("leftShift");
             EngineLoop.Run(0.4f);
             Assert.True(dust.isEmitting);
             Assert.Equal(0.42f, Sand(wall).GetFloat("_CrackWidth"), 3);
@@ -308,11 +293,11 @@ namespace Game.Tests
             });
             var ring = dig.transform.Find("BurrowIndicator_Outer").GetComponent<LineRenderer>();
 
-            Tap("leftShift");
+            TestWorld.Tap("leftShift");
             EngineLoop.Run(0.2f);
             Assert.False(ring.enabled);
 
-            Tap("leftShift");
+            TestWorld.Tap("leftShift");
             EngineLoop.Run(0.4f);
             Assert.True(dig.LaunchAvailable);
             Assert.True(ring.enabled);
@@ -340,7 +325,7 @@ namespace Game.Tests
             Assert.True(arm.enabled);
             Assert.True(arm.sharedMaterial.color.a > 0.9f);
 
-            Tap("leftShift");
+            TestWorld.Tap("leftShift");
             EngineLoop.Run(0.2f);
             Assert.True(Vector3.Distance(dig.transform.position, hint.transform.position) < 2.5f);   // still in full range
             Assert.True(arm.sharedMaterial.color.a < 0.3f, $"alpha {arm.sharedMaterial.color.a}");
@@ -367,12 +352,11 @@ namespace Game.Tests
             Assert.True(nearRing.enabled);
             Assert.False(farLit);
 
-            Tap("leftShift");
+            TestWorld.Tap("leftShift");
             EngineLoop.Run(1.3f);
             Assert.True(dig.IsBurrowing);
             Assert.False(nearRing.enabled);
         }
-    
 
         [Fact]
         public void ProximityRingMarksTheEntryThenDimsAndHidesInTheSandUntilTheLaunchShowsTheExit()
@@ -389,13 +373,13 @@ namespace Game.Tests
             float lit = ring.sharedMaterial.GetColor("_Color").r;
             Assert.True(lit > 0f);
 
-            Tap("leftShift");
+            TestWorld.Tap("leftShift");
             EngineLoop.Step(3);
             Assert.True(ring.sharedMaterial.GetColor("_Color").r < lit * 0.8f);   // dims in place
             EngineLoop.Run(0.4f);
             Assert.False(ring.enabled);                                           // then hides
 
-            Tap("leftShift");
+            TestWorld.Tap("leftShift");
             EngineLoop.Run(0.5f);
             Assert.True(dig.LaunchAvailable);
             Assert.True(ring.enabled);
@@ -424,11 +408,11 @@ namespace Game.Tests
             Assert.True(nearArm.enabled);
             Assert.False(farLit);
 
-            Tap("leftShift");
+            TestWorld.Tap("leftShift");
             EngineLoop.Run(0.4f);
             Assert.False(nearArm.enabled);
 
-            Tap("leftShift");
+            TestWorld.Tap("leftShift");
             EngineLoop.Run(0.5f);
             Assert.True(dig.LaunchAvailable);
             Assert.True(nearArm.enabled);

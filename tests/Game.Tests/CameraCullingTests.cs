@@ -27,19 +27,12 @@ public class CameraCullingTests
         return vcam.gameObject;
     }
 
-    static Camera Cam(string name, float x, float y)
-    {
-        var cam = new GameObject(name).AddComponent<Camera>();
-        cam.transform.position = new Vector3(x, y, -10f);
-        return cam;
-    }
-
     // The split-screen cameras, both looking at x = 0.
     static VisibilityManager Visibility(out Camera bottom)
     {
         var vm = new GameObject("Culling").AddComponent<VisibilityManager>();
-        TestWorld.Set(vm, "topCamera", Cam("TopCamera", 0f, 5f));
-        TestWorld.Set(vm, "bottomCamera", bottom = Cam("BottomCamera", 0f, -5f));
+        TestWorld.Set(vm, "topCamera", TestWorld.Cam("TopCamera", 0f, 5f));
+        TestWorld.Set(vm, "bottomCamera", bottom = TestWorld.Cam("BottomCamera", 0f, -5f));
         return vm;
     }
 
@@ -113,7 +106,7 @@ public class CameraCullingTests
             vcam.transform.position = new Vector3(0f, 0f, -10f);
             vcam.GetComponent<CinemachineCamera>().Lens.FieldOfView = 60f;
             sway = vcam.AddComponent<CameraSwayPostProcess>();
-            overlay = Cam("OverlayCamera", 0f, 0f);
+            overlay = TestWorld.Cam("OverlayCamera", 0f, 0f);
             overlay.fieldOfView = 30f;
             var follower = overlay.gameObject.AddComponent<CinematicCameraSway>();
             TestWorld.Set(follower, "swaySource", sway);
@@ -135,7 +128,7 @@ public class CameraCullingTests
         Camera cam = null; Light[] lights = null;
         EngineLoop.Build(() =>
         {
-            cam = Cam("Main Camera", 0f, 0f);
+            cam = TestWorld.Cam("Main Camera", 0f, 0f);
             cam.tag = "MainCamera";
             var root = new GameObject("Lights");
             lights = new[] { 10f, 40f, 100f }.Select(x =>

@@ -46,13 +46,6 @@ namespace Game.Tests
             return dig;
         }
 
-        // One frame pressed, the next released.
-        private static void Tap(string key) { InputHost.Press(key); EngineLoop.Step(); InputHost.Release(key); EngineLoop.Step(); }
-
-        private static void RunUntilLanded(Movement m) { EngineLoop.Run(0.2f); for (int i = 0; i < 300 && !m.isGrounded; i++) EngineLoop.Step(); }
-
-        private static void UntilOutOfTheSand(DiggingAbility d) { for (int i = 0; i < 120 && d.IsBurrowing; i++) EngineLoop.Step(); }
-
         private static GameObject[] Clones(string prefab) => UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsSortMode.None)
             .Select(t => t.gameObject).Where(g => g.name == prefab + "(Clone)").ToArray();
 
@@ -73,14 +66,14 @@ namespace Game.Tests
             Assert.Equal(0.08f, trail.time, 3);
             Assert.Equal(0.4f, trail.startWidth, 3);
 
-            Tap("space");
+            TestWorld.Tap("space");
             EngineLoop.Run(0.7f);
             Assert.InRange(trail.time, 0.4f, 0.45f);
             Assert.InRange(trail.startWidth, 0.72f, 0.75f);
 
-            RunUntilLanded(m);
+            TestWorld.RunUntilLanded(m);
             EngineLoop.Run(1f);
-            Tap("leftShift");
+            TestWorld.Tap("leftShift");
             EngineLoop.Run(0.12f);
             Assert.True(m.IsDashing && trail.time > 0.5f && trail.startWidth > 1f, $"{trail.time} {trail.startWidth}");
         }
@@ -100,18 +93,18 @@ namespace Game.Tests
             Assert.Equal(new[] { 0.4f, 1f, 1.6f, 2.1f }, trails.Select(t => t.transform.parent.localPosition.y));
             Assert.All(trails, t => Assert.False(t.emitting));
 
-            Tap("leftShift");                 // burrow, boost, and steer up out of the top
+            TestWorld.Tap("leftShift");        // burrow, boost, and steer up out of the top
             EngineLoop.Run(0.2f);
-            Tap("leftShift");
+            TestWorld.Tap("leftShift");
             InputHost.Press("w");
-            UntilOutOfTheSand(dig);
+            TestWorld.UntilOutOfTheSand(dig);
             InputHost.Release("w");
             EngineLoop.Run(0.5f);
             Assert.All(trails, t => Assert.True(t.emitting));   // the launch's Jump Twirl plays on
-            Tap("space");                                        // a double jump ends the twirl, and the tail
+            TestWorld.Tap("space");                               // a double jump ends the twirl, and the tail
             EngineLoop.Run(0.1f);
             Assert.All(trails, t => Assert.False(t.emitting));
-            Tap("leftShift");
+            TestWorld.Tap("leftShift");
             EngineLoop.Run(0.05f);
             Assert.True(trails[0].emitting);                     // an air dash lights it again
             EngineLoop.Run(0.3f);
@@ -144,7 +137,7 @@ namespace Game.Tests
             Assert.True((cape.transform.position - m.transform.position - new Vector3(0f, 1.1f, 0f)).magnitude < 0.01f);
 
             InputHost.Release("d");
-            Tap("leftShift");
+            TestWorld.Tap("leftShift");
             EngineLoop.Run(0.1f);
             Assert.True(a.startWidth > 1.3f && cape.startWidth < 1.2f, $"{a.startWidth} {cape.startWidth}");
             Assert.Equal(55f, sparkles.emission.rateOverTime.constant);
@@ -177,7 +170,7 @@ namespace Game.Tests
 
             InputHost.Release("d");
             EngineLoop.Run(0.3f);                                             // back in the pool
-            Tap("leftShift");
+            TestWorld.Tap("leftShift");
             EngineLoop.Step();
             Assert.Contains(ghosts, g => g.gameObject.activeSelf && Colour(g).b == 3.5f);
             EngineLoop.Run(1.5f);
@@ -207,7 +200,7 @@ namespace Game.Tests
             Assert.True(first.transform.parent == null && first.transform.position == Vector3.zero);
             Assert.False(effect.vfxBinder.enabled);
 
-            Tap("leftShift");
+            TestWorld.Tap("leftShift");
             EngineLoop.Step();
             Assert.True(first == null);
             Assert.Equal("Dash (Instance) [Aura Effect]", effect.instantiatedEffectPrefab.name);
@@ -238,17 +231,17 @@ namespace Game.Tests
             EngineLoop.Run(1.3f);                      // Movement's first ground contact at the spawn puffs too
             Assert.Empty(Clones("landVFX"));
 
-            Tap("space");
+            TestWorld.Tap("space");
             GameObject dust = Assert.Single(Clones("jumpVFX"));
             Assert.True(dust.transform.parent == null && dust.transform.position.y < 0.5f);
             m.SendMessage("OnRunLegThrust");           // an Animation Event in the air does nothing
             EngineLoop.Run(0.3f);
-            Tap("space");
+            TestWorld.Tap("space");
             Assert.Single(Clones("doubleJumpVFX"));
             GameObject loop = Assert.Single(Clones("doubleJumpLoopVFX"));
             Assert.Same(m.transform, loop.transform.parent);
 
-            RunUntilLanded(m);
+            TestWorld.RunUntilLanded(m);
             Assert.Single(Clones("landVFX"));
             Assert.True(loop.transform.parent == null && !loop.GetComponent<ParticleSystem>().isEmitting);
             m.SendMessage("OnRunLegThrust");
@@ -256,17 +249,17 @@ namespace Game.Tests
             EngineLoop.Run(2f);
             Assert.True(loop == null && dust == null);
 
-            Tap("leftShift");                          // beside the wall the key burrows
+            TestWorld.Tap("leftShift");                 // beside the wall the key burrows
             Assert.Single(Clones("burrowEnterVFX"));
             loop = Assert.Single(Clones("burrowLoopVFX"));
             Assert.Same(m.transform, loop.transform.parent);
-            UntilOutOfTheSand(dig);
+            TestWorld.UntilOutOfTheSand(dig);
             Assert.True(Assert.Single(Clones("burrowExitVFX")).transform.position.x > 5f);
             Assert.True(loop.transform.parent == null && !loop.GetComponent<ParticleSystem>().isEmitting);
             InputHost.Press("d");
             EngineLoop.Run(0.4f);
             InputHost.Release("d");
-            Tap("leftShift");                          // away from it the key dashes
+            TestWorld.Tap("leftShift");                 // away from it the key dashes
             EngineLoop.Step();
             Assert.Single(Clones("dashVFX"));
         }
@@ -284,7 +277,7 @@ namespace Game.Tests
                 foreach (var (field, value) in new (string, object)[] { ("switchManager", manager), ("topCharacter", top), ("bottomCharacter", bottom = bot) })
                     TestWorld.Set(ind, field, value);
             });
-            Tap("tab");
+            TestWorld.Tap("tab");
             InputHost.Press("d");
             var tri = GameObject.Find("SwitchIndicator_Bottom").GetComponent<MeshRenderer>();
             var alphas = Enumerable.Range(0, 30).Select(_ => { EngineLoop.Step(); return tri.sharedMaterial.GetColor("_Color").a; }).ToArray();
@@ -327,16 +320,14 @@ namespace Game.Tests
                 for (int i = 0; i < 20; i++) { foreach (var s in slots) peak[s] = Mathf.Max(peak[s], s.localScale.x); EngineLoop.Step(); }
                 return string.Join(",", slots.Where(s => peak[s] > 1.2f).Select(s => s.name.Replace("SwitchHub_", "")));
             }
-            void Tab() { Tap("tab"); EngineLoop.Run(0.5f); }
+            void Tab() { TestWorld.Tap("tab"); EngineLoop.Run(0.5f); }
 
-            Assert.Equal("TopAbility_0", Pulsed(() => { Tap("space"); EngineLoop.Run(0.3f); Tap("space"); }));
-            Assert.Equal("TopAbility_1", Pulsed(() => Tap("leftShift")));
+            Assert.Equal("TopAbility_0", Pulsed(() => { TestWorld.Tap("space"); EngineLoop.Run(0.3f); TestWorld.Tap("space"); }));
+            Assert.Equal("TopAbility_1", Pulsed(() => TestWorld.Tap("leftShift")));
             Tab();
-            Assert.Equal("BottomAbility_0", Pulsed(() => Tap("leftShift")));
-            Assert.Equal("BottomAbility_1", Pulsed(() => { Tap("leftShift"); UntilOutOfTheSand(dig); }));
-            var shot = new GameObject("Shot", typeof(Rigidbody), typeof(SphereCollider));
-            shot.transform.position = dig.transform.position + new Vector3(-3f, 3f, 0f);
-            shot.AddComponent<Projectile>();
+            Assert.Equal("BottomAbility_0", Pulsed(() => TestWorld.Tap("leftShift")));
+            Assert.Equal("BottomAbility_1", Pulsed(() => { TestWorld.Tap("leftShift"); TestWorld.UntilOutOfTheSand(dig); }));
+            TestWorld.Projectile(dig.transform.position + new Vector3(-3f, 3f, 0f));
             Assert.Equal("BottomAbility_2", Pulsed(() => { InputHost.Press("<Mouse>/rightButton"); EngineLoop.Step(); InputHost.Release("<Mouse>/rightButton"); }));
 
             // Hidden hub: its handlers are gone, so no pulse and no coroutine started on an inactive object.
@@ -345,7 +336,7 @@ namespace Game.Tests
             TextWriter console = Console.Out;
             Console.SetOut(log);
             hub.gameObject.SetActive(false);
-            string hidden = Pulsed(() => Tap("leftShift"));
+            string hidden = Pulsed(() => TestWorld.Tap("leftShift"));
             Console.SetOut(console);
             Assert.Equal("", hidden);
             Assert.DoesNotContain("[Error]", log.ToString());

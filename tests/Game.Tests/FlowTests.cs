@@ -20,8 +20,6 @@ namespace Game.Tests
             GameScenes.Register();
         }
 
-        private static string Scene => SceneManager.GetActiveScene().name;
-
         /// <summary>Alpha of the first active Image on a GameObject of this name (null when none is active).</summary>
         private static float? Alpha(string name) => GameObject.Find(name)?.GetComponent<Image>().color.a;
 
@@ -29,15 +27,8 @@ namespace Game.Tests
         private static float Overlay => LevelManager.Instance.GetComponentInChildren<Image>().color.a;
 
         /// <summary>A trigger box at <paramref name="center"/> carrying T (LevelExit, LevelExitTrigger).</summary>
-        private static T Zone<T>(Vector3 center) where T : Component
-        {
-            var go = new GameObject(typeof(T).Name);
-            go.transform.position = center;
-            var box = go.AddComponent<BoxCollider>();
-            box.isTrigger = true;
-            box.size = new Vector3(3f, 3f, 4f);
-            return go.AddComponent<T>();
-        }
+        private static T Zone<T>(Vector3 center) where T : Component =>
+            TestWorld.TriggerBox<T>(center, new Vector3(3f, 3f, 4f));
 
         // ── Level exits ───────────────────────────────────────────────────────
 
@@ -56,7 +47,7 @@ namespace Game.Tests
             EngineLoop.Run(0.5f);
             Assert.InRange(Alpha("FadePanel").Value, 0.1f, 0.9f);
             EngineLoop.Run(0.8f);
-            Assert.Equal(GameScenes.MainMenu, Scene);
+            Assert.Equal(GameScenes.MainMenu, TestWorld.ActiveScene);
             Assert.Null(GameObject.Find("LevelExitFade"));
         }
 
@@ -81,9 +72,9 @@ namespace Game.Tests
             bottom.transform.position = new Vector3(-10f, -19f, 0f);
             EngineLoop.Run(0.9f);
             Assert.InRange(Overlay, 0.3f, 1f);
-            Assert.Equal(GameScenes.Level, Scene);
+            Assert.Equal(GameScenes.Level, TestWorld.ActiveScene);
             EngineLoop.Run(0.6f);
-            Assert.Equal(GameScenes.MainMenu, Scene);    // the level is the build's last scene
+            Assert.Equal(GameScenes.MainMenu, TestWorld.ActiveScene);    // the level is the build's last scene
             Assert.Equal(1, loads);
             EngineLoop.Run(1f);
             Assert.Equal(0f, Overlay);
@@ -107,7 +98,7 @@ namespace Game.Tests
 
             GameObject.Find("Divided Black").transform.position = new Vector3(20f, 0f, 0f);
             EngineLoop.Run(1.2f);
-            Assert.Equal(GameScenes.MainMenu, Scene);
+            Assert.Equal(GameScenes.MainMenu, TestWorld.ActiveScene);
         }
 
         // ── LevelManager ──────────────────────────────────────────────────────
@@ -122,10 +113,10 @@ namespace Game.Tests
             LevelManager.Instance.PlayOutroCutsceneThenLoad();
             LevelManager.Instance.LoadNextLevel();       // ignored: a load is already under way
             EngineLoop.Run(2.6f);
-            Assert.Equal(GameScenes.Level, Scene);
+            Assert.Equal(GameScenes.Level, TestWorld.ActiveScene);
             Assert.Equal(1f, Overlay);
             EngineLoop.Run(0.4f);
-            Assert.Equal(GameScenes.MainMenu, Scene);
+            Assert.Equal(GameScenes.MainMenu, TestWorld.ActiveScene);
         }
 
         // ── ScreenFader and SceneFadeIn ───────────────────────────────────────
@@ -229,16 +220,10 @@ namespace Game.Tests
                 m.GetComponent<Animator>().runtimeAnimatorController = states;
                 return m.gameObject.AddComponent<LumoAnimator>();
             }
-            Camera Cam(string name, float y)
-            {
-                var cam = new GameObject(name).AddComponent<Camera>();
-                cam.transform.position = new Vector3(0f, y, -10f);
-                return cam;
-            }
             new GameObject("ScreenFader").AddComponent<ScreenFader>();
             var intro = new GameObject("IntroCinematic").AddComponent<IntroCinematic>();
-            TestWorld.Set(intro, "cinematicCamWhite", Cam("CinematicCamWhite", -9f));
-            TestWorld.Set(intro, "cinematicCamBlack", Cam("CinematicCamBlack", 1f));
+            TestWorld.Set(intro, "cinematicCamWhite", TestWorld.Cam("CinematicCamWhite", 0f, -9f));
+            TestWorld.Set(intro, "cinematicCamBlack", TestWorld.Cam("CinematicCamBlack", 0f, 1f));
             TestWorld.Set(intro, "whiteAnimator", Lumo(white));
             TestWorld.Set(intro, "blackAnimator", Lumo(black));
             TestWorld.Set(intro, "cameraManager", TestWorld.SplitScreen(black.transform, white.transform));
@@ -294,7 +279,7 @@ namespace Game.Tests
             EngineLoop.Run(0.5f);
             LevelManager.Instance.LoadNextLevel();
             EngineLoop.Run(1f);
-            Assert.Equal(GameScenes.Level, Scene);
+            Assert.Equal(GameScenes.Level, TestWorld.ActiveScene);
             Assert.True(Alpha("StartupCover") > 0.5f);
 
             EngineLoop.Run(7f);

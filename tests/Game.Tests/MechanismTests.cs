@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Unity.Cinemachine;
 using UnityEngine;
-using UnityEngine.InputSystem;
 using UnityEngine.SceneManagement;
 using UnityEngine.U2D;
 using Xunit;
@@ -33,14 +32,9 @@ namespace Game.Tests
             EngineLoop.Step();
         }
 
-        private static BoxCollider TriggerBox(string name, Vector3 feet)
-        {
-            var box = new GameObject(name).AddComponent<BoxCollider>();
-            box.transform.position = feet + Vector3.up;
-            box.size = new Vector3(1f, 2f, 4f);
-            box.isTrigger = true;
-            return box;
-        }
+        /// <summary>A 1×2 trigger box standing on <paramref name="feet"/>.</summary>
+        private static GameObject TriggerBox(string name, Vector3 feet) =>
+            TestWorld.TriggerBox(name, feet + Vector3.up, new Vector3(1f, 2f, 4f));
 
         // ── Co-op door ────────────────────────────────────────────────────────
 
@@ -100,7 +94,7 @@ namespace Game.Tests
             var exit = new GameObject("DoorExit").AddComponent<DoorExitSystem>();
             foreach (bool top in new[] { true, false })
             {
-                var relay = TriggerBox("Exit", new Vector3(12f, top ? 0f : -10f, 0f)).gameObject.AddComponent<DoorExitTriggerRelay>();
+                var relay = TriggerBox("Exit", new Vector3(12f, top ? 0f : -10f, 0f)).AddComponent<DoorExitTriggerRelay>();
                 TestWorld.Set(relay, "exitSystem", exit);
                 TestWorld.Set(relay, "isTopCharacterTrigger", top);
             }
@@ -194,8 +188,8 @@ namespace Game.Tests
                 var end = new GameObject("EndSequence").AddComponent<EndSequenceTrigger>();
                 TestWorld.Set(end, "topCharacter", top);
                 TestWorld.Set(end, "bottomCharacter", bottom);
-                TestWorld.Set(end, "topEndReceiver", TriggerBox("TopEnd", new Vector3(15f, 0f, 0f)).gameObject.AddComponent<EndTriggerReceiver>());
-                TestWorld.Set(end, "bottomEndReceiver", TriggerBox("BottomEnd", new Vector3(15f, -10f, 0f)).gameObject.AddComponent<EndTriggerReceiver>());
+                TestWorld.Set(end, "topEndReceiver", TriggerBox("TopEnd", new Vector3(15f, 0f, 0f)).AddComponent<EndTriggerReceiver>());
+                TestWorld.Set(end, "bottomEndReceiver", TriggerBox("BottomEnd", new Vector3(15f, -10f, 0f)).AddComponent<EndTriggerReceiver>());
             });
             EngineLoop.Run(1f);
             overlay = GameObject.Find("EndSequenceCanvas").GetComponent<Canvas>();
@@ -219,14 +213,6 @@ namespace Game.Tests
         }
 
         // ── Lever doors ───────────────────────────────────────────────────────
-
-        /// <summary>One frame with the key pressed.</summary>
-        private static void Tap(string key)
-        {
-            InputHost.Press(key);
-            InputHost.Release(key);
-            EngineLoop.Step();
-        }
 
         private static LeverDoorController Lever(Vector3 at, Transform door,
             LeverDoorController.CharacterSide side = LeverDoorController.CharacterSide.Top)
@@ -261,7 +247,7 @@ namespace Game.Tests
             });
             EngineLoop.Run(0.3f);
 
-            Tap("w");
+            TestWorld.Tap("w");
             Assert.True(lever.IsPulled);
             Assert.False(top.inputEnabled);
             Assert.Contains("leverPull", TestWorld.PlayingClips());
@@ -299,7 +285,7 @@ namespace Game.Tests
             });
             EngineLoop.Run(0.3f);
 
-            Tap("upArrow");
+            TestWorld.Tap("upArrow");
             Assert.DoesNotContain(true, InputUntil(() => top.inputEnabled, top, bottom));
             Assert.False(overview.gameObject.activeSelf);
             Assert.Equal(3f, door.position.y, 3);
@@ -355,8 +341,8 @@ namespace Game.Tests
             door.OnDoorDestroyed += () => broken = true;
             sequence.OnSequenceComplete += () => complete = true;
 
-            Tap("tab");
-            Tap("e");
+            TestWorld.Tap("tab");
+            TestWorld.Tap("e");
             EngineLoop.Run(1f);
             Assert.True(cam.gameObject.activeSelf);
 
@@ -393,7 +379,7 @@ namespace Game.Tests
             bool broken = false;
             door.OnDoorDestroyed += () => broken = true;
 
-            Tap("w");
+            TestWorld.Tap("w");
             EngineLoop.Run(4f);
             Assert.True(topCam.gameObject.activeSelf && bottomCam.gameObject.activeSelf);
             Assert.Equal(0f, exitDoor.position.y);
@@ -460,18 +446,26 @@ namespace Game.Tests
             Assert.Equal(StonePistonTrap.Phase.Extending, trap.CurrentPhase);
             Assert.Contains("stonePistonLoop", TestWorld.PlayingClips());
 
-            EngineLoop.Run(0.3f);
+            // Extending: light rumble pulses, no rumble sound.
+            EngineLoop.Run(0.15f);
+            Assert.All(Shakes(), v => Assert.Equal(0.03f, v));
+            Assert.True(Shakes().Count >= 2);
+            Assert.DoesNotContain("screenShakeRumble", TestWorld.PlayingClips());
+
+            // Holding: the heavy downward thud, with the rumble sound.
+            EngineLoop.Run(0.15f);
             Assert.Equal(StonePistonTrap.Phase.Holding, trap.CurrentPhase);
             Assert.Equal(-8.5f, trap.transform.position.y, 3);
             Assert.Contains("stonePistonImpact", TestWorld.PlayingClips());
-            Assert.Contains(0.03f, Shakes());
-            Assert.Equal(0.45f, Shakes().Last());
+            Assert.Contains("screenShakeRumble", TestWorld.PlayingClips());
+            Assert.Equal(new Vector3(0f, -0.45f, 0f), CinemachineImpulseSource.Recorded[^1].Velocity);
 
             Assert.Equal(new[]
             {
                 StonePistonTrap.Phase.Holding, StonePistonTrap.Phase.Retracting,
                 StonePistonTrap.Phase.Idle, StonePistonTrap.Phase.Extending,
             }, Watch(trap, 3.35f));
+            Assert.Contains(0.1f, Shakes());   // the small reset thump back at rest
         }
 
         [Fact]
@@ -610,7 +604,7 @@ namespace Game.Tests
             int dissolves = 0;
             s.Mechanic.OnDissolveStarted += () => dissolves++;
 
-            Tap("w");
+            TestWorld.Tap("w");
             EngineLoop.Run(1.6f);
             Assert.False(s.Top.inputEnabled);
             Assert.True(s.TopWall.GetComponent<Collider>().enabled);
@@ -635,7 +629,7 @@ namespace Game.Tests
             SandScene s = BuildSandFall(cutscene: false);
             Assert.False(s.BottomWall.enabled);
 
-            Tap("w");
+            TestWorld.Tap("w");
             EngineLoop.Run(3f);
             Assert.False(s.Top.inputEnabled);
             Assert.True(s.BottomWall.enabled);

@@ -22,16 +22,6 @@ namespace Game.Tests
 
         private static readonly Color Hovered = new Color(1f, 0.6f, 0.12f, 1f);
 
-        private static string Scene => SceneManager.GetActiveScene().name;
-
-        private static void Tap(string key)
-        {
-            InputHost.Press(key);
-            EngineLoop.Step();
-            InputHost.Release(key);
-            EngineLoop.Step();
-        }
-
         /// <summary>Puts the mouse over the centre of the named UI element.</summary>
         private static void Point(string name)
         {
@@ -43,7 +33,7 @@ namespace Game.Tests
         private static void Click(string name)
         {
             Point(name);
-            Tap("<Mouse>/leftButton");
+            TestWorld.Tap("<Mouse>/leftButton");
         }
 
         private static Color Label(string button) =>
@@ -54,7 +44,7 @@ namespace Game.Tests
         {
             SceneManager.LoadScene(GameScenes.MainMenu);
             EngineLoop.Run(1f);
-            Tap("k");
+            TestWorld.Tap("k");
             EngineLoop.Run(6f);
         }
 
@@ -66,23 +56,23 @@ namespace Game.Tests
             SceneManager.LoadScene(GameScenes.MainMenu);
             EngineLoop.Run(1f);
             var buttons = (RectTransform)GameObject.Find("ButtonsContainer").transform;
-            Tap("enter");                                  // not a menu yet: any key only starts the reveal
+            TestWorld.Tap("enter");                         // not a menu yet: any key only starts the reveal
             EngineLoop.Run(0.5f);
-            Assert.Equal(GameScenes.MainMenu, Scene);
+            Assert.Equal(GameScenes.MainMenu, TestWorld.ActiveScene);
             EngineLoop.Run(5.5f);
             Assert.Equal(0f, buttons.anchoredPosition.y);
             Assert.Equal(-10f, GameObject.Find("TitleLogo").transform.position.y, 2);
             Assert.Equal(Hovered, Label("PlayButton"));
 
-            Tap("downArrow");
+            TestWorld.Tap("downArrow");
             EngineLoop.Run(0.2f);
             Assert.Equal(Hovered, Label("QuitButton"));
             Assert.Equal(0.55f, Label("PlayButton").a, 2);
-            Tap("w");
-            Tap("enter");
+            TestWorld.Tap("w");
+            TestWorld.Tap("enter");
             Assert.True(GameObject.Find("PlayButton").GetComponentInChildren<ParticleSystem>().particleCount > 0);
             EngineLoop.Run(1.5f);
-            Assert.Equal(GameScenes.Level, Scene);
+            Assert.Equal(GameScenes.Level, TestWorld.ActiveScene);
         }
 
         [Fact]
@@ -93,7 +83,7 @@ namespace Game.Tests
             EngineLoop.Run(0.2f);
             Assert.Equal(Hovered, Label("QuitButton"));
             Assert.Equal(0.55f, Label("PlayButton").a, 2);
-            Tap("enter");
+            TestWorld.Tap("enter");
             EngineLoop.Run(0.3f);
             Assert.True(EngineLoop.QuitRequested);
         }
@@ -103,7 +93,7 @@ namespace Game.Tests
         {
             OpenMainMenu();
             var buttons = (RectTransform)GameObject.Find("ButtonsContainer").transform;
-            Tap("escape");
+            TestWorld.Tap("escape");
             EngineLoop.Run(2.5f);
             Assert.Equal(-1200f, buttons.anchoredPosition.y);
             Assert.Equal(4f, GameObject.Find("TitleLogo").transform.position.y, 2);
@@ -135,7 +125,7 @@ namespace Game.Tests
         public void GamepadStartPausesTheGameAndResumeLetsItRunAgain()
         {
             Transform black = OpenLevel();
-            Tap("<Gamepad>/start");
+            TestWorld.Tap("<Gamepad>/start");
             Assert.Equal(0f, Time.timeScale);
             Assert.True(PauseCanvas.activeSelf);
             InputHost.Press("d");
@@ -154,7 +144,7 @@ namespace Game.Tests
         public void EscapePausesAndQuitFadesBackToTheMainMenu()
         {
             OpenLevel();
-            Tap("escape");
+            TestWorld.Tap("escape");
             EngineLoop.Run(0.5f);
             Assert.True(AudioListener.pause);
             Click("Quit");
@@ -164,7 +154,7 @@ namespace Game.Tests
             EngineLoop.Run(0.4f);
             Assert.InRange(overlay.color.a, 0.3f, 0.7f);
             EngineLoop.Run(0.5f);
-            Assert.Equal(GameScenes.MainMenu, Scene);
+            Assert.Equal(GameScenes.MainMenu, TestWorld.ActiveScene);
             EngineLoop.Run(1f);
             Assert.Equal(0f, overlay.color.a);
         }
@@ -177,7 +167,7 @@ namespace Game.Tests
             black.position = new Vector3(15f, 0f, 0f);
             white.position = new Vector3(15f, -20f, 0f);
             EngineLoop.Run(0.2f);
-            Tap("escape");
+            TestWorld.Tap("escape");
             EngineLoop.Run(0.5f);
             Click("Unstuck");
             EngineLoop.Run(2f);
@@ -188,25 +178,19 @@ namespace Game.Tests
         [Fact]
         public void EscapeDoesNotPauseWhileAnAbilityPopupShows()
         {
-            OpenLevel();
+            Transform black = OpenLevel();
             AbilityUnlockPopup popup = null;
-            EngineLoop.Build(() =>
-            {
-                popup = new GameObject("AbilityUnlockPopup", typeof(RectTransform)).AddComponent<AbilityUnlockPopup>();
-                var slot = new GameObject("TopSlot", typeof(RectTransform));
-                slot.transform.SetParent(popup.transform, false);
-                TestWorld.Set(popup, "topSlotRoot", slot.transform);
-                TestWorld.Set(popup, "topSlotGroup", slot.AddComponent<CanvasGroup>());
-            });
+            EngineLoop.Build(() => popup = TestWorld.AbilityPopup(
+                black.GetComponent<Movement>(), GameObject.Find("Divided White").GetComponent<Movement>()));
             popup.ShowPopup(AbilityUnlockStone.AbilityType.Dash, true);
-            Tap("escape");
+            TestWorld.Tap("escape");
             Assert.False(PauseMenu.Instance.IsPaused);
             Assert.Equal(1f, Time.timeScale);
 
             EngineLoop.Run(2f);
-            Tap("space");                                  // dismisses the popup
+            TestWorld.Tap("space");                         // dismisses the popup
             EngineLoop.Run(1.5f);
-            Tap("escape");
+            TestWorld.Tap("escape");
             Assert.True(PauseMenu.Instance.IsPaused);
         }
     }

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Unity.Cinemachine;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using Xunit;
@@ -18,14 +17,6 @@ namespace Game.Tests
             EngineLoop.Run(0.2f);
             Assert.True(m.isGrounded);
             return m;
-        }
-
-        // One frame pressed, the next released.
-        private static void Tap(string key)
-        {
-            InputHost.Press(key);
-            InputHost.Release(key);
-            EngineLoop.Step();
         }
 
         [Fact]
@@ -53,24 +44,13 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void JumpLeavesTheGroundAndLandingIsReportedAndShakesTheCamera()
+        public void JumpLeavesTheGroundAndLandingIsReported()
         {
-            Movement m = null;
-            EngineLoop.Build(() =>
-            {
-                TestWorld.Ground();
-                m = TestWorld.Character(Vector3.zero);
-                var cam = new GameObject("Top Camera");
-                var impulses = cam.AddComponent<CameraImpulseController>();
-                TestWorld.Set(impulses, "character", m);
-                TestWorld.Set(impulses, "landImpulseSource", cam.AddComponent<CinemachineImpulseSource>());
-            });
-            EngineLoop.Run(0.2f);
+            Movement m = StandingCharacter();
             var landings = new List<float>();
             m.OnLanded += landings.Add;
-            int shakes = CinemachineImpulseSource.Recorded.Count;
 
-            Tap("space");
+            TestWorld.Tap("space");
             EngineLoop.Run(0.3f);
             Assert.False(m.isGrounded);
             Assert.True(m.IsJumping);
@@ -80,8 +60,6 @@ namespace Game.Tests
             Assert.True(m.isGrounded);
             Assert.False(m.IsJumping);
             Assert.True(Assert.Single(landings) > 4f);
-            Assert.Equal(shakes + 1, CinemachineImpulseSource.Recorded.Count);
-            Assert.True(CinemachineImpulseSource.Recorded[shakes].Velocity.y < 0f);
         }
 
         [Fact]
@@ -92,21 +70,21 @@ namespace Game.Tests
             int doubleJumps = 0;
             m.OnDoubleJumpStarted += () => doubleJumps++;
 
-            Tap("space");
+            TestWorld.Tap("space");
             EngineLoop.Run(0.5f);
-            Tap("space");
+            TestWorld.Tap("space");
             EngineLoop.Run(0.2f);
             Assert.Equal(0, doubleJumps);
 
             m.HasDoubleJump = true;
             float vy = rb.linearVelocity.y;
-            Tap("space");
+            TestWorld.Tap("space");
             EngineLoop.Run(0.05f);
             Assert.Equal(1, doubleJumps);
             Assert.True(m.HasDoubleJumped);
             Assert.True(rb.linearVelocity.y > vy + 3f);
 
-            Tap("space");
+            TestWorld.Tap("space");
             EngineLoop.Run(0.2f);
             Assert.Equal(1, doubleJumps);
         }
@@ -119,12 +97,12 @@ namespace Game.Tests
             int dashes = 0;
             m.OnDashStarted += () => dashes++;
 
-            Tap("leftShift");
+            TestWorld.Tap("leftShift");
             EngineLoop.Run(0.3f);
             Assert.Equal(0, dashes);
 
             m.HasDash = true;
-            Tap("leftShift");
+            TestWorld.Tap("leftShift");
             EngineLoop.Run(0.05f);
             Assert.Equal(1, dashes);
             Assert.True(m.IsDashing && m.DashIsGrounded);
@@ -151,7 +129,7 @@ namespace Game.Tests
             else m.inputEnabled = false;
             EngineLoop.Run(0.3f);
             float x = m.transform.position.x;
-            Tap("space");
+            TestWorld.Tap("space");
             EngineLoop.Run(0.5f);
 
             Assert.Equal(x, m.transform.position.x, 2);

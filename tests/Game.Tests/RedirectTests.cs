@@ -14,20 +14,7 @@ namespace Game.Tests
     {
         public RedirectTests() => EngineLoop.Reset();
 
-        /// <summary>
-        /// A projectile as the game's prefab holds it: Rigidbody, sphere collider and Projectile. As a
-        /// prefab for a spawner or turret it is left far off (the stand-in keeps prefabs in the scene).
-        /// </summary>
-        private static GameObject ProjectileObject(Vector3 position)
-        {
-            var go = new GameObject("Projectile");
-            go.transform.position = position;
-            go.AddComponent<Rigidbody>();
-            go.AddComponent<SphereCollider>().radius = 0.25f;
-            go.AddComponent<Projectile>();
-            return go;
-        }
-
+        // As a prefab for a spawner or turret a projectile is left far off (the stand-in keeps prefabs in the scene).
         private static readonly Vector3 FarAway = new Vector3(1000f, 1000f, 0f);
 
         /// <summary>The spawned copies of T (a prefab left in the scene is not counted).</summary>
@@ -74,7 +61,7 @@ namespace Game.Tests
                 camera.orthographic = true;
                 camera.transform.position = new Vector3(0f, -8f, -10f);
                 TestWorld.Set(redirect, "aimCamera", camera);
-                shot = ProjectileObject(new Vector3(12f, -9f, 0f)).GetComponent<Projectile>();
+                shot = TestWorld.Projectile(new Vector3(12f, -9f, 0f)).GetComponent<Projectile>();
             });
             int confirmed = 0;
             redirect.OnRedirectConfirmed += () => confirmed++;
@@ -166,7 +153,7 @@ namespace Game.Tests
                 top = TestWorld.Character(new Vector3(-4f, 0f, 0f));
                 var spawner = new GameObject("ProjectileSpawner").AddComponent<ProjectileSpawner>();
                 spawner.transform.position = new Vector3(6f, 4f, 0f);
-                TestWorld.Set(spawner, "projectilePrefab", ProjectileObject(FarAway));
+                TestWorld.Set(spawner, "projectilePrefab", TestWorld.Projectile(FarAway));
             });
             EngineLoop.Run(0.5f);
             top.transform.position = new Vector3(2f, 0f, 0f);
@@ -219,13 +206,13 @@ namespace Game.Tests
                 doorObject.transform.position = new Vector3(6f, 1f, 0f);
                 doorObject.transform.localScale = new Vector3(1f, 3f, 1f);
                 door = doorObject.AddComponent<BreakableDoor>();
-                turret = Turret(new Vector3(0f, 1f, 0f), ProjectileObject(FarAway), startActive: false);
+                turret = Turret(new Vector3(0f, 1f, 0f), TestWorld.Projectile(FarAway), startActive: false);
             });
             int broken = 0;
             door.OnDoorDestroyed += () => broken++;
 
             // A character's own (non-turret) shot just ends on the door.
-            var plain = ProjectileObject(new Vector3(3f, 1f, 0f)).GetComponent<Projectile>();
+            var plain = TestWorld.Projectile(new Vector3(3f, 1f, 0f)).GetComponent<Projectile>();
             plain.Launch(Vector2.right, 10f);
             EngineLoop.Run(0.5f);
             Assert.True(plain == null);

@@ -8,9 +8,8 @@ using Xunit;
 namespace Game.Tests
 {
     /// <summary>
-    /// J10, J11, J28: checkpoints, CharacterRespawnManager and the hazards that call it,
-    /// ScreenShakeManager, the landing shake with CameraFollowTuner's catch-up burst, and
-    /// CameraConfinementSmoother's gate.
+    /// J10, J11, J28: checkpoints, CharacterRespawnManager and the hazards that call it, the
+    /// landing shake with CameraFollowTuner's catch-up burst, and CameraConfinementSmoother's gate.
     /// </summary>
     public class RespawnTests
     {
@@ -26,17 +25,6 @@ namespace Game.Tests
         }
 
         private static string PopupText(AbilityUnlockUI ui) => ui.GetComponent<TMP_Text>().text;
-
-        /// <summary>A trigger box of the given centre and size carrying T (KillZone, SpikeObstacle).</summary>
-        private static T Hazard<T>(Vector3 center, Vector3 size) where T : Component
-        {
-            var go = new GameObject(typeof(T).Name);
-            go.transform.position = center;
-            var box = go.AddComponent<BoxCollider>();
-            box.isTrigger = true;
-            box.size = size;
-            return go.AddComponent<T>();
-        }
 
         // ── Checkpoints ───────────────────────────────────────────────────────
 
@@ -139,7 +127,7 @@ namespace Game.Tests
                 new GameObject("CharacterRespawnManager").AddComponent<CharacterRespawnManager>();
                 TestWorld.Ground(0f, width: 6f);
                 top = TestWorld.Character(new Vector3(0f, 0f, 0f));
-                Hazard<KillZone>(new Vector3(12f, -4f, 0f), new Vector3(6f, 2f, 4f));
+                TestWorld.TriggerBox<KillZone>(new Vector3(12f, -4f, 0f), new Vector3(6f, 2f, 4f));
             });
             EngineLoop.Run(0.2f);
 
@@ -192,8 +180,7 @@ namespace Game.Tests
         /// <summary>The character's body mesh and its CharacterDeathEffect, as the prefab holds them.</summary>
         private static CharacterDeathEffect DeathEffect(Movement character)
         {
-            var body = new GameObject("Body").AddComponent<SkinnedMeshRenderer>();
-            body.transform.SetParent(character.transform, false);
+            var body = TestWorld.Body(character);
             var mat = new Material(Shader.Find("Universal Render Pipeline/Lit"));
             mat.SetColor("_BaseColor", Color.white);
             body.sharedMaterials = new[] { mat };
@@ -212,7 +199,7 @@ namespace Game.Tests
                 TestWorld.Ground(0f, width: 6f);
                 top = TestWorld.Character(new Vector3(0f, 0f, 0f));
                 effect = DeathEffect(top);
-                Hazard<KillZone>(new Vector3(12f, -4f, 0f), new Vector3(6f, 2f, 4f));
+                TestWorld.TriggerBox<KillZone>(new Vector3(12f, -4f, 0f), new Vector3(6f, 2f, 4f));
             });
             EngineLoop.Run(0.2f);
             var body = top.GetComponentInChildren<SkinnedMeshRenderer>();
@@ -264,45 +251,6 @@ namespace Game.Tests
         }
 
         // ── Shakes ────────────────────────────────────────────────────────────
-
-        [Fact]
-        public void PistonCycleFiresRumblePulsesThenAHeavyImpactWithRumbleSoundThenAResetThump()
-        {
-            StonePistonTrap trap = null;
-            EngineLoop.Build(() =>
-            {
-                TestWorld.AudioManager();
-                new GameObject("ScreenShakeManager").AddComponent<ScreenShakeManager>();
-                var piston = new GameObject("Piston");
-                var slab = new GameObject("Slab");
-                slab.transform.SetParent(piston.transform, false);
-                trap = piston.AddComponent<StonePistonTrap>();
-                TestWorld.Set(trap, "slab", slab.transform);
-                piston.AddComponent<StonePistonShake>();
-            });
-            EngineLoop.Step();
-            trap.Activate();
-
-            // Extending: light rumble pulses, no rumble sound.
-            EngineLoop.Run(0.2f);
-            Assert.Equal(StonePistonTrap.Phase.Extending, trap.CurrentPhase);
-            var moving = CinemachineImpulseSource.Recorded.ToArray();
-            Assert.True(moving.Length >= 2);
-            Assert.All(moving, r => Assert.Equal(0.03f, r.Velocity.magnitude, 3));
-            Assert.DoesNotContain("screenShakeRumble", TestWorld.PlayingClips());
-
-            // Holding: the heavy thud, with the rumble sound.
-            while (trap.CurrentPhase != StonePistonTrap.Phase.Holding) EngineLoop.Step();
-            EngineLoop.Step();
-            var impact = CinemachineImpulseSource.Recorded[^1];
-            Assert.Equal(new Vector3(0f, -0.45f, 0f), impact.Velocity);
-            Assert.Contains("screenShakeRumble", TestWorld.PlayingClips());
-
-            // Back at idle: the small reset thump.
-            while (trap.CurrentPhase != StonePistonTrap.Phase.Idle) EngineLoop.Step();
-            EngineLoop.Step();
-            Assert.Equal(0.1f, CinemachineImpulseSource.Recorded[^1].Velocity.magnitude, 3);
-        }
 
         [Fact]
         public void HardLandingShakesTheCameraDownAndStartsACatchUpBurstThatEasesBack()

@@ -20,15 +20,6 @@ namespace Game.Tests
             return level;
         }
 
-        // One frame pressed, the next released.
-        private static void Tap(string key)
-        {
-            InputHost.Press(key);
-            EngineLoop.Step();
-            InputHost.Release(key);
-            EngineLoop.Step();
-        }
-
         [Fact]
         public void TabHandsControlAndInputToTheOtherCharacter()
         {
@@ -42,7 +33,7 @@ namespace Game.Tests
             Assert.True(top.transform.position.x > 1f);
             Assert.Equal(0f, bottom.transform.position.x, 3);
 
-            Tap("tab");
+            TestWorld.Tap("tab");
             EngineLoop.Run(0.4f);
             float topX = top.transform.position.x;
             EngineLoop.Run(0.4f);
@@ -89,7 +80,7 @@ namespace Game.Tests
             var arrow = (RectTransform)hub.Find("SwitchHub_Root/SwitchHub_Arrow");
             Assert.True(arrow.anchoredPosition.y < 0f);
 
-            Tap("tab");
+            TestWorld.Tap("tab");
             EngineLoop.Run(0.5f);
 
             Assert.Contains("characterSwitch", TestWorld.PlayingClips());
@@ -109,15 +100,15 @@ namespace Game.Tests
             manager.OnCharacterSwitched += () => switches++;
 
             manager.SetSwitchingEnabled(false);
-            Tap("tab");
+            TestWorld.Tap("tab");
             Time.timeScale = 0f;
             manager.SetSwitchingEnabled(true);
-            Tap("tab");
+            TestWorld.Tap("tab");
             Assert.Equal(0, switches);
             Assert.Same(top, manager.ActiveCharacter);
 
             Time.timeScale = 1f;
-            Tap("tab");
+            TestWorld.Tap("tab");
             Assert.Equal(1, switches);
             Assert.Same(bottom, manager.ActiveCharacter);
         }
@@ -134,7 +125,7 @@ namespace Game.Tests
             manager.SetCharactersFrozen(true);
 
             InputHost.Press("d");
-            Tap("tab");
+            TestWorld.Tap("tab");
             EngineLoop.Run(0.5f);
             Assert.Equal(new Vector3(0f, 3f, 0f), top.transform.position);
             Assert.Same(top, manager.ActiveCharacter);
@@ -155,7 +146,7 @@ namespace Game.Tests
             var (manager, top, bottom) = Level();
             manager.SetAllInputEnabled(false);
             InputHost.Press("d");
-            Tap("tab");
+            TestWorld.Tap("tab");
             EngineLoop.Run(0.3f);
             Assert.Equal(0f, top.transform.position.x, 3);
             Assert.Same(top, manager.ActiveCharacter);
@@ -270,7 +261,7 @@ namespace Game.Tests
             Transform body = shift.transform;
             EngineLoop.Run(0.2f);
 
-            Tap("w");
+            TestWorld.Tap("w");
             EngineLoop.Run(0.4f);
             Assert.True(shift.IsClinging);
             Assert.Equal(3.5f, body.position.y, 2);
@@ -283,7 +274,7 @@ namespace Game.Tests
             Assert.True(body.position.x > 1f, $"x = {body.position.x}");
             Assert.Equal(3.5f, body.position.y, 2);
 
-            Tap("space");
+            TestWorld.Tap("space");
             EngineLoop.Run(1.5f);
             Assert.False(shift.IsClinging);
             Assert.True(shift.GetComponent<Movement>().isGrounded);
@@ -301,25 +292,25 @@ namespace Game.Tests
                 TestWorld.ClingCeiling(undersideY: 3.5f);
             });
             EngineLoop.Run(0.2f);
-            Tap("w");
+            TestWorld.Tap("w");
             EngineLoop.Run(0.4f);
             Assert.True(shift.IsClinging);
 
-            Tap("tab");
+            TestWorld.Tap("tab");
             float x = shift.transform.position.x;
             InputHost.Press("d");
-            Tap("space");
+            TestWorld.Tap("space");
             EngineLoop.Run(0.5f);
             Assert.True(shift.IsClinging);
             Assert.Equal(x, shift.transform.position.x, 3);
 
             InputHost.Release("d");
-            Tap("tab");
-            Tap("space");
+            TestWorld.Tap("tab");
+            TestWorld.Tap("space");
             EngineLoop.Run(1.5f);
             Assert.False(shift.IsClinging);
-            Tap("tab");
-            Tap("w");
+            TestWorld.Tap("tab");
+            TestWorld.Tap("w");
             EngineLoop.Run(0.4f);
             Assert.False(shift.IsClinging);
         }

@@ -5,6 +5,7 @@ using System.Reflection;
 using Unity.Cinemachine;
 using UnityEngine;
 using UnityEngine.InputSystem;
+using UnityEngine.SceneManagement;
 
 namespace Game.Tests
 {
@@ -35,6 +36,65 @@ namespace Game.Tests
                 if (f != null) { f.SetValue(target, value); return; }
             }
             throw new MissingFieldException(target.GetType().Name, field);
+        }
+
+        /// <summary>One frame with the key pressed, the next with it released.</summary>
+        public static void Tap(string key)
+        {
+            InputHost.Press(key);
+            EngineLoop.Step();
+            InputHost.Release(key);
+            EngineLoop.Step();
+        }
+
+        /// <summary>Name of the active scene.</summary>
+        public static string ActiveScene => SceneManager.GetActiveScene().name;
+
+        /// <summary>Runs a moment, then steps until the character stands on ground again (at most 5 s).</summary>
+        public static void RunUntilLanded(Movement m)
+        {
+            EngineLoop.Run(0.2f);
+            for (int i = 0; i < 300 && !m.isGrounded; i++) EngineLoop.Step();
+        }
+
+        /// <summary>Steps until the digger has left the sand (at most 2 s).</summary>
+        public static void UntilOutOfTheSand(DiggingAbility d)
+        {
+            for (int i = 0; i < 120 && d.IsBurrowing; i++) EngineLoop.Step();
+        }
+
+        /// <summary>A trigger box of the given centre and size on a GameObject of the given name.</summary>
+        public static GameObject TriggerBox(string name, Vector3 center, Vector3 size)
+        {
+            var go = new GameObject(name);
+            go.transform.position = center;
+            var box = go.AddComponent<BoxCollider>();
+            box.isTrigger = true;
+            box.size = size;
+            return go;
+        }
+
+        /// <summary>A trigger box named after T, carrying T (a zone, exit or hazard).</summary>
+        public static T TriggerBox<T>(Vector3 center, Vector3 size) where T : Component =>
+            TriggerBox(typeof(T).Name, center, size).AddComponent<T>();
+
+        /// <summary>A projectile as the game's prefab holds it: Rigidbody, sphere collider and Projectile.</summary>
+        public static GameObject Projectile(Vector3 position)
+        {
+            var go = new GameObject("Projectile");
+            go.transform.position = position;
+            go.AddComponent<Rigidbody>();
+            go.AddComponent<SphereCollider>().radius = 0.25f;
+            go.AddComponent<global::Projectile>();
+            return go;
+        }
+
+        /// <summary>A plain camera at (x, y, −10) looking down +z at the play plane.</summary>
+        public static Camera Cam(string name, float x, float y)
+        {
+            var cam = new GameObject(name).AddComponent<Camera>();
+            cam.transform.position = new Vector3(x, y, -10f);
+            return cam;
         }
 
         /// <summary>A static box whose top face lies at <paramref name="topY"/>.</summary>

@@ -33,15 +33,14 @@ namespace Game.Tests
             EngineLoop.Build(() =>
             {
                 TestWorld.AudioManager();
-                (_, w.Top, w.Bottom) = TestWorld.TwoCharacters();
+                (_, w.Top, w.Bottom) = TestWorld.TwoCharacters(bottomDigs: true);
                 TestWorld.Rig(w.Top);
                 w.Top.gameObject.AddComponent<LumoAnimator>();
                 w.Shift = TestWorld.GravityShift(w.Top);
                 TestWorld.Set(w.Shift, "startLocked", true);
                 if (type == Ability.GravityShift) TestWorld.ClingCeiling(undersideY: 3.5f, width: 6f);
 
-                w.Dig = w.Bottom.gameObject.AddComponent<DiggingAbility>();
-                TestWorld.Set(w.Dig, "inputActions", TestWorld.LoadInput());
+                w.Dig = w.Bottom.GetComponent<DiggingAbility>();
                 TestWorld.Set(w.Dig, "startLocked", type != Ability.BurrowBoost);
                 w.Redirect = w.Bottom.gameObject.AddComponent<RedirectAbility>();
                 TestWorld.Set(w.Redirect, "startLocked", true);
@@ -56,15 +55,6 @@ namespace Game.Tests
             });
             EngineLoop.Run(0.2f);
             return w;
-        }
-
-        // One frame pressed, the next released.
-        private static void Tap(string key)
-        {
-            InputHost.Press(key);
-            EngineLoop.Step();
-            InputHost.Release(key);
-            EngineLoop.Step();
         }
 
         /// <summary>Sets the character down at rest at <paramref name="x"/> on its ground.</summary>
@@ -90,39 +80,33 @@ namespace Game.Tests
                 case Ability.DoubleJump:
                     int jumps = 0;
                     w.Top.OnDoubleJumpStarted += () => jumps++;
-                    Tap("space");
+                    TestWorld.Tap("space");
                     EngineLoop.Run(0.3f);
-                    Tap("space");
+                    TestWorld.Tap("space");
                     EngineLoop.Run(1.5f);
                     return jumps == 1;
                 case Ability.Dash:
-                    Tap("leftShift");
+                    TestWorld.Tap("leftShift");
                     return w.Top.IsDashing;
                 case Ability.GravityShift:
-                    Tap("w");
+                    TestWorld.Tap("w");
                     EngineLoop.Run(0.4f);
                     return w.Shift.IsClinging;
                 case Ability.Dig:
-                    Tap("leftShift");
+                    TestWorld.Tap("leftShift");
                     bool dug = w.Dig.IsBurrowing;
                     EngineLoop.Run(2f);
                     return dug;
                 case Ability.BurrowBoost:
-                    Tap("leftShift");
+                    TestWorld.Tap("leftShift");
                     EngineLoop.Run(0.3f);
-                    Tap("leftShift");
+                    TestWorld.Tap("leftShift");
                     bool boosted = w.Dig.IsBoostBurrowing;
                     EngineLoop.Run(2f);
                     return boosted;
                 default:   // Redirect: right mouse beside a shot catches it in slow motion
                     GameObject shot = null;
-                    EngineLoop.Build(() =>
-                    {
-                        shot = new GameObject("Shot");
-                        shot.transform.position = w.Bottom.transform.position + new Vector3(1f, 3f, 0f);
-                        shot.AddComponent<Rigidbody>();
-                        shot.AddComponent<Projectile>();
-                    });
+                    EngineLoop.Build(() => shot = TestWorld.Projectile(w.Bottom.transform.position + new Vector3(1f, 3f, 0f)));
                     InputHost.Press("<Mouse>/rightButton");
                     EngineLoop.Step();
                     bool caught = Time.timeScale < 1f;
@@ -145,15 +129,15 @@ namespace Game.Tests
             bool onBottom = type == Ability.Dig || type == Ability.BurrowBoost || type == Ability.Redirect;
             World w = Scene(type, onBottom);
             Movement c = onBottom ? w.Bottom : w.Top;
-            if (onBottom) Tap("tab");
+            if (onBottom) TestWorld.Tap("tab");
             Assert.False(Uses(w, type));
 
             Put(c, StoneX);
-            Tap("<Gamepad>/buttonNorth");   // interact from the pad, dismiss from the pad
+            TestWorld.Tap("<Gamepad>/buttonNorth");   // interact from the pad, dismiss from the pad
             RunCinematic(w);
             Assert.True(w.Popup.transform.Find(onBottom ? "bottomSlot" : "topSlot").gameObject.activeSelf);
             EngineLoop.Run(2f);
-            Tap("<Gamepad>/buttonSouth");
+            TestWorld.Tap("<Gamepad>/buttonSouth");
             EngineLoop.Run(1.2f);
             Assert.False(w.Popup.IsShowingAny);
 
@@ -171,7 +155,7 @@ namespace Game.Tests
             var animator = top.GetComponent<Animator>();
             Put(top, StoneX);
 
-            Tap("e");
+            TestWorld.Tap("e");
             Assert.Contains("abilityStoneInteract", TestWorld.PlayingClips());
             Assert.False(top.inputEnabled);
             Assert.True(w.Cinematic.IsPlaying);
@@ -199,11 +183,11 @@ namespace Game.Tests
             Assert.True(top.HasDoubleJump);
             Assert.Contains("uiPopupShow", TestWorld.PlayingClips());
 
-            Tap("space");                   // before the minimum display time: ignored
+            TestWorld.Tap("space");          // before the minimum display time: ignored
             EngineLoop.Run(5f);
             Assert.True(w.Popup.IsShowingAny);
             Assert.False(top.inputEnabled);
-            Tap("space");
+            TestWorld.Tap("space");
             Assert.Contains("uiPopupDismiss", TestWorld.PlayingClips());
             EngineLoop.Run(1.2f);
             Assert.False(w.Popup.IsShowingAny);
@@ -211,13 +195,13 @@ namespace Game.Tests
             Assert.True(top.inputEnabled);
             Assert.False(w.Bottom.inputEnabled);   // the other character stays without control
 
-            Tap("space");
+            TestWorld.Tap("space");
             EngineLoop.Run(0.3f);
             Assert.True(top.transform.position.y > 1f);
             EngineLoop.Run(2f);
 
             // A second interaction does nothing.
-            Tap("e");
+            TestWorld.Tap("e");
             EngineLoop.Run(1f);
             Assert.False(w.Cinematic.IsPlaying);
             Assert.False(w.Popup.IsShowingAny);
@@ -231,7 +215,7 @@ namespace Game.Tests
         {
             World w = Scene(Ability.Dash, onBottom: false, popup: false);
             Put(w.Top, StoneX);
-            Tap("e");
+            TestWorld.Tap("e");
             for (int i = 0; i < 1200 && w.Cinematic.IsPlaying; i++) EngineLoop.Step();
             EngineLoop.Step(2);
             Assert.True(w.Top.inputEnabled);

@@ -32,16 +32,6 @@ public class WorldTests
 
     static float Offset(SpriteRenderer plant) => TestWorld.Block(plant).GetFloat("_InteractionOffset");
 
-    static GameObject Trigger(string name, Vector3 at)
-    {
-        var go = new GameObject(name);
-        go.transform.position = at;
-        var box = go.AddComponent<BoxCollider>();
-        box.size = new Vector3(3f, 2f, 2f);
-        box.isTrigger = true;
-        return go;
-    }
-
     // A character running right from x = 0 toward a plant (trigger and one sprite) at x = 4.
     static SpriteRenderer RunIntoPlant(string name, params Type[] scripts)
     {
@@ -50,7 +40,7 @@ public class WorldTests
         {
             TestWorld.Ground();
             TestWorld.Character(Vector3.zero);
-            var plant = Trigger(name, new Vector3(4f, 1f, 0f));
+            var plant = TestWorld.TriggerBox(name, new Vector3(4f, 1f, 0f), new Vector3(3f, 2f, 2f));
             sprite = TestWorld.Sprite("Leaves", plant.transform);
             foreach (var s in scripts) plant.AddComponent(s);
         });

@@ -185,7 +185,6 @@ namespace UnityEngine
         public static float deltaTime => EngineLoop.InFixed ? fixedDeltaTime : s_Delta;
         public static float unscaledDeltaTime => EngineLoop.InFixed ? fixedDeltaTime : s_Unscaled;
         public static float time => EngineLoop.InFixed ? s_FixedTime : s_Time;
-        public static float fixedTime => s_FixedTime;
         public static float unscaledTime => s_UnscaledTime;
         public static float realtimeSinceStartup => s_UnscaledTime;
         public static float fixedDeltaTime { get; set; } = 0.02f;
@@ -214,7 +213,6 @@ namespace UnityEngine
     {
         public static bool isPlaying => !EngineLoop.EditMode;
         public static bool isEditor => false;
-        public static int targetFrameRate { get; set; } = -1;
         public static ThreadPriority backgroundLoadingPriority { get; set; } = ThreadPriority.BelowNormal;
         public static void Quit() { EngineLoop.QuitRequested = true; Console.WriteLine("[Application] Quit requested"); }
     }

@@ -14,7 +14,6 @@ namespace UnityEngine
         bool m_ActiveSelf = true;
         static readonly HashSet<Type> s_Adding = new HashSet<Type>();
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, Type.EmptyTypes) { }
         public GameObject(string name, params Type[] components)
         {
@@ -27,11 +26,8 @@ namespace UnityEngine
         }
 
         public Transform transform => m_Transform;
-        public GameObject gameObject => this;
         public string tag { get; set; } = "Untagged";
         public int layer { get; set; }
-        public bool isStatic { get; set; }
-        public Scene scene => transform.root.gameObject.m_Scene;
         public bool CompareTag(string tag) => this.tag == tag;
 
         // ── Activation ──────────────────────────────────────────
@@ -70,7 +66,7 @@ namespace UnityEngine
             try
             {
                 foreach (RequireComponent req in type.GetCustomAttributes(typeof(RequireComponent), true))
-                    foreach (var r in new[] { req.m_Type0, req.m_Type1, req.m_Type2 })
+                    foreach (var r in new[] { req.m_Type0, req.m_Type1 })
                         if (r != null && !r.IsAbstract && !s_Adding.Contains(r) && GetComponent(r) == null) AddComponent(r);
             }
             finally { s_Adding.Remove(type); }
@@ -130,7 +126,6 @@ namespace UnityEngine
             if (!received && options == SendMessageOptions.RequireReceiver)
                 Debug.LogError($"SendMessage {methodName} has no receiver!");
         }
-        public void SendMessage(string methodName, SendMessageOptions options) => SendMessage(methodName, null, options);
 
         // ── Find ────────────────────────────────────────────────
         public static GameObject Find(string name)
@@ -149,7 +144,6 @@ namespace UnityEngine
             return null;
         }
         public static GameObject FindGameObjectWithTag(string tag) => FindGameObjectsWithTag(tag).FirstOrDefault();
-        public static GameObject FindWithTag(string tag) => FindGameObjectWithTag(tag);
         public static GameObject[] FindGameObjectsWithTag(string tag) => EngineLoop.AllGameObjects().Where(g => g.activeInHierarchy && g.tag == tag).ToArray();
 
         public static GameObject CreatePrimitive(PrimitiveType type)

@@ -59,12 +59,9 @@ namespace UnityEngine
         }
 
         // ── Instantiate ─────────────────────────────────────────
-        public static T Instantiate<T>(T original) where T : Object => (T)Clone(original, null, null, null, false);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Clone(original, parent, null, null, false);
-        public static T Instantiate<T>(T original, Transform parent, bool instantiateInWorldSpace) where T : Object => (T)Clone(original, parent, null, null, instantiateInWorldSpace);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Clone(original, null, position, rotation, true);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Clone(original, parent, position, rotation, true);
-        public static Object Instantiate(Object original) => Clone(original, null, null, null, false);
 
         static Object Clone(Object original, Transform parent, Vector3? pos, Quaternion? rot, bool worldSpace)
         {
@@ -179,7 +176,6 @@ namespace UnityEngine
         public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object
             => FindAll<T>(findObjectsInactive == FindObjectsInactive.Include).ToArray();
         public static T FindFirstObjectByType<T>() where T : Object => FindAll<T>(false).FirstOrDefault();
-        public static T FindAnyObjectByType<T>() where T : Object => FindAll<T>(false).FirstOrDefault();
 
         internal static IEnumerable<T> FindAll<T>(bool includeInactive)
         {

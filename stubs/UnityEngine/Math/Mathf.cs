@@ -1,4 +1,4 @@
-// Stand-in for Unity's Mathf: float helpers, easing, smoothing, angles and a simple gradient noise.
+// Stand-in for Unity's Mathf: float helpers, easing, smoothing, and angles.
 using System;
 
 namespace UnityEngine
@@ -44,7 +44,6 @@ namespace UnityEngine
         public static float Clamp01(float v) => v < 0f ? 0f : v > 1f ? 1f : v;
 
         public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
-        public static float LerpAngle(float a, float b, float t) => a + DeltaAngle(a, b) * Clamp01(t);
         public static float InverseLerp(float a, float b, float v) => a != b ? Clamp01((v - a) / (b - a)) : 0f;
         public static float SmoothStep(float from, float to, float t)
         {
@@ -92,26 +91,6 @@ namespace UnityEngine
             float output = target + (change + temp) * e;
             if ((goal - current > 0f) == (output > goal)) { output = goal; currentVelocity = 0f; }
             return output;
-        }
-
-        // 2D gradient noise on an integer lattice with hashed unit gradients, remapped to [0,1].
-        public static float PerlinNoise(float x, float y)
-        {
-            int x0 = (int)MathF.Floor(x), y0 = (int)MathF.Floor(y);
-            float fx = x - x0, fy = y - y0;
-            float u = fx * fx * fx * (fx * (fx * 6f - 15f) + 10f), v = fy * fy * fy * (fy * (fy * 6f - 15f) + 10f);
-            float n00 = Grad(x0, y0, fx, fy), n10 = Grad(x0 + 1, y0, fx - 1f, fy);
-            float n01 = Grad(x0, y0 + 1, fx, fy - 1f), n11 = Grad(x0 + 1, y0 + 1, fx - 1f, fy - 1f);
-            float n = n00 + (n10 - n00) * u + (n01 - n00) * v + (n00 - n10 - n01 + n11) * u * v;
-            return Clamp01(0.5f + n * 0.7071f);
-        }
-
-        static float Grad(int ix, int iy, float dx, float dy)
-        {
-            uint h = (uint)ix * 0x8DA6B343u ^ (uint)iy * 0xD8163841u;
-            h ^= h >> 13; h *= 0x5BD1E995u; h ^= h >> 15;
-            float a = (h & 0xFFFF) / 65536f * 2f * MathF.PI;
-            return MathF.Cos(a) * dx + MathF.Sin(a) * dy;
         }
     }
 }

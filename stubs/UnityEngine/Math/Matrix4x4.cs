@@ -1,4 +1,4 @@
-// Stand-in for Unity's Matrix4x4: mRC fields (row R, column C), column vectors, TRS, products and inverse.
+// Stand-in for Unity's Matrix4x4: mRC fields (row R, column C), column vectors, TRS and products.
 using System;
 
 namespace UnityEngine
@@ -73,40 +73,5 @@ namespace UnityEngine
                 m03 = pos.x, m13 = pos.y, m23 = pos.z, m33 = 1f
             };
         }
-
-        public Matrix4x4 inverse
-        {
-            get
-            {
-                // Cofactor expansion over 2x2 sub-determinants; a singular matrix gives zero.
-                float a0 = m00 * m11 - m01 * m10, a1 = m00 * m12 - m02 * m10, a2 = m00 * m13 - m03 * m10;
-                float a3 = m01 * m12 - m02 * m11, a4 = m01 * m13 - m03 * m11, a5 = m02 * m13 - m03 * m12;
-                float b0 = m20 * m31 - m21 * m30, b1 = m20 * m32 - m22 * m30, b2 = m20 * m33 - m23 * m30;
-                float b3 = m21 * m32 - m22 * m31, b4 = m21 * m33 - m23 * m31, b5 = m22 * m33 - m23 * m32;
-                float det = a0 * b5 - a1 * b4 + a2 * b3 + a3 * b2 - a4 * b1 + a5 * b0;
-                if (det == 0f) return default;
-                float k = 1f / det;
-                return new Matrix4x4
-                {
-                    m00 = (m11 * b5 - m12 * b4 + m13 * b3) * k,
-                    m01 = (-m01 * b5 + m02 * b4 - m03 * b3) * k,
-                    m02 = (m31 * a5 - m32 * a4 + m33 * a3) * k,
-                    m03 = (-m21 * a5 + m22 * a4 - m23 * a3) * k,
-                    m10 = (-m10 * b5 + m12 * b2 - m13 * b1) * k,
-                    m11 = (m00 * b5 - m02 * b2 + m03 * b1) * k,
-                    m12 = (-m30 * a5 + m32 * a2 - m33 * a1) * k,
-                    m13 = (m20 * a5 - m22 * a2 + m23 * a1) * k,
-                    m20 = (m10 * b4 - m11 * b2 + m13 * b0) * k,
-                    m21 = (-m00 * b4 + m01 * b2 - m03 * b0) * k,
-                    m22 = (m30 * a4 - m31 * a2 + m33 * a0) * k,
-                    m23 = (-m20 * a4 + m21 * a2 - m23 * a0) * k,
-                    m30 = (-m10 * b3 + m11 * b1 - m12 * b0) * k,
-                    m31 = (m00 * b3 - m01 * b1 + m02 * b0) * k,
-                    m32 = (-m30 * a3 + m31 * a1 - m32 * a0) * k,
-                    m33 = (m20 * a3 - m21 * a1 + m22 * a0) * k
-                };
-            }
-        }
-
     }
 }

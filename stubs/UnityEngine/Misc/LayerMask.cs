@@ -24,7 +24,6 @@ namespace UnityEngine
         }
 
         public static int NameToLayer(string layerName) => layerName == null ? -1 : Array.IndexOf(_names, layerName);
-        public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? _names[layer] ?? "" : "";
 
         public static int GetMask(params string[] layerNames)
         {

@@ -13,12 +13,6 @@ namespace UnityEngine.SceneManagement
         public string name => m_Data?.name;
         public int buildIndex => m_Data?.buildIndex ?? -1;
         public bool isLoaded => m_Data != null && m_Data.loaded;
-        public bool IsValid() => m_Data != null;
-        public GameObject[] GetRootGameObjects()
-        {
-            var data = m_Data;
-            return Object.FindAll<GameObject>(true).Where(g => g.transform.parent == null && g.m_Scene.m_Data == data).ToArray();
-        }
         public static bool operator ==(Scene a, Scene b) => a.m_Data == b.m_Data;
         public static bool operator !=(Scene a, Scene b) => a.m_Data != b.m_Data;
         public override bool Equals(object o) => o is Scene s && s == this;
@@ -58,14 +52,11 @@ namespace UnityEngine.SceneManagement
         public static int sceneCountInBuildSettings => s_Build.Count;
         public static Scene GetSceneAt(int index) => new Scene { m_Data = s_Loaded[index] };
         public static Scene GetActiveScene() => new Scene { m_Data = s_Active };
-        public static Scene GetSceneByName(string name) => new Scene { m_Data = s_Loaded.FirstOrDefault(s => s.name == name) };
-        public static bool SetActiveScene(Scene scene) { if (!scene.isLoaded) return false; s_Active = scene.m_Data; return true; }
 
         // ── Loading (takes effect at the start of the next frame, as in Unity) ──
         public static void LoadScene(string sceneName, LoadSceneMode mode = LoadSceneMode.Single) => Queue(sceneName, mode);
         public static void LoadScene(int sceneBuildIndex, LoadSceneMode mode = LoadSceneMode.Single) => Queue(NameAt(sceneBuildIndex), mode);
         public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode = LoadSceneMode.Single) => Queue(sceneName, mode);
-        public static AsyncOperation LoadSceneAsync(int sceneBuildIndex, LoadSceneMode mode = LoadSceneMode.Single) => Queue(NameAt(sceneBuildIndex), mode);
 
         static string NameAt(int index) => index >= 0 && index < s_Build.Count ? s_Build[index] : null;
 
@@ -82,7 +73,6 @@ namespace UnityEngine.SceneManagement
         }
 
         public static AsyncOperation UnloadSceneAsync(string sceneName) => Unload(s_Loaded.FirstOrDefault(s => s.name == sceneName));
-        public static AsyncOperation UnloadSceneAsync(Scene scene) => Unload(scene.m_Data);
 
         static AsyncOperation Unload(SceneData data)
         {
