@@ -23,8 +23,6 @@ public class StonePistonTrap : MonoBehaviour
     [SerializeField] private Vector3 extendOffset = new Vector3(0f, -3f, 0f);
 
     [Header("Cycle")]
-    [Tooltip("Seconds to wait after activation before the first stroke.")]
-    [SerializeField] private float startDelay = 0f;
     [Tooltip("Seconds the slam takes. It speeds up toward the end.")]
     [SerializeField] private float extendDuration = 0.25f;
     [Tooltip("Seconds the slab stays extended.")]
@@ -92,7 +90,7 @@ public class StonePistonTrap : MonoBehaviour
 
     // ── Public API ────────────────────────────────────────────────────────────
 
-    /// <summary>Starts cycling; a piston at rest strokes after startDelay.</summary>
+    /// <summary>Starts cycling; a piston at rest strokes at once.</summary>
     public void Activate()
     {
         if (_active) return;
@@ -100,7 +98,7 @@ public class StonePistonTrap : MonoBehaviour
         if (CurrentPhase == Phase.Idle)
         {
             _phaseTime = 0f;
-            _idleWait  = startDelay;
+            _idleWait  = 0f;
         }
     }
 
