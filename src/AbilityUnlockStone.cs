@@ -24,10 +24,6 @@ public class AbilityUnlockStone : MonoBehaviour
     [Tooltip("Input action asset used to read the Interact action. Assign InputSystem_Actions.")]
     [SerializeField] private InputActionAsset inputActionAsset;
 
-    [Header("Sound (optional)")]
-    [Tooltip("Plays the stone's interact sound. Left empty, the sound plays through GameAudioManager at the stone.")]
-    [SerializeField] private WorldSFX worldSfx;
-
     private InputAction _interactAction;
     private bool _used;
 
@@ -35,7 +31,6 @@ public class AbilityUnlockStone : MonoBehaviour
 
     private void Awake()
     {
-        if (worldSfx == null) worldSfx = GetComponent<WorldSFX>();
         if (inputActionAsset != null)
         {
             _interactAction = inputActionAsset.FindAction("Player/Interact");
@@ -82,8 +77,7 @@ public class AbilityUnlockStone : MonoBehaviour
         _used = true;
         bool isTop = character.transform.position.y >= 0f;
 
-        if (worldSfx != null) worldSfx.PlayAbilityStoneInteract();
-        else GameAudioManager.Instance?.Play(GameAudioManager.Instance.abilityStoneInteract, transform.position);
+        GameAudioManager.Instance?.Play(GameAudioManager.Instance.abilityStoneInteract, transform.position);
 
         character.ClearInput();
         character.inputEnabled = false;

@@ -35,8 +35,6 @@ public class CoopDoorSystem : MonoBehaviour
     [Tooltip("HDR emission colour of the door glow renderers.")]
     [ColorUsage(showAlpha: true, hdr: true)]
     [SerializeField] private Color glowColor = new Color(0f, 4.80317f, 10.793f, 1f);
-    [Tooltip("Multiplier on top of glowColor.")]
-    [SerializeField] private float glowIntensity = 1f;
     [Tooltip("Seconds for a plate's door glow to fade fully in or out.")]
     [SerializeField] private float glowFadeDuration = 0.6f;
 
@@ -303,7 +301,7 @@ public class CoopDoorSystem : MonoBehaviour
             ? Mathf.MoveTowards(level, target, Time.deltaTime / glowFadeDuration)
             : target;
 
-        Color emission = glowColor * (glowIntensity * level);
+        Color emission = glowColor * level;
         if (mats != null)
             foreach (Material m in mats)
                 m?.SetColor(EmissionColorID, emission);

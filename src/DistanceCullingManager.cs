@@ -29,9 +29,6 @@ public class DistanceCullingManager : MonoBehaviour
     [Tooltip("How often (seconds) the distance check runs.")]
     [SerializeField] private float checkInterval = 0.25f;
 
-    [Tooltip("Tag used to identify player characters.")]
-    [SerializeField] private string playerTag = "Player";
-
     // ── Private state ───────────────────────────────────────────────────────
 
     private readonly HashSet<CullingAtomicGroup> _culled     = new HashSet<CullingAtomicGroup>();
@@ -101,7 +98,7 @@ public class DistanceCullingManager : MonoBehaviour
     {
         _characters.Clear();
         foreach (Movement m in FindObjectsByType<Movement>(FindObjectsSortMode.None))
-            if (m.CompareTag(playerTag)) _characters.Add(m.transform.position);
+            if (m.CompareTag("Player")) _characters.Add(m.transform.position);
 
         // Nothing to measure from — keep everything on.
         if (_characters.Count == 0)

@@ -2,7 +2,7 @@ using UnityEngine;
 
 /// <summary>
 /// Added at runtime to every projectile (Projectile.Awake, TurretProjectile.Initialize) and
-/// configured from its own defaults. Draws a pulsing ring around the shot while a RedirectAbility
+/// configured from its own defaults. Draws a ring around the shot while a RedirectAbility
 /// holds it frozen waiting for the player's aim, so the caught shot stands out from the others;
 /// RedirectAbility draws the aim arrow from the shot's position. The ring hides again once the
 /// shot moves or has been redirected.
@@ -18,12 +18,6 @@ public class ProjectileRedirectIndicator : MonoBehaviour
     [SerializeField] private int ringSegments = 32;
     [Tooltip("Emissive colour of the ring. Values > 1 glow through Bloom. Matches the redirect arrow.")]
     [SerializeField] private Color ringColor = new Color(2f, 1.8f, 0.1f, 1f);
-
-    [Header("Pulse")]
-    [Tooltip("Pulse speed in radians per real second (runs at full speed during the slow motion).")]
-    [SerializeField] private float pulseSpeed = 6f;
-    [Tooltip("Pulse scale amplitude (0.15 = ±15% size).")]
-    [SerializeField] private float pulseAmplitude = 0.15f;
 
     // Below this speed the shot counts as standing still.
     private const float HeldSpeed = 0.01f;
@@ -55,17 +49,13 @@ public class ProjectileRedirectIndicator : MonoBehaviour
         _ring.enabled = held;
         if (!held) return;
 
-        // Unscaled time keeps the pulse animating while the time scale is slowed for aiming.
-        float pulse = 1f + pulseAmplitude * Mathf.Sin(Time.unscaledTime * pulseSpeed);
-        _ring.startWidth = _ring.endWidth = ringWidth * pulse;
-
         // World space keeps the ring flat in the gameplay plane whatever the shot's rotation and
         // scale.
         Vector3 centre = _target.Position;
         for (int i = 0; i < ringSegments; i++)
         {
             float a = i * Mathf.PI * 2f / ringSegments;
-            _ring.SetPosition(i, centre + new Vector3(Mathf.Cos(a), Mathf.Sin(a), 0f) * ringRadius * pulse);
+            _ring.SetPosition(i, centre + new Vector3(Mathf.Cos(a), Mathf.Sin(a), 0f) * ringRadius);
         }
     }
 
