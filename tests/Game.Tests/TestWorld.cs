@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using System.Reflection;
 using Unity.Cinemachine;
@@ -12,31 +11,11 @@ namespace Game.Tests
     /// <summary>Shared scene pieces for the tests: the repo's files, serialized fields, ground and characters.</summary>
     public static class TestWorld
     {
-        /// <summary>Path of a file under the repository root, found by walking up from the test output.</summary>
-        public static string RepoFile(string relativePath)
-        {
-            for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir != null; dir = dir.Parent)
-            {
-                string path = Path.Combine(dir.FullName, relativePath);
-                if (File.Exists(path)) return path;
-            }
-            throw new FileNotFoundException($"'{relativePath}' not found above {AppContext.BaseDirectory}");
-        }
-
-        /// <summary>The game's input actions asset, loaded from src/Input/GameInput.inputactions.</summary>
-        public static InputActionAsset LoadInput() =>
-            InputActionAsset.FromJson(File.ReadAllText(RepoFile("src/Input/GameInput.inputactions")));
+        /// <summary>The game's input actions asset, as the example's scenes load it.</summary>
+        public static InputActionAsset LoadInput() => GameScenes.LoadInput();
 
         /// <summary>Sets a serialized (private) field, as the Inspector would; call inside EngineLoop.Build.</summary>
-        public static void Set(object target, string field, object value)
-        {
-            for (Type t = target.GetType(); t != null; t = t.BaseType)
-            {
-                var f = t.GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-                if (f != null) { f.SetValue(target, value); return; }
-            }
-            throw new MissingFieldException(target.GetType().Name, field);
-        }
+        public static void Set(object target, string field, object value) => GameScenes.Set(target, field, value);
 
         /// <summary>One frame with the key pressed, the next with it released.</summary>
         public static void Tap(string key)
