@@ -90,22 +90,8 @@ namespace Game.Tests
         /// <paramref name="feet"/>, Movement reading the game's input asset, a "Model" child turned by
         /// FacingDirectionRotator). Call inside EngineLoop.Build.
         /// </summary>
-        public static Movement Character(Vector3 feet, string name = "Top Character")
-        {
-            var go = new GameObject(name) { tag = "Player" };
-            go.transform.position = feet;
-            var rb = go.AddComponent<Rigidbody>();
-            rb.constraints = RigidbodyConstraints.FreezePositionZ;
-            var capsule = go.AddComponent<CapsuleCollider>();
-            capsule.center = new Vector3(0f, 1f, 0f);
-            capsule.height = 2f;
-            capsule.radius = 0.5f;
-            var movement = go.AddComponent<Movement>();
-            Set(movement, "inputActions", LoadInput());
-            new GameObject("Model").transform.SetParent(go.transform, false);
-            go.AddComponent<FacingDirectionRotator>();
-            return movement;
-        }
+        public static Movement Character(Vector3 feet, string name = "Top Character") =>
+            GameScenes.Character(name, feet, LoadInput());
 
         /// <summary>A 1×1-unit sprite (Sprites/Default unless a material is given), optionally under a parent.</summary>
         public static SpriteRenderer Sprite(string name, Transform parent = null, Vector3 localPosition = default, Material material = null)
