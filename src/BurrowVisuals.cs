@@ -101,6 +101,8 @@ public class BurrowVisuals : MonoBehaviour
     /// measured from that call's time.
     /// </summary>
     private float _exitTime = float.MinValue;
+    /// <summary>Seconds the hole takes to close after _exitTime: exitFadeDuration, or the death fade's duration.</summary>
+    private float _exitFade;
 
     /// <summary>
     /// One sample of the path. BirthTime is compared to Time.time to expire the point after
@@ -199,18 +201,20 @@ public class BurrowVisuals : MonoBehaviour
         _active   = false;
         // This timestamp starts the exit fade in UpdateHoleTrail. The hole is not cleared here.
         _exitTime = Time.time;
+        _exitFade = exitFadeDuration;
         StopParticles();
         // hole keeps rendering, fading out over exitFadeDuration
     }
 
     /// <summary>
-    /// Stops emission and starts the hole's exit fade, as OnBurrowEnd does, then waits for the
-    /// given duration.
+    /// Stops emission and starts the hole's fade, as OnBurrowEnd does but over the given
+    /// duration, then waits for it.
     /// </summary>
     public IEnumerator BurrowDeathFade(float duration)
     {
         _active = false;
         _exitTime = Time.time;
+        _exitFade = duration;
         StopParticles();
         yield return new WaitForSeconds(duration);
     }
@@ -246,14 +250,14 @@ public class BurrowVisuals : MonoBehaviour
             }
         }
 
-        // After exit: fade out over exitFadeDuration by shrinking radius
+        // After exit: fade out over the exit's fade duration by shrinking radius
         float radiusMul = 1f;
         if (!_active)
         {
             float sinceExit = now - _exitTime;
             // When the fade has finished, the holes are cleared and _wall is released. Update then
             // returns early until the next OnBurrowStart.
-            if (sinceExit >= exitFadeDuration)
+            if (sinceExit >= _exitFade)
             {
                 _wall.ClearHoles();
                 _wall = null;
@@ -261,7 +265,7 @@ public class BurrowVisuals : MonoBehaviour
             }
             // Linear shrink. For example, 0.1 s after exit with exitFadeDuration 0.25 gives 1 -
             // 0.4 = 0.6, so the radius is 0.42 * 0.6 = 0.252.
-            radiusMul = 1f - (sinceExit / exitFadeDuration);
+            radiusMul = 1f - (sinceExit / _exitFade);
         }
 
         int bufCount = 0;

@@ -103,9 +103,9 @@ public class DoorExitSystem : MonoBehaviour
 
     public void OnCharacterExited(bool isTop)
     {
-        // Exits before the doors open are dropped, not remembered, so that character has to pass
-        // through again once the doors are open.
-        if (!_doorsOpen) return;
+        // Exits before the co-op door unlocks are dropped, not remembered, so that character has to
+        // pass through again; one under the still-rising door counts.
+        if (!_doorsOpen && (CoopDoorSystem.Instance == null || !CoopDoorSystem.Instance.IsUnlocked)) return;
         // Once the transition has started, later exits are ignored, so BothExited runs only once.
         if (_transitionStarted) return;
 

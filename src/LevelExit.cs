@@ -98,8 +98,12 @@ public class LevelExit : MonoBehaviour
 
     private void Trigger()
     {
-        // Set first so Update never triggers again while the load or fade is running.
+        // Set first so Update never triggers again while the load or fade is running. Partners are
+        // marked too, so a linked pair loads once.
         _triggered = true;
+        if (partnerExits != null)
+            foreach (var partner in partnerExits)
+                if (partner != null) partner._triggered = true;
 
         if (LevelManager.Instance != null)
         {

@@ -152,10 +152,10 @@ public class LeverDoorOverviewSequence : MonoBehaviour
         FreezeCharacters();
 
         // --- 2. Determine camera mode ---
-        Vector3 endPosition   = overviewCamera.transform.position;
-        // A travel shot needs a character to start from; if the chosen one was never found, this
-        // falls back to a static shot so the camera does not stay parked at the door.
-        bool    isTravelShot  = travelStartFrom != TravelStartPoint.None;
+        Vector3 endPosition   = overviewCamera != null ? overviewCamera.transform.position : Vector3.zero;
+        // A travel shot needs a camera and a character to start from; if the chosen one was never
+        // found, this falls back to a static shot so the camera does not stay parked at the door.
+        bool    isTravelShot  = travelStartFrom != TravelStartPoint.None && overviewCamera != null;
 
         if (isTravelShot)
         {

@@ -59,6 +59,12 @@ public class Movement : MonoBehaviour
     [Tooltip("The character starts with the dash. AbilityUnlockStone unlocks it otherwise.")]
     [SerializeField] private bool hasDash;
 
+    [Header("Water")]
+    [Tooltip("Upward push in water, as a share of gravity; above 1 the character rises to the surface.")]
+    [SerializeField] private float waterBuoyancy = 1.2f;
+    [Tooltip("Share of the velocity lost per second in water.")]
+    [SerializeField] private float waterDrag = 3f;
+
     [Header("Ground Check")]
     [Tooltip("Layers that count as ground.")]
     [SerializeField] private LayerMask groundLayers = Physics.DefaultRaycastLayers;
@@ -92,7 +98,7 @@ public class Movement : MonoBehaviour
 
     /// <summary>Set by the burrow ability while the character travels through sand; Movement leaves the body alone meanwhile.</summary>
     public bool IsBurrowing { get; set; }
-    /// <summary>Set by WaterZone while the character is inside a water volume.</summary>
+    /// <summary>Set by WaterZone while the character is inside a water volume; Movement buoys and slows it meanwhile.</summary>
     public bool IsInWater   { get; set; }
     /// <summary>While true another script (GravityShiftAbility) moves the body; Movement does not touch it.</summary>
     public bool IsExternallyControlled { get; set; }
@@ -206,6 +212,7 @@ public class Movement : MonoBehaviour
                 TryJump();
                 HandleHorizontalMovement(dt);
             }
+            if (IsInWater) ApplyWater(dt);
         }
 
         if (_jumpBufferTimer > 0f) _jumpBufferTimer -= dt;
@@ -297,6 +304,14 @@ public class Movement : MonoBehaviour
         v.x = Mathf.MoveTowards(v.x, target, rate * dt);
         v.z = 0f;
         _rb.linearVelocity = v;
+    }
+
+    /// <summary>While IsInWater (set by WaterZone): buoyancy against gravity, then water drag.</summary>
+    private void ApplyWater(float dt)
+    {
+        Vector3 v = _rb.linearVelocity;
+        v.y -= Physics.gravity.y * waterBuoyancy * dt;
+        _rb.linearVelocity = v * Mathf.Max(0f, 1f - waterDrag * dt);
     }
 
     // ── Jump ──────────────────────────────────────────────────────────────────

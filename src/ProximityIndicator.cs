@@ -373,8 +373,8 @@ public class ProximityIndicator : MonoBehaviour
         // makes the next appearance re-snap its centre.
         if (_alpha < 0.005f && target < 0.005f)
         {
-            _alpha        = 0f;
-            _centerInit   = false;
+            _alpha      = 0f;
+            _centerInit = false;
             _ring.enabled = false;
         }
     }

@@ -83,8 +83,7 @@ public class SpringLog : MonoBehaviour
             return;
         }
 
-        // A positive angle lowers the free end: clockwise about Z when the hinge is on the left.
-        float sign = (localHingeOffset.x < 0f ? -1f : 1f) * (flipDirection ? -1f : 1f);
+        float sign = flipDirection ? -1f : 1f;
 
         // Rotate around the log's own Z axis.
         Vector3    logZ  = _restRotation * Vector3.forward;

@@ -188,8 +188,10 @@ public class SwingingPlatform : MonoBehaviour
         // updated this step, so it reflects current riders.
         float swingSign = (Mathf.Abs(_tiltVelocity) > 0.08f && _prevCount > 0) ? Mathf.Sign(_tiltVelocity) : 0f;
         if (swingSign != 0f && swingSign != _swingSign)
+        {
             GameAudioManager.Instance?.PlayCharacter(
                 GameAudioManager.Instance?.swingingPlatformCreak, null);
+        }
         _swingSign = swingSign;
 
         // ── Integrate vertical ─────────────────────────────────────── //

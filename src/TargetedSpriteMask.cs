@@ -59,6 +59,10 @@ public class TargetedSpriteMask : MonoBehaviour
 
     void Update()
     {
+        // The range follows the target when its sorting order or layer is changed at run time.
+        if (_targetRenderer != null &&
+            (_targetRenderer.sortingOrder != _cachedOrder || _targetRenderer.sortingLayerID != _cachedLayerID))
+            ApplyRange();
     }
 
     // ---------------------------------------------------------------------- //

@@ -276,6 +276,8 @@ namespace Game.Tests
             Assert.True(Sand(wall).GetFloat("_HoleCount") > 0f);
 
             EngineLoop.Run(0.3f);
+            Assert.True(Sand(wall).GetFloat("_HoleCount") > 0f);    // the death fade's 0.5 s, not the exit's 0.25 s
+            EngineLoop.Run(0.3f);
             Assert.Equal(0f, Sand(wall).GetFloat("_HoleCount"));
         }
 

@@ -319,6 +319,10 @@ public class CameraCullingTests
         var mask = targeted.GetComponent<SpriteMask>();
         Assert.Equal((10000, true, 10000, 10000),
             (target.sortingOrder, mask.isCustomRangeActive, mask.frontSortingOrder, mask.backSortingOrder));
+        target.sortingOrder = 10007;
+        target.sortingLayerID = 3;
+        EngineLoop.Step();
+        Assert.Equal((10007, 3), (mask.backSortingOrder, mask.frontSortingLayerID));   // follows the target's change
         targeted.enabled = false;
         Assert.Equal(0, target.sortingOrder);
     }

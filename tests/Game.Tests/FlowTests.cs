@@ -52,6 +52,24 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void LinkedLevelExitsWithoutALevelManagerLoadTheirSceneOnce()
+        {
+            int loads = 0;
+            SceneManager.sceneLoaded += (s, m) => loads++;
+            EngineLoop.Build(() =>
+            {
+                TestWorld.Ground();
+                TestWorld.Character(Vector3.zero);
+                var a = Zone<LevelExit>(new Vector3(0f, 1f, 0f));
+                var b = Zone<LevelExit>(new Vector3(0f, 1f, 0f));
+                TestWorld.Set(a, "partnerExits", new[] { b });
+                TestWorld.Set(b, "partnerExits", new[] { a });
+            });
+            EngineLoop.Run(2f);
+            Assert.Equal(1, loads);
+        }
+
+        [Fact]
         public void LinkedLevelExitsWaitForBothAndLoadTheNextLevelOnceThroughTheLevelManager()
         {
             SceneManager.LoadScene(GameScenes.Level);

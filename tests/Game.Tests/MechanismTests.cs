@@ -124,8 +124,9 @@ namespace Game.Tests
             Assert.True(s.TopPlate.IsOccupied && s.BottomPlate.IsOccupied);
             Assert.True(s.System.IsUnlocked);
             Assert.Contains("doorSlideLoop", TestWorld.PlayingClips());
+            MoveTo(s.Top, 12f, 0f);             // through its exit under the still-rising door: that counts
 
-            EngineLoop.Run(3.5f);
+            EngineLoop.Run(3.3f);
             Assert.Equal(1, opened);
             Assert.Equal(4f, s.TopDoor.position.y, 3);
             Assert.Equal(-6f, s.BottomDoor.position.y, 3);
@@ -137,7 +138,6 @@ namespace Game.Tests
             Assert.Equal(0.3f, shakes.Last());
 
             // Off the plates the doors stay open; one exit alone waits for the other.
-            MoveTo(s.Top, 12f, 0f);
             EngineLoop.Run(3f);
             Assert.False(s.TopPlate.IsOccupied);
             Assert.Equal(4f, s.TopDoor.position.y, 3);
@@ -262,8 +262,10 @@ namespace Game.Tests
             Assert.Equal(0.3f, Shakes().Last());
         }
 
-        [Fact]
-        public void LeverOverview_UpShowsTheDoorOpeningAndGivesInputBackOnlyAtTheEnd()
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]     // no overview camera: the sequence still runs on and hands control back
+        public void LeverOverview_UpShowsTheDoorOpeningAndGivesInputBackOnlyAtTheEnd(bool withCamera)
         {
             Movement top = null, bottom = null;
             LeverDoorController lever = null;
@@ -280,14 +282,14 @@ namespace Game.Tests
                 overview.transform.position = new Vector3(20f, 2f, -10f);
                 var sequence = new GameObject("Overview").AddComponent<LeverDoorOverviewSequence>();
                 TestWorld.Set(sequence, "lever", lever);
-                TestWorld.Set(sequence, "overviewCamera", overview);
+                if (withCamera) TestWorld.Set(sequence, "overviewCamera", overview);
                 TestWorld.Set(sequence, "isTopCamera", true);
             });
             EngineLoop.Run(0.3f);
 
             TestWorld.Tap("upArrow");
             Assert.DoesNotContain(true, InputUntil(() => top.inputEnabled, top, bottom));
-            Assert.False(overview.gameObject.activeSelf);
+            Assert.Equal(!withCamera, overview.gameObject.activeSelf);
             Assert.Equal(3f, door.position.y, 3);
             Assert.False(bottom.inputEnabled);
         }

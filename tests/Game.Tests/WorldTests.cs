@@ -101,7 +101,7 @@ public class WorldTests
         {
             var go = new GameObject("Log");
             go.AddComponent<BoxCollider>().size = new Vector3(8f, 0.5f, 2f);
-            go.AddComponent<SpringLog>();
+            TestWorld.Set(go.AddComponent<SpringLog>(), "flipDirection", true);   // as the scene sets it for this hinge
             log = go.transform;
             TestWorld.Character(new Vector3(2f, 2f, 0f)).gameObject.AddComponent<BranchLandingDetector>();
         });
@@ -191,6 +191,22 @@ public class WorldTests
         Assert.Equal(1f, Peak(60, () => m.IsInWater ? 1f : 0f));
         Assert.False(m.IsInWater);
         Assert.Equal((Water2D_BuoyantForceMode.None, 0), (sim.buoyantForceMode, sim.collisionLayers.value));
+    }
+
+    [Fact]
+    public void Water_BuoysACharacterUpAndSlowsItsRun()
+    {
+        Movement m = null;
+        EngineLoop.Build(() =>
+        {
+            m = TestWorld.Character(Vector3.zero);
+            TestWorld.TriggerBox<WaterZone>(Vector3.zero, new Vector3(40f, 20f, 4f));
+        });
+        InputHost.Press("d");
+        EngineLoop.Run(1f);
+        Assert.True(m.IsInWater);
+        Assert.True(m.transform.position.y > 0.1f);                          // rising, not sinking
+        Assert.InRange(m.GetComponent<Rigidbody>().linearVelocity.x, 1f, 7.9f);   // below the run's 8
     }
 
     [Fact]
