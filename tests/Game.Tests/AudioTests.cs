@@ -33,15 +33,13 @@ namespace Game.Tests
         [Fact]
         public void UISFX_PauseSoundIsHeardWhileTheGameIsPaused_WorldSoundsWait()
         {
-            GameAudioManager mgr = null;
-            EngineLoop.Build(() => mgr = TestWorld.AudioManager());
+            GameScenes.Register();
+            SceneManager.LoadScene(GameScenes.Level);
+            EngineLoop.Run(1f);
+            GameAudioManager mgr = TestWorld.Clips(GameAudioManager.Instance);
             mgr.Play(mgr.leverPull, new Vector3(3f, 1f, 0f));
 
-            // What the pause menu does on Esc.
-            UISFX.PlayPause();
-            Time.timeScale = 0f;
-            AudioListener.pause = true;
-            EngineLoop.Step();
+            TestWorld.Tap("escape");            // the level's pause menu
             Assert.Equal(new[] { "leverPull", "uiPause" }, TestWorld.PlayingClips());
 
             // The 1 s UI clip plays out during the pause and its object is released; the lever

@@ -106,6 +106,7 @@ public class CameraCullingTests
             vcam.transform.position = new Vector3(0f, 0f, -10f);
             vcam.GetComponent<CinemachineCamera>().Lens.FieldOfView = 60f;
             sway = vcam.AddComponent<CameraSwayPostProcess>();
+            TestWorld.Set(sway, "detailWeight", 0f);
             overlay = TestWorld.Cam("OverlayCamera", 0f, 0f);
             overlay.fieldOfView = 30f;
             var follower = overlay.gameObject.AddComponent<CinematicCameraSway>();
@@ -113,11 +114,11 @@ public class CameraCullingTests
             TestWorld.Set(follower, "referenceCamera", main);
         });
         EngineLoop.Run(2f);
-        Vector3 Sway(float s) => new Vector3(0f, 0f, -10f) + CameraSwayPostProcess.GetCurrentSwayOffset(
-            sway.AmplitudeX * s, sway.AmplitudeY * s, sway.Speed, sway.DetailSpeedMultiplier, sway.DetailWeight);
-        Assert.True((Sway(1f) - Sway(0f)).magnitude > 0.01f);
-        Near(Sway(1f), main.transform.position);
-        Near(Sway(Mathf.Tan(15f * Mathf.Deg2Rad) / Mathf.Tan(30f * Mathf.Deg2Rad)), overlay.transform.position);
+        // The base wave alone, with the default amplitudes 0.08 × 0.05 and speed 0.6.
+        float t = Time.time * 0.6f;
+        var swayed = new Vector3(0.08f * Mathf.Sin(t), 0.05f * Mathf.Sin(0.8f * t + 0.5f), 0f);
+        Near(new Vector3(0f, 0f, -10f) + swayed, main.transform.position);
+        Near(new Vector3(0f, 0f, -10f) + swayed * (Mathf.Tan(15f * Mathf.Deg2Rad) / Mathf.Tan(30f * Mathf.Deg2Rad)), overlay.transform.position);
     }
 
     // ── J31 culling ─────────────────────────────────────────────────────

@@ -127,6 +127,7 @@ namespace Game.Tests
 
             if (freeze) m.FreezeInPlace();
             else m.inputEnabled = false;
+            Assert.Equal(freeze, m.GetComponent<Rigidbody>().linearVelocity.x == 0f);   // only the freeze stops the run at once
             EngineLoop.Run(0.3f);
             float x = m.transform.position.x;
             TestWorld.Tap("space");

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Game.Tests
 {
-    // J34: CollisionRelay and EndTriggerReceiver hand their child collider's contacts on.
+    // J34: CollisionRelay hands its collider's contacts on (EndTriggerReceiver runs in MechanismTests' end sequence).
     public class RelayTests
     {
         public RelayTests() => EngineLoop.Reset();
@@ -31,24 +31,6 @@ namespace Game.Tests
 
             Assert.Single(hits);
             Assert.Equal("Ball", hits[0].gameObject.name);
-        }
-
-        [Fact]
-        public void EndTriggerReceiver_ReportsEnterAndExitOfABodyPassingThrough()
-        {
-            var zone = new GameObject("End");
-            zone.AddComponent<BoxCollider>().isTrigger = true;
-            var receiver = zone.AddComponent<EndTriggerReceiver>();
-            int entered = 0, exited = 0;
-            receiver.TriggerEntered += _ => entered++;
-            receiver.TriggerExited += _ => exited++;
-            var ball = Ball(new Vector3(0f, 3f, 0f));
-
-            EngineLoop.Run(1.5f);
-
-            Assert.Equal(1, entered);
-            Assert.Equal(1, exited);
-            Assert.True(ball.position.y < -2f);
         }
     }
 }

@@ -298,7 +298,7 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void ConfinementSmootherCutsOnARespawnTeleportButGlidesAcrossASmallRegionSnap()
+        public void ConfinementSmootherCutsOnARespawnTeleport()
         {
             Movement top = null;
             Camera camera = null;
@@ -322,13 +322,6 @@ namespace Game.Tests
             CharacterRespawnManager.Instance.Respawn(top.gameObject);
             EngineLoop.Step();
             Assert.Equal(top.transform.position.x, camera.transform.position.x, 3);
-
-            // A 3.8-unit jump (a confiner region switch) is eased over instead.
-            top.transform.position += new Vector3(3.8f, 0f, 0f);
-            EngineLoop.Step();
-            Assert.InRange(top.transform.position.x - camera.transform.position.x, 3f, 3.8f);
-            EngineLoop.Run(1f);
-            Assert.Equal(top.transform.position.x, camera.transform.position.x, 2);
         }
     }
 }

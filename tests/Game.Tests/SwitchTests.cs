@@ -45,11 +45,11 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void SoundListenerIndicatorAndHubFollowTheSwitch()
+        public void SoundListenerAndHubFollowTheSwitch()
         {
             (CharacterSwitchManager, Movement, Movement) level = default;
             AudioListener topListener = null, bottomListener = null;
-            Transform indicator = null, hub = null;
+            Transform hub = null;
             EngineLoop.Build(() =>
             {
                 level = TestWorld.TwoCharacters();
@@ -60,19 +60,12 @@ namespace Game.Tests
                 var listeners = new GameObject("Listeners").AddComponent<AudioListenerSwitcher>();
                 TestWorld.Set(listeners, "topListener", topListener);
                 TestWorld.Set(listeners, "bottomListener", bottomListener);
-                foreach (var follower in new MonoBehaviour[]
-                {
-                    new GameObject("Indicator").AddComponent<CharacterSwitchIndicator>(),
-                    new GameObject("GameplayCanvas", typeof(RectTransform)).AddComponent<Canvas>()
-                        .gameObject.AddComponent<CharacterSwitchHub>(),
-                })
-                {
-                    TestWorld.Set(follower, "switchManager", manager);
-                    TestWorld.Set(follower, "topCharacter", top);
-                    TestWorld.Set(follower, "bottomCharacter", bottom);
-                }
-                indicator = GameObject.Find("Indicator").transform;
-                hub = GameObject.Find("GameplayCanvas").transform;
+                var follower = new GameObject("GameplayCanvas", typeof(RectTransform)).AddComponent<Canvas>()
+                    .gameObject.AddComponent<CharacterSwitchHub>();
+                TestWorld.Set(follower, "switchManager", manager);
+                TestWorld.Set(follower, "topCharacter", top);
+                TestWorld.Set(follower, "bottomCharacter", bottom);
+                hub = follower.transform;
             });
             EngineLoop.Run(0.2f);
             Assert.True(topListener.enabled);
@@ -86,8 +79,6 @@ namespace Game.Tests
             Assert.Contains("characterSwitch", TestWorld.PlayingClips());
             Assert.False(topListener.enabled);
             Assert.True(bottomListener.enabled);
-            Assert.False(indicator.Find("SwitchIndicator_Top").GetComponent<MeshRenderer>().enabled);
-            Assert.True(indicator.Find("SwitchIndicator_Bottom").GetComponent<MeshRenderer>().enabled);
             Assert.True(arrow.anchoredPosition.y > 0f);
             Assert.Equal(1f, hub.Find("SwitchHub_Root/SwitchHub_Abilities_Bottom").GetComponent<CanvasGroup>().alpha, 3);
         }

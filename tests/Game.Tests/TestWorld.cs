@@ -117,9 +117,12 @@ namespace Game.Tests
         /// A GameAudioManager whose every sound holds one clip named after its field, of
         /// <paramref name="clipSeconds"/> length, so tests can tell which sound played. Call inside EngineLoop.Build.
         /// </summary>
-        public static GameAudioManager AudioManager(float clipSeconds = 1f)
+        public static GameAudioManager AudioManager(float clipSeconds = 1f) =>
+            Clips(new GameObject("GameAudioManager").AddComponent<GameAudioManager>(), clipSeconds);
+
+        /// <summary>Gives every sound of <paramref name="mgr"/> one clip named after its field.</summary>
+        public static GameAudioManager Clips(GameAudioManager mgr, float clipSeconds = 1f)
         {
-            var mgr = new GameObject("GameAudioManager").AddComponent<GameAudioManager>();
             foreach (var f in typeof(GameAudioManager).GetFields())
                 if (f.GetValue(mgr) is GameAudioManager.SoundEntry entry)
                     entry.clips = new[] { AudioClip.Create(f.Name, (int)(44100 * clipSeconds), 1, 44100, false) };
