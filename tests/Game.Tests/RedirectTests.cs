@@ -8,7 +8,7 @@ namespace Game.Tests
 {
     /// <summary>
     /// J17, J23: RedirectAbility catching IRedirectTargets (Projectile, TurretProjectile) with the
-    /// ProjectileRedirectIndicator, turrets, ProjectileSpawner, BreakableDoor, and shots hitting characters.
+    /// ProjectileRedirectIndicator, ProjectilePortal, turrets, ProjectileSpawner, BreakableDoor, and shots hitting characters.
     /// </summary>
     public class RedirectTests
     {
@@ -100,6 +100,44 @@ namespace Game.Tests
             Vector3 launch = bottom.GetComponent<Rigidbody>().linearVelocity;
             Assert.True(launch.x < -15f && launch.y > 15f, $"{launch}");
             Assert.False(shot.IsCatchable);
+        }
+
+        // ── Portals ───────────────────────────────────────────────────────────
+
+        [Fact]
+        public void ShotsGoInAtOnePortalAndComeOutAtItsExitAlongItsFacingWithoutBeingTakenBackIn()
+        {
+            ProjectilePortal a = null, b = null;
+            EngineLoop.Build(() =>
+            {
+                TestWorld.AudioManager(clipSeconds: 5f);
+                a = TestWorld.TriggerBox<ProjectilePortal>(new Vector3(6f, 0f, 0f), new Vector3(1f, 4f, 4f));
+                b = TestWorld.TriggerBox<ProjectilePortal>(new Vector3(-20f, 10f, 0f), new Vector3(1f, 4f, 4f));
+                b.transform.rotation = Quaternion.Euler(0f, 0f, 90f);   // B faces up
+                TestWorld.Set(a, "exitPortal", b);
+                TestWorld.Set(b, "exitPortal", a);
+            });
+            var turretShot = new GameObject("PlantBullet").AddComponent<TurretProjectile>();
+            turretShot.transform.position = new Vector3(0f, 1f, 0f);
+            turretShot.Initialize(Vector2.right, 10f);
+            var shot = TestWorld.Projectile(new Vector3(0f, -1f, 0f)).GetComponent<Projectile>();
+            shot.Launch(Vector2.right, 6f);
+
+            EngineLoop.Run(1.2f);
+
+            // The turret shot comes out as a copy, the character's shot itself; both fly up from B,
+            // which (linked back to A) does not take them straight back in.
+            Assert.True(turretShot == null);
+            var copy = Assert.Single(Object.FindObjectsByType<TurretProjectile>(FindObjectsSortMode.None));
+            float copyY = copy.transform.position.y, shotY = shot.transform.position.y;
+            Vector3 v = shot.GetComponent<Rigidbody>().linearVelocity;
+            Assert.True(v == new Vector3(0f, 6f, 0f), $"{v}");
+            Assert.Equal(new[] { "projectilePortal", "projectilePortal" }, TestWorld.PlayingClips().Where(c => c == "projectilePortal"));
+            EngineLoop.Run(0.5f);
+            Assert.Equal(-20f, copy.transform.position.x, 2);
+            Assert.Equal(5f, copy.transform.position.y - copyY, 1);
+            Assert.Equal(-20f, shot.transform.position.x, 2);
+            Assert.Equal(3f, shot.transform.position.y - shotY, 1);
         }
 
         // ── Turrets ───────────────────────────────────────────────────────────
