@@ -286,7 +286,7 @@ public class CameraCullingTests
     }
 
     [Fact]
-    public void DepthLayerController_BlursEveryChildSpriteAndClampsNewValues()
+    public void DepthLayerController_BlursEveryChildSpriteAlsoOnesAddedLaterAndClampsNewValues()
     {
         DepthLayerController layer = null; SpriteRenderer hill = null, cloud = null;
         EngineLoop.Build(() =>
@@ -302,16 +302,19 @@ public class CameraCullingTests
         Assert.Equal(2f, TestWorld.Block(cloud).GetFloat("_BlurQuality"));
         layer.BlurRadius = 50f;
         Assert.Equal(20f, TestWorld.Block(cloud).GetFloat("_BlurRadius"));
+        var tree = TestWorld.Sprite("Tree");                // added at run time
+        tree.transform.SetParent(layer.transform);
+        Assert.Equal(20f, TestWorld.Block(tree).GetFloat("_BlurRadius"));
     }
 
     [Fact]
-    public void TargetedSpriteMask_GivesItsSpriteAUniqueOrderAndMasksOnlyThatOrder()
+    public void TargetedSpriteMask_GivesItsSpriteAUniqueOrderMasksOnlyThatOrderAndFollowsANewParent()
     {
-        SpriteRenderer target = null; TargetedSpriteMask targeted = null;
+        SpriteRenderer target = null, other = null; TargetedSpriteMask targeted = null;
         EngineLoop.Build(() =>
         {
             target = TestWorld.Sprite("Character");
-            TestWorld.Sprite("Other character");
+            other = TestWorld.Sprite("Other character");
             var go = new GameObject("Mask");
             go.transform.SetParent(target.transform);
             targeted = go.AddComponent<TargetedSpriteMask>();
@@ -319,8 +322,10 @@ public class CameraCullingTests
         var mask = targeted.GetComponent<SpriteMask>();
         Assert.Equal((10000, true, 10000, 10000),
             (target.sortingOrder, mask.isCustomRangeActive, mask.frontSortingOrder, mask.backSortingOrder));
+        targeted.transform.SetParent(other.transform);      // re-parented: it masks its new sprite only
+        Assert.Equal((0, 10000, 10000), (target.sortingOrder, other.sortingOrder, mask.frontSortingOrder));
         targeted.enabled = false;
-        Assert.Equal(0, target.sortingOrder);
+        Assert.Equal(0, other.sortingOrder);
     }
 
     [Fact]

@@ -97,6 +97,7 @@ namespace UnityEngine
         {
             if (parent == m_Parent || (parent != null && parent.IsChildOf(this))) return;
             bool wasActive = gameObject.activeInHierarchy;
+            var oldParent = m_Parent;
             Vector3 pos = position, scale = lossyScale;
             Quaternion rot = rotation;
             if (m_Parent != null) { m_Parent.m_Children.Remove(this); if (parent == null) gameObject.m_Scene = m_Parent.root.gameObject.m_Scene; }
@@ -110,6 +111,10 @@ namespace UnityEngine
                 m_LocalScale = Divide(scale, ps);
             }
             if (wasActive != gameObject.activeInHierarchy) gameObject.RefreshSubtree();
+            // As Unity does: the moved subtree's behaviours hear of the new parent, the old and new parents' of their children.
+            foreach (var mb in GetComponentsInChildren<MonoBehaviour>()) if (mb.m_On) mb.CallMessage("OnTransformParentChanged");
+            foreach (var p in new[] { oldParent, parent })
+                if (p != null) foreach (var mb in p.GetComponents<MonoBehaviour>()) if (mb.m_On) mb.CallMessage("OnTransformChildrenChanged");
         }
 
         public Transform Find(string n)
