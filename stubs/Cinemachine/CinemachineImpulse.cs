@@ -1,4 +1,4 @@
-// Stand-in for Cinemachine 3's impulses: sources record each impulse; listeners shake their camera with it.
+// Stand-in for Cinemachine 3's impulses: sources record each impulse; listeners shake their camera with those on their channels.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -7,7 +7,6 @@ namespace Unity.Cinemachine
     public class CinemachineImpulseDefinition
     {
         public int ImpulseChannel = 1;
-        public float ImpulseDuration = 0.2f;
     }
 
     public struct RecordedImpulse
@@ -16,7 +15,6 @@ namespace Unity.Cinemachine
         public Vector3 Velocity;
         public int Channel;
         public float Time;
-        public float Duration;
     }
 
     public class CinemachineImpulseSource : MonoBehaviour
@@ -34,14 +32,18 @@ namespace Unity.Cinemachine
             s_Recorded.Add(new RecordedImpulse
             {
                 Position = transform.position, Velocity = velocity, Channel = ImpulseDefinition.ImpulseChannel,
-                Time = Time.time, Duration = ImpulseDefinition.ImpulseDuration
+                Time = Time.time
             });
         }
     }
 
-    // Adds each running impulse to the camera position at the Noise stage, fading linearly over its duration.
+    // Adds each running impulse on its channels (a bit mask, as ImpulseChannel is) to the camera position at the
+    // Noise stage, fading linearly over 0.2 s.
     public class CinemachineImpulseListener : CinemachineExtension
     {
+        const float Duration = 0.2f;
+        public int ChannelMask = 1;
+
         protected override void PostPipelineStageCallback(CinemachineVirtualCameraBase vcam, CinemachineCore.Stage stage, ref CameraState state, float deltaTime)
         {
             if (stage != CinemachineCore.Stage.Noise) return;
@@ -50,7 +52,7 @@ namespace Unity.Cinemachine
             {
                 float age = Time.time - all[i].Time;
                 if (age > 10f) break;
-                if (age >= 0f && age < all[i].Duration) state.PositionCorrection += all[i].Velocity * (1f - age / all[i].Duration);
+                if (age >= 0f && age < Duration && (all[i].Channel & ChannelMask) != 0) state.PositionCorrection += all[i].Velocity * (1f - age / Duration);
             }
         }
     }

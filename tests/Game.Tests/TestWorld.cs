@@ -151,8 +151,9 @@ namespace Game.Tests
 
         /// <summary>
         /// The split-screen camera rig: per half a Camera with a CinemachineBrain ("Top/Bottom Split
-        /// Screen Brain") and a CinemachineCamera with a position composer, joined by a
-        /// DividedCameraManager that follows the given characters. Call inside EngineLoop.Build.
+        /// Screen Brain") and a CinemachineCamera with a position composer and an impulse listener on the
+        /// half's channel (1 top, 2 bottom), joined by a DividedCameraManager that follows the given
+        /// characters. Call inside EngineLoop.Build.
         /// </summary>
         public static DividedCameraManager SplitScreen(Transform top, Transform bottom)
         {
@@ -163,6 +164,7 @@ namespace Game.Tests
                 physical.gameObject.AddComponent<CinemachineBrain>();
                 var vcam = new GameObject($"{half}VirtualCamera").AddComponent<CinemachineCamera>();
                 vcam.gameObject.AddComponent<CinemachinePositionComposer>();
+                vcam.gameObject.AddComponent<CinemachineImpulseListener>().ChannelMask = half == "Top" ? 1 : 2;
                 Set(manager, half == "Top" ? "topPhysicalCamera" : "bottomPhysicalCamera", physical);
                 Set(manager, half == "Top" ? "topVirtualCamera" : "bottomVirtualCamera", vcam);
                 Set(manager, half == "Top" ? "topCharacter" : "bottomCharacter", character);

@@ -24,7 +24,7 @@ namespace Game.Tests
 
         /// <summary>
         /// A level as it holds the stone: both characters with their abilities locked (the top one rigged,
-        /// with LumoAnimator), a sand wall to the bottom one's right, the cinematic, the popup (unless left out), and a stone
+        /// with LumoAnimator), a sand wall to the bottom one's right, the cinematic with its shake source, the popup (unless left out), and a stone
         /// for <paramref name="type"/> at StoneX on the given character's ground.
         /// </summary>
         private static World Scene(Ability type, bool onBottom, bool popup = true)
@@ -47,6 +47,7 @@ namespace Game.Tests
                 TestWorld.SandWall(new Vector3(6f, -8f, 0f), new Vector3(10f, 4f, 2f));   // x 1–11
 
                 w.Cinematic = new GameObject("AbilityUnlockCinematic").AddComponent<AbilityUnlockCinematic>();
+                w.Cinematic.gameObject.AddComponent<Unity.Cinemachine.CinemachineImpulseSource>();
                 if (popup) w.Popup = TestWorld.AbilityPopup(w.Top, w.Bottom);
                 var stone = new GameObject("AbilityStone").AddComponent<AbilityUnlockStone>();
                 stone.transform.position = new Vector3(StoneX, onBottom ? -10f : 0f, 0f);
@@ -208,6 +209,26 @@ namespace Game.Tests
             Assert.True(top.inputEnabled);
             Assert.Equal(0f, top.transform.position.y, 2);
             Assert.Empty(EngineLoop.Exceptions);
+        }
+
+        [Fact]
+        public void TheTopCharactersUnlockShakesOnlyTheTopHalf()
+        {
+            World w = Scene(Ability.DoubleJump, onBottom: false);
+            EngineLoop.Build(() => TestWorld.SplitScreen(w.Top.transform, w.Bottom.transform));
+            Transform top = GameObject.Find("Top Split Screen Brain").transform, bottom = GameObject.Find("Bottom Split Screen Brain").transform;
+            Put(w.Top, StoneX);
+            TestWorld.Tap("e");
+            EngineLoop.Run(0.6f + 4.4f);                 // to the curl, where the shake starts
+            float topShake = 0f, bottomShake = 0f;
+            for (int i = 0; i < 120; i++)
+            {
+                EngineLoop.Step();
+                topShake = Mathf.Max(topShake, Mathf.Abs(top.position.x - StoneX));
+                bottomShake = Mathf.Max(bottomShake, Mathf.Abs(bottom.position.x));
+            }
+            Assert.True(topShake > 0.05f);
+            Assert.Equal(0f, bottomShake);
         }
 
         [Fact]
