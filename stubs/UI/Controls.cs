@@ -1,4 +1,5 @@
-// Stand-in for Unity's UGUI controls: Button (onClick) and Slider (clamped value, onValueChanged on change).
+// Stand-in for Unity's UGUI controls: Button (onClick) and Slider (clamped value, onValueChanged on change, set
+// by the pointer).
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
 
@@ -17,7 +18,7 @@ namespace UnityEngine.UI
         protected internal override void OnAfterClone() { base.OnAfterClone(); onClick = new ButtonClickedEvent(); }
     }
 
-    public class Slider : MonoBehaviour
+    public class Slider : MonoBehaviour, IPointerDownHandler, IDragHandler
     {
         public class SliderEvent : UnityEvent<float> { }
 
@@ -27,6 +28,14 @@ namespace UnityEngine.UI
         public float minValue { get => m_MinValue; set { if (m_MinValue == value) return; m_MinValue = value; Set(m_Value); } }
         public float maxValue { get => m_MaxValue; set { if (m_MaxValue == value) return; m_MaxValue = value; Set(m_Value); } }
         public float value { get => m_Value; set => Set(value); }
+
+        // A press or drag sets the value from the pointer's place along the slider, left to right.
+        public virtual void OnPointerDown(PointerEventData eventData) => OnDrag(eventData);
+        public virtual void OnDrag(PointerEventData eventData)
+        {
+            var r = EventSystem.ScreenRect((RectTransform)transform);
+            Set(Mathf.Lerp(m_MinValue, m_MaxValue, Mathf.InverseLerp(r.x, r.x + r.width, eventData.position.x)));
+        }
 
         void Set(float input)
         {

@@ -1,5 +1,5 @@
 // Stand-in for Unity's UnityEngine.EventSystems: the pointer handler interfaces and their event data, and an
-// EventSystem that, each Update, raycasts the mouse against the screen-space UI and sends the pointer events.
+// EventSystem that, each Update, raycasts the mouse against the screen-space UI and sends the pointer and drag events.
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine.InputSystem;
@@ -9,7 +9,8 @@ namespace UnityEngine.EventSystems
 {
     public class EventSystem : MonoBehaviour
     {
-        GameObject m_Hovered, m_Pressed;
+        GameObject m_Hovered, m_Pressed, m_Dragged;
+        Vector2 m_LastPosition;
 
         void Update()
         {
@@ -26,8 +27,12 @@ namespace UnityEngine.EventSystems
             if (mouse.leftButton.wasPressedThisFrame)
             {
                 m_Pressed = Handler<IPointerClickHandler>(hit) != null ? hit : null;
+                m_Dragged = hit;
                 Send<IPointerDownHandler>(hit, h => h.OnPointerDown(data));
             }
+            // A pointer moved while held drags what it pressed.
+            else if (mouse.leftButton.isPressed && !data.position.Equals(m_LastPosition)) Send<IDragHandler>(m_Dragged, h => h.OnDrag(data));
+            m_LastPosition = data.position;
             if (mouse.leftButton.wasReleasedThisFrame)
             {
                 Send<IPointerUpHandler>(hit, h => h.OnPointerUp(data));
@@ -97,4 +102,5 @@ namespace UnityEngine.EventSystems
     public interface IPointerDownHandler { void OnPointerDown(PointerEventData eventData); }
     public interface IPointerUpHandler { void OnPointerUp(PointerEventData eventData); }
     public interface IPointerClickHandler { void OnPointerClick(PointerEventData eventData); }
+    public interface IDragHandler { void OnDrag(PointerEventData eventData); }
 }

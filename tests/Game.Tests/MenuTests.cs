@@ -22,11 +22,11 @@ namespace Game.Tests
 
         private static readonly Color Hovered = new Color(1f, 0.6f, 0.12f, 1f);
 
-        /// <summary>Puts the mouse over the centre of the named UI element.</summary>
-        private static void Point(string name)
+        /// <summary>Puts the mouse over the named UI element, at its middle unless <paramref name="along"/> says how far from its left.</summary>
+        private static void Point(string name, float along = 0.5f)
         {
             Rect r = EventSystem.ScreenRect((RectTransform)GameObject.Find(name).transform);
-            InputHost.SetMousePosition(new Vector2(r.x + r.width * 0.5f, r.y + r.height * 0.5f));
+            InputHost.SetMousePosition(new Vector2(r.x + r.width * along, r.y + r.height * 0.5f));
             EngineLoop.Step();
         }
 
@@ -101,12 +101,12 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void TheMenuVolumeSliderSetsTheMasterVolume()
+        public void AClickOnTheMenuVolumeSliderSetsTheMasterVolume()
         {
-            SceneManager.LoadScene(GameScenes.MainMenu);
-            EngineLoop.Run(0.2f);
-            GameObject.Find("VolumeSlider").GetComponent<Slider>().value = 0.3f;
-            Assert.Equal(0.3f, GameAudioManager.Instance.MasterVolume);
+            OpenMainMenu();
+            Point("VolumeSlider", 0.3f);
+            TestWorld.Tap("<Mouse>/leftButton");
+            Assert.Equal(0.3f, GameAudioManager.Instance.MasterVolume, 4);
         }
 
         // ── Pause menu ────────────────────────────────────────────────────────
