@@ -153,23 +153,9 @@ namespace Game.Tests
         [Fact]
         public void CircularRevealOpensAHalfThroughItsShaderAndFallsBackToAFadeWithoutIt()
         {
+            // The shipped shader in Resources: the half opens through the reveal material.
             ScreenFader fader = null;
             EngineLoop.Build(() => fader = new GameObject("ScreenFader").AddComponent<ScreenFader>());
-            Image bot = GameObject.Find("FadePanel_Bot").GetComponent<Image>();
-            fader.StartCoroutine(fader.CircularRevealHalf(false, 0.5f, new Vector2(0.5f, 0.5f)));
-            EngineLoop.Run(0.25f);
-            Assert.InRange(bot.color.a, 0.3f, 0.7f);      // no shader shipped: a plain fade
-            EngineLoop.Run(0.3f);
-            Assert.Equal(0f, bot.color.a);
-
-            // With the shader in Resources, the half opens through the reveal material instead.
-            EngineLoop.Reset();
-            string dir = Path.Combine(System.AppContext.BaseDirectory, "Resources", "Shaders");
-            string file = Path.Combine(dir, "CircularReveal.shader");
-            Directory.CreateDirectory(dir);
-            File.WriteAllText(file, "");
-            try { EngineLoop.Build(() => fader = new GameObject("ScreenFader").AddComponent<ScreenFader>()); }
-            finally { File.Delete(file); }
             Image top = GameObject.Find("FadePanel_Top").GetComponent<Image>();
             top.color = Color.black;
             fader.StartCoroutine(fader.CircularRevealHalf(true, 0.5f, new Vector2(0.5f, 0.5f)));
@@ -181,6 +167,19 @@ namespace Game.Tests
             Assert.InRange(midway, 0.1f, reveal.material.GetFloat("_Progress") - 0.1f);
             EngineLoop.Step(2);
             Assert.False(reveal.gameObject.activeSelf);
+
+            // Without it, a plain fade.
+            EngineLoop.Reset();
+            string file = Path.Combine(System.AppContext.BaseDirectory, "Resources", "Shaders", "CircularReveal.shader");
+            File.Move(file, file + ".off");
+            try { EngineLoop.Build(() => fader = new GameObject("ScreenFader").AddComponent<ScreenFader>()); }
+            finally { File.Move(file + ".off", file); }
+            Image bot = GameObject.Find("FadePanel_Bot").GetComponent<Image>();
+            fader.StartCoroutine(fader.CircularRevealHalf(false, 0.5f, new Vector2(0.5f, 0.5f)));
+            EngineLoop.Run(0.25f);
+            Assert.InRange(bot.color.a, 0.3f, 0.7f);
+            EngineLoop.Run(0.3f);
+            Assert.Equal(0f, bot.color.a);
         }
 
         [Fact]

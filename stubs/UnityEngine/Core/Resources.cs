@@ -1,5 +1,5 @@
-// Stand-in for Unity's Resources: finds only what the project ships under a Resources folder (nothing
-// yet: missing art is a blank placeholder of the asked type when a file of that name is there, else null).
+// Stand-in for Unity's Resources: finds only what the project ships under a Resources folder (src/Resources, copied
+// beside the program): the art is a blank placeholder of the asked type when a file of that name is there, else null.
 using System;
 using System.IO;
 using System.Linq;
