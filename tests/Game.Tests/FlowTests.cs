@@ -61,7 +61,7 @@ namespace Game.Tests
             LevelExit top = null, bottom = null;
             EngineLoop.Build(() =>
             {
-                top = Zone<LevelExit>(new Vector3(-10f, 1f, 0f));          // around Divided Black
+                top = Zone<LevelExit>(new Vector3(-10f, 3f, 0f));          // around Divided Black
                 bottom = Zone<LevelExit>(new Vector3(10f, -19f, 0f));      // away from Divided White
                 TestWorld.Set(top, "partnerExits", new[] { bottom });
                 TestWorld.Set(bottom, "partnerExits", new[] { top });
@@ -87,16 +87,16 @@ namespace Game.Tests
             EngineLoop.Run(1f);
             EngineLoop.Build(() =>
             {
-                Zone<LevelExitTrigger>(new Vector3(20f, 1f, 0f));
+                Zone<LevelExitTrigger>(new Vector3(20f, 3f, 0f));
                 var crate = new GameObject("Crate");
-                crate.transform.position = new Vector3(20f, 4f, 0f);
+                crate.transform.position = new Vector3(20f, 6f, 0f);
                 crate.AddComponent<BoxCollider>();
                 crate.AddComponent<Rigidbody>();
             });
             EngineLoop.Run(1f);
             Assert.Equal(0f, Overlay);
 
-            GameObject.Find("Divided Black").transform.position = new Vector3(20f, 0f, 0f);
+            GameObject.Find("Divided Black").transform.position = new Vector3(20f, 2f, 0f);
             EngineLoop.Run(1.2f);
             Assert.Equal(GameScenes.MainMenu, TestWorld.ActiveScene);
         }

@@ -164,7 +164,7 @@ namespace Game.Tests
         {
             Transform black = OpenLevel();
             Transform white = GameObject.Find("Divided White").transform;
-            black.position = new Vector3(15f, 0f, 0f);
+            black.position = new Vector3(15f, 2f, 0f);
             white.position = new Vector3(15f, -20f, 0f);
             EngineLoop.Run(0.2f);
             TestWorld.Tap("escape");
