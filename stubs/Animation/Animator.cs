@@ -3,8 +3,6 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum AnimatorUpdateMode { Normal, Fixed, UnscaledTime }
-
     public class AnimationClip : Object
     {
         // Host-set clip length in seconds (Unity reads it from the asset).
@@ -47,7 +45,6 @@ namespace UnityEngine
         float m_TransitionLeft;
 
         public float speed { get; set; } = 1f;
-        public AnimatorUpdateMode updateMode { get; set; }
         public int layerCount => 1;
         public RuntimeAnimatorController runtimeAnimatorController
         {
@@ -132,7 +129,7 @@ namespace UnityEngine
 
         void IEngineTick.EngineTick()
         {
-            float dt = (updateMode == AnimatorUpdateMode.UnscaledTime ? Time.unscaledDeltaTime : Time.deltaTime) * speed;
+            float dt = Time.deltaTime * speed;
             m_Current.time += dt;
             if (!m_Next.HasValue) return;
             var next = m_Next.Value;

@@ -28,7 +28,6 @@ namespace UnityEngine
     {
         public AudioClip clip { get; set; }
         public float volume { get; set; } = 1f;
-        public float pitch { get; set; } = 1f;
         public bool loop { get; set; }
         public float spatialBlend { get; set; }
         public float minDistance { get; set; } = 1f;
@@ -63,12 +62,12 @@ namespace UnityEngine
 
         public void Stop() { m_AwakePending = false; Halt(); }
 
-        // Audio runs on real time (not Time.timeScale), at the pitch rate; a listener pause holds it unless ignored.
+        // Audio runs on real time (not Time.timeScale); a listener pause holds it unless ignored.
         void IEngineTick.EngineTick()
         {
             if (m_AwakePending) { m_AwakePending = false; if (playOnAwake && clip != null) Play(); }
             if (AudioListener.pause && !ignoreListenerPause) return;
-            float dt = Time.unscaledDeltaTime * Mathf.Abs(pitch);
+            float dt = Time.unscaledDeltaTime;
             if (!m_Playing) return;
             if (clip == null) { m_Playing = false; return; }
             time += dt;

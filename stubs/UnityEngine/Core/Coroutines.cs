@@ -13,7 +13,6 @@ namespace UnityEngine
         public WaitForSeconds(float seconds) { m_Seconds = seconds; }
     }
     public sealed class WaitForEndOfFrame : YieldInstruction { }
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
 
     public abstract class CustomYieldInstruction : IEnumerator
     {
@@ -42,8 +41,7 @@ namespace UnityEngine
         public bool isDone => m_Done;
         public float progress => m_Done ? 1f : m_Progress;
         public bool allowSceneActivation { get; set; } = true;
-        public event Action<AsyncOperation> completed;
-        internal void Complete() { m_Done = true; m_Progress = 1f; completed?.Invoke(this); }
+        internal void Complete() { m_Done = true; m_Progress = 1f; }
     }
 
     public sealed class Coroutine : YieldInstruction
@@ -66,7 +64,6 @@ namespace UnityEngine
             switch (m_Wait)
             {
                 case WaitForEndOfFrame _: return phase == EngineLoop.Phase.EndOfFrame;
-                case WaitForFixedUpdate _: return phase == EngineLoop.Phase.Fixed;
                 case var _ when phase != EngineLoop.Phase.Update: return false;
                 case null: return Time.frameCount > m_YieldFrame;
                 case WaitForSeconds _: return Time.frameCount > m_YieldFrame && Time.time >= m_WaitUntil;

@@ -7,7 +7,7 @@ namespace UnityEngine
 {
     public static class EngineLoop
     {
-        internal enum Phase { Update, Fixed, EndOfFrame }
+        internal enum Phase { Update, EndOfFrame }
 
         // ── Host settings ───────────────────────────────────────
         public static float FrameTime = 1f / 60f;
@@ -73,7 +73,6 @@ namespace UnityEngine
                 Time.AdvanceFixed();
                 Broadcast("FixedUpdate");
                 Physics.FixedStep(Time.fixedDeltaTime);
-                RunRoutines(Phase.Fixed);
                 InFixed = false;
             }
             Broadcast("Update");

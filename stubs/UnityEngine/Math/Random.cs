@@ -1,4 +1,4 @@
-// Stand-in for Unity's Random: a seedable System.Random-backed generator.
+// Stand-in for Unity's Random: a System.Random-backed generator, reseeded by EngineLoop.Reset.
 using System;
 
 namespace UnityEngine
@@ -7,8 +7,7 @@ namespace UnityEngine
     {
         static System.Random _rng = new System.Random(0);
 
-        public static void InitState(int seed) => _rng = new System.Random(seed);
-        internal static void ResetState() => InitState(0);
+        internal static void ResetState() => _rng = new System.Random(0);
 
         public static float value => (float)(_rng.Next(0, 16777217) / 16777216.0);
 

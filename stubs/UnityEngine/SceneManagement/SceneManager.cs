@@ -31,7 +31,6 @@ namespace UnityEngine.SceneManagement
         static readonly SceneData s_DontDestroy = new SceneData { name = "DontDestroyOnLoad", buildIndex = -1, loaded = true };
 
         public static event Action<Scene, LoadSceneMode> sceneLoaded;
-        public static event Action<Scene> sceneUnloaded;
 
         // ── Host API ────────────────────────────────────────────
         public static void SetBuildScenes(params string[] names) { s_Build.Clear(); s_Build.AddRange(names); }
@@ -82,7 +81,6 @@ namespace UnityEngine.SceneManagement
             s_Loaded.Remove(data);
             data.loaded = false;
             if (s_Active == data) s_Active = s_Loaded.FirstOrDefault();
-            sceneUnloaded?.Invoke(new Scene { m_Data = data });
             var op = new AsyncOperation();
             op.Complete();
             return op;
@@ -110,7 +108,7 @@ namespace UnityEngine.SceneManagement
         internal static void ResetState()
         {
             s_Loaded.Clear(); s_Pending.Clear(); s_Active = null; s_Building = null;
-            sceneLoaded = null; sceneUnloaded = null;
+            sceneLoaded = null;
         }
     }
 }
