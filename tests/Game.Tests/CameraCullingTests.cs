@@ -287,7 +287,7 @@ public class CameraCullingTests
     }
 
     [Fact]
-    public void DepthLayerController_BlursEveryChildSpriteAndClampsNewValues()
+    public void DepthLayerController_BlursEveryChildSpriteAlsoOnesAddedLaterAndClampsNewValues()
     {
         DepthLayerController layer = null; SpriteRenderer hill = null, cloud = null;
         EngineLoop.Build(() =>
@@ -303,16 +303,19 @@ public class CameraCullingTests
         Assert.Equal(2f, TestWorld.Block(cloud).GetFloat("_BlurQuality"));
         layer.BlurRadius = 50f;
         Assert.Equal(20f, TestWorld.Block(cloud).GetFloat("_BlurRadius"));
+        var tree = TestWorld.Sprite("Tree");                // added at run time
+        tree.transform.SetParent(layer.transform);
+        Assert.Equal(20f, TestWorld.Block(tree).GetFloat("_BlurRadius"));
     }
 
     [Fact]
-    public void TargetedSpriteMask_GivesItsSpriteAUniqueOrderAndMasksOnlyThatOrder()
+    public void TargetedSpriteMask_GivesItsSpriteAUniqueOrderMasksOnlyThatOrderAndFollowsANewParentOrOrder()
     {
-        SpriteRenderer target = null; TargetedSpriteMask targeted = null;
+        SpriteRenderer target = null, other = null; TargetedSpriteMask targeted = null;
         EngineLoop.Build(() =>
         {
             target = TestWorld.Sprite("Character");
-            TestWorld.Sprite("Other character");
+            other = TestWorld.Sprite("Other character");
             var go = new GameObject("Mask");
             go.transform.SetParent(target.transform);
             targeted = go.AddComponent<TargetedSpriteMask>();
@@ -320,12 +323,14 @@ public class CameraCullingTests
         var mask = targeted.GetComponent<SpriteMask>();
         Assert.Equal((10000, true, 10000, 10000),
             (target.sortingOrder, mask.isCustomRangeActive, mask.frontSortingOrder, mask.backSortingOrder));
-        target.sortingOrder = 10007;
-        target.sortingLayerID = 3;
+        targeted.transform.SetParent(other.transform);      // re-parented: it masks its new sprite only
+        Assert.Equal((0, 10000, 10000), (target.sortingOrder, other.sortingOrder, mask.frontSortingOrder));
+        other.sortingOrder = 10007;
+        other.sortingLayerID = 3;
         EngineLoop.Step();
-        Assert.Equal((10007, 3), (mask.backSortingOrder, mask.frontSortingLayerID));   // follows the target's change
+        Assert.Equal((10007, 3), (mask.backSortingOrder, mask.frontSortingLayerID));   // follows its sprite's change
         targeted.enabled = false;
-        Assert.Equal(0, target.sortingOrder);
+        Assert.Equal(0, other.sortingOrder);
     }
 
     [Fact]

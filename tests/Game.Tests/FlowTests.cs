@@ -79,7 +79,7 @@ namespace Game.Tests
             LevelExit top = null, bottom = null;
             EngineLoop.Build(() =>
             {
-                top = Zone<LevelExit>(new Vector3(-10f, 1f, 0f));          // around Divided Black
+                top = Zone<LevelExit>(new Vector3(-10f, 3f, 0f));          // around Divided Black
                 bottom = Zone<LevelExit>(new Vector3(10f, -19f, 0f));      // away from Divided White
                 TestWorld.Set(top, "partnerExits", new[] { bottom });
                 TestWorld.Set(bottom, "partnerExits", new[] { top });
@@ -105,16 +105,16 @@ namespace Game.Tests
             EngineLoop.Run(1f);
             EngineLoop.Build(() =>
             {
-                Zone<LevelExitTrigger>(new Vector3(20f, 1f, 0f));
+                Zone<LevelExitTrigger>(new Vector3(20f, 3f, 0f));
                 var crate = new GameObject("Crate");
-                crate.transform.position = new Vector3(20f, 4f, 0f);
+                crate.transform.position = new Vector3(20f, 6f, 0f);
                 crate.AddComponent<BoxCollider>();
                 crate.AddComponent<Rigidbody>();
             });
             EngineLoop.Run(1f);
             Assert.Equal(0f, Overlay);
 
-            GameObject.Find("Divided Black").transform.position = new Vector3(20f, 0f, 0f);
+            GameObject.Find("Divided Black").transform.position = new Vector3(20f, 2f, 0f);
             EngineLoop.Run(1.2f);
             Assert.Equal(GameScenes.MainMenu, TestWorld.ActiveScene);
         }
@@ -171,23 +171,9 @@ namespace Game.Tests
         [Fact]
         public void CircularRevealOpensAHalfThroughItsShaderAndFallsBackToAFadeWithoutIt()
         {
+            // The shipped shader in Resources: the half opens through the reveal material.
             ScreenFader fader = null;
             EngineLoop.Build(() => fader = new GameObject("ScreenFader").AddComponent<ScreenFader>());
-            Image bot = GameObject.Find("FadePanel_Bot").GetComponent<Image>();
-            fader.StartCoroutine(fader.CircularRevealHalf(false, 0.5f, new Vector2(0.5f, 0.5f)));
-            EngineLoop.Run(0.25f);
-            Assert.InRange(bot.color.a, 0.3f, 0.7f);      // no shader shipped: a plain fade
-            EngineLoop.Run(0.3f);
-            Assert.Equal(0f, bot.color.a);
-
-            // With the shader in Resources, the half opens through the reveal material instead.
-            EngineLoop.Reset();
-            string dir = Path.Combine(System.AppContext.BaseDirectory, "Resources", "Shaders");
-            string file = Path.Combine(dir, "CircularReveal.shader");
-            Directory.CreateDirectory(dir);
-            File.WriteAllText(file, "");
-            try { EngineLoop.Build(() => fader = new GameObject("ScreenFader").AddComponent<ScreenFader>()); }
-            finally { File.Delete(file); }
             Image top = GameObject.Find("FadePanel_Top").GetComponent<Image>();
             top.color = Color.black;
             fader.StartCoroutine(fader.CircularRevealHalf(true, 0.5f, new Vector2(0.5f, 0.5f)));
@@ -199,6 +185,19 @@ namespace Game.Tests
             Assert.InRange(midway, 0.1f, reveal.material.GetFloat("_Progress") - 0.1f);
             EngineLoop.Step(2);
             Assert.False(reveal.gameObject.activeSelf);
+
+            // Without it, a plain fade.
+            EngineLoop.Reset();
+            string file = Path.Combine(System.AppContext.BaseDirectory, "Resources", "Shaders", "CircularReveal.shader");
+            File.Move(file, file + ".off");
+            try { EngineLoop.Build(() => fader = new GameObject("ScreenFader").AddComponent<ScreenFader>()); }
+            finally { File.Move(file + ".off", file); }
+            Image bot = GameObject.Find("FadePanel_Bot").GetComponent<Image>();
+            fader.StartCoroutine(fader.CircularRevealHalf(false, 0.5f, new Vector2(0.5f, 0.5f)));
+            EngineLoop.Run(0.25f);
+            Assert.InRange(bot.color.a, 0.3f, 0.7f);
+            EngineLoop.Run(0.3f);
+            Assert.Equal(0f, bot.color.a);
         }
 
         [Fact]
