@@ -24,6 +24,7 @@ public static class Program
                 .Select(p => $"{p.name} ({p.transform.position.x.ToString("0.00", CultureInfo.InvariantCulture)}, {p.transform.position.y.ToString("0.00", CultureInfo.InvariantCulture)})");
             Console.WriteLine($"[{Time.unscaledTime.ToString("0.0", CultureInfo.InvariantCulture)}s] scene: {SceneManager.GetActiveScene().name}" +
                               (Time.timeScale == 0f ? " (time stopped)" : "") +
+                              (GameAudioManager.Instance != null ? "; volume " + GameAudioManager.Instance.MasterVolume.ToString("0.00", CultureInfo.InvariantCulture) : "") +
                               (players.Any() ? "; " + string.Join("; ", players) : ""));
         }
         void RunFor(float seconds) { for (int i = 0, n = Mathf.Max(1, Mathf.RoundToInt(seconds * 60f)); i < n && !EngineLoop.QuitRequested; i++) Frame(); }

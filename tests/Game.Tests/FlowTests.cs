@@ -280,7 +280,9 @@ namespace Game.Tests
             EngineLoop.Run(3.1f);
             Assert.Equal(-9f, cam.position.y, 2);         // back down at White's
 
-            EngineLoop.Run(2.5f);
+            bool revealed = false;                        // the view opens by the circular reveal, not a fade
+            for (int i = 0; i < 150; i++) { EngineLoop.Step(); revealed |= GameObject.Find("RevealPanel_Bot") != null; }
+            Assert.True(revealed);
             Assert.False(cam.gameObject.activeSelf);
             Assert.Null(GameObject.Find("IntroCinematicCanvas"));
             InputHost.Press("d");
