@@ -86,6 +86,12 @@ public class SandWallHint : MonoBehaviour
         FindCharacters();
     }
 
+    private void OnDestroy()
+    {
+        // The shared arm material was created at runtime in BuildRenderers.
+        Destroy(_mat);
+    }
+
     private void Update()
     {
         // This search repeats every frame until both characters have been found.
@@ -183,15 +189,14 @@ public class SandWallHint : MonoBehaviour
         // The chevron always points DOWN (-up).
         // Tip sits tipOffset above the transform origin, arms spread at ±halfAngle.
         Vector3 up   = transform.up;
-        Vector3 down = -up;
         Vector3 tip  = transform.position + up * (tipOffset * pulse);
         // Z is forced to a fixed world value, so the tip sits in front of the scene regardless of
         // this object's own Z.
         tip.z        = HintZ;
 
-        // Each arm rotates the down direction by ±halfAngle around Z
-        Vector3 armLDir = RotateAroundZ(down,  halfRad) * arm;
-        Vector3 armRDir = RotateAroundZ(down, -halfRad) * arm;
+        // Each arm rotates the up direction by ±halfAngle around Z, so the arms rise from the tip
+        Vector3 armLDir = RotateAroundZ(up,  halfRad) * arm;
+        Vector3 armRDir = RotateAroundZ(up, -halfRad) * arm;
 
         Vector3 armLEnd = tip + armLDir; armLEnd.z = HintZ;
         Vector3 armREnd = tip + armRDir; armREnd.z = HintZ;

@@ -326,6 +326,7 @@ namespace Game.Tests
             EngineLoop.Run(1f);
             Assert.True(arm.enabled);
             Assert.True(arm.sharedMaterial.color.a > 0.9f);
+            Assert.True(arm.GetPosition(1).y > arm.GetPosition(0).y + 0.2f);   // the arm rises from the tip: the chevron points down
 
             TestWorld.Tap("leftShift");
             EngineLoop.Run(0.2f);
