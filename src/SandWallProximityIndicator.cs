@@ -138,10 +138,12 @@ public class SandWallProximityIndicator : MonoBehaviour
 
     private void OnDestroy()
     {
-        // The rings are child objects created at runtime, so they are removed together with this
-        // component.
+        // The rings and their materials are created at runtime, so they are removed together with
+        // this component.
         if (_outerRing != null) DestroyImmediate(_outerRing.gameObject);
         if (_innerRing != null) DestroyImmediate(_innerRing.gameObject);
+        Destroy(_outerMat);
+        Destroy(_innerMat);
     }
 
     private void Update()
@@ -441,8 +443,8 @@ public class SandWallProximityIndicator : MonoBehaviour
             float r = radius * (1f + wave);
 
             Vector3 pt = center + new Vector3(Mathf.Cos(theta) * r, Mathf.Sin(theta) * r, 0f);
-            // Z is set to the fixed world value, which replaces the Z carried by center.
-            pt.z = IndicatorZ;
+            // Z stays at the Z carried by center, IndicatorZ in front of this wall.
+            pt.z = center.z;
             lr.SetPosition(i, pt);
         }
 
