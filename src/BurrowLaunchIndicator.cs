@@ -63,7 +63,7 @@ public class BurrowLaunchIndicator : MonoBehaviour
     // Covers World Space UI (default 0–10) and all particle layers.
     private const int OverlayQueue = 4999;
 
-    private static readonly Collider[] _overlapBuf = new Collider[8];
+    private static Collider[] _overlapBuf = new Collider[8];
 
     [Header("References")]
     [Tooltip("DiggingAbility on the same character.")]
@@ -73,6 +73,13 @@ public class BurrowLaunchIndicator : MonoBehaviour
     {
         BuildRings();
         SetVisible(false);
+    }
+
+    void OnDestroy()
+    {
+        // Both materials were created at runtime in BuildRings.
+        Destroy(_outerMat);
+        Destroy(_innerMat);
     }
 
     void Update()
@@ -129,11 +136,18 @@ public class BurrowLaunchIndicator : MonoBehaviour
         // requirement.
         const float probeRadius = 8f;  // generous — covers any realistic wall distance
 
-        // Only the first 8 overlaps are returned. With more colliders nearby, the nearest wall may
-        // be missed.
+        // Only as many overlaps as the buffer holds are returned. A full buffer may have missed the
+        // nearest wall, so the buffer doubles and the query repeats until every overlap fits.
         int hitCount = Physics.OverlapSphereNonAlloc(
             transform.position, probeRadius, _overlapBuf, ~0,
             QueryTriggerInteraction.Collide);
+        while (hitCount == _overlapBuf.Length)
+        {
+            _overlapBuf = new Collider[_overlapBuf.Length * 2];
+            hitCount = Physics.OverlapSphereNonAlloc(
+                transform.position, probeRadius, _overlapBuf, ~0,
+                QueryTriggerInteraction.Collide);
+        }
 
         // Pick the DiggableWall nearest to the player centre.
         DiggableWall best    = null;
@@ -221,9 +235,9 @@ public class BurrowLaunchIndicator : MonoBehaviour
 
         Color c = launchColor;
         c.a = Mathf.Clamp01(alpha);
-        // Reading lr.material instantiates a per-renderer copy, so _outerMat and _innerMat are not
-        // the materials being tinted.
-        lr.material.color = c;
+        // The shared material is this ring's own _outerMat or _innerMat, so tinting it makes no
+        // per-renderer copy.
+        lr.sharedMaterial.color = c;
     }
 
     private void BuildRings()
