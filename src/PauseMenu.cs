@@ -5,7 +5,8 @@ using UnityEngine.InputSystem;
 
 /// <summary>
 /// Pause menu with a main panel and a volume slider.
-/// Attach to a persistent GameObject inside the pause menu Canvas.
+/// Attach to a persistent GameObject outside the pause menu Canvas (its parent, say): the
+/// canvas is deactivated while the menu is hidden, and this script would stop with it.
 ///
 /// Inspector Setup:
 ///   pauseMenuCanvas   — root <Canvas> GameObject
