@@ -240,8 +240,8 @@ public class AbilityUnlockPopup : MonoBehaviour
         if (isTop) _showingTop = true;
         else _showingBot = true;
 
-        // Dismiss state is shared by both halves and reset only when the first popup opens; a
-        // popup that arrives while the other is showing joins the same cycle.
+        // Dismiss state is shared by both halves. A popup that arrives while the other is showing
+        // joins the same cycle, but an earlier press or readiness does not carry over to it.
         _activeCount++;
         if (_activeCount == 1)
         {
@@ -250,6 +250,11 @@ public class AbilityUnlockPopup : MonoBehaviour
             _slotsReadyForDismiss = 0;
             SetMovementLocked(true);
             SetCanvasVisible(true);
+        }
+        else
+        {
+            _dismissRequested = false;
+            _canDismiss = false;
         }
 
         AbilityInfo info  = GetAbilityInfo(abilityType);
