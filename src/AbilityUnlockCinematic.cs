@@ -427,7 +427,7 @@ public class AbilityUnlockCinematic : MonoBehaviour
                 // just short of locT = 1.
                 character.transform.position = peakPos;
                 SetVcamFOV(closeUpCam, curlFOV);
-                shakeCoroutine = StartCoroutine(SustainedShake(shakeSource));
+                shakeCoroutine = StartCoroutine(SustainedShake(shakeSource, isTopCharacter ? 1 : 2));
             }
 
             // ----- PHASE 3: PRE-EXPLOSION POST-FX RAMP (curlStartTime → curlEndTime) -----
@@ -628,7 +628,8 @@ public class AbilityUnlockCinematic : MonoBehaviour
 
     // Fires an impulse on the given source at the configured interval until
     // stopped by the caller (via StopCoroutine before the explosion fires).
-    private IEnumerator SustainedShake(CinemachineImpulseSource source)
+    // The channel is set before each pulse, since both players may share one source.
+    private IEnumerator SustainedShake(CinemachineImpulseSource source, int channel)
     {
         while (true)
         {
@@ -640,6 +641,7 @@ public class AbilityUnlockCinematic : MonoBehaviour
                     UnityEngine.Random.Range(-1f, 1f),
                     UnityEngine.Random.Range(-0.5f, 0.5f),
                     0f).normalized * shakeStrength;
+                source.ImpulseDefinition.ImpulseChannel = channel;
                 source.GenerateImpulse(vel);
             }
 
