@@ -88,6 +88,9 @@ public class CharacterDeathEffect : MonoBehaviour
     // Flash Materials
     Material _deathFlashMat;
     Light    _flashLight;
+    // Created here when none is assigned, and removed in OnDestroy.
+    GameObject _generatedParticles;
+    Material   _particleMat;
     
     /// <summary>
     /// Caches components, resolves the mesh, builds per-instance fade materials, the flash
@@ -179,8 +182,9 @@ public class CharacterDeathEffect : MonoBehaviour
         {
             var partGo = new GameObject($"DeathParticles_{name}");
             // A generated particle object is not parented to the character and survives scene
-            // loads, so it outlives this component unless removed elsewhere.
+            // loads, so OnDestroy removes it with this component.
             DontDestroyOnLoad(partGo);
+            _generatedParticles = partGo;
             deathParticles = partGo.AddComponent<ParticleSystem>();
         }
         ConfigureDeathParticles();
@@ -209,7 +213,8 @@ public class CharacterDeathEffect : MonoBehaviour
 
     /// <summary>
     /// Only the runtime-created material copies are destroyed; the shared opaque materials belong
-    /// to the asset.
+    /// to the asset. The flash light (which may be detached) and a generated particle object go
+    /// too.
     /// </summary>
     void OnDestroy()
     {
@@ -218,6 +223,9 @@ public class CharacterDeathEffect : MonoBehaviour
                 if (m != null) Destroy(m);
 
         if (_deathFlashMat != null) Destroy(_deathFlashMat);
+        if (_particleMat != null) Destroy(_particleMat);
+        if (_flashLight != null) Destroy(_flashLight.gameObject);
+        if (_generatedParticles != null) Destroy(_generatedParticles);
     }
 
     // -------------------------------------------------------
@@ -669,6 +677,7 @@ public class CharacterDeathEffect : MonoBehaviour
             if (mat.HasProperty(BaseColorProp)) mat.SetColor(BaseColorProp, particleColor);
             mat.renderQueue = 3000;
             renderer.material = mat;
+            _particleMat = mat;
         }
 
         // Small sphere mesh — particles as soft glowing dots
