@@ -226,10 +226,10 @@ public class CharacterVFX : MonoBehaviour
 
     void OnLand(float impactSpeed)
     {
+        StopDoubleJumpLoop();
         // Uses a strict comparison, so an impact exactly at the threshold still spawns.
         if (impactSpeed < landVFXMinImpactSpeed) return;
         SpawnAtFeet(landVFX);
-        StopDoubleJumpLoop();
     }
 
     /// <summary>

@@ -212,6 +212,23 @@ namespace Game.Tests
             Assert.False(effect.vfxComponent.isPlaying);
         }
 
+        [Fact]
+        public void DoubleJumpLoopStopsOnALandingTooGentleForTheLandBurst()
+        {
+            Movement m = Character(c =>
+            {
+                var vfx = c.gameObject.AddComponent<CharacterVFX>();
+                TestWorld.Set(vfx, "landVFXMinImpactSpeed", 1000f);
+                TestWorld.Set(vfx, "doubleJumpLoopVFX", new CharacterVFX.VFXConfig { prefab = new GameObject("doubleJumpLoopVFX", typeof(ParticleSystem)) });
+            });
+            TestWorld.Tap("space");
+            EngineLoop.Run(0.3f);
+            TestWorld.Tap("space");
+            GameObject loop = Assert.Single(Clones("doubleJumpLoopVFX"));
+            TestWorld.RunUntilLanded(m);
+            Assert.True(loop.transform.parent == null && !loop.GetComponent<ParticleSystem>().isEmitting);
+        }
+
         // ── Particle effects ──────────────────────────────────────────────────
 
         [Fact]
