@@ -276,9 +276,10 @@ public class LumoCharacterAura : MonoBehaviour
         if (smr == null) return;
 
         // Bake current deformed pose (also captures blend shapes in a single call).
-        smr.BakeMesh(_bakedMesh, true);
+        smr.BakeMesh(_bakedMesh, false);
 
-        // BakeMesh returns vertices in the renderer's local coordinates.
+        // BakeMesh returns vertices in the renderer's local coordinates, unscaled, so
+        // TransformPoint applies the renderer's scale once.
         // Transform to world space so the Initialize block receives absolute positions.
         Vector3[] verts = _bakedMesh.vertices;
         Transform mbt   = smr.transform;

@@ -213,6 +213,26 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void AuraMeshSitsOnAScaledBodyInWorldSpace()
+        {
+            SkinnedMeshRenderer body = null;
+            LumoCharacterAura aura = null;
+            Character(c =>
+            {
+                var effect = c.gameObject.AddComponent<CharacterEffect>();
+                effect.meshRenderer = body = TestWorld.Body(c);
+                body.transform.localPosition = new Vector3(0f, 1f, 0f);
+                body.transform.localScale = new Vector3(2f, 2f, 2f);
+                aura = c.gameObject.AddComponent<LumoCharacterAura>();
+                var prefab = new GameObject("Mana", typeof(VisualEffect));
+                prefab.GetComponent<VisualEffect>().SetMesh("Mesh Renderer", null);
+                TestWorld.Set(aura, "defaultEffectPrefab", prefab);
+            });
+            var baked = (Mesh)typeof(LumoCharacterAura).GetField("_bakedMesh", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(aura);
+            Assert.True((baked.vertices[1] - body.transform.TransformPoint(Vector3.up)).magnitude < 1e-4f, $"{baked.vertices[1]}");
+        }
+
+        [Fact]
         public void DoubleJumpLoopStopsOnALandingTooGentleForTheLandBurst()
         {
             Movement m = Character(c =>
