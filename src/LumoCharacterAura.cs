@@ -136,6 +136,12 @@ public class LumoCharacterAura : MonoBehaviour
             _pendingSwap = desired;
     }
 
+    private void OnEnable()
+    {
+        // OnDisable stopped the effect, so a re-enable after setup starts it again.
+        if (_vfxReady) characterEffect?.StartEffect();
+    }
+
     private void OnDisable()
     {
         // Stop the effect when this component is disabled.

@@ -210,6 +210,8 @@ namespace Game.Tests
 
             m.GetComponent<LumoCharacterAura>().enabled = false;
             Assert.False(effect.vfxComponent.isPlaying);
+            m.GetComponent<LumoCharacterAura>().enabled = true;
+            Assert.True(effect.vfxComponent.isPlaying);
         }
 
         [Fact]
