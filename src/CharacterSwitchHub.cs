@@ -487,6 +487,20 @@ public class CharacterSwitchHub : MonoBehaviour {
                 Debug.Log("[SwitchHub] Rebuilt arrow texture.");
             }
         }
+
+        // The ability slot rings are procedural too, so a slot whose RawImage lost its texture
+        // gets a new ring.
+        for (int i = 0; i < 6; i++)
+        {
+            RectTransform slot = i < 3 ? _topAbilitySlots[i] : _botAbilitySlots[i - 3];
+            RawImage ringImg = slot != null ? slot.GetComponent<RawImage>() : null;
+            if (ringImg != null && ringImg.texture == null)
+            {
+                Texture2D ringTex = BuildRingTexture(128, 2f, abilityCircleSize);
+                _abilityTextures.Add(ringTex);
+                ringImg.texture = ringTex;
+            }
+        }
     }
 
     // ── Teardown ──────────────────────────────────────────────────────────────

@@ -330,6 +330,24 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void HubSavedFromTheEditorGetsItsRingTexturesBackInPlay()
+        {
+            EngineLoop.EditMode = true;
+            CharacterSwitchHub hub = null;
+            EngineLoop.Build(() =>
+            {
+                hub = new GameObject("SwitchHub", typeof(RectTransform)).AddComponent<CharacterSwitchHub>();
+                hub.transform.SetParent(new GameObject("Canvas", typeof(Canvas)).transform, false);
+            });
+            var rings = hub.GetComponentsInChildren<UnityEngine.UI.RawImage>(true);
+            foreach (var r in rings) r.texture = null;   // procedural textures are not saved with the scene
+            EngineLoop.EditMode = false;
+            EngineLoop.Step();
+            Assert.Equal(8, rings.Length);
+            Assert.All(rings, r => Assert.True(r.texture != null, r.name));
+        }
+
+        [Fact]
         public void HubPulsesTheSlotOfEachAbilityUsedAndStopsListeningWhileHidden()
         {
             DiggingAbility dig = null;
