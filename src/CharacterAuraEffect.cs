@@ -50,6 +50,7 @@ public class CharacterAuraEffect : MonoBehaviour
     private ParticleSystem _aura;
     private Light          _light;
     private Texture2D      _circleTex;
+    private Material       _fallbackMat;
 
     // Cached values so we only rebuild when something actually changed
     private Color  _prevAuraColor;
@@ -81,9 +82,10 @@ public class CharacterAuraEffect : MonoBehaviour
 
     private void OnDestroy()
     {
-        // A texture created at runtime is not released with the component, so it is destroyed here
-        // explicitly.
+        // A texture or material created at runtime is not released with the component, so it is
+        // destroyed here explicitly.
         if (_circleTex != null) Destroy(_circleTex);
+        if (_fallbackMat != null) Destroy(_fallbackMat);
     }
 
     // ---------------------------------------------------------------- Live tune
@@ -259,7 +261,7 @@ public class CharacterAuraEffect : MonoBehaviour
         // An assigned material is used as-is, and the orb tint still comes from startColor.
         rend.material   = auraMaterial != null
             ? auraMaterial
-            : BuildAdditiveMaterial(auraColor);
+            : (_fallbackMat = BuildAdditiveMaterial(auraColor));
         rend.sortingLayerName = "Default";
         // Order 1 keeps the orbs in front of sprites at order 0 on the Default layer.
         rend.sortingOrder     = 1;
