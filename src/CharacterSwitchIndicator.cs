@@ -60,6 +60,8 @@ public class CharacterSwitchIndicator : MonoBehaviour
     private MeshRenderer _botRenderer;
     private Material     _topMat;
     private Material     _botMat;
+    private Mesh         _topMesh;
+    private Mesh         _botMesh;
     private Transform    _topTriTf;
     private Transform    _botTriTf;
     private Coroutine    _topRoutine;
@@ -73,6 +75,8 @@ public class CharacterSwitchIndicator : MonoBehaviour
     {
         (_topTriTf, _topRenderer, _topMat) = CreateTriangle("SwitchIndicator_Top", topColor);
         (_botTriTf, _botRenderer, _botMat) = CreateTriangle("SwitchIndicator_Bottom", bottomColor);
+        _topMesh = _topTriTf.GetComponent<MeshFilter>().sharedMesh;
+        _botMesh = _botTriTf.GetComponent<MeshFilter>().sharedMesh;
         // Base colours are copied once here. Editing topColor or bottomColor after Awake has no
         // effect on the indicators.
         _topBaseColor = topColor;
@@ -95,6 +99,16 @@ public class CharacterSwitchIndicator : MonoBehaviour
     {
         if (switchManager != null)
             switchManager.OnCharacterSwitched -= HandleSwitched;
+    }
+
+    private void OnDestroy()
+    {
+        // The triangle meshes and materials are created at runtime and owned by no asset, so they
+        // are destroyed here.
+        if (_topMesh != null) Destroy(_topMesh);
+        if (_botMesh != null) Destroy(_botMesh);
+        if (_topMat  != null) Destroy(_topMat);
+        if (_botMat  != null) Destroy(_botMat);
     }
 
     private void LateUpdate()
