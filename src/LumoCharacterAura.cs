@@ -136,6 +136,12 @@ public class LumoCharacterAura : MonoBehaviour
             _pendingSwap = desired;
     }
 
+    private void OnEnable()
+    {
+        // OnDisable stopped the effect, so a re-enable after setup starts it again.
+        if (_vfxReady) characterEffect?.StartEffect();
+    }
+
     private void OnDisable()
     {
         // Stop the effect when this component is disabled.
@@ -276,9 +282,10 @@ public class LumoCharacterAura : MonoBehaviour
         if (smr == null) return;
 
         // Bake current deformed pose (also captures blend shapes in a single call).
-        smr.BakeMesh(_bakedMesh, true);
+        smr.BakeMesh(_bakedMesh, false);
 
-        // BakeMesh returns vertices in the renderer's local coordinates.
+        // BakeMesh returns vertices in the renderer's local coordinates, unscaled, so
+        // TransformPoint applies the renderer's scale once.
         // Transform to world space so the Initialize block receives absolute positions.
         Vector3[] verts = _bakedMesh.vertices;
         Transform mbt   = smr.transform;

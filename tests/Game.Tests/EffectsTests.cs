@@ -210,6 +210,45 @@ namespace Game.Tests
 
             m.GetComponent<LumoCharacterAura>().enabled = false;
             Assert.False(effect.vfxComponent.isPlaying);
+            m.GetComponent<LumoCharacterAura>().enabled = true;
+            Assert.True(effect.vfxComponent.isPlaying);
+        }
+
+        [Fact]
+        public void AuraMeshSitsOnAScaledBodyInWorldSpace()
+        {
+            SkinnedMeshRenderer body = null;
+            LumoCharacterAura aura = null;
+            Character(c =>
+            {
+                var effect = c.gameObject.AddComponent<CharacterEffect>();
+                effect.meshRenderer = body = TestWorld.Body(c);
+                body.transform.localPosition = new Vector3(0f, 1f, 0f);
+                body.transform.localScale = new Vector3(2f, 2f, 2f);
+                aura = c.gameObject.AddComponent<LumoCharacterAura>();
+                var prefab = new GameObject("Mana", typeof(VisualEffect));
+                prefab.GetComponent<VisualEffect>().SetMesh("Mesh Renderer", null);
+                TestWorld.Set(aura, "defaultEffectPrefab", prefab);
+            });
+            var baked = (Mesh)typeof(LumoCharacterAura).GetField("_bakedMesh", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(aura);
+            Assert.True((baked.vertices[1] - body.transform.TransformPoint(Vector3.up)).magnitude < 1e-4f, $"{baked.vertices[1]}");
+        }
+
+        [Fact]
+        public void DoubleJumpLoopStopsOnALandingTooGentleForTheLandBurst()
+        {
+            Movement m = Character(c =>
+            {
+                var vfx = c.gameObject.AddComponent<CharacterVFX>();
+                TestWorld.Set(vfx, "landVFXMinImpactSpeed", 1000f);
+                TestWorld.Set(vfx, "doubleJumpLoopVFX", new CharacterVFX.VFXConfig { prefab = new GameObject("doubleJumpLoopVFX", typeof(ParticleSystem)) });
+            });
+            TestWorld.Tap("space");
+            EngineLoop.Run(0.3f);
+            TestWorld.Tap("space");
+            GameObject loop = Assert.Single(Clones("doubleJumpLoopVFX"));
+            TestWorld.RunUntilLanded(m);
+            Assert.True(loop.transform.parent == null && !loop.GetComponent<ParticleSystem>().isEmitting);
         }
 
         // ── Particle effects ──────────────────────────────────────────────────
@@ -288,6 +327,24 @@ namespace Game.Tests
             EngineLoop.Run(2.5f);
             Assert.False(tri.enabled);
             Assert.Equal(0f, tri.sharedMaterial.GetColor("_Color").a);
+        }
+
+        [Fact]
+        public void HubSavedFromTheEditorGetsItsRingTexturesBackInPlay()
+        {
+            EngineLoop.EditMode = true;
+            CharacterSwitchHub hub = null;
+            EngineLoop.Build(() =>
+            {
+                hub = new GameObject("SwitchHub", typeof(RectTransform)).AddComponent<CharacterSwitchHub>();
+                hub.transform.SetParent(new GameObject("Canvas", typeof(Canvas)).transform, false);
+            });
+            var rings = hub.GetComponentsInChildren<UnityEngine.UI.RawImage>(true);
+            foreach (var r in rings) r.texture = null;   // procedural textures are not saved with the scene
+            EngineLoop.EditMode = false;
+            EngineLoop.Step();
+            Assert.Equal(8, rings.Length);
+            Assert.All(rings, r => Assert.True(r.texture != null, r.name));
         }
 
         [Fact]
