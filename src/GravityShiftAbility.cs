@@ -183,8 +183,8 @@ public class GravityShiftAbility : MonoBehaviour
 
     private void EnterCling(ClingingSurface surface, Collider solidCol)
     {
-        FindNearestClingPoint(transform.position, InitHintNormal(surface),
-            out Vector3 localPt, out Vector3 localNormal, out Collider _);
+        GetSurfaceData(surface, solidCol, transform.position, InitHintNormal(surface),
+            out Vector3 localPt, out Vector3 localNormal);
 
         float distToSurface = Vector3.Distance(transform.position, localPt);
         float maxAcceptDist = surface.isCircular

@@ -273,6 +273,34 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void ClingTakesTheNearestSurfaceEvenWithAnotherInRange()
+        {
+            GravityShiftAbility shift = null;
+            EngineLoop.Build(() =>
+            {
+                var (_, top, _) = TestWorld.TwoCharacters();
+                shift = TestWorld.GravityShift(top);
+                // Nearest: a mesh-conform overhang up and to the right (x 1–5, underside at 1.5).
+                var overhang = new GameObject("Overhang");
+                overhang.transform.position = new Vector3(3f, 2f, 0f);
+                overhang.AddComponent<BoxCollider>().size = new Vector3(4f, 1f, 4f);
+                TestWorld.Set(overhang.AddComponent<ClingingSurface>(), "useMeshConform", true);
+                // Farther: a flat wall whose face lies 2 units to the left.
+                var wall = new GameObject("Wall");
+                wall.transform.position = new Vector3(-2.5f, 2f, 0f);
+                wall.AddComponent<BoxCollider>().size = new Vector3(1f, 4f, 4f);
+                TestWorld.Set(wall.AddComponent<ClingingSurface>(), "surfaceNormal", Vector3.right);
+            });
+            EngineLoop.Run(0.2f);
+
+            TestWorld.Tap("w");
+            EngineLoop.Run(0.5f);
+            Assert.True(shift.IsClinging);
+            Assert.InRange(shift.transform.position.x, 1f, 5f);
+            Assert.Equal(1.5f, shift.transform.position.y, 2);
+        }
+
+        [Fact]
         public void InactiveTopCharacterIgnoresTheClingKeys()
         {
             GravityShiftAbility shift = null;
