@@ -497,7 +497,8 @@ public class GravityShiftAbility : MonoBehaviour
             if (col == null || col.transform.IsChildOf(transform) || col.isTrigger) continue;
             
             // Ignore cling surfaces
-            var cs = col.GetComponent<ClingingSurface>() ?? col.GetComponentInParent<ClingingSurface>();
+            var cs = col.GetComponent<ClingingSurface>();
+            if (cs == null) cs = col.GetComponentInParent<ClingingSurface>();
             if (cs != null) continue;
             
             // Found something substantial blocking the path
@@ -524,8 +525,8 @@ public class GravityShiftAbility : MonoBehaviour
             Collider col = _overlapBuf[i];
             if (col.transform.IsChildOf(transform)) continue;
 
-            ClingingSurface cs = col.GetComponent<ClingingSurface>()
-                              ?? col.GetComponentInParent<ClingingSurface>();
+            ClingingSurface cs = col.GetComponent<ClingingSurface>();
+            if (cs == null) cs = col.GetComponentInParent<ClingingSurface>();
             if (cs == null) continue;
 
             Collider solidCol = col.isTrigger
@@ -561,8 +562,8 @@ public class GravityShiftAbility : MonoBehaviour
             Collider col = _overlapBuf[i];
             if (col.transform.IsChildOf(transform)) continue;
 
-            ClingingSurface cs = col.GetComponent<ClingingSurface>()
-                              ?? col.GetComponentInParent<ClingingSurface>();
+            ClingingSurface cs = col.GetComponent<ClingingSurface>();
+            if (cs == null) cs = col.GetComponentInParent<ClingingSurface>();
             if (cs == null) continue;
 
             Collider sc     = col.isTrigger ? GetSolidCollider(cs) : col;

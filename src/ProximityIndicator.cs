@@ -274,7 +274,8 @@ public class ProximityIndicator : MonoBehaviour
             // Skips the player's own colliders so its body never counts as a surface.
             if (col.transform.IsChildOf(transform)) continue;
 
-            var cs = col.GetComponent<ClingingSurface>() ?? col.GetComponentInParent<ClingingSurface>();
+            var cs = col.GetComponent<ClingingSurface>();
+            if (cs == null) cs = col.GetComponentInParent<ClingingSurface>();
             if (cs == null) continue;
 
             // A circular surface is measured from its rim, clamped to 0 when inside. Other shapes
@@ -301,7 +302,8 @@ public class ProximityIndicator : MonoBehaviour
         for (int i = 0; i < count; i++)
         {
             var col  = _overlap[i];
-            var wall = col.GetComponent<DiggableWall>() ?? col.GetComponentInParent<DiggableWall>();
+            var wall = col.GetComponent<DiggableWall>();
+            if (wall == null) wall = col.GetComponentInParent<DiggableWall>();
             if (wall == null) continue;
 
             var b  = wall.SolidColliderBounds;
