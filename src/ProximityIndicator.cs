@@ -361,16 +361,20 @@ public class ProximityIndicator : MonoBehaviour
         _ring.endWidth   = w;
 
         // With additive One/One blending, multiplying by alpha dims the colour. HDR components
-        // above 1 allow a bloom-style glow.
+        // above 1 allow a bloom-style glow. URP Unlit reads _BaseColor and the sprite shader _Color,
+        // so both are set.
         Color lit = color * _alpha;
         _mat.SetColor("_Color", lit);
+        _mat.SetColor("_BaseColor", lit);
     }
 
     private void Fade(float target)
     {
         _alpha = Mathf.Lerp(_alpha, target, Time.unscaledDeltaTime * fadeSpeed);
         // The ring is dimmed here too, so early returns that only fade still dim it in place.
-        _mat.SetColor("_Color", (mode == IndicatorMode.Black ? blackColor : whiteColor) * _alpha);
+        Color lit = (mode == IndicatorMode.Black ? blackColor : whiteColor) * _alpha;
+        _mat.SetColor("_Color", lit);
+        _mat.SetColor("_BaseColor", lit);
         // Only snaps to zero while fading out, and then hides the ring. Resetting _centerInit here
         // makes the next appearance re-snap its centre.
         if (_alpha < 0.005f && target < 0.005f)

@@ -301,6 +301,24 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void ClingRingNearACeilingLightsTheColourItsUnlitShaderReads()
+        {
+            Movement top = null;
+            EngineLoop.Build(() =>
+            {
+                (_, top, _) = TestWorld.TwoCharacters();
+                TestWorld.GravityShift(top);
+                top.gameObject.AddComponent<ProximityIndicator>();
+                TestWorld.ClingCeiling(undersideY: 2.5f);
+            });
+            var ring = top.transform.Find("ProxRing").GetComponent<LineRenderer>();
+            EngineLoop.Run(0.5f);
+            Assert.True(ring.enabled);
+            Assert.Equal("Universal Render Pipeline/Unlit", ring.sharedMaterial.shader.name);
+            Assert.True(ring.sharedMaterial.GetColor("_BaseColor").b > 0f);
+        }
+
+        [Fact]
         public void InactiveTopCharacterIgnoresTheClingKeys()
         {
             GravityShiftAbility shift = null;
