@@ -80,6 +80,12 @@ public class ProximityIndicator : MonoBehaviour
         _ring.enabled = false;
     }
 
+    private void OnDestroy()
+    {
+        // The ring's material is made at runtime, so it is not released with the ring.
+        Destroy(_mat);
+    }
+
     private void Update()
     {
         switch (mode)
