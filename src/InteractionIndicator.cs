@@ -652,10 +652,14 @@ public class InteractionIndicator : MonoBehaviour
         float dt    = Time.unscaledDeltaTime;
         float waveS = Mathf.Lerp(waveSpeedMax * 0.1f, waveSpeedMax, proxT);
 
-        _outerAngle += Mathf.Lerp(OuterRotFar, OuterRotNear, proxT) * dt;
-        _innerAngle -= Mathf.Lerp(InnerRotFar, InnerRotNear, proxT)  * dt;
-        _wavePhaseA += waveS          * dt;
-        _wavePhaseB -= waveS * 0.65f  * dt;
+        // ClingingSurface rings advanced their phases in Update already (AdvanceAnimation).
+        if (indicatorType != IndicatorType.ClingingSurface)
+        {
+            _outerAngle += Mathf.Lerp(OuterRotFar, OuterRotNear, proxT) * dt;
+            _innerAngle -= Mathf.Lerp(InnerRotFar, InnerRotNear, proxT)  * dt;
+            _wavePhaseA += waveS          * dt;
+            _wavePhaseB -= waveS * 0.65f  * dt;
+        }
 
         cen.z = IndicatorZ;
         float radius    = _baseRingRadius * Mathf.Lerp(RadiusFar,  RadiusNear,  proxT);
