@@ -80,6 +80,12 @@ public class ProximityIndicator : MonoBehaviour
         _ring.enabled = false;
     }
 
+    private void OnDestroy()
+    {
+        // The ring's material is made at runtime, so it is not released with the ring.
+        Destroy(_mat);
+    }
+
     private void Update()
     {
         switch (mode)
@@ -274,7 +280,8 @@ public class ProximityIndicator : MonoBehaviour
             // Skips the player's own colliders so its body never counts as a surface.
             if (col.transform.IsChildOf(transform)) continue;
 
-            var cs = col.GetComponent<ClingingSurface>() ?? col.GetComponentInParent<ClingingSurface>();
+            var cs = col.GetComponent<ClingingSurface>();
+            if (cs == null) cs = col.GetComponentInParent<ClingingSurface>();
             if (cs == null) continue;
 
             // A circular surface is measured from its rim, clamped to 0 when inside. Other shapes
@@ -301,7 +308,8 @@ public class ProximityIndicator : MonoBehaviour
         for (int i = 0; i < count; i++)
         {
             var col  = _overlap[i];
-            var wall = col.GetComponent<DiggableWall>() ?? col.GetComponentInParent<DiggableWall>();
+            var wall = col.GetComponent<DiggableWall>();
+            if (wall == null) wall = col.GetComponentInParent<DiggableWall>();
             if (wall == null) continue;
 
             var b  = wall.SolidColliderBounds;
@@ -359,16 +367,20 @@ public class ProximityIndicator : MonoBehaviour
         _ring.endWidth   = w;
 
         // With additive One/One blending, multiplying by alpha dims the colour. HDR components
-        // above 1 allow a bloom-style glow.
+        // above 1 allow a bloom-style glow. URP Unlit reads _BaseColor and the sprite shader _Color,
+        // so both are set.
         Color lit = color * _alpha;
         _mat.SetColor("_Color", lit);
+        _mat.SetColor("_BaseColor", lit);
     }
 
     private void Fade(float target)
     {
         _alpha = Mathf.Lerp(_alpha, target, Time.unscaledDeltaTime * fadeSpeed);
         // The ring is dimmed here too, so early returns that only fade still dim it in place.
-        _mat.SetColor("_Color", (mode == IndicatorMode.Black ? blackColor : whiteColor) * _alpha);
+        Color lit = (mode == IndicatorMode.Black ? blackColor : whiteColor) * _alpha;
+        _mat.SetColor("_Color", lit);
+        _mat.SetColor("_BaseColor", lit);
         // Only snaps to zero while fading out, and then hides the ring. Resetting _centerInit here
         // makes the next appearance re-snap its centre.
         if (_alpha < 0.005f && target < 0.005f)
