@@ -69,7 +69,7 @@ public class CameraConfinementSmoother : CinemachineExtension
     private Vector3 _residual;
     private Vector3 _residualVelocity;
     /// <summary>
-    /// This only gates restarts of itself; it never blocks adding to the residual.
+    /// While it runs, a further snap is not smoothed but cut.
     /// </summary>
     private float _cooldownTimer;
 
@@ -115,9 +115,10 @@ public class CameraConfinementSmoother : CinemachineExtension
 
         if (snapMag > snapDetectionThreshold)
         {
-            // Only a snap that passes the gate is smoothed. Any other snap (e.g. a respawn
-            // teleport or a cutscene cut) is a cut: what is left of earlier residuals is dropped too.
-            bool permitted = PassesGate(snapDelta, snapMag);
+            // Only a snap that passes the gate outside a running cooldown is smoothed. Any other
+            // snap (e.g. a respawn teleport, a cutscene cut or a reverse snap right after a switch)
+            // is a cut: what is left of earlier residuals is dropped too.
+            bool permitted = _cooldownTimer <= 0f && PassesGate(snapDelta, snapMag);
             if (!permitted) { _residual = Vector3.zero; _residualVelocity = Vector3.zero; }
 
             // Adding, rather than replacing, lets a second snap before the decay finishes keep the

@@ -93,6 +93,11 @@ public class CameraCullingTests
         Assert.True(cam.transform.position.x < 2f);
         EngineLoop.Run(1f);
         Assert.Equal(4.8f, cam.transform.position.x, 2);
+        target.position = new Vector3(8.6f, 0f, 0f);        // a switch, then straight back within the cooldown
+        EngineLoop.Step();
+        target.position = new Vector3(4.8f, 0f, 0f);
+        EngineLoop.Step();
+        Assert.Equal(4.8f, cam.transform.position.x, 3);
     }
 
     [Fact]
