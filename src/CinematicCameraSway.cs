@@ -36,6 +36,9 @@ public class CinematicCameraSway : MonoBehaviour
 
     private void OnEnable()
     {
+        // The sway still applied when the component was disabled is removed, so the base does not
+        // drift.
+        transform.position -= _lastSway;
         _lastSway = Vector3.zero;
         _matchTarget = null;
         _matchTargetCompensated = null;

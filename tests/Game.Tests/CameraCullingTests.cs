@@ -103,7 +103,7 @@ public class CameraCullingTests
     [Fact]
     public void CinematicSway_OverlayCameraCarriesTheVirtualCamerasSwayScaledToItsFov()
     {
-        Camera main = null, overlay = null; CameraSwayPostProcess sway = null;
+        Camera main = null, overlay = null; CameraSwayPostProcess sway = null; CinematicCameraSway follower = null;
         EngineLoop.Build(() =>
         {
             main = Brain();
@@ -114,16 +114,24 @@ public class CameraCullingTests
             TestWorld.Set(sway, "detailWeight", 0f);
             overlay = TestWorld.Cam("OverlayCamera", 0f, 0f);
             overlay.fieldOfView = 30f;
-            var follower = overlay.gameObject.AddComponent<CinematicCameraSway>();
+            follower = overlay.gameObject.AddComponent<CinematicCameraSway>();
             TestWorld.Set(follower, "swaySource", sway);
             TestWorld.Set(follower, "referenceCamera", main);
         });
-        EngineLoop.Run(2f);
         // The base wave alone, with the default amplitudes 0.08 × 0.05 and speed 0.6.
-        float t = Time.time * 0.6f;
-        var swayed = new Vector3(0.08f * Mathf.Sin(t), 0.05f * Mathf.Sin(0.8f * t + 0.5f), 0f);
-        Near(new Vector3(0f, 0f, -10f) + swayed, main.transform.position);
-        Near(new Vector3(0f, 0f, -10f) + swayed * (Mathf.Tan(15f * Mathf.Deg2Rad) / Mathf.Tan(30f * Mathf.Deg2Rad)), overlay.transform.position);
+        void Check()
+        {
+            float t = Time.time * 0.6f;
+            var swayed = new Vector3(0.08f * Mathf.Sin(t), 0.05f * Mathf.Sin(0.8f * t + 0.5f), 0f);
+            Near(new Vector3(0f, 0f, -10f) + swayed, main.transform.position);
+            Near(new Vector3(0f, 0f, -10f) + swayed * (Mathf.Tan(15f * Mathf.Deg2Rad) / Mathf.Tan(30f * Mathf.Deg2Rad)), overlay.transform.position);
+        }
+        EngineLoop.Run(2f);
+        Check();
+        follower.enabled = false;                           // switched off and on mid-sway: no drift
+        follower.enabled = true;
+        EngineLoop.Run(0.5f);
+        Check();
     }
 
     // ── J31 culling ─────────────────────────────────────────────────────
