@@ -26,7 +26,7 @@ public class LightDistanceCuller : MonoBehaviour
     private struct ManagedLight
     {
         public Light  light;
-        public bool   wasEnabled; // tracks the culler's last enabled state
+        public bool   wasEnabled; // the light was on when the culler switched it off
     }
 
     private ManagedLight[] _lights;
@@ -76,23 +76,26 @@ public class LightDistanceCuller : MonoBehaviour
             if (ml.light == null) continue;
 
             float dist2 = (ml.light.transform.position - camPos).sqrMagnitude;
+            // A light turned back on elsewhere is no longer one the culler holds off.
+            if (ml.light.enabled) _lights[i].wasEnabled = false;
 
             if (ml.light.enabled && dist2 > disableR2)
             {
                 ml.light.enabled   = false;
-                _lights[i].wasEnabled = false;
+                _lights[i].wasEnabled = true;
             }
-            else if (!ml.light.enabled && dist2 <= enableR2)
+            // Only a light the culler switched off comes back on; one turned off elsewhere stays off.
+            else if (!ml.light.enabled && ml.wasEnabled && dist2 <= enableR2)
             {
                 ml.light.enabled   = true;
-                _lights[i].wasEnabled = true;
+                _lights[i].wasEnabled = false;
             }
         }
     }
 
     private void OnDisable()
     {
-        // Always restore all lights when the culler is stopped.
+        // Always restore the lights the culler switched off when it is stopped.
         EnableAll();
         _cachedCamera = null;
     }
@@ -102,8 +105,9 @@ public class LightDistanceCuller : MonoBehaviour
         if (_lights == null) return;
         for (int i = 0; i < _lights.Length; i++)
         {
-            if (_lights[i].light != null)
+            if (_lights[i].light != null && _lights[i].wasEnabled)
                 _lights[i].light.enabled = true;
+            _lights[i].wasEnabled = false;
         }
     }
 
@@ -132,7 +136,8 @@ public class LightDistanceCuller : MonoBehaviour
             filtered.Add(new ManagedLight
             {
                 light      = l,
-                wasEnabled = l.enabled
+                // A light this culler holds off stays held off across a rebuild.
+                wasEnabled = _lights != null && System.Array.Exists(_lights, m => m.light == l && m.wasEnabled)
             });
         }
 

@@ -140,6 +140,7 @@ public class CameraCullingTests
     public void LightDistanceCuller_SwitchesOffLocalLightsFarFromTheCamera()
     {
         Camera cam = null; Light[] lights = null;
+        Light offByScene = null;
         EngineLoop.Build(() =>
         {
             cam = TestWorld.Cam("Main Camera", 0f, 0f);
@@ -153,6 +154,9 @@ public class CameraCullingTests
                 return l;
             }).ToArray();
             lights[2].type = LightType.Directional;
+            offByScene = new GameObject("Unlit torch").AddComponent<Light>();
+            offByScene.transform.SetParent(root.transform);
+            offByScene.enabled = false;
             root.AddComponent<LightDistanceCuller>();
         });
         EngineLoop.Run(0.1f);
@@ -160,6 +164,7 @@ public class CameraCullingTests
         cam.transform.position = new Vector3(15f, 0f, -10f);
         EngineLoop.Run(0.1f);
         Assert.True(lights[1].enabled);
+        Assert.False(offByScene.enabled);                   // off by the scene, near the camera: stays off
     }
 
     [Fact]
