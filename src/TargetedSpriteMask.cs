@@ -159,11 +159,11 @@ public class TargetedSpriteMask : MonoBehaviour
         _cachedOrder = _targetRenderer.sortingOrder;
         _cachedLayerID = _targetRenderer.sortingLayerID;
 
-        // Front and back are both set to the target's order and layer, so the custom range covers
-        // exactly that one sorting slot.
+        // Front is the target's order and back one below it, as the back bound is exclusive, both on
+        // the target's layer, so the custom range covers exactly that one sorting slot.
         _mask.isCustomRangeActive = true;
         _mask.frontSortingOrder = _cachedOrder;
-        _mask.backSortingOrder = _cachedOrder;
+        _mask.backSortingOrder = _cachedOrder - 1;
         _mask.frontSortingLayerID = _cachedLayerID;
         _mask.backSortingLayerID = _cachedLayerID;
     }

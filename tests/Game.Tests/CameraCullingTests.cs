@@ -339,14 +339,14 @@ public class CameraCullingTests
             targeted = go.AddComponent<TargetedSpriteMask>();
         });
         var mask = targeted.GetComponent<SpriteMask>();
-        Assert.Equal((10000, true, 10000, 10000),
+        Assert.Equal((10000, true, 10000, 9999),            // the back bound is exclusive
             (target.sortingOrder, mask.isCustomRangeActive, mask.frontSortingOrder, mask.backSortingOrder));
         targeted.transform.SetParent(other.transform);      // re-parented: it masks its new sprite only
         Assert.Equal((0, 10000, 10000), (target.sortingOrder, other.sortingOrder, mask.frontSortingOrder));
         other.sortingOrder = 10007;
         other.sortingLayerID = 3;
         EngineLoop.Step();
-        Assert.Equal((10007, 3), (mask.backSortingOrder, mask.frontSortingLayerID));   // follows its sprite's change
+        Assert.Equal((10006, 3), (mask.backSortingOrder, mask.frontSortingLayerID));   // follows its sprite's change
         targeted.enabled = false;
         Assert.Equal(0, other.sortingOrder);
     }
