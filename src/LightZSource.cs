@@ -36,8 +36,9 @@ public class LightZSource : MonoBehaviour
         if (_registered && LightPositionBroadcaster.Instance != null)
         {
             LightPositionBroadcaster.Instance.Unregister(this);
-            _registered = false;
         }
+        // Cleared even when the broadcaster is gone, so a later enable registers with a new one.
+        _registered = false;
     }
 
     private void TryRegister()
