@@ -42,6 +42,7 @@ public class TerrainEdgeCurtain : MonoBehaviour
 
     private MeshFilter _meshFilter;
     private MeshRenderer _meshRenderer;
+    private Mesh _mesh;
 
     /// <summary>
     /// With ExecuteAlways this also runs in edit mode, so the mesh rebuilds whenever the component
@@ -145,8 +146,14 @@ public class TerrainEdgeCurtain : MonoBehaviour
             triangles[triangleIndex++] = botB;
         }
 
-        // Each rebuild allocates a new mesh and leaves the previous one unreferenced.
+        // Each rebuild allocates a new mesh and destroys the one the previous rebuild made.
+        if (_mesh != null)
+        {
+            if (Application.isPlaying) Destroy(_mesh);
+            else DestroyImmediate(_mesh);
+        }
         var mesh = new Mesh { name = "TerrainEdgeCurtain" };
+        _mesh = mesh;
         mesh.SetVertices(vertices);
         mesh.SetUVs(0, uvs);
         mesh.SetTriangles(triangles, 0);
