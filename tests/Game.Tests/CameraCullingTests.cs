@@ -93,12 +93,17 @@ public class CameraCullingTests
         Assert.True(cam.transform.position.x < 2f);
         EngineLoop.Run(1f);
         Assert.Equal(4.8f, cam.transform.position.x, 2);
+        target.position = new Vector3(8.6f, 0f, 0f);        // a switch, then straight back within the cooldown
+        EngineLoop.Step();
+        target.position = new Vector3(4.8f, 0f, 0f);
+        EngineLoop.Step();
+        Assert.Equal(4.8f, cam.transform.position.x, 3);
     }
 
     [Fact]
     public void CinematicSway_OverlayCameraCarriesTheVirtualCamerasSwayScaledToItsFov()
     {
-        Camera main = null, overlay = null; CameraSwayPostProcess sway = null;
+        Camera main = null, overlay = null; CameraSwayPostProcess sway = null; CinematicCameraSway follower = null;
         EngineLoop.Build(() =>
         {
             main = Brain();
@@ -109,16 +114,24 @@ public class CameraCullingTests
             TestWorld.Set(sway, "detailWeight", 0f);
             overlay = TestWorld.Cam("OverlayCamera", 0f, 0f);
             overlay.fieldOfView = 30f;
-            var follower = overlay.gameObject.AddComponent<CinematicCameraSway>();
+            follower = overlay.gameObject.AddComponent<CinematicCameraSway>();
             TestWorld.Set(follower, "swaySource", sway);
             TestWorld.Set(follower, "referenceCamera", main);
         });
-        EngineLoop.Run(2f);
         // The base wave alone, with the default amplitudes 0.08 × 0.05 and speed 0.6.
-        float t = Time.time * 0.6f;
-        var swayed = new Vector3(0.08f * Mathf.Sin(t), 0.05f * Mathf.Sin(0.8f * t + 0.5f), 0f);
-        Near(new Vector3(0f, 0f, -10f) + swayed, main.transform.position);
-        Near(new Vector3(0f, 0f, -10f) + swayed * (Mathf.Tan(15f * Mathf.Deg2Rad) / Mathf.Tan(30f * Mathf.Deg2Rad)), overlay.transform.position);
+        void Check()
+        {
+            float t = Time.time * 0.6f;
+            var swayed = new Vector3(0.08f * Mathf.Sin(t), 0.05f * Mathf.Sin(0.8f * t + 0.5f), 0f);
+            Near(new Vector3(0f, 0f, -10f) + swayed, main.transform.position);
+            Near(new Vector3(0f, 0f, -10f) + swayed * (Mathf.Tan(15f * Mathf.Deg2Rad) / Mathf.Tan(30f * Mathf.Deg2Rad)), overlay.transform.position);
+        }
+        EngineLoop.Run(2f);
+        Check();
+        follower.enabled = false;                           // switched off and on mid-sway: no drift
+        follower.enabled = true;
+        EngineLoop.Run(0.5f);
+        Check();
     }
 
     // ── J31 culling ─────────────────────────────────────────────────────
@@ -127,6 +140,7 @@ public class CameraCullingTests
     public void LightDistanceCuller_SwitchesOffLocalLightsFarFromTheCamera()
     {
         Camera cam = null; Light[] lights = null;
+        Light offByScene = null;
         EngineLoop.Build(() =>
         {
             cam = TestWorld.Cam("Main Camera", 0f, 0f);
@@ -140,6 +154,9 @@ public class CameraCullingTests
                 return l;
             }).ToArray();
             lights[2].type = LightType.Directional;
+            offByScene = new GameObject("Unlit torch").AddComponent<Light>();
+            offByScene.transform.SetParent(root.transform);
+            offByScene.enabled = false;
             root.AddComponent<LightDistanceCuller>();
         });
         EngineLoop.Run(0.1f);
@@ -147,6 +164,7 @@ public class CameraCullingTests
         cam.transform.position = new Vector3(15f, 0f, -10f);
         EngineLoop.Run(0.1f);
         Assert.True(lights[1].enabled);
+        Assert.False(offByScene.enabled);                   // off by the scene, near the camera: stays off
     }
 
     [Fact]
@@ -321,14 +339,14 @@ public class CameraCullingTests
             targeted = go.AddComponent<TargetedSpriteMask>();
         });
         var mask = targeted.GetComponent<SpriteMask>();
-        Assert.Equal((10000, true, 10000, 10000),
+        Assert.Equal((10000, true, 10000, 9999),            // the back bound is exclusive
             (target.sortingOrder, mask.isCustomRangeActive, mask.frontSortingOrder, mask.backSortingOrder));
         targeted.transform.SetParent(other.transform);      // re-parented: it masks its new sprite only
         Assert.Equal((0, 10000, 10000), (target.sortingOrder, other.sortingOrder, mask.frontSortingOrder));
         other.sortingOrder = 10007;
         other.sortingLayerID = 3;
         EngineLoop.Step();
-        Assert.Equal((10007, 3), (mask.backSortingOrder, mask.frontSortingLayerID));   // follows its sprite's change
+        Assert.Equal((10006, 3), (mask.backSortingOrder, mask.frontSortingLayerID));   // follows its sprite's change
         targeted.enabled = false;
         Assert.Equal(0, other.sortingOrder);
     }
