@@ -69,8 +69,8 @@ public class FoliageSway : MonoBehaviour
 
     private void OnEnable()
     {
-        // BuildLeafStates resets the existing leaves first, so re-enabling captures rest poses
-        // rather than swayed ones.
+        // OnDisable has put the leaves back and dropped their states, so re-enabling captures the
+        // poses they hold now, edits made while disabled included.
         BuildLeafStates();
         _updateInterval = 1f / Mathf.Max(updateRate, 1f);
         // Zero lets the first visible Update animate straight away instead of waiting one
@@ -84,11 +84,14 @@ public class FoliageSway : MonoBehaviour
     private void OnDisable()
     {
         ResetLeaves();
+        _leaves = null;
     }
 
     /// <summary>Rebuilds leaf states when the component or its inspector values change.</summary>
     private void OnValidate()
     {
+        // While disabled the leaves rest unswayed and OnEnable captures them afresh.
+        if (!isActiveAndEnabled) return;
         // Inspector edits, such as a new positionPhaseScale, only affect phases after this
         // rebuild, because phases are baked per leaf.
         BuildLeafStates();
@@ -249,7 +252,7 @@ public class FoliageSway : MonoBehaviour
 
     private void ResetLeaves()
     {
-        // Null on the very first OnEnable, before any state has been built.
+        // Null before any state has been built and while the component is disabled.
         if (_leaves == null) return;
         for (int i = 0; i < _leaves.Length; i++)
         {
