@@ -38,14 +38,16 @@ public class WaterZone : MonoBehaviour
     /// Keyed by the attached Rigidbody, so a body with several colliders is tracked once.
     /// </summary>
     private readonly Dictionary<Rigidbody, Movement> _tracked = new Dictionary<Rigidbody, Movement>();
+    /// <summary>How many of each tracked body's colliders are inside; the body leaves only with the last.</summary>
+    private readonly Dictionary<Rigidbody, int> _insideCounts = new Dictionary<Rigidbody, int>();
 
     private void OnTriggerEnter(Collider other)
     {
         if (!other.attachedRigidbody) return;
         Rigidbody rb = other.attachedRigidbody;
 
-        // Already tracked — skip.
-        if (_tracked.ContainsKey(rb)) return;
+        // Already tracked — count the extra collider and skip.
+        if (_tracked.ContainsKey(rb)) { _insideCounts[rb]++; return; }
 
         // Re-run cleanup so simulations created since Start are stripped as well.
         DisableAllSimulationPhysics();
@@ -53,6 +55,7 @@ public class WaterZone : MonoBehaviour
         Movement movement = rb.GetComponentInChildren<Movement>();
         // Bodies without Movement are stored too, with null, so they are still matched on exit.
         _tracked[rb] = movement;
+        _insideCounts[rb] = 1;
         if (movement != null)
         {
             movement.IsInWater = true;
@@ -67,7 +70,10 @@ public class WaterZone : MonoBehaviour
 
         // An exit from a body never recorded on enter is ignored.
         if (!_tracked.TryGetValue(rb, out Movement movement)) return;
+        // Another of the body's colliders is still in the water.
+        if (--_insideCounts[rb] > 0) return;
         _tracked.Remove(rb);
+        _insideCounts.Remove(rb);
 
         if (movement != null)
         {
@@ -85,5 +91,6 @@ public class WaterZone : MonoBehaviour
             if (pair.Value != null)
                 pair.Value.IsInWater = false;
         _tracked.Clear();
+        _insideCounts.Clear();
     }
 }
