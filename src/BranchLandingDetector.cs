@@ -12,9 +12,9 @@ public class BranchLandingDetector : MonoBehaviour
     {
         SpringLog log = FindSpringLog(col.collider);
         if (log == null) return;
-        // relativeVelocity is velocity of A relative to B.
-        // Negative Y = A is falling downward (normal platform landing).
-        float impact = Mathf.Max(0f, -col.relativeVelocity.y);
+        // relativeVelocity is the velocity of the other body relative to this one.
+        // Positive Y = this body is falling onto it (normal platform landing).
+        float impact = Mathf.Max(0f, col.relativeVelocity.y);
         log.Dip(impact);
     }
 
@@ -22,8 +22,8 @@ public class BranchLandingDetector : MonoBehaviour
     {
         SpringLog log = FindSpringLog(col.collider);
         if (log == null) return;
-        // relativeVelocity.y is positive when A is moving upward (jumping off).
-        float takeoffForce = col.relativeVelocity.y;
+        // relativeVelocity.y is negative when this body is moving upward (jumping off).
+        float takeoffForce = -col.relativeVelocity.y;
         log.Release(takeoffForce);
     }
 

@@ -280,7 +280,8 @@ namespace UnityEngine
             {
                 Vector3 mine = self.attachedRigidbody?.m_StepVelocity ?? Vector3.zero;
                 Vector3 theirs = other != null && other.attachedRigidbody != null ? other.attachedRigidbody.m_StepVelocity : Vector3.zero;
-                arg = new Collision(other, mine - theirs);
+                // As in Unity, the other body's velocity relative to this one.
+                arg = new Collision(other, theirs - mine);
             }
             GameObject go = self.gameObject, body = self.attachedRigidbody?.gameObject;
             go.SendMessage(message, arg, SendMessageOptions.DontRequireReceiver);
