@@ -111,6 +111,25 @@ public class WorldTests
         Assert.Equal(0f, Tilt(log), 3);
     }
 
+    [Fact]
+    public void SpringLog_DipsDeeperForAFallingLandingAndSpringsUpUnderATakeOff()
+    {
+        Transform log = null;
+        EngineLoop.Build(() =>
+        {
+            var go = new GameObject("Log");
+            go.AddComponent<BoxCollider>().size = new Vector3(8f, 0.5f, 2f);
+            TestWorld.Set(go.AddComponent<SpringLog>(), "flipDirection", true);
+            log = go.transform;
+            TestWorld.Character(new Vector3(2f, 2f, 0f)).gameObject.AddComponent<BranchLandingDetector>();
+        });
+        // A landing with no fall speed would peak at 45 % of the 8° maximum, 3.6°.
+        Assert.True(Peak(90, () => Mathf.Abs(Tilt(log))) > 4f);
+        EngineLoop.Run(2.5f);
+        TestWorld.Tap("space");
+        Assert.True(Peak(30, () => log.position.y) > 0.01f);
+    }
+
     // ── J26 foliage ─────────────────────────────────────────────────────
 
     [Fact]
@@ -153,6 +172,13 @@ public class WorldTests
         foliage.enabled = false;
         Assert.Equal(0f, Tilt(leaf), 3);
         Assert.Equal(new Vector3(0f, 1f, 0f), leaf.localPosition);
+
+        // A leaf moved while the sway is off keeps its new place as its rest pose.
+        leaf.localPosition = new Vector3(0.5f, 2f, 0f);
+        foliage.enabled = true;
+        EngineLoop.Run(0.5f);
+        foliage.enabled = false;
+        Assert.Equal(new Vector3(0.5f, 2f, 0f), leaf.localPosition);
     }
 
     [Fact]
@@ -207,6 +233,25 @@ public class WorldTests
         Assert.True(m.IsInWater);
         Assert.True(m.transform.position.y > 0.1f);                          // rising, not sinking
         Assert.InRange(m.GetComponent<Rigidbody>().linearVelocity.x, 1f, 7.9f);   // below the run's 8
+    }
+
+    [Fact]
+    public void WaterZone_KeepsACharacterInWaterWhileAnyOfItsCollidersIsInside()
+    {
+        Movement m = null; Transform snorkel = null;
+        EngineLoop.Build(() =>
+        {
+            m = TestWorld.Character(Vector3.zero);
+            snorkel = new GameObject("Snorkel").transform;
+            snorkel.SetParent(m.transform, false);
+            snorkel.gameObject.AddComponent<BoxCollider>().size = new Vector3(0.2f, 0.2f, 0.2f);
+            TestWorld.TriggerBox<WaterZone>(Vector3.zero, new Vector3(40f, 20f, 4f));
+        });
+        EngineLoop.Step(2);
+        Assert.True(m.IsInWater);
+        snorkel.localPosition = new Vector3(0f, 30f, 0f);   // above the surface, the body still in
+        EngineLoop.Step(2);
+        Assert.True(m.IsInWater);
     }
 
     [Fact]
