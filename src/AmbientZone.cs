@@ -63,8 +63,8 @@ public class AmbientZone : MonoBehaviour
     private float                   _loopAlpha;          // current interpolation value
     private GameAudioManager.SoundEntry _activeEntry;   // entry currently looping
 
-    // Track which characters are inside this zone
-    private readonly HashSet<Movement> _occupants = new HashSet<Movement>();
+    // Track which characters are inside this zone, with how many of their colliders are in it
+    private readonly Dictionary<Movement, int> _occupants = new Dictionary<Movement, int>();
 
     /// <summary>
     /// Cached so OnDestroy unsubscribes from the same instance that Start subscribed to.
@@ -106,12 +106,12 @@ public class AmbientZone : MonoBehaviour
 
     private void OnTriggerEnter(Collider other)
     {
-        // A collider on a child of the character still counts. The HashSet keeps each Movement
-        // once, even if several of its colliders enter.
+        // A collider on a child of the character still counts. Each Movement is kept once, with
+        // a count of its colliders inside, so it leaves only with the last of them.
         Movement mv = other.GetComponentInParent<Movement>();
         if (mv == null) return;
 
-        _occupants.Add(mv);
+        _occupants[mv] = _occupants.TryGetValue(mv, out int colliders) ? colliders + 1 : 1;
         RefreshLoop();
     }
 
@@ -120,7 +120,8 @@ public class AmbientZone : MonoBehaviour
         Movement mv = other.GetComponentInParent<Movement>();
         if (mv == null) return;
 
-        _occupants.Remove(mv);
+        if (_occupants.TryGetValue(mv, out int colliders) && colliders > 1) _occupants[mv] = colliders - 1;
+        else _occupants.Remove(mv);
         RefreshLoop();
     }
 
@@ -169,7 +170,7 @@ public class AmbientZone : MonoBehaviour
 
         // Depends on ActiveCharacter being the same Movement instance that GetComponentInParent
         // found on enter.
-        return _occupants.Contains(_switchManager.ActiveCharacter);
+        return _occupants.ContainsKey(_switchManager.ActiveCharacter);
     }
 
     private void StartLoop()
