@@ -56,6 +56,7 @@ public class AmbientZone : MonoBehaviour
     private AudioSource             _loopSource;
     private Coroutine               _fadeCoroutine;
     private Coroutine               _oneShotCoroutine;
+    private readonly List<AudioSource> _fadingSources = new List<AudioSource>();   // loops fading out
     /// <summary>
     /// Written only by the fade coroutines; it is 0 after a force stop or once a fade-out starts,
     /// so the next fade-in starts from silence.
@@ -126,8 +127,8 @@ public class AmbientZone : MonoBehaviour
     }
 
     /// <summary>
-    /// Occupants are cleared so the zone starts empty when re-enabled. The loop is cut at once,
-    /// with no fade.
+    /// Occupants are cleared so the zone starts empty when re-enabled. The loop, and any loop
+    /// still fading out, is cut at once, with no fade.
     /// </summary>
     private void OnDisable()
     {
@@ -225,7 +226,8 @@ public class AmbientZone : MonoBehaviour
         if (_fadeCoroutine != null) StopCoroutine(_fadeCoroutine);
         // FadeOutAndDestroy clears _loopSource at once, so a later RefreshLoop sees no loop and
         // will start a fresh one. The fade-out is not kept in _fadeCoroutine, so a fresh loop's
-        // StartLoop cannot cut it short: it always ends by destroying the old source.
+        // StartLoop cannot cut it short: it ends by destroying the old source, unless
+        // ForceStopLoop destroys that first.
         _fadeCoroutine = null;
         StartCoroutine(FadeOutAndDestroy());
 
@@ -246,6 +248,8 @@ public class AmbientZone : MonoBehaviour
             Destroy(_loopSource.gameObject);
             _loopSource = null;
         }
+        foreach (AudioSource fading in _fadingSources) { fading.Stop(); Destroy(fading.gameObject); }
+        _fadingSources.Clear();
         _loopAlpha   = 0f;
         _activeEntry = null;
     }
@@ -279,6 +283,7 @@ public class AmbientZone : MonoBehaviour
         GameAudioManager.SoundEntry entry = _activeEntry;
         _loopSource  = null;
         _activeEntry = null;
+        _fadingSources.Add(src);
 
         float startAlpha = _loopAlpha;
         // The alpha now belongs to the next loop, a new silent source that fades in from 0.
@@ -286,7 +291,8 @@ public class AmbientZone : MonoBehaviour
         float elapsed    = 0f;
         GameAudioManager mgr = GameAudioManager.Instance;
 
-        while (elapsed < fadeOutDuration)
+        // The fade ends early if ForceStopLoop has taken the source off the list and destroyed it.
+        while (elapsed < fadeOutDuration && _fadingSources.Contains(src))
         {
             elapsed   += Time.unscaledDeltaTime;
             float alpha  = Mathf.Lerp(startAlpha, 0f, elapsed / fadeOutDuration);
@@ -296,6 +302,7 @@ public class AmbientZone : MonoBehaviour
             yield return null;
         }
 
+        if (!_fadingSources.Remove(src)) yield break;
         src.Stop();
         Destroy(src.gameObject);
     }
