@@ -224,6 +224,22 @@ namespace Game.Tests
             Assert.Equal(1f, second.volume, 3);
         }
 
+        [Fact]
+        public void AmbientZone_TurnedOffDuringTheFadeOut_LeavesNoLoopBehind()
+        {
+            AmbientZone zone = null;
+            EngineLoop.Build(() => zone = CaveAroundTop(out _));
+            EngineLoop.Run(2f);
+            TestWorld.Tap("tab");
+            EngineLoop.Run(0.5f);
+
+            zone.gameObject.SetActive(false);
+            EngineLoop.Step();
+            zone.gameObject.SetActive(true);
+            EngineLoop.Run(2.5f);
+            Assert.Empty(Sources("ambientCave"));
+        }
+
         // ── WorldSFX ──────────────────────────────────────────────────────────
 
         [Fact]
