@@ -58,6 +58,8 @@ public class SceneStreamingManager : MonoBehaviour
     private readonly HashSet<string>                    _loaded  = new HashSet<string>();
     private readonly Dictionary<string, AsyncOperation> _loading = new Dictionary<string, AsyncOperation>();
     private readonly Dictionary<string, AsyncOperation> _unloading = new Dictionary<string, AsyncOperation>();
+    // Background loading priority from before the first of the loads in flight.
+    private ThreadPriority _previousPriority;
 
     private Transform _topPlayer;
     private Transform _bottomPlayer;
@@ -240,9 +242,9 @@ public class SceneStreamingManager : MonoBehaviour
     {
         // Drop the background loading priority to Low for the additive load
         // so the main thread/gameplay loops aren't starved during the AsyncOperation.
-        ThreadPriority previousPriority = Application.backgroundLoadingPriority;
-        // This is a global setting. Two overlapping loads each save and restore it, so the second
-        // one to start restores Low from the first.
+        // This is a global setting, so only the first of overlapping loads saves it and only the
+        // last one to finish restores it.
+        if (_loading.Count == 0) _previousPriority = Application.backgroundLoadingPriority;
         Application.backgroundLoadingPriority = ThreadPriority.Low;
 
         AsyncOperation op = SceneManager.LoadSceneAsync(
@@ -262,8 +264,8 @@ public class SceneStreamingManager : MonoBehaviour
         op.allowSceneActivation = true;
         yield return op;
 
-        // Restore the previous background loading priority
-        Application.backgroundLoadingPriority = previousPriority;
+        // Restore the previous background loading priority once no other load is in flight
+        if (_loading.Count == 1) Application.backgroundLoadingPriority = _previousPriority;
 
         // Only after activation completes does the zone move from loading to loaded, and only then
         // can the unload check in EvaluateZones pass for it.
