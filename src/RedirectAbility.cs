@@ -99,6 +99,12 @@ public class RedirectAbility : MonoBehaviour
         if (startLocked) enabled = false;
     }
 
+    void OnDisable()
+    {
+        // Disabled or destroyed while aiming: time, the characters and switching are given back.
+        if (_isFrozen) CancelRedirect();
+    }
+
     void Update()
     {
         // Without a mouse there is no input to read, and all mouse reads below would fail.

@@ -102,6 +102,30 @@ namespace Game.Tests
             Assert.False(shot.IsCatchable);
         }
 
+        [Fact]
+        public void TheAbilityDisabledWhileAimingGivesTimeAndTheCharactersBack()
+        {
+            Movement bottom = null;
+            RedirectAbility redirect = null;
+            EngineLoop.Build(() =>
+            {
+                CharacterSwitchManager manager;
+                (manager, _, bottom) = TestWorld.TwoCharacters();
+                redirect = bottom.gameObject.AddComponent<RedirectAbility>();
+                TestWorld.Set(redirect, "switchManager", manager);
+                TestWorld.Projectile(new Vector3(3f, -9f, 0f));
+            });
+            EngineLoop.Run(0.3f);
+            InputHost.Press("<Mouse>/rightButton");
+            EngineLoop.Step();
+            Assert.Equal(0.05f, Time.timeScale);
+            Assert.True(bottom.GetComponent<Rigidbody>().isKinematic);
+
+            redirect.enabled = false;
+            Assert.Equal(1f, Time.timeScale);
+            Assert.False(bottom.GetComponent<Rigidbody>().isKinematic);
+        }
+
         // ── Portals ───────────────────────────────────────────────────────────
 
         [Fact]
