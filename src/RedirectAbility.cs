@@ -105,6 +105,13 @@ public class RedirectAbility : MonoBehaviour
         if (_isFrozen) CancelRedirect();
     }
 
+    void OnDestroy()
+    {
+        // The arrow materials were made at runtime, so they are released with the ability.
+        Destroy(_solidMat);
+        Destroy(_glowMat);
+    }
+
     void Update()
     {
         // Without a mouse there is no input to read, and all mouse reads below would fail.
