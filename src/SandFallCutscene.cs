@@ -320,6 +320,7 @@ public class SandFallCutscene : MonoBehaviour
         rt.sizeDelta   = Vector2.zero;
         _fadeImage     = imageGO.AddComponent<Image>();
         _fadeImage.color        = new Color(0f, 0f, 0f, 0f);
-        _fadeImage.raycastTarget = true;
+        // The fade stays on screen for the whole level, so it takes no clicks from the UI below.
+        _fadeImage.raycastTarget = false;
     }
 }

@@ -626,6 +626,23 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void SandFall_TheCutscenesUnusedFadeLetsClicksThroughToTheGamesUi()
+        {
+            BuildSandFall(cutscene: true);
+            int clicks = 0;
+            new GameObject("EventSystem").AddComponent<UnityEngine.EventSystems.EventSystem>();
+            var hud = new GameObject("Hud", typeof(RectTransform)).AddComponent<Canvas>();
+            var button = new GameObject("Button", typeof(RectTransform)).AddComponent<UnityEngine.UI.Button>();
+            button.transform.SetParent(hud.transform, false);
+            button.gameObject.AddComponent<UnityEngine.UI.Image>();
+            button.onClick.AddListener(() => clicks++);
+
+            UnityEngine.InputSystem.InputHost.SetMousePosition(new Vector2(Screen.width / 2f, Screen.height / 2f));
+            TestWorld.Tap("<Mouse>/leftButton");
+            Assert.Equal(1, clicks);
+        }
+
+        [Fact]
         public void SandFall_WithoutACutsceneTheLeverRunsTheMechanicAndControlComesBackWhenTheSandSettles()
         {
             SandScene s = BuildSandFall(cutscene: false);
