@@ -136,8 +136,9 @@ public class TurretProjectile : MonoBehaviour, IRedirectTarget
         _velocity = new Vector3(direction.x, direction.y, 0f) * speed;
         _impactVfxPrefab = impactVfxPrefab;
         _impactVfxScale = impactVfxScale;
-        // Treats the default all-zero quaternion, which is not a valid rotation, as no rotation.
-        _impactVfxRotation = impactVfxRotation == default ? Quaternion.identity : impactVfxRotation;
+        // Treats the default all-zero quaternion, which is not a valid rotation, as no rotation. It is
+        // matched field by field, as == compares rotations and never finds the zero one equal.
+        _impactVfxRotation = impactVfxRotation.Equals(default(Quaternion)) ? Quaternion.identity : impactVfxRotation;
         Destroy(gameObject, lifetime);
 
         // Attach flight loop to this instance.
