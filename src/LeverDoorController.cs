@@ -155,6 +155,7 @@ public class LeverDoorController : MonoBehaviour
     private InputAction _interactAction;
     private float       _promptAlpha;
     private Vector3     _promptLocalOrigin;
+    private Material    _promptMat;
 
     // Instanced materials — created in Start() so SharedMaterial is never mutated.
     private Material[]  _prelitMats;
@@ -186,6 +187,8 @@ public class LeverDoorController : MonoBehaviour
             // it.
             _promptLocalOrigin   = interactPrompt.transform.localPosition;
             ApplyEmissiveWhiteStyle(interactPrompt);
+            // The glowing copy of the font material that the style made, kept to destroy it later.
+            _promptMat = interactPrompt.fontSharedMaterial;
         }
 
         if (leverAnimator == null)
@@ -228,6 +231,7 @@ public class LeverDoorController : MonoBehaviour
         // destroyed here.
         DestroyMats(_prelitMats);
         DestroyMats(_triggeredMats);
+        if (_promptMat != null) Destroy(_promptMat);
     }
 
     private void Update()
