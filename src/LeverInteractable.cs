@@ -54,6 +54,7 @@ public class LeverInteractable : MonoBehaviour
     private bool  _pulled;
     private float _promptAlpha;
     private Vector3 _promptLocalOrigin;
+    private Material _promptMat;
     private InputAction _interactAction;
 
     /// <summary>Broadcast when the lever is pulled.</summary>
@@ -73,6 +74,8 @@ public class LeverInteractable : MonoBehaviour
             interactPrompt.alpha      = 0f;
             _promptLocalOrigin        = interactPrompt.transform.localPosition;
             ApplyEmissiveWhiteStyle(interactPrompt);
+            // The glowing copy of the font material that the style made, kept to destroy it later.
+            _promptMat = interactPrompt.fontSharedMaterial;
         }
 
         // Ensure animator is off until needed
@@ -113,6 +116,7 @@ public class LeverInteractable : MonoBehaviour
     private void OnDestroy()
     {
         _interactAction?.Disable();
+        if (_promptMat != null) Destroy(_promptMat);
     }
 
     // -------------------------------------------------------------------------
