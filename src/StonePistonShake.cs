@@ -43,6 +43,13 @@ public class StonePistonShake : MonoBehaviour
         _lastPhase = phase;
     }
 
+    private void OnEnable()
+    {
+        // Back from culling mid-stroke: the rumble that OnDisable stopped starts again.
+        if (_lastPhase == StonePistonTrap.Phase.Extending || _lastPhase == StonePistonTrap.Phase.Retracting)
+            StartRumble();
+    }
+
     private void OnDisable()
     {
         // Piston culled (Detach on the culling group) — make sure no pulses
