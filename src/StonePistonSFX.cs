@@ -80,6 +80,14 @@ public class StonePistonSFX : MonoBehaviour
         _loopSource = null;
     }
 
+    private void OnEnable()
+    {
+        // Back from culling mid-stroke: the slide loop that OnDisable stopped starts again.
+        GameAudioManager mgr = GameAudioManager.Instance;
+        if (mgr != null && (_lastPhase == StonePistonTrap.Phase.Extending || _lastPhase == StonePistonTrap.Phase.Retracting))
+            StartLoop(mgr);
+    }
+
     /// <summary>
     /// A disabled piston would otherwise leave its loop playing with nobody holding the handle to
     /// stop it.
