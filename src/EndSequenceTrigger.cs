@@ -60,6 +60,9 @@ public class EndSequenceTrigger : MonoBehaviour
 
     private bool _topInTrigger;
     private bool _bottomInTrigger;
+    // Colliders of each character inside its trigger; the flag clears when the last one leaves.
+    private int _topCollidersIn;
+    private int _bottomCollidersIn;
     private bool _sequenceStarted;
     private Coroutine _topDotRoutine;
     private Coroutine _bottomDotRoutine;
@@ -150,10 +153,11 @@ public class EndSequenceTrigger : MonoBehaviour
 
     private void OnTopEntered(Collider other)
     {
-        // This guards against repeat enters, so a second collider of the same character entering
-        // doesn't start a second dot coroutine and lose the handle to the first.
-        if (_sequenceStarted || _topInTrigger) return;
+        // A second collider of the same character entering is only counted, so it doesn't start a
+        // second dot coroutine and lose the handle to the first.
+        if (_sequenceStarted) return;
         if (!BelongsTo(other, topCharacter)) return;
+        if (_topCollidersIn++ > 0) return;
 
         _topInTrigger = true;
         ShowWaitingText(_topText, bottomCharacterName, ref _topDotRoutine);
@@ -161,10 +165,10 @@ public class EndSequenceTrigger : MonoBehaviour
 
     private void OnTopExited(Collider other)
     {
-        // Any child collider of the character leaving clears the flag, even if another of its
-        // colliders is still inside the trigger.
+        // The flag clears only when the last of the character's colliders has left the trigger.
         if (_sequenceStarted || !_topInTrigger) return;
         if (!BelongsTo(other, topCharacter)) return;
+        if (--_topCollidersIn > 0) return;
 
         _topInTrigger = false;
         HideWaitingText(_topText, ref _topDotRoutine);
@@ -172,8 +176,9 @@ public class EndSequenceTrigger : MonoBehaviour
 
     private void OnBottomEntered(Collider other)
     {
-        if (_sequenceStarted || _bottomInTrigger) return;
+        if (_sequenceStarted) return;
         if (!BelongsTo(other, bottomCharacter)) return;
+        if (_bottomCollidersIn++ > 0) return;
 
         _bottomInTrigger = true;
         ShowWaitingText(_bottomText, topCharacterName, ref _bottomDotRoutine);
@@ -183,6 +188,7 @@ public class EndSequenceTrigger : MonoBehaviour
     {
         if (_sequenceStarted || !_bottomInTrigger) return;
         if (!BelongsTo(other, bottomCharacter)) return;
+        if (--_bottomCollidersIn > 0) return;
 
         _bottomInTrigger = false;
         HideWaitingText(_bottomText, ref _bottomDotRoutine);
