@@ -99,6 +99,19 @@ public class RedirectAbility : MonoBehaviour
         if (startLocked) enabled = false;
     }
 
+    void OnDisable()
+    {
+        // Disabled or destroyed while aiming: time, the characters and switching are given back.
+        if (_isFrozen) CancelRedirect();
+    }
+
+    void OnDestroy()
+    {
+        // The arrow materials were made at runtime, so they are released with the ability.
+        Destroy(_solidMat);
+        Destroy(_glowMat);
+    }
+
     void Update()
     {
         // Without a mouse there is no input to read, and all mouse reads below would fail.
