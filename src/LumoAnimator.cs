@@ -374,6 +374,7 @@ public class LumoAnimator : MonoBehaviour
 
         // Landing detection. Dash-on-ground is excluded because the surface check
         // and the grounded flag can transiently disagree at dash start/end, causing false triggers.
+        bool landingRequested = false;
         if (grounded && !_wasGroundedLastFrame && !_movement.IsDashing && !dashIsGrounded)
         {
             _animator.SetBool(DidDoubleJumpHash, false);
@@ -396,11 +397,14 @@ public class LumoAnimator : MonoBehaviour
                 // The state is crossfaded in directly, not left to the Landing transition, so Fall
                 // is cut within landingCrossfadeDuration.
                 _animator.CrossFadeInFixedTime(landState, landingCrossfadeDuration);
+                landingRequested = true;
             }
         }
 
         // Allow running to immediately cancel any in-progress landing animation.
-        if (_isLanding)
+        // The Animator takes up a crossfade only at its next update, so the frame that requests
+        // the landing is skipped rather than read as a finished landing.
+        if (_isLanding && !landingRequested)
         {
             // Check both the current state and any in-progress transition so the
             // window is not missed when the transition hasn't settled yet.
