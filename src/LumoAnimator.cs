@@ -437,7 +437,7 @@ public class LumoAnimator : MonoBehaviour
         // _jumpVariantConsumed allows only one variant pick per airborne stretch; it is cleared on
         // landing, cling detach and suppression. The post-dash timer keeps a slope lip passed
         // during a dash from counting as a jump start.
-        if ((leavingGround || enterJumpFromControl || enterJump) && !_movement.IsDashing && _postDashTimer <= 0f && !_jumpVariantConsumed && !_movement.HasDoubleJumped)
+        if (((leavingGround && _postDashTimer <= 0f) || enterJumpFromControl || enterJump) && !_movement.IsDashing && !_jumpVariantConsumed && !_movement.HasDoubleJumped)
         {
             _lastJumpWasStationary = speed < 0.5f;
             _doubleJumpConsumed = false;
