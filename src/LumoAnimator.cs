@@ -631,6 +631,10 @@ public class LumoAnimator : MonoBehaviour
                 }
                 _isSpinning = true;
                 _spinAngle = 0f;
+                // The Double Jump state is current only now, so the spin speed set at the trigger
+                // from the fallback length is fitted here to the state's own length.
+                float spinWindowSeconds = GetDoubleJumpClipLength() * (spinEndNormalized - spinStartNormalized);
+                if (spinWindowSeconds > 0f) _spinSpeed = (spinRotations * 360f) / spinWindowSeconds;
             }
         }
 
