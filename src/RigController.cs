@@ -100,6 +100,8 @@ public class RigController : MonoBehaviour
             // Negated so accelerating to the right tilts the rig back, against the motion, then
             // clamped to the lean limit.
             targetLean = Mathf.Clamp(-targetLean, -maxLeanAngle, maxLeanAngle);
+            // Multiplied by facing like the slope tilt below, as the rig is mirrored when facing left.
+            if (_movement != null) targetLean *= _movement.facingDirection;
             _lean = Mathf.SmoothDamp(_lean, targetLean, ref _leanVel, leanSmoothTime);
 
             float targetSlopeTilt = 0f;

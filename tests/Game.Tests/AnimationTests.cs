@@ -170,6 +170,11 @@ namespace Game.Tests
             EngineLoop.Run(3f);
             Assert.Equal(0f, Z(rig), 1);
             Assert.Equal(0f, Z(tail), 1);
+            InputHost.Press("a");
+            EngineLoop.Run(0.3f);
+            Assert.InRange(Z(rig), -28.01f, -3f);        // facing left, the mirrored rig leans back the same way
+            InputHost.Release("a");
+            EngineLoop.Run(3f);
 
             TestWorld.Tap("space");
             EngineLoop.Step(3);
