@@ -136,7 +136,7 @@ public class LumoRibbonTrail : MonoBehaviour
             new Keyframe(1f,    0f));
 
         // Start disabled — we drive width manually so the trail emits only when visible.
-        tr.startWidth    = 0f;
+        tr.widthMultiplier = 0f;
         // Width starts at zero, so emitting stays off until the lerp brings it above the
         // visibility cutoff.
         tr.emitting      = false;
@@ -237,7 +237,7 @@ public class LumoRibbonTrail : MonoBehaviour
         // emitting=false means no new vertices are added; trail vertices already present
         // still fade out naturally via trailTime and the gradient alpha=0.
         _trail.emitting   = visible;
-        _trail.startWidth = _currentWidth;
+        _trail.widthMultiplier = _currentWidth;
 
         if (visible)
         {
