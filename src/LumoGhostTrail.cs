@@ -344,7 +344,8 @@ public class LumoGhostTrail : MonoBehaviour
         // vertex snapshot. This is the key optimisation: BakeMesh is the only
         // expensive per-tick operation and it now runs once regardless of
         // how many copies we spawn.
-        skinnedMesh.BakeMesh(_bakeScratch, useScale: true);
+        // Baked without scale: TransformPoint below applies the renderer's full transform.
+        skinnedMesh.BakeMesh(_bakeScratch, useScale: false);
 
         // Cache triangle arrays on first use.
         int subCount = _bakeScratch.subMeshCount;

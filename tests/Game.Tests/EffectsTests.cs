@@ -347,5 +347,21 @@ namespace Game.Tests
             InputHost.Release("a");
             Assert.Equal("TopAbility_2", Pulsed(() => InputHost.Press("w")));   // cling under the ceiling
         }
+
+        [Fact]
+        public void GhostsTakeTheBodyAtItsOwnScale()
+        {
+            Character(c =>
+            {
+                TestWorld.Body(c).transform.localScale = Vector3.one * 2f;
+                c.gameObject.AddComponent<LumoGhostTrail>().ghostMaterial = new Material(Shader.Find("Standard"));
+            });
+            InputHost.Press("d");
+            EngineLoop.Run(0.3f);
+            Mesh ghost = UnityEngine.Object.FindObjectsByType<MeshFilter>(FindObjectsSortMode.None)
+                .First(f => f.name.StartsWith("__Ghost_")).sharedMesh;
+            Assert.Equal(2f, ghost.vertices.Max(v => v.y), 3);   // the body's 1-unit triangle at scale 2, scaled once
+            Assert.Equal(2f, ghost.vertices.Max(v => v.x), 3);
+        }
     }
 }
