@@ -415,8 +415,9 @@ public class LumoGhostTrail : MonoBehaviour
         g.mesh.SetVertices(_worldVerts);
         g.mesh.SetNormals(_worldNorms);
 
-        // Topology only changes when pool mesh topology changes (very rare).
-        if (!g.topologySet)
+        // Topology only changes when pool mesh topology changes (very rare); an entry pooled
+        // before the baked submesh count changed rebuilds it here.
+        if (!g.topologySet || g.mesh.subMeshCount != _cachedTris.Length)
         {
             // Count must be set before SetTriangles, which rejects an index beyond the current
             // submesh count.
