@@ -374,6 +374,7 @@ public class LumoAnimator : MonoBehaviour
 
         // Landing detection. Dash-on-ground is excluded because the surface check
         // and the grounded flag can transiently disagree at dash start/end, causing false triggers.
+        bool landingRequested = false;
         if (grounded && !_wasGroundedLastFrame && !_movement.IsDashing && !dashIsGrounded)
         {
             _animator.SetBool(DidDoubleJumpHash, false);
@@ -396,11 +397,14 @@ public class LumoAnimator : MonoBehaviour
                 // The state is crossfaded in directly, not left to the Landing transition, so Fall
                 // is cut within landingCrossfadeDuration.
                 _animator.CrossFadeInFixedTime(landState, landingCrossfadeDuration);
+                landingRequested = true;
             }
         }
 
         // Allow running to immediately cancel any in-progress landing animation.
-        if (_isLanding)
+        // The Animator takes up a crossfade only at its next update, so the frame that requests
+        // the landing is skipped rather than read as a finished landing.
+        if (_isLanding && !landingRequested)
         {
             // Check both the current state and any in-progress transition so the
             // window is not missed when the transition hasn't settled yet.
@@ -433,7 +437,7 @@ public class LumoAnimator : MonoBehaviour
         // _jumpVariantConsumed allows only one variant pick per airborne stretch; it is cleared on
         // landing, cling detach and suppression. The post-dash timer keeps a slope lip passed
         // during a dash from counting as a jump start.
-        if ((leavingGround || enterJumpFromControl || enterJump) && !_movement.IsDashing && _postDashTimer <= 0f && !_jumpVariantConsumed && !_movement.HasDoubleJumped)
+        if (((leavingGround && _postDashTimer <= 0f) || enterJumpFromControl || enterJump) && !_movement.IsDashing && !_jumpVariantConsumed && !_movement.HasDoubleJumped)
         {
             _lastJumpWasStationary = speed < 0.5f;
             _doubleJumpConsumed = false;
@@ -627,6 +631,10 @@ public class LumoAnimator : MonoBehaviour
                 }
                 _isSpinning = true;
                 _spinAngle = 0f;
+                // The Double Jump state is current only now, so the spin speed set at the trigger
+                // from the fallback length is fitted here to the state's own length.
+                float spinWindowSeconds = GetDoubleJumpClipLength() * (spinEndNormalized - spinStartNormalized);
+                if (spinWindowSeconds > 0f) _spinSpeed = (spinRotations * 360f) / spinWindowSeconds;
             }
         }
 

@@ -344,7 +344,8 @@ public class LumoGhostTrail : MonoBehaviour
         // vertex snapshot. This is the key optimisation: BakeMesh is the only
         // expensive per-tick operation and it now runs once regardless of
         // how many copies we spawn.
-        skinnedMesh.BakeMesh(_bakeScratch, useScale: true);
+        // Baked without scale: TransformPoint below applies the renderer's full transform.
+        skinnedMesh.BakeMesh(_bakeScratch, useScale: false);
 
         // Cache triangle arrays on first use.
         int subCount = _bakeScratch.subMeshCount;
@@ -414,8 +415,9 @@ public class LumoGhostTrail : MonoBehaviour
         g.mesh.SetVertices(_worldVerts);
         g.mesh.SetNormals(_worldNorms);
 
-        // Topology only changes when pool mesh topology changes (very rare).
-        if (!g.topologySet)
+        // Topology only changes when pool mesh topology changes (very rare); an entry pooled
+        // before the baked submesh count changed rebuilds it here.
+        if (!g.topologySet || g.mesh.subMeshCount != _cachedTris.Length)
         {
             // Count must be set before SetTriangles, which rejects an index beyond the current
             // submesh count.
