@@ -154,10 +154,10 @@ public class BurrowLaunchIndicator : MonoBehaviour
         float        bestDist = float.MaxValue;
         for (int i = 0; i < hitCount; i++)
         {
-            // ?? on a Unity component works only because GetComponent returns a true null when
-            // nothing is found. A destroyed-object "null" would not fall through.
-            DiggableWall wall = _overlapBuf[i].GetComponent<DiggableWall>()
-                             ?? _overlapBuf[i].GetComponentInParent<DiggableWall>();
+            // Unity's == null, not ??, as the editor hands back a "null" object for a missing
+            // component.
+            DiggableWall wall = _overlapBuf[i].GetComponent<DiggableWall>();
+            if (wall == null) wall = _overlapBuf[i].GetComponentInParent<DiggableWall>();
             if (wall == null) continue;
 
             float d = Vector3.Distance(transform.position,

@@ -319,7 +319,8 @@ public class DiggingAbility : MonoBehaviour
                                                   QueryTriggerInteraction.Collide);
         for (int i = 0; i < count; i++)
         {
-            var wall = _overlapBuf[i].GetComponent<DiggableWall>() ?? _overlapBuf[i].GetComponentInParent<DiggableWall>();
+            var wall = _overlapBuf[i].GetComponent<DiggableWall>();
+            if (wall == null) wall = _overlapBuf[i].GetComponentInParent<DiggableWall>();
             if (wall == null || !TryGetEntryPoint(wall, centre, out Vector3 point)) continue;
 
             float d = Vector3.Distance(centre, point);
@@ -349,7 +350,8 @@ public class DiggingAbility : MonoBehaviour
         int count = Physics.OverlapSphereNonAlloc(point, 0.01f, _overlapBuf, ~0, QueryTriggerInteraction.Ignore);
         for (int i = 0; i < count; i++)
         {
-            var wall = _overlapBuf[i].GetComponent<DiggableWall>() ?? _overlapBuf[i].GetComponentInParent<DiggableWall>();
+            var wall = _overlapBuf[i].GetComponent<DiggableWall>();
+            if (wall == null) wall = _overlapBuf[i].GetComponentInParent<DiggableWall>();
             if (wall != null && wall != _wall && InsideXY(wall.SolidColliderBounds, point)) return wall;
         }
         return null;
@@ -365,7 +367,9 @@ public class DiggingAbility : MonoBehaviour
         {
             Collider col = _overlapBuf[i];
             if (col.transform.IsChildOf(transform)) continue;
-            if ((col.GetComponent<DiggableWall>() ?? col.GetComponentInParent<DiggableWall>()) != null) continue;
+            var sand = col.GetComponent<DiggableWall>();
+            if (sand == null) sand = col.GetComponentInParent<DiggableWall>();
+            if (sand != null) continue;
             return true;
         }
         return false;

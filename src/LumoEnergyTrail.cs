@@ -162,7 +162,7 @@ public class LumoEnergyTrail : MonoBehaviour
         tr.sortingOrder        = sortingOrder;
 
         // Taper: full width at origin, zero at tip. Applied once at build time;
-        // never changed, since startWidth multiplies this curve.
+        // never changed, since widthMultiplier scales this curve.
         tr.widthCurve = new AnimationCurve(
             new Keyframe(0f,    1f),
             new Keyframe(0.2f,  0.65f),
@@ -172,7 +172,7 @@ public class LumoEnergyTrail : MonoBehaviour
 
         // Emitters start with zero width and emission turned off; ApplyToTrails brings them up as
         // the width lerps in.
-        tr.startWidth = 0f;
+        tr.widthMultiplier = 0f;
         tr.emitting   = false;
         return go;
     }
@@ -272,10 +272,10 @@ public class LumoEnergyTrail : MonoBehaviour
         bool bLive = _widthB > 0.01f;
 
         _trailA.emitting   = aLive;
-        _trailA.startWidth = _widthA;
+        _trailA.widthMultiplier = _widthA;
 
         _trailB.emitting   = bLive;
-        _trailB.startWidth = _widthB;
+        _trailB.widthMultiplier = _widthB;
 
         // Rebuild the gradient object only when colour has changed meaningfully
         // (every frame during a lerp, zero frames at rest).

@@ -59,8 +59,9 @@ public class ScreenShakeManager : MonoBehaviour
         Instance = this;
 
         if (impulseSource == null)
-            impulseSource = GetComponent<CinemachineImpulseSource>()
-                         ?? gameObject.AddComponent<CinemachineImpulseSource>();
+            impulseSource = GetComponent<CinemachineImpulseSource>();
+        if (impulseSource == null)
+            impulseSource = gameObject.AddComponent<CinemachineImpulseSource>();
     }
 
     void OnDestroy()

@@ -127,8 +127,8 @@ namespace Game.Tests
             InputHost.Press("d");
             EngineLoop.Run(1f);
             Assert.True(a.emitting && b.emitting && cape.emitting);
-            Assert.Equal(1f, a.startWidth, 2);
-            Assert.Equal(0.5f, b.startWidth, 2);
+            Assert.Equal(1f, a.widthMultiplier, 2);
+            Assert.Equal(0.5f, b.widthMultiplier, 2);
             Assert.Equal(2f, cape.widthMultiplier, 2);                    // scales the whole tapered curve
             Assert.Equal(2.5f, cape.colorGradient.Evaluate(0f).r, 1);     // the cape's run colour
             Assert.Equal(18f, sparkles.emission.rateOverTime.constant);
@@ -139,7 +139,7 @@ namespace Game.Tests
             InputHost.Release("d");
             TestWorld.Tap("leftShift");
             EngineLoop.Run(0.1f);
-            Assert.True(a.startWidth > 1.3f && cape.widthMultiplier < 1.2f, $"{a.startWidth} {cape.widthMultiplier}");
+            Assert.True(a.widthMultiplier > 1.3f && cape.widthMultiplier < 1.2f, $"{a.widthMultiplier} {cape.widthMultiplier}");
             Assert.Equal(55f, sparkles.emission.rateOverTime.constant);
             EngineLoop.Run(1f);
             Assert.False(a.emitting || cape.emitting);
