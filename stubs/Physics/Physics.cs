@@ -280,7 +280,7 @@ namespace UnityEngine
             {
                 Vector3 mine = self.attachedRigidbody?.m_StepVelocity ?? Vector3.zero;
                 Vector3 theirs = other != null && other.attachedRigidbody != null ? other.attachedRigidbody.m_StepVelocity : Vector3.zero;
-                // As in Unity, the other body's velocity relative to this one.
+                // The other body's velocity relative to this one, as BranchLandingDetector reads it.
                 arg = new Collision(other, theirs - mine);
             }
             GameObject go = self.gameObject, body = self.attachedRigidbody?.gameObject;
