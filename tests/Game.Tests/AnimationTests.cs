@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Game.Tests
 {
-    /// <summary>J18: LumoAnimator, RigController, MotionStretch and TailFollow on characters driven by the game's input file.</summary>
+    /// <summary>LumoAnimator, RigController, MotionStretch and TailFollow on characters driven by the game's input file.</summary>
     public class AnimationTests
     {
         public AnimationTests() => EngineLoop.Reset();

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Game.Tests
 {
-    /// <summary>J30, J20: GameAudioManager and the scripts that play through it.</summary>
+    /// <summary>GameAudioManager and the scripts that play through it.</summary>
     public class AudioTests
     {
         public AudioTests() => EngineLoop.Reset();
@@ -390,7 +390,7 @@ namespace Game.Tests
             Assert.Equal(0, Count("burrowExit"));
         }
 
-        // ── Mends ─────────────────────────────────────────────────────────────
+        // ── SwingingPlatform ───────────────────────────────────────────────────────
 
         [Fact]
         public void SwingingPlatform_CreaksOncePerSwing_NotEveryPhysicsStep()

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Game.Tests
 {
-    /// <summary>J16: DiggingAbility and DiggableWall, with BurrowVisuals and the sand-wall indicators, on the game's input file.</summary>
+    /// <summary>DiggingAbility and DiggableWall, with BurrowVisuals and the sand-wall indicators, on the game's input file.</summary>
     public class BurrowTests
     {
         public BurrowTests() => EngineLoop.Reset();

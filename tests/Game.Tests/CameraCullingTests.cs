@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Game.Tests;
 
-/// <summary>J29 camera extensions, J31 culling and J32 light and shader feeds.</summary>
+/// <summary>Camera extensions, culling, and light and shader feeds.</summary>
 public class CameraCullingTests
 {
     public CameraCullingTests() => EngineLoop.Reset();
@@ -52,7 +52,7 @@ public class CameraCullingTests
 
     static int Id(string name) => Shader.PropertyToID(name);
 
-    // ── J29 camera extensions ───────────────────────────────────────────
+    // ── Camera extensions ───────────────────────────────────────────────
 
     [Fact]
     public void JumpZoom_WidensTheLensWhileTheCharacterRises()
@@ -134,7 +134,7 @@ public class CameraCullingTests
         Check();
     }
 
-    // ── J31 culling ─────────────────────────────────────────────────────
+    // ── Culling ─────────────────────────────────────────────────────────
 
     [Fact]
     public void LightDistanceCuller_SwitchesOffLocalLightsFarFromTheCamera()
@@ -259,7 +259,7 @@ public class CameraCullingTests
         Assert.True(parts[0].enabled && parts[1].enabled && parts[0].GetComponent<Renderer>().enabled);
     }
 
-    // ── J32 light and shader feeds ──────────────────────────────────────
+    // ── Light and shader feeds ──────────────────────────────────────────
 
     [Fact]
     public void LightZSources_ReachTheShaderThroughTheBroadcaster()

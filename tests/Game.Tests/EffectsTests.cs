@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Game.Tests
 {
-    /// <summary>J19: the characters' trails, aura and particle effects, the switch indicator and the switch hub's ability pulses.</summary>
+    /// <summary>The characters' trails, aura and particle effects, the switch indicator and the switch hub's ability pulses.</summary>
     public class EffectsTests
     {
         public EffectsTests() => EngineLoop.Reset();

@@ -9,7 +9,7 @@ using Xunit;
 namespace Game.Tests
 {
     /// <summary>
-    /// J3, J4, J6, J9: the level flow through LevelManager, ScreenFader and SceneFadeIn, the level
+    /// The level flow through LevelManager, ScreenFader and SceneFadeIn, the level
     /// exits, and the intro cinematic, on the example's scenes (GameScenes) or pieces built here.
     /// </summary>
     public class FlowTests

@@ -9,8 +9,8 @@ using Xunit;
 namespace Game.Tests
 {
     /// <summary>
-    /// The level's mechanisms: J7 co-op door (CoopDoorSystem, DoorExitSystem), J8 end sequence,
-    /// J21 lever doors and their cinematics, J24 stone pistons, J22 sand fall and tree.
+    /// The level's mechanisms: the co-op door (CoopDoorSystem, DoorExitSystem), the end sequence,
+    /// lever doors and their cinematics, stone pistons, the sand fall and tree.
     /// </summary>
     public class MechanismTests
     {

@@ -9,7 +9,7 @@ using Xunit;
 namespace Game.Tests
 {
     /// <summary>
-    /// J1, J2: the main menu and the pause menu, on the example's scenes (GameScenes), driven by
+    /// The main menu and the pause menu, on the example's scenes (GameScenes), driven by
     /// keys, the gamepad and mouse clicks through the EventSystem.
     /// </summary>
     public class MenuTests

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Game.Tests
 {
-    /// <summary>J13: Movement and FacingDirectionRotator on the stand-in's physics with the game's input file.</summary>
+    /// <summary>Movement and FacingDirectionRotator on the stand-in's physics with the game's input file.</summary>
     public class MovementTests
     {
         public MovementTests() => EngineLoop.Reset();

@@ -7,7 +7,7 @@ using Xunit;
 namespace Game.Tests
 {
     /// <summary>
-    /// J17, J23: RedirectAbility catching IRedirectTargets (Projectile, TurretProjectile) with the
+    /// RedirectAbility catching IRedirectTargets (Projectile, TurretProjectile) with the
     /// ProjectileRedirectIndicator, ProjectilePortal, turrets, ProjectileSpawner, BreakableDoor, and shots hitting characters.
     /// </summary>
     public class RedirectTests

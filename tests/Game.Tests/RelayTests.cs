@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Game.Tests
 {
-    // J34: CollisionRelay hands its collider's contacts on (EndTriggerReceiver runs in MechanismTests' end sequence).
+    // CollisionRelay hands its collider's contacts on (EndTriggerReceiver runs in MechanismTests' end sequence).
     public class RelayTests
     {
         public RelayTests() => EngineLoop.Reset();

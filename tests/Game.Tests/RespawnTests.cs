@@ -8,7 +8,7 @@ using Xunit;
 namespace Game.Tests
 {
     /// <summary>
-    /// J10, J11, J28: checkpoints, CharacterRespawnManager and the hazards that call it, the
+    /// Checkpoints, CharacterRespawnManager and the hazards that call it, the
     /// landing shake with CameraFollowTuner's catch-up burst, and CameraConfinementSmoother's gate.
     /// </summary>
     public class RespawnTests

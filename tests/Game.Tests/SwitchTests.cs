@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Game.Tests
 {
-    /// <summary>J14: CharacterSwitchManager, the split-screen cameras and divider, and what follows the switch.</summary>
+    /// <summary>CharacterSwitchManager, the split-screen cameras and divider, and what follows the switch.</summary>
     public class SwitchTests
     {
         public SwitchTests() => EngineLoop.Reset();

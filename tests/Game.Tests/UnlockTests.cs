@@ -5,7 +5,7 @@ using Ability = AbilityUnlockStone.AbilityType;
 
 namespace Game.Tests
 {
-    /// <summary>J12: AbilityUnlockStone with AbilityUnlockCinematic and AbilityUnlockPopup, on both characters.</summary>
+    /// <summary>AbilityUnlockStone with AbilityUnlockCinematic and AbilityUnlockPopup, on both characters.</summary>
     public class UnlockTests
     {
         public UnlockTests() => EngineLoop.Reset();

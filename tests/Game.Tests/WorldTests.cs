@@ -13,8 +13,7 @@ using Object = UnityEngine.Object;
 namespace Game.Tests;
 
 /// <summary>
-/// J25 platforms, J26 foliage, J27 water, J5 scene streaming, J33 DropdownSample, and the aura's live
-/// settings (J19).
+/// Platforms, foliage, water, scene streaming, DropdownSample, and the aura's live settings.
 /// </summary>
 public class WorldTests
 {
@@ -48,7 +47,7 @@ public class WorldTests
         return sprite;
     }
 
-    // ── J25 platforms ───────────────────────────────────────────────────
+    // ── Platforms ───────────────────────────────────────────────────────
 
     [Theory]
     [InlineData(typeof(FloatingPlatform), 1.2f)]
@@ -130,7 +129,7 @@ public class WorldTests
         Assert.True(Peak(30, () => log.position.y) > 0.01f);
     }
 
-    // ── J26 foliage ─────────────────────────────────────────────────────
+    // ── Foliage ─────────────────────────────────────────────────────────
 
     [Fact]
     public void Bush_BendsWithACharacterRunningThroughAndSpringsBack()
@@ -205,7 +204,7 @@ public class WorldTests
         Assert.Equal(0.7f, Wind());
     }
 
-    // ── J27 water ───────────────────────────────────────────────────────
+    // ── Water ───────────────────────────────────────────────────────────
 
     [Fact]
     public void WaterZone_MarksACharacterInWaterWhileInsideAndStripsBoatPhysics()
@@ -281,7 +280,7 @@ public class WorldTests
         Assert.True(mirror == null);
     }
 
-    // ── J5 scene streaming ──────────────────────────────────────────────
+    // ── Scene streaming ──────────────────────────────────────────────────
 
     static SceneStreamingManager Streaming(bool loadAllOnStart)
     {
@@ -329,7 +328,7 @@ public class WorldTests
         Assert.Null(GameObject.Find("Zone A Ice"));
     }
 
-    // ── J33 DropdownSample ──────────────────────────────────────────────
+    // ── DropdownSample ──────────────────────────────────────────────────
 
     [Fact]
     public void DropdownSample_ReportsBothSelectionsOnClickOrAsksForOne()
@@ -353,7 +352,7 @@ public class WorldTests
         Assert.Equal("Selected values:\n2 - 0", text.text);
     }
 
-    // ── J19 aura live settings ──────────────────────────────────────────
+    // ── Aura live settings ──────────────────────────────────────────────
 
     [Fact]
     public void CharacterAura_AppliesSettingsChangedAfterStart()
