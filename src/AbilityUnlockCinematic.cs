@@ -346,8 +346,8 @@ public class AbilityUnlockCinematic : MonoBehaviour
         // its own layer to its volume mask for the duration of the cinematic, so the
         // temporary global volume only affects that player's half of the screen.
         int cinematicLayer = LayerMask.NameToLayer(isTopCharacter ? TopVolumeLayerName : BotVolumeLayerName);
-        var targetCameraGo = isTopCharacter ? topCamera : bottomCamera;
-        var targetCamData = targetCameraGo != null ? targetCameraGo.GetComponent<UniversalAdditionalCameraData>() : null;
+        var targetCamera = isTopCharacter ? topCamera : bottomCamera;
+        var targetCamData = targetCamera != null ? targetCamera.GetComponent<UniversalAdditionalCameraData>() : null;
         LayerMask savedTargetMask = targetCamData != null ? targetCamData.volumeLayerMask : default;
 
         if (targetCamData != null && cinematicLayer >= 0)

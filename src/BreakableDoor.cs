@@ -157,32 +157,32 @@ public class BreakableDoor : MonoBehaviour
                 float scaleVar   = Random.Range(1f - shardScaleVariance, 1f + shardScaleVariance);
                 float meshScale  = shardMeshScale * scaleVar;
 
-                GameObject go2;
-                MeshRenderer mr2;
+                GameObject shardGo;
+                MeshRenderer shardRenderer;
 
                 if (hasMeshes)
                 {
                     Mesh rockMesh = shardMeshes[Random.Range(0, shardMeshes.Length)];
-                    go2 = new GameObject("DoorShard");
-                    var mf = go2.AddComponent<MeshFilter>();
+                    shardGo = new GameObject("DoorShard");
+                    var mf = shardGo.AddComponent<MeshFilter>();
                     mf.sharedMesh = rockMesh;
-                    mr2 = go2.AddComponent<MeshRenderer>();
+                    shardRenderer = shardGo.AddComponent<MeshRenderer>();
                     // The box collider is sized to the mesh bounds because the mesh filter is
                     // assigned first.
-                    go2.AddComponent<BoxCollider>();
+                    shardGo.AddComponent<BoxCollider>();
                 }
                 else
                 {
                     // Fallback when no rock meshes are set: the primitive cube brings its own
                     // renderer and collider.
-                    go2 = GameObject.CreatePrimitive(PrimitiveType.Cube);
-                    go2.name = "DoorShard";
-                    mr2 = go2.GetComponent<MeshRenderer>();
+                    shardGo = GameObject.CreatePrimitive(PrimitiveType.Cube);
+                    shardGo.name = "DoorShard";
+                    shardRenderer = shardGo.GetComponent<MeshRenderer>();
                 }
 
-                go2.transform.position   = piecePos;
-                go2.transform.rotation   = Random.rotation;
-                go2.transform.localScale = Vector3.one * meshScale;
+                shardGo.transform.position   = piecePos;
+                shardGo.transform.rotation   = Random.rotation;
+                shardGo.transform.localScale = Vector3.one * meshScale;
 
                 Material mat = null;
                 if (sourceMat != null)
@@ -191,10 +191,10 @@ public class BreakableDoor : MonoBehaviour
                     // shared door material; these copies are destroyed at the end of the sequence.
                     mat = new Material(sourceMat);
                     EnableTransparency(mat);
-                    mr2.material = mat;
+                    shardRenderer.material = mat;
                 }
 
-                Rigidbody rb = go2.AddComponent<Rigidbody>();
+                Rigidbody rb = shardGo.AddComponent<Rigidbody>();
                 // Built-in gravity is off; the fade loop adds gravity scaled by shardGravityScale
                 // instead.
                 rb.useGravity      = false;
@@ -216,10 +216,10 @@ public class BreakableDoor : MonoBehaviour
                 rb.angularVelocity = spinAxis.normalized
                                      * shardAngularImpulse * Mathf.Deg2Rad;
 
-                shards.Add((go2, mat, rb));
+                shards.Add((shardGo, mat, rb));
                 // A backup timed destroy one second after the planned end, so shards are removed
                 // even if this coroutine stops early.
-                Destroy(go2, shardFadeDelay + shardFadeDuration + 1f);
+                Destroy(shardGo, shardFadeDelay + shardFadeDuration + 1f);
             }
         }
 

@@ -193,8 +193,8 @@ public class BurrowLaunchIndicator : MonoBehaviour
         }
         if (Mathf.Abs(rayDir.y) > 0.001f)
         {
-            float by2 = rayDir.y > 0 ? wb.max.y : wb.min.y;
-            float t   = (by2 - pos.y) / rayDir.y;
+            float by = rayDir.y > 0 ? wb.max.y : wb.min.y;
+            float t  = (by - pos.y) / rayDir.y;
             if (t >= 0f) tY = t;
         }
 

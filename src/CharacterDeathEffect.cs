@@ -681,13 +681,13 @@ public class CharacterDeathEffect : MonoBehaviour
         }
 
         // Small sphere mesh — particles as soft glowing dots
-        GameObject quadGo = GameObject.CreatePrimitive(PrimitiveType.Sphere);
-        Mesh quadMesh = quadGo.GetComponent<MeshFilter>().sharedMesh;
-        Destroy(quadGo);
-        if (quadMesh != null)
+        GameObject sphereGo = GameObject.CreatePrimitive(PrimitiveType.Sphere);
+        Mesh sphereMesh = sphereGo.GetComponent<MeshFilter>().sharedMesh;
+        Destroy(sphereGo);
+        if (sphereMesh != null)
         {
             renderer.renderMode = ParticleSystemRenderMode.Mesh;
-            renderer.mesh       = quadMesh;
+            renderer.mesh       = sphereMesh;
         }
 
         var main = deathParticles.main;

@@ -219,7 +219,7 @@ public class CharacterSFX : MonoBehaviour
             PlayAt(GameAudioManager.Instance?.directionChange);
     }
 
-    private void HandleBurrowEnter(Vector2 dir, bool throughWall)
+    private void HandleBurrowEnter(Vector2 dir, bool playsBurrowPose)
     {
         PlayAt(GameAudioManager.Instance?.burrowEnter);
         // StartBurrowLoop stops any previous loop first, so repeated enters never stack loops.

@@ -246,7 +246,7 @@ public class CharacterVFX : MonoBehaviour
 
     // ── Burrow VFX ────────────────────────────────────────────────────────────
 
-    void OnBurrowEnter(Vector2 entryDir, bool isExitFlipThrough)
+    void OnBurrowEnter(Vector2 entryDir, bool playsBurrowPose)
     {
         Vector3 surfacePoint = FindWallSurface(entryDir);
         Debug.Log($"[CharacterVFX] OnBurrowEnter — dir={entryDir}  surface={surfacePoint}  prefab={burrowEnterVFX.prefab}");

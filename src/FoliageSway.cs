@@ -175,8 +175,8 @@ public class FoliageSway : MonoBehaviour
 
     private void AnimateLeaves(float t)
     {
-        float primarySpeed  = t * swaySpeed;
-        float flutterSpeed  = t * swaySpeed * flutterSpeedMult;
+        float primaryTime  = t * swaySpeed;
+        float flutterTime  = t * swaySpeed * flutterSpeedMult;
 
         for (int i = 0; i < _leaves.Length; i++)
         {
@@ -193,15 +193,15 @@ public class FoliageSway : MonoBehaviour
             // The wave amplitudes sum to at most 1 + 0.4 = 1.4, so dividing by 1.4 keeps the
             // result within [-1, 1].
             float primaryAngle = (
-                Mathf.Sin(primarySpeed + primaryPhase) +
-                Mathf.Sin(primarySpeed * 1.7f + primaryPhase * 0.6f) * 0.4f
+                Mathf.Sin(primaryTime + primaryPhase) +
+                Mathf.Sin(primaryTime * 1.7f + primaryPhase * 0.6f) * 0.4f
             ) / 1.4f; // normalise to approximately [-1, 1]
 
             // Flutter: lighter, faster secondary ripple.
             float flutterPhase = leaf.flutterPhase;
             float flutterFactor = (
-                Mathf.Sin(flutterSpeed + flutterPhase) +
-                Mathf.Sin(flutterSpeed * 2.3f + flutterPhase * 1.4f) * 0.3f
+                Mathf.Sin(flutterTime + flutterPhase) +
+                Mathf.Sin(flutterTime * 2.3f + flutterPhase * 1.4f) * 0.3f
             ) / 1.3f; // normalise to approximately [-1, 1]
 
             // The peak angle is maxAngle + flutterAngle, for example 18 + 6 = 24 degrees with the
@@ -221,8 +221,8 @@ public class FoliageSway : MonoBehaviour
             // Reuses the primary time base at 0.9× and 1.5×, so drift stays loosely coupled to the
             // main sway.
             float driftFactor = (
-                Mathf.Sin(primarySpeed * 0.9f + driftPhase) +
-                Mathf.Sin(primarySpeed * 1.5f + driftPhase * 1.1f) * 0.35f
+                Mathf.Sin(primaryTime * 0.9f + driftPhase) +
+                Mathf.Sin(primaryTime * 1.5f + driftPhase * 1.1f) * 0.35f
             ) / 1.35f; // normalise
 
             Vector3 driftedPos = leaf.originalLocalPosition;

@@ -865,11 +865,11 @@ public class InteractionIndicator : MonoBehaviour
                 else if (_boundsValid)
                 {
                     // XY distance from character position to the bounding box.
-                    float w = Mathf.Max(0f, _worldBounds.min.x - c.position.x,
-                                            c.position.x       - _worldBounds.max.x);
-                    float g = Mathf.Max(0f, _worldBounds.min.y - c.position.y,
-                                            c.position.y       - _worldBounds.max.y);
-                    float d = Mathf.Sqrt(w * w + g * g);
+                    float gapX = Mathf.Max(0f, _worldBounds.min.x - c.position.x,
+                                               c.position.x       - _worldBounds.max.x);
+                    float gapY = Mathf.Max(0f, _worldBounds.min.y - c.position.y,
+                                               c.position.y       - _worldBounds.max.y);
+                    float d = Mathf.Sqrt(gapX * gapX + gapY * gapY);
 
                     // Gate: if there is geometry between the character and the
                     // nearest point of the wall's bounds, report a distance past
@@ -1094,9 +1094,9 @@ public class InteractionIndicator : MonoBehaviour
         return new Material(sh) { renderQueue = OverlayQueue };
     }
 
-    private LineRenderer MakeSegment(string n, Material mat)
+    private LineRenderer MakeSegment(string goName, Material mat)
     {
-        var go = new GameObject(n); go.transform.SetParent(transform, false);
+        var go = new GameObject(goName); go.transform.SetParent(transform, false);
         var lr = go.AddComponent<LineRenderer>();
         lr.positionCount = 2; lr.startWidth = arrowLineWidth; lr.endWidth = arrowLineWidth;
         lr.useWorldSpace = true; lr.loop = false;
@@ -1108,9 +1108,9 @@ public class InteractionIndicator : MonoBehaviour
         return lr;
     }
 
-    private LineRenderer MakeRing(string n, Material mat, float w)
+    private LineRenderer MakeRing(string goName, Material mat, float w)
     {
-        var go = new GameObject(n); go.transform.SetParent(transform, false);
+        var go = new GameObject(goName); go.transform.SetParent(transform, false);
         var lr = go.AddComponent<LineRenderer>();
         lr.positionCount = ringSegments + 1; lr.startWidth = w; lr.endWidth = w;
         // loop is set while the last point also duplicates the first, so the closing segment is

@@ -419,14 +419,14 @@ public class LeverDoorController : MonoBehaviour
     {
         // Convert the local-space open axis to world space so the door slides in the
         // correct world direction. If the door has no parent, the axis is used as-is.
-        Vector3 localToWorld = (targetDoor.parent != null)
+        Vector3 worldOpenDir = (targetDoor.parent != null)
             ? targetDoor.parent.TransformDirection(openAxis.normalized)
             : openAxis.normalized;
 
         Vector3 startPos  = targetDoor.position;
         // For example, a start at (0,0,0) with the default up axis and a distance of 3 gives a
         // target of (0,3,0) when the door has no parent.
-        _doorTarget       = startPos + localToWorld * openDistance;
+        _doorTarget       = startPos + worldOpenDir * openDistance;
 
         // ── Door audio ────────────────────────────────────────────────────
         GameAudioManager.Instance?.PlayCharacter(

@@ -317,20 +317,20 @@ public class LeverDoorOverviewSequence : MonoBehaviour
 
     private void ResolveBrain()
     {
-        string prefix = isTopCamera ? "Top" : "Bottom";
+        string half = isTopCamera ? "Top" : "Bottom";
         var brains = FindObjectsByType<CinemachineBrain>(FindObjectsSortMode.None);
         foreach (var b in brains)
         {
             // The brain is matched by a "Top" or "Bottom" substring in its GameObject name, and
             // the first match wins. If none matches, the hard cut is skipped and the return uses
             // the brain's normal blend.
-            if (b.gameObject.name.Contains(prefix))
+            if (b.gameObject.name.Contains(half))
             {
                 _brain = b;
                 return;
             }
         }
-        Debug.LogWarning($"[LeverDoorOverviewSequence] Could not find a CinemachineBrain containing '{prefix}' in its name. The Cut-on-return will be skipped.", this);
+        Debug.LogWarning($"[LeverDoorOverviewSequence] Could not find a CinemachineBrain containing '{half}' in its name. The Cut-on-return will be skipped.", this);
     }
 
     private void ResolveCharacters()

@@ -554,9 +554,9 @@ public class LumoAnimator : MonoBehaviour
         {
             var    dJumpState  = _animator.GetCurrentAnimatorStateInfo(0);
             bool   inDoubleJump = dJumpState.shortNameHash == DoubleJumpStateHash;
-            bool   pastApex     = dJumpState.normalizedTime >= spinEndNormalized;
+            bool   pastSpinEnd  = dJumpState.normalizedTime >= spinEndNormalized;
 
-            if (inDoubleJump && pastApex && !_animator.IsInTransition(0))
+            if (inDoubleJump && pastSpinEnd && !_animator.IsInTransition(0))
             {
                 string fallState = Mathf.Abs(_rb.linearVelocity.x) > 0.5f ? "Fall Move" : "Fall";
                 _animator.CrossFadeInFixedTime(fallState, doubleJumpFallCrossfadeDuration);
@@ -724,19 +724,19 @@ public class LumoAnimator : MonoBehaviour
             //   The tilt is then combined with the spin around the rig's up axis.
 
 
-            float Facing = _facingRotator != null ? Mathf.Sign(_facingRotator.flipTarget.localScale.z) : 1f;
-            Vector2 Dir  = _digging != null ? _digging.BurrowDirection : Vector2.right;
+            float facing = _facingRotator != null ? Mathf.Sign(_facingRotator.flipTarget.localScale.z) : 1f;
+            Vector2 dir  = _digging != null ? _digging.BurrowDirection : Vector2.right;
 
             // Tilt around X so the face stays in the X/Y vertical plane.
-            Quaternion TiltRot   = Quaternion.AngleAxis(-Vector2.SignedAngle(Vector2.up, Dir) * Facing, Vector3.right);
-            Quaternion SpinRot    = Quaternion.AngleAxis(_burrowSpinAngle * Facing, Vector3.up);
-            Quaternion Combined      = TiltRot * SpinRot;
+            Quaternion tiltRot   = Quaternion.AngleAxis(-Vector2.SignedAngle(Vector2.up, dir) * facing, Vector3.right);
+            Quaternion spinRot    = Quaternion.AngleAxis(_burrowSpinAngle * facing, Vector3.up);
+            Quaternion combined      = tiltRot * spinRot;
             // The burrow pivot is a fixed 1 unit above the rig's original position, independent of
             // spinPivotOffset. Rotating the offset about it keeps the body spinning in place.
-            Vector3 PivotInParent = _rigOriginalPosition + new Vector3(0f, 1f, 0f);
-            Vector3 Offset           = _rigOriginalPosition - PivotInParent;
-            rigTransform.localPosition = PivotInParent + Combined * Offset;
-            rigTransform.localRotation = Combined * _rigRestRotation;
+            Vector3 pivotInParent = _rigOriginalPosition + new Vector3(0f, 1f, 0f);
+            Vector3 offset           = _rigOriginalPosition - pivotInParent;
+            rigTransform.localPosition = pivotInParent + combined * offset;
+            rigTransform.localRotation = combined * _rigRestRotation;
             _wasSpinning = false;
             return;
         }
@@ -894,23 +894,23 @@ public class LumoAnimator : MonoBehaviour
         }
         if (rigTransform != null)
         {
-            float Facing;
+            float facing;
             // A mostly horizontal exit sets the facing sign from its own x so the starting tilt
             // matches the direction of travel; near-vertical exits use the current model facing.
             if (Mathf.Abs(exitDir.x) > 0.5f)
-                Facing = exitDir.x > 0f ? 1f : -1f;
+                facing = exitDir.x > 0f ? 1f : -1f;
             else
-                Facing = _facingRotator != null
+                facing = _facingRotator != null
                     ? Mathf.Sign(_facingRotator.flipTarget.localScale.z)
                     : 1f;
 
             // Use the same signed-angle tilt the active-burrow spin computes so the exit lerp
             // starts from the same visual frame as the burrow.
-            Quaternion TiltRot = Quaternion.AngleAxis(-Vector2.SignedAngle(Vector2.up, exitDir) * Facing, Vector3.right);
+            Quaternion tiltRot = Quaternion.AngleAxis(-Vector2.SignedAngle(Vector2.up, exitDir) * facing, Vector3.right);
             // The lerp starts from the burrow tilt without the spin, and LateUpdate unwinds it to
             // rest over burrowLaunchExitLerpDuration. A straight-up exit gives a 0 degree tilt, so
             // there is nothing to unwind.
-            _rigExitLerpFrom = TiltRot * _rigRestRotation;
+            _rigExitLerpFrom = tiltRot * _rigRestRotation;
             _rigExitLerping = true;
             _rigExitLerpTimer = 0f;
             rigTransform.localRotation = _rigExitLerpFrom;

@@ -288,11 +288,11 @@ public class LumoCharacterAura : MonoBehaviour
         // TransformPoint applies the renderer's scale once.
         // Transform to world space so the Initialize block receives absolute positions.
         Vector3[] verts = _bakedMesh.vertices;
-        Transform mbt   = smr.transform;
+        Transform rendererTransform = smr.transform;
         // Each vertex is converted one at a time, every frame, so the cost grows with the mesh
         // vertex count.
         for (int i = 0; i < verts.Length; i++)
-            verts[i] = mbt.TransformPoint(verts[i]);
+            verts[i] = rendererTransform.TransformPoint(verts[i]);
 
         _bakedMesh.SetVertices(verts);
         // Bounds are recalculated because the world-space vertices lie far from the bake-space

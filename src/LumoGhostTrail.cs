@@ -132,7 +132,7 @@ public class LumoGhostTrail : MonoBehaviour
 
     // Minimum normalised-age delta before we push a new _BaseColor alpha to a ghost.
     // Fading is smooth enough that sub-1% steps are imperceptible.
-    private const float AlphaChangeTreshold = 0.005f;
+    private const float AlphaChangeThreshold = 0.005f;
 
     // ─── Unity ────────────────────────────────────────────────────────────────
 
@@ -291,7 +291,7 @@ public class LumoGhostTrail : MonoBehaviour
             // Skip the GPU property-block upload if alpha barely changed AND shape
             // params are the same. At 40 active ghosts this avoids dozens of GPU
             // commands per frame once the trail has settled.
-            if (Mathf.Abs(finalAlpha - g.lastAlpha) > AlphaChangeTreshold || shapeParamsChanged)
+            if (Mathf.Abs(finalAlpha - g.lastAlpha) > AlphaChangeThreshold || shapeParamsChanged)
             {
                 g.lastAlpha = finalAlpha;
                 // RGB keeps the HDR values above 1 so the glow survives; only alpha fades.
@@ -372,21 +372,21 @@ public class LumoGhostTrail : MonoBehaviour
 
         // Apply the Z offset, world-plane lock, and pivot translation once per burst.
         float ghostZ = currentPivot.z + ghostZBehindOffset;
-        Transform boneTransform = skinnedMesh.transform;
+        Transform rendererTransform = skinnedMesh.transform;
 
         _worldVerts.Clear();
         _worldNorms.Clear();
         int vc = _vertBuf.Count;
         for (int vi = 0; vi < vc; vi++)
         {
-            Vector3 transformed = boneTransform.TransformPoint(_vertBuf[vi]);
+            Vector3 transformed = rendererTransform.TransformPoint(_vertBuf[vi]);
             // All vertices flattened onto one plane just behind the character, so depth cannot
             // drift between bones.
             transformed.z = ghostZ;
             // Vertices are stored relative to the pivot so each copy can be placed by its root
             // position alone.
             _worldVerts.Add(transformed - currentPivot);
-            _worldNorms.Add(boneTransform.TransformDirection(_normBuf[vi]));
+            _worldNorms.Add(rendererTransform.TransformDirection(_normBuf[vi]));
         }
 
         // Burst is limited by what the pool holds, never by what was requested.

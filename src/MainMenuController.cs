@@ -317,8 +317,8 @@ public class MainMenuController : MonoBehaviour
                 upEl += Time.deltaTime;
                 // SmoothStep clamps its third argument, so overshooting 0.4 s on the last frame
                 // cannot push past the target.
-                float t = Mathf.SmoothStep(upStart, _logoStartWorldY, upEl / upDur);
-                SetLogoWorldY(t);
+                float logoY = Mathf.SmoothStep(upStart, _logoStartWorldY, upEl / upDur);
+                SetLogoWorldY(logoY);
                 yield return null;
             }
             SetLogoWorldY(_logoStartWorldY);

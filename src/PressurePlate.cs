@@ -169,8 +169,8 @@ public class PressurePlate : MonoBehaviour
         if (_plateMats == null) return;
         // Alpha is scaled as well. With intensity 1 and scale 0.5, the default colour becomes (0,
         // 2.40, 5.40, 0.5).
-        Color final_ = glowColor * (glowIntensity * scale);
+        Color emissionColor = glowColor * (glowIntensity * scale);
         foreach (Material m in _plateMats)
-            m?.SetColor(EmissionColorID, final_);
+            m?.SetColor(EmissionColorID, emissionColor);
     }
 }

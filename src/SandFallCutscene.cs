@@ -304,10 +304,10 @@ public class SandFallCutscene : MonoBehaviour
     void BuildFadeCanvas()
     {
         var canvasGO = new GameObject("SandFallFadeCanvas");
-        var c = canvasGO.AddComponent<Canvas>();
-        c.renderMode  = RenderMode.ScreenSpaceOverlay;
+        var canvas = canvasGO.AddComponent<Canvas>();
+        canvas.renderMode  = RenderMode.ScreenSpaceOverlay;
         // High sort order keeps the fade above other overlay canvases with lower order.
-        c.sortingOrder = 999;
+        canvas.sortingOrder = 999;
         canvasGO.AddComponent<CanvasScaler>();
         canvasGO.AddComponent<GraphicRaycaster>();
 

@@ -67,7 +67,7 @@ public class SandWallHint : MonoBehaviour
     private DiggingAbility _diggingBlack;
 
     private float _alpha;
-    private float _pulse;
+    private float _pulsePhase;
 
     private const float HintZ = -0.5f;
 
@@ -117,7 +117,7 @@ public class SandWallHint : MonoBehaviour
         // This is exponential smoothing on scaled time, so the fade freezes while timeScale is 0.
         // Its speed also depends slightly on frame rate.
         _alpha = Mathf.Lerp(_alpha, targetAlpha, Time.deltaTime * fadeSpeed);
-        _pulse += pulseSpeed * Time.deltaTime;
+        _pulsePhase += pulseSpeed * Time.deltaTime;
 
         // Near-zero alpha disables the line renderers entirely instead of drawing an invisible
         // chevron.
@@ -182,7 +182,7 @@ public class SandWallHint : MonoBehaviour
     {
         // With pulseAmplitude 0.15, arm length and tip offset swing between 0.85× and 1.15× of
         // their base values.
-        float pulse    = 1f + pulseAmplitude * Mathf.Sin(_pulse);
+        float pulse    = 1f + pulseAmplitude * Mathf.Sin(_pulsePhase);
         float arm      = armLength * pulse;
         float halfRad  = armAngle * Mathf.Deg2Rad;
 
@@ -271,14 +271,14 @@ public class SandWallHint : MonoBehaviour
         var all = GameObject.FindGameObjectsWithTag("Player");
         foreach (var go in all)
         {
-            var d = go.GetComponent<DiggingAbility>();
+            var digging = go.GetComponent<DiggingAbility>();
             // A Player-tagged object whose name contains "white" (any case) or the digit "1"
             // counts as white, and every other one counts as black. With several matches, the last
             // one found wins.
             bool isWhite = go.name.Contains("white", System.StringComparison.OrdinalIgnoreCase)
                         || go.name.Contains("1");
-            if (isWhite) { _charWhite = go.transform; _diggingWhite = d; }
-            else         { _charBlack = go.transform; _diggingBlack = d; }
+            if (isWhite) { _charWhite = go.transform; _diggingWhite = digging; }
+            else         { _charBlack = go.transform; _diggingBlack = digging; }
         }
     }
 

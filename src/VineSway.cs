@@ -50,7 +50,7 @@ public class VineSway : MonoBehaviour
         SetWind(strength, speed, frequency);
     }
 
-    void SetWind(float s, float sp, float fr)
+    void SetWind(float windStrength, float windSpeed, float windFrequency)
     {
         if (_renderers == null || _mpb == null) return;
         foreach (var sr in _renderers)
@@ -58,9 +58,9 @@ public class VineSway : MonoBehaviour
             if (sr == null) continue;
             sr.GetPropertyBlock(_mpb);
             _mpb.SetFloat(PivotFromTopId,  1f);
-            _mpb.SetFloat(WindStrengthId,  s);
-            _mpb.SetFloat(WindSpeedId,     sp);
-            _mpb.SetFloat(WindFrequencyId, fr);
+            _mpb.SetFloat(WindStrengthId,  windStrength);
+            _mpb.SetFloat(WindSpeedId,     windSpeed);
+            _mpb.SetFloat(WindFrequencyId, windFrequency);
             sr.SetPropertyBlock(_mpb);
         }
     }
