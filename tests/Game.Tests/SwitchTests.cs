@@ -154,13 +154,13 @@ namespace Game.Tests
         [Fact]
         public void EachHalfFollowsItsCharacterAndACinematicCameraTakesOnlyItsHalf()
         {
-            (CharacterSwitchManager, Movement, Movement) level = default;
+            (CharacterSwitchManager manager, Movement top, Movement bottom) level = default;
             DividedCameraManager cameras = null;
             CinemachineCamera cinematic = null;
             EngineLoop.Build(() =>
             {
                 level = TestWorld.TwoCharacters();
-                cameras = TestWorld.SplitScreen(level.Item2.transform, level.Item3.transform);
+                cameras = TestWorld.SplitScreen(level.top.transform, level.bottom.transform);
                 cinematic = new GameObject("BottomCinematicCamera").AddComponent<CinemachineCamera>();
                 cinematic.transform.position = new Vector3(30f, -5f, -20f);
                 cinematic.OutputChannel = OutputChannels.Channel02;

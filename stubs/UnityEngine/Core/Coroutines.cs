@@ -86,12 +86,12 @@ namespace UnityEngine
                 catch (Exception e) { EngineLoop.ReportException(e, m_Owner); Finish(); return; }
                 if (m_Done) return;
                 if (!more) { m_Stack.Pop(); m_Wait = null; m_YieldFrame = -1; continue; }
-                var y = top.Current;
-                if (y is IEnumerator nested && !(y is CustomYieldInstruction)) { m_Stack.Push(nested); continue; }
-                m_Wait = y;
+                var yielded = top.Current;
+                if (yielded is IEnumerator nested && !(yielded is CustomYieldInstruction)) { m_Stack.Push(nested); continue; }
+                m_Wait = yielded;
                 m_YieldFrame = Time.frameCount;
-                if (y is WaitForSeconds w) m_WaitUntil = Time.time + w.m_Seconds;
-                if (y is CustomYieldInstruction cy && !cy.keepWaiting) { m_Wait = null; }
+                if (yielded is WaitForSeconds w) m_WaitUntil = Time.time + w.m_Seconds;
+                if (yielded is CustomYieldInstruction cy && !cy.keepWaiting) { m_Wait = null; }
                 return;
             }
         }
