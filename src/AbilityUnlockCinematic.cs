@@ -159,7 +159,7 @@ public class AbilityUnlockCinematic : MonoBehaviour
 
     private void OnCurlEnd()
     {
-        GameAudioManager.Instance?.PlayCharacter(GameAudioManager.Instance?.abilityUnlockExplosion);
+        GameAudioManager.Instance?.PlayCharacter(GameAudioManager.Instance.abilityUnlockExplosion);
     }
 
     private void Start()

@@ -99,8 +99,8 @@ public class BreakableDoor : MonoBehaviour
         // Destroy projectile immediately
         Destroy(hitter);
 
-        // Instance is checked on both uses; with no audio manager the whole call is skipped.
-        GameAudioManager.Instance?.Play(GameAudioManager.Instance?.doorBreak, transform.position);
+        // With no audio manager the whole call is skipped.
+        GameAudioManager.Instance?.Play(GameAudioManager.Instance.doorBreak, transform.position);
         StartCoroutine(ShatterSequence());
 
         return true;

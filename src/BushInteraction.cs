@@ -122,7 +122,7 @@ public class BushInteraction : MonoBehaviour
         _playerInside   = true;
 
         GameAudioManager.Instance?.Play(
-            GameAudioManager.Instance?.bushRustle,
+            GameAudioManager.Instance.bushRustle,
             transform.position);
     }
 

@@ -135,7 +135,7 @@ public class Checkpoint : MonoBehaviour
     {
         // The null-conditional leaves audio optional, so this is skipped silently when no
         // GameAudioManager exists.
-        GameAudioManager.Instance?.Play(GameAudioManager.Instance?.checkpointActivate, transform.position);
+        GameAudioManager.Instance?.Play(GameAudioManager.Instance.checkpointActivate, transform.position);
         if (flameRoot != null)
         {
             flameRoot.SetActive(true);

@@ -239,7 +239,7 @@ public class FloatingPlatform : MonoBehaviour
                     _tiltVelocity -= Mathf.Sign(relX) * landingTiltImpulse;
 
                 GameAudioManager.Instance?.PlayCharacter(
-                    GameAudioManager.Instance?.floatingPlatformSplash);
+                    GameAudioManager.Instance.floatingPlatformSplash);
             }
 
             // Jump reaction: detect a positive velocity-Y spike on someone already standing.

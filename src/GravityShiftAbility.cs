@@ -239,7 +239,7 @@ public class GravityShiftAbility : MonoBehaviour
 
         // Play detach SFX (cling → free transition).
         GameAudioManager.Instance?.PlayCharacter(
-            GameAudioManager.Instance?.clingDetach);
+            GameAudioManager.Instance.clingDetach);
 
         _exitNormal = _clingNormal;
         _isClinging = false;

@@ -363,7 +363,7 @@ public class LeverDoorController : MonoBehaviour
         // Listeners run before the character is frozen and before any animation plays.
         OnLeverPulled?.Invoke();
         GameAudioManager.Instance?.Play(
-            GameAudioManager.Instance?.leverPull, transform.position);
+            GameAudioManager.Instance.leverPull, transform.position);
 
         // The character is cached because AllowedMovement can change if the characters are
         // resolved again.
@@ -430,7 +430,7 @@ public class LeverDoorController : MonoBehaviour
 
         // ── Door audio ────────────────────────────────────────────────────
         GameAudioManager.Instance?.PlayCharacter(
-            GameAudioManager.Instance?.doorOpen, null);
+            GameAudioManager.Instance.doorOpen, null);
 
         // ── Burst + sustained rumble ──────────────────────────────────────
         // Burst: a few heavier pulses the instant the door starts moving.

@@ -203,7 +203,7 @@ public class Projectile : MonoBehaviour, IRedirectTarget
         if (_redirected && _postRedirectGrace > 0f && collision.gameObject.CompareTag("Player")) return;
 
         GameAudioManager.Instance?.Play(
-            GameAudioManager.Instance?.projectileImpact, transform.position);
+            GameAudioManager.Instance.projectileImpact, transform.position);
 
         // Movement is found from the specific collider that was hit, walking up its parents.
         if (collision.gameObject.CompareTag("Player"))

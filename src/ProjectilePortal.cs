@@ -27,7 +27,7 @@ public class ProjectilePortal : MonoBehaviour
         IRedirectTarget shot = other.GetComponentInParent<IRedirectTarget>();
         if (shot == null || shot.IsPortalImmune) return;
 
-        GameAudioManager.Instance?.Play(GameAudioManager.Instance?.projectilePortal, transform.position);
+        GameAudioManager.Instance?.Play(GameAudioManager.Instance.projectilePortal, transform.position);
 
         // Read before SilentDestroy, which stops a turret shot.
         float speed = shot.Speed;

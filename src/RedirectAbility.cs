@@ -159,7 +159,7 @@ public class RedirectAbility : MonoBehaviour
 
         // Both the manager and its clip are null-checked, so a missing audio manager only skips
         // the sound.
-        GameAudioManager.Instance?.Play(GameAudioManager.Instance?.redirectActivate, transform.position);
+        GameAudioManager.Instance?.Play(GameAudioManager.Instance.redirectActivate, transform.position);
 
         switchManager?.SetSwitchingEnabled(false);
         switchManager?.SetCharactersFrozen(true);

@@ -112,7 +112,7 @@ public class SpringLog : MonoBehaviour
         // Even a soft landing produces a visible dip — minimum 45% of max angle
         float peakAngle  = Mathf.Lerp(maxDipAngle * 0.45f, maxDipAngle, normalized);
 
-        GameAudioManager.Instance?.Play(GameAudioManager.Instance?.springLogBounce, transform.position);
+        GameAudioManager.Instance?.Play(GameAudioManager.Instance.springLogBounce, transform.position);
 
         // Stopping the old routine first keeps two coroutines from writing _currentAngle at once.
         // The new dip starts from the current angle, so it may jump.

@@ -190,7 +190,7 @@ public class SwingingPlatform : MonoBehaviour
         if (swingSign != 0f && swingSign != _swingSign)
         {
             GameAudioManager.Instance?.PlayCharacter(
-                GameAudioManager.Instance?.swingingPlatformCreak, null);
+                GameAudioManager.Instance.swingingPlatformCreak, null);
         }
         _swingSign = swingSign;
 
@@ -280,10 +280,10 @@ public class SwingingPlatform : MonoBehaviour
 
                 // Play creak on landing
                 GameAudioManager.Instance?.PlayCharacter(
-                    GameAudioManager.Instance?.swingingPlatformCreak, null);
+                    GameAudioManager.Instance.swingingPlatformCreak, null);
                 // Also play chainClink simultaneously for added depth on mooring sound
                 GameAudioManager.Instance?.PlayCharacter(
-                    GameAudioManager.Instance?.chainClink, null);
+                    GameAudioManager.Instance.chainClink, null);
             }
 
             // Record for carrying

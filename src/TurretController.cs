@@ -144,7 +144,7 @@ public class TurretController : MonoBehaviour
         if (_isActive) return;
         _isActive = true;
 
-        GameAudioManager.Instance?.PlayCharacter(GameAudioManager.Instance?.turretEmerge, null);
+        GameAudioManager.Instance?.PlayCharacter(GameAudioManager.Instance.turretEmerge, null);
 
         RefreshFireDirection();
         // Only the X sign of the direction is passed on. The animator receives it to choose the
@@ -232,7 +232,7 @@ public class TurretController : MonoBehaviour
 
         while (true)
         {
-            GameAudioManager.Instance?.PlayCharacter(GameAudioManager.Instance?.turretCharge, null);
+            GameAudioManager.Instance?.PlayCharacter(GameAudioManager.Instance.turretCharge, null);
             _chargeCoroutine = StartCoroutine(_animator.PlayCharge());
             // Waiting on the stored coroutine lets Retract stop the charge mid-way and clear the
             // handle.
@@ -263,7 +263,7 @@ public class TurretController : MonoBehaviour
     {
         if (projectilePrefab == null) return;
 
-        GameAudioManager.Instance?.PlayCharacter(GameAudioManager.Instance?.turretFire, null);
+        GameAudioManager.Instance?.PlayCharacter(GameAudioManager.Instance.turretFire, null);
 
         RefreshFireDirection();
         Vector3 spawnPos = (muzzlePoint != null ? muzzlePoint : transform).position;

@@ -178,7 +178,7 @@ public class TurretProjectile : MonoBehaviour, IRedirectTarget
         Vector3 impactPoint = other.ClosestPoint(transform.position);
         impactPoint.z = 0f;
         SpawnImpactVfx(impactPoint);
-        GameAudioManager.Instance?.PlayCharacter(GameAudioManager.Instance?.projectileImpact);
+        GameAudioManager.Instance?.PlayCharacter(GameAudioManager.Instance.projectileImpact);
         ScreenShakeManager.Instance?.ShakeMissileImpact();
 
         if (other.CompareTag("Player"))

@@ -90,7 +90,7 @@ public class VineInteraction : MonoBehaviour
 
         // Play a one-shot rustle. Uses the vine's position rather than the player's so
         // the sound blooms from the plant itself.
-        GameAudioManager.Instance?.Play(GameAudioManager.Instance?.vineRustle, transform.position);
+        GameAudioManager.Instance?.Play(GameAudioManager.Instance.vineRustle, transform.position);
     }
 
     void OnTriggerExit(Collider other)

@@ -59,7 +59,7 @@ public class WaterZone : MonoBehaviour
         if (movement != null)
         {
             movement.IsInWater = true;
-            GameAudioManager.Instance?.Play(GameAudioManager.Instance?.waterEnter, rb.position);
+            GameAudioManager.Instance?.Play(GameAudioManager.Instance.waterEnter, rb.position);
         }
     }
 
@@ -78,7 +78,7 @@ public class WaterZone : MonoBehaviour
         if (movement != null)
         {
             movement.IsInWater = false;
-            GameAudioManager.Instance?.Play(GameAudioManager.Instance?.waterExit, rb.position);
+            GameAudioManager.Instance?.Play(GameAudioManager.Instance.waterExit, rb.position);
         }
     }
 
