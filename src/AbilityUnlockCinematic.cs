@@ -302,7 +302,7 @@ public class AbilityUnlockCinematic : MonoBehaviour
         // Prefer the FOV of the camera the brain is rendering right now; otherwise the follow
         // camera; 18 only when neither exists. Seeding the close-up with this value makes the
         // blend-in start with no visible zoom jump.
-        float originalFOV = (activeVcam as CinemachineCamera) is CinemachineCamera ac
+        float originalFOV = activeVcam is CinemachineCamera ac
             ? ac.Lens.FieldOfView
             : followCam != null ? followCam.Lens.FieldOfView : 18f;
         SetVcamFOV(closeUpCam, originalFOV);

@@ -82,7 +82,7 @@ public class ChainRope : MonoBehaviour
 
     // Chains that depend on this chain as their linked top — driven from here
     // to guarantee post-simulation update order.
-    private System.Collections.Generic.List<ChainRope> _dependents;
+    private List<ChainRope> _dependents;
 
     /// <summary>
     /// Number of fixed 0.016 s steps run at Start, about 1.3 s of simulated settling.
@@ -115,7 +115,7 @@ public class ChainRope : MonoBehaviour
     private void Awake()
     {
         if (_dependents == null)
-            _dependents = new System.Collections.Generic.List<ChainRope>();
+            _dependents = new List<ChainRope>();
         // Registration happens in Awake, so the parent already knows this chain before any
         // FixedUpdate runs.
         topLinkedChain?.RegisterDependent(this);
@@ -256,7 +256,7 @@ public class ChainRope : MonoBehaviour
     public void RegisterDependent(ChainRope dependent)
     {
         if (_dependents == null)
-            _dependents = new System.Collections.Generic.List<ChainRope>();
+            _dependents = new List<ChainRope>();
         // Duplicates are skipped so a chain is not stepped twice per tick.
         if (!_dependents.Contains(dependent))
             _dependents.Add(dependent);

@@ -927,7 +927,7 @@ public class CharacterSwitchHub : MonoBehaviour {
                 // Alpha is 1 within halfLine of the ring radius and falls to 0 over one more
                 // texel, giving an anti-aliased edge.
                 float a       = Mathf.Clamp01(1f - ((dist - halfLine) / soft));
-                pixels[y * texSize + x] = new Color(1f, 1f, 1f, Mathf.Max(0f, a));
+                pixels[y * texSize + x] = new Color(1f, 1f, 1f, a);
             }
 
         tex.SetPixels(pixels);

@@ -185,7 +185,7 @@ public class DiggingAbility : MonoBehaviour
 
     private void StartBurrow()
     {
-        Vector2 toEntry = (Vector2)(_nearEntryPoint - BodyBounds().center);
+        Vector2 toEntry = _nearEntryPoint - BodyBounds().center;
         Vector2 dir     = toEntry.sqrMagnitude > 0.0001f
             ? toEntry.normalized
             : new Vector2(_movement.facingDirection, 0f);

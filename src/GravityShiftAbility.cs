@@ -620,8 +620,7 @@ public class GravityShiftAbility : MonoBehaviour
                 guideNormal = hintNormal.normalized;
             else
             {
-                Vector3 stored = cs.SurfaceNormal;
-                guideNormal = stored.normalized;
+                guideNormal = cs.SurfaceNormal.normalized;
             }
 
             float castLength = cs.MeshConformRayDistance + 8f;
@@ -655,8 +654,7 @@ public class GravityShiftAbility : MonoBehaviour
             return Vector3.Distance(charPos, cs.transform.position);
         }
 
-        Vector3 n = cs.SurfaceNormal;
-        Vector3 plane = n.normalized;
+        Vector3 plane = cs.SurfaceNormal.normalized;
         if (solidCol != null)
         {
             Vector3 clp = solidCol.ClosestPoint(charPos);

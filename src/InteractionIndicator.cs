@@ -564,7 +564,7 @@ public class InteractionIndicator : MonoBehaviour
             // A character exactly at the centre has no direction; point straight up to avoid
             // dividing by zero.
             Vector3 dir    = m > 0.001f ? toChar / m : Vector3.up;
-            return new Vector3(s.Center.x, s.Center.y, s.Center.z) + dir * s.Radius;
+            return s.Center + dir * s.Radius;
         }
 
         // Use the solid collider when present.

@@ -38,7 +38,7 @@ public class LeverDoorController : MonoBehaviour
     [Tooltip("Bottom character Movement — resolved at runtime if left null.")]
     [SerializeField] private Movement bottomCharacter;
 
-    [TooltipAttribute("Assign InputSystem_Actions asset.")]
+    [Tooltip("Assign InputSystem_Actions asset.")]
     [SerializeField] private InputActionAsset inputActionAsset;
 
     [Header("Lever Animation")]

@@ -24,7 +24,7 @@ public class LeverInteractable : MonoBehaviour
     [SerializeField] private float detectionRadius = 3f;
 
     [Tooltip("Input action asset used to read the Interact action. Assign InputSystem_Actions.")]
-    [SerializeField] private UnityEngine.InputSystem.InputActionAsset inputActionAsset;
+    [SerializeField] private InputActionAsset inputActionAsset;
 
     [Header("Animation")]
     [Tooltip("Extra seconds to wait after the clip reaches normalizedTime=1 before the cutscene begins (gives the handle a moment to 'settle').")]

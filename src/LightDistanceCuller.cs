@@ -127,7 +127,7 @@ public class LightDistanceCuller : MonoBehaviour
             : FindObjectsByType<Light>(FindObjectsInactive.Include, FindObjectsSortMode.None);
 
         // Directional and rectangle area lights are excluded
-        var filtered = new System.Collections.Generic.List<ManagedLight>(raw.Length);
+        var filtered = new List<ManagedLight>(raw.Length);
         foreach (var l in raw)
         {
             // Only point, spot and other local lights are managed; directional and rectangle area

@@ -143,7 +143,7 @@ public class ProximityIndicator : MonoBehaviour
 
         // The scan reaches 2.5 times the detection radius, but closeness is measured against the
         // detection radius alone, so walls beyond it clamp to zero.
-        float range = _digging != null ? _digging.DetectionRadius * 2.5f : 6f;
+        float range = _digging.DetectionRadius * 2.5f;
         var wall = NearestWall(range, out float dist);
         if (wall == null || !_digging.IsNearSandWall) { Fade(0f); return; }
 

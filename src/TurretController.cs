@@ -122,7 +122,7 @@ public class TurretController : MonoBehaviour
         if (aimTarget == null) return;
 
         Vector3 origin = muzzlePoint != null ? muzzlePoint.position : transform.position;
-        Vector2 toTarget = (Vector2)(aimTarget.position - origin);
+        Vector2 toTarget = aimTarget.position - origin;
 
         // A target within about 0.03 units of the muzzle leaves the previous direction unchanged,
         // avoiding normalising a zero vector.

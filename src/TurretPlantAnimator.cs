@@ -345,7 +345,7 @@ public class TurretPlantAnimator : MonoBehaviour
         float swaySquashMul = 1f - Mathf.Abs(sinPrimary) * swaySquash;
 
         // Charge lean: opposite to fire direction
-        float chargeRotOffset = (-_fireAngleSign) * chargeLeanAngle * _chargeBlend;
+        float chargeRotOffset = -_fireAngleSign * chargeLeanAngle * _chargeBlend;
 
         // Charge stretch — applied multiplicatively with sway squash so they don't fight.
         float chargeStretch = 1f + (chargeStretchY - 1f) * _chargeBlend;

@@ -53,7 +53,7 @@ namespace UnityEngine.EventSystems
 
         static void Send<T>(GameObject go, System.Action<T> call) where T : class
         {
-            if (go == null || !go) return;
+            if (go == null) return;
             if (Handler<T>(go) is T handler) call(handler);
         }
 
