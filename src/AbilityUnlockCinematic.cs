@@ -468,7 +468,7 @@ public class AbilityUnlockCinematic : MonoBehaviour
                         isTopCharacter, explosionColor, screenFlashAlpha, screenFlashDuration));
 
                 vignette.intensity.Override(0f);
-                vignette.smoothness.Override(0.4f);
+                vignette.smoothness.Override(vignetteStartSmoothness);
                 colorAdj.saturation.Override(0f);
                 chromatic.intensity.Override(chromaticPeak);
 
@@ -698,7 +698,7 @@ public class AbilityUnlockCinematic : MonoBehaviour
             float max = Mathf.Max(color.r, color.g, color.b, 1f);
             var particleColor = new Color(color.r / max, color.g / max, color.b / max);
             mat.SetColor("_BaseColor", particleColor);
-            mat.renderQueue = 3000;              // Transparent queue
+            mat.renderQueue = (int)RenderQueue.Transparent;
             psr.material = mat;
         }
 

@@ -313,7 +313,7 @@ public class AbilityUnlockPopup : MonoBehaviour
                 hint.text  = dismissHintText;
                 // Assigning color also sets alpha to 1 and replaces any earlier tint, so alpha is
                 // zeroed again on the next line.
-                hint.color = new Color(1f, 1f, 1f, 1f);
+                hint.color = Color.white;
                 hint.alpha = 0f;
                 breathCoroutine = StartCoroutine(FadeInThenBreathe(hint));
             }

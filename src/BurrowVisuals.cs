@@ -547,7 +547,7 @@ public class BurrowVisuals : MonoBehaviour
         // Depth writes are off so overlapping transparent particles do not hide each other.
         mat.SetFloat("_ZWrite", 0f);
         mat.SetColor("_BaseColor", baseColor);
-        mat.renderQueue = 3000;         // Transparent queue
+        mat.renderQueue = (int)UnityEngine.Rendering.RenderQueue.Transparent;
         return mat;
     }
 }

@@ -549,14 +549,13 @@ public class CharacterDeathEffect : MonoBehaviour
     {
         if (mat == null) return;
         if (mat.HasProperty(SurfaceProp))   mat.SetFloat(SurfaceProp,   1f);
-        // Blend factors 5 and 10 are SrcAlpha and OneMinusSrcAlpha in Unity's BlendMode enum.
-        if (mat.HasProperty(BlendSrcProp))  mat.SetFloat(BlendSrcProp,  5f);
-        if (mat.HasProperty(BlendDstProp))  mat.SetFloat(BlendDstProp, 10f);
+        if (mat.HasProperty(BlendSrcProp))  mat.SetFloat(BlendSrcProp,  (float)UnityEngine.Rendering.BlendMode.SrcAlpha);
+        if (mat.HasProperty(BlendDstProp))  mat.SetFloat(BlendDstProp,  (float)UnityEngine.Rendering.BlendMode.OneMinusSrcAlpha);
         // Depth writes off so the faded mesh does not hide what is behind it.
         if (mat.HasProperty(ZWriteProp))    mat.SetFloat(ZWriteProp,    0f);
         if (mat.HasProperty(AlphaClipProp)) mat.SetFloat(AlphaClipProp, 0f);
-        // 3000 is the transparent render queue, drawn after opaque geometry.
-        mat.renderQueue = 3000;
+        // The transparent render queue is drawn after opaque geometry.
+        mat.renderQueue = (int)UnityEngine.Rendering.RenderQueue.Transparent;
         mat.EnableKeyword("_SURFACE_TYPE_TRANSPARENT");
         mat.DisableKeyword("_ALPHATEST_ON");
         mat.SetOverrideTag("RenderType", "Transparent");
@@ -675,7 +674,7 @@ public class CharacterDeathEffect : MonoBehaviour
             mat.SetFloat("_DstBlend", (float) UnityEngine.Rendering.BlendMode.OneMinusSrcAlpha);
             mat.SetFloat("_ZWrite",   0f);
             if (mat.HasProperty(BaseColorProp)) mat.SetColor(BaseColorProp, particleColor);
-            mat.renderQueue = 3000;
+            mat.renderQueue = (int)UnityEngine.Rendering.RenderQueue.Transparent;
             renderer.material = mat;
             _particleMat = mat;
         }

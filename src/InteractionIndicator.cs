@@ -967,7 +967,7 @@ public class InteractionIndicator : MonoBehaviour
                 _baseRingRadius  = 1.5f * ringRadiusScale;
                 // Occluders: everything except the Ignore Raycast layer and the
                 // wall's own layer, so the wall doesn't obstruct its own arrow.
-                _occluderMask = ~(1 << 2) & ~_ownColliderMask;
+                _occluderMask = Physics.DefaultRaycastLayers & ~_ownColliderMask;
                 return;
             }
         }
@@ -993,7 +993,7 @@ public class InteractionIndicator : MonoBehaviour
             {
                 int wallLayer     = _ownCollider.gameObject.layer;
                 int wallLayerMask = 1 << wallLayer;
-                _occluderMask     = ~(1 << 2) & ~wallLayerMask;
+                _occluderMask     = Physics.DefaultRaycastLayers & ~wallLayerMask;
             }
         }
         else

@@ -275,7 +275,7 @@ public class LeverDoorController : MonoBehaviour
         if (mats == null) return;
         Color emissionColor = col * (intensity * scale);
         foreach (var m in mats)
-            m?.SetColor(UnityEngine.Shader.PropertyToID("_EmissionColor"), emissionColor);
+            m?.SetColor(EmissionColorID, emissionColor);
     }
 
     private static void DestroyMats(Material[] mats)

@@ -237,9 +237,9 @@ public class SandWallHint : MonoBehaviour
         Shader shader = Shader.Find("Custom/IndicatorOverlay");
         if (shader == null) shader = Shader.Find("Sprites/Default");
 
-        // Both arms share this one material, so a single colour write recolours both. Queue 4000
-        // draws it after transparent geometry.
-        _mat = new Material(shader) { renderQueue = 4000 };
+        // Both arms share this one material, so a single colour write recolours both. The overlay
+        // queue draws it after transparent geometry.
+        _mat = new Material(shader) { renderQueue = (int)UnityEngine.Rendering.RenderQueue.Overlay };
 
         _armL = MakeSegment("HintArmL");
         _armR = MakeSegment("HintArmR");

@@ -486,9 +486,9 @@ public class SandWallProximityIndicator : MonoBehaviour
             Debug.LogWarning("[SandWallProximityIndicator] Shader 'Custom/IndicatorOverlay' not found. Indicator will not render above geometry. Make sure IndicatorOverlay.shader is in Assets/Materials/.", this);
             shader = Shader.Find("Sprites/Default");
         }
-        // If the fallback shader is used too, queue 4000 still orders the draw but gives no
+        // If the fallback shader is used too, the overlay queue still orders the draw but gives no
         // guarantee of appearing above geometry.
-        return new Material(shader) { renderQueue = 4000 };
+        return new Material(shader) { renderQueue = (int)UnityEngine.Rendering.RenderQueue.Overlay };
     }
 
     private LineRenderer MakeRing(string goName, Material mat, float w)
