@@ -77,7 +77,7 @@ public class CameraImpulseController : MonoBehaviour
 
     private void Awake()
     {
-        // A character without a Rigidbody leaves this null; nothing shown here reads it.
+        // A character without a Rigidbody leaves this null; nothing in this class reads it.
         if (character != null)
             _rb = character.GetComponent<Rigidbody>();
 

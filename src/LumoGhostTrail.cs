@@ -103,7 +103,7 @@ public class LumoGhostTrail : MonoBehaviour
     private readonly List<Vector3> _worldVerts = new List<Vector3>(2048);
     private readonly List<Vector3> _worldNorms = new List<Vector3>(2048);
 
-    // Cached at Awake — never changes at runtime.
+    // Set on the first bake, and again whenever the submesh count changes.
     private int _cachedSubMeshCount = -1;
 
     /// <summary>
@@ -122,7 +122,8 @@ public class LumoGhostTrail : MonoBehaviour
     private readonly List<GhostEntry> _pool   = new List<GhostEntry>();
     private readonly List<GhostEntry> _active = new List<GhostEntry>();
 
-    // Triangle arrays are identical for every ghost — computed once at Awake, shared by all.
+    // Triangle arrays are identical for every ghost — read from the bake when the submesh count
+    // changes, shared by all.
     private int[][]      _cachedTris;
 
     private static readonly int ColorId    = Shader.PropertyToID("_BaseColor");

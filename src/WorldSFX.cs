@@ -119,9 +119,9 @@ public class WorldSFX : MonoBehaviour
             GameAudioManager.Instance?.StopLoop(_loopSource, 0.3f);
     }
 
-    // ==========================================='
+    // ===========================================
     // EVENT HANDLERS
-    // ==========================================='
+    // ===========================================
 
     private void OnLeverPulled() => PlayHere(GameAudioManager.Instance?.leverPull);
     /// <summary>
@@ -132,9 +132,9 @@ public class WorldSFX : MonoBehaviour
     private void OnCoopDoorOpen() => PlayHere(GameAudioManager.Instance?.coopDoorOpen);
     private void OnSandDissolve() => PlayHere(GameAudioManager.Instance?.sandDissolve);
 
-    // ==========================================='
+    // ===========================================
     // PUBLIC METHODS — call from world scripts
-    // ==========================================='
+    // ===========================================
 
     // Checkpoint
     public void PlayCheckpointActivate() => PlayHere(GameAudioManager.Instance?.checkpointActivate);
@@ -232,9 +232,9 @@ public class WorldSFX : MonoBehaviour
         }
     }
 
-    // ==========================================='
+    // ===========================================
     // INTERNAL HELPERS
-    // ==========================================='
+    // ===========================================
 
     private void PlayHere(GameAudioManager.SoundEntry entry)
     {

@@ -29,7 +29,7 @@ namespace Unity.Cinemachine
     public class CinemachineBrain : MonoBehaviour
     {
         public CinemachineBlendDefinition DefaultBlend = new CinemachineBlendDefinition(CinemachineBlendDefinition.Styles.EaseInOut, 2f);
-        // Host API: the OutputChannels of the virtual cameras this brain sees.
+        // The OutputChannels of the virtual cameras this brain sees.
         public OutputChannels ChannelMask = (OutputChannels)(-1);
 
         CinemachineVirtualCameraBase m_Live;

@@ -17,7 +17,7 @@ namespace Unity.Cinemachine
         public float OrthographicSize;
     }
 
-    // Host API: which brains see a camera (a brain sees the cameras whose OutputChannel is in its ChannelMask).
+    // Which brains see a camera (a brain sees the cameras whose OutputChannel is in its ChannelMask).
     [System.Flags]
     public enum OutputChannels { Default = 1, Channel01 = 2, Channel02 = 4, Channel03 = 8 }
 

@@ -59,7 +59,7 @@ namespace UnityEngine
 
         Sprite() { }
 
-        // Host API: pivot is normalised (0..1) over the rect, as in Unity; secondary textures are optional.
+        // The pivot is normalised (0..1) over the rect, as in Unity; secondary textures are optional.
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f, SecondarySpriteTexture[] secondaryTextures = null)
             => new Sprite
             {
